@@ -1,0 +1,48 @@
+using Google.Protobuf;
+using Godot;
+using Gnostica.Game.Hub;
+
+namespace Gnostica.Client;
+
+/// <summary>
+/// Static methods for saving, loading and deleting the reference to the current game
+/// in the user's data folder.
+/// </summary>
+public static class CurrentGame
+{
+    private const string CurrentGamePath = "current_game.json";
+
+    public static void Save(GameReference reference)
+    {
+        if (reference != null)
+        {
+            // Write mode truncates any existing file, so only the latest game reference is kept.
+            using var file = FileAccess.Open(Game.Instance.GetUserFilePath(CurrentGamePath), FileAccess.ModeFlags.Write);
+            file.StoreString(JsonFormatter.Default.Format(reference));
+        }
+    }
+
+    public static GameReference? Load()
+    {
+        using var file = FileAccess.Open(Game.Instance.GetUserFilePath(CurrentGamePath), FileAccess.ModeFlags.Read);
+        // Open returns null when the file is missing or cannot be read, so having no saved game
+        // yields null. Malformed JSON instead throws from Parse.
+        if (file == null)
+        {
+            return null;
+        }
+
+        var jsonString = file.GetAsText();
+
+        return JsonParser.Default.Parse<GameReference>(jsonString);
+    }
+
+    public static void Delete()
+    {
+        using var fileUtil = DirAccess.Open(Game.Instance.GetUserFilePath(string.Empty));
+        if (fileUtil?.FileExists(CurrentGamePath) ?? false)
+        {
+            _ = fileUtil.Remove(CurrentGamePath);
+        }
+    }
+}
