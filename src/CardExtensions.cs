@@ -69,15 +69,15 @@ public static class CardExtensions
     public static int GetPointValue(this Gnostica.Game.Card card)
         => card.Id switch
         {
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.CreateAce && id <= Gnostica.Game.CardIdentifier.CreateTen => 1,
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.GrowAce && id <= Gnostica.Game.CardIdentifier.GrowTen => 1,
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.MoveAce && id <= Gnostica.Game.CardIdentifier.MoveTen => 1,
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.ShrinkAce && id <= Gnostica.Game.CardIdentifier.ShrinkTen => 1,
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.C01 && id <= Gnostica.Game.CardIdentifier.C10 => 1,
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.G01 && id <= Gnostica.Game.CardIdentifier.G10 => 1,
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.M01 && id <= Gnostica.Game.CardIdentifier.M10 => 1,
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.S01 && id <= Gnostica.Game.CardIdentifier.S10 => 1,
 
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.CreatePage && id <= Gnostica.Game.CardIdentifier.CreateKing => 2,
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.GrowPage && id <= Gnostica.Game.CardIdentifier.GrowKing => 2,
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.MovePage && id <= Gnostica.Game.CardIdentifier.MoveKing => 2,
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.ShrinkPage && id <= Gnostica.Game.CardIdentifier.ShrinkKing => 2,
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.C11 && id <= Gnostica.Game.CardIdentifier.C14 => 2,
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.G11 && id <= Gnostica.Game.CardIdentifier.G14 => 2,
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.M11 && id <= Gnostica.Game.CardIdentifier.M14 => 2,
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.S11 && id <= Gnostica.Game.CardIdentifier.S14 => 2,
 
             Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.A00Fool && id <= Gnostica.Game.CardIdentifier.A21World => 3,
 
@@ -90,10 +90,10 @@ public static class CardExtensions
     public static string GetFriendlyCardName(this Gnostica.Game.Card card)
         => card.Id switch
         {
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.CreateAce && id <= Gnostica.Game.CardIdentifier.CreateKing => "Create",
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.GrowAce && id <= Gnostica.Game.CardIdentifier.GrowKing => "Grow",
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.MoveAce && id <= Gnostica.Game.CardIdentifier.MoveKing => "Move",
-            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.ShrinkAce && id <= Gnostica.Game.CardIdentifier.ShrinkKing => "Shrink",
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.C01 && id <= Gnostica.Game.CardIdentifier.C14 => "Create",
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.G01 && id <= Gnostica.Game.CardIdentifier.G14 => "Grow",
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.M01 && id <= Gnostica.Game.CardIdentifier.M14 => "Move",
+            Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.S01 && id <= Gnostica.Game.CardIdentifier.S14 => "Shrink",
             Gnostica.Game.CardIdentifier.A00Fool => "Fool",
             Gnostica.Game.CardIdentifier.A01Magician => "Magician",
             Gnostica.Game.CardIdentifier.A02HighPriestess => "High Priestess",
@@ -137,7 +137,7 @@ public static class CardExtensions
 
         // This range test assumes the Major Arcana ids run contiguously in the enum from A00Fool
         // to A21World. Every switch in this class makes the same contiguous-range assumption
-        // (Ace..Ten, Page..King, CreateAce..ShrinkKing), so reordering the enum changes points,
+        // (01..10, 11..14, C01..S14), so reordering the enum changes points,
         // names and paths.
         if (id >= Gnostica.Game.CardIdentifier.A00Fool && id <= Gnostica.Game.CardIdentifier.A21World)
         {
@@ -156,7 +156,7 @@ public static class CardExtensions
     public static int ExpectedActivationCount(this Gnostica.Game.Card card) => card.Id switch
     {
         // Standard Minor Arcana
-        Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.CreateAce && id <= Gnostica.Game.CardIdentifier.ShrinkKing => 1,
+        Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.C01 && id <= Gnostica.Game.CardIdentifier.S14 => 1,
 
         // Major Arcana
         Gnostica.Game.CardIdentifier.A00Fool => 2,
@@ -207,17 +207,17 @@ public static class CardExtensions
     {
         // Minor basics
         Gnostica.Game.CardIdentifier id when id >=
-            Gnostica.Game.CardIdentifier.CreateAce &&
-            id <= Gnostica.Game.CardIdentifier.CreateKing => ImmutableArray.Create(new ActivationSlotDescriptor(StandardCreateDescription, StandardCreateActionText)),
+            Gnostica.Game.CardIdentifier.C01 &&
+            id <= Gnostica.Game.CardIdentifier.C14 => ImmutableArray.Create(new ActivationSlotDescriptor(StandardCreateDescription, StandardCreateActionText)),
 
-        Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.GrowAce &&
-            id <= Gnostica.Game.CardIdentifier.GrowKing => ImmutableArray.Create(new ActivationSlotDescriptor(StandardGrowDescription, StandardGrowActionText)),
+        Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.G01 &&
+            id <= Gnostica.Game.CardIdentifier.G14 => ImmutableArray.Create(new ActivationSlotDescriptor(StandardGrowDescription, StandardGrowActionText)),
 
-        Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.MoveAce &&
-            id <= Gnostica.Game.CardIdentifier.MoveKing => ImmutableArray.Create(new ActivationSlotDescriptor(StandardMoveDescription, StandardMoveActionText)),
+        Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.M01 &&
+            id <= Gnostica.Game.CardIdentifier.M14 => ImmutableArray.Create(new ActivationSlotDescriptor(StandardMoveDescription, StandardMoveActionText)),
 
-        Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.ShrinkAce &&
-            id <= Gnostica.Game.CardIdentifier.ShrinkKing => ImmutableArray.Create(new ActivationSlotDescriptor(StandardShrinkDescription, StandardShrinkActionText)),
+        Gnostica.Game.CardIdentifier id when id >= Gnostica.Game.CardIdentifier.S01 &&
+            id <= Gnostica.Game.CardIdentifier.S14 => ImmutableArray.Create(new ActivationSlotDescriptor(StandardShrinkDescription, StandardShrinkActionText)),
 
         // Major arcana, i.e. the rest
         Gnostica.Game.CardIdentifier.A05Hierophant => [new ActivationSlotDescriptor("Convert an enemy minion.", "Drag a replacement minion to the board.")],

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Gnostica.Client.Components.Card;
-using Gnostica.Client.Util;
 using Gnostica.Game;
 using Card = Gnostica.Client.Components.Card.Card;
 

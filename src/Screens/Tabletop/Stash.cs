@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Gnostica.Client.Components;
-using Gnostica.Client.Components.Faction;
 using Gnostica.Game;
 using Godot;
 

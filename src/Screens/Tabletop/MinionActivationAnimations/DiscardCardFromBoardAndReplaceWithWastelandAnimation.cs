@@ -4,7 +4,6 @@ using Gnostica.Client.Components;
 using Gnostica.Client.Components.Card;
 using Gnostica.Client.Components.Minion;
 using Gnostica.Client.Components.Wasteland;
-using Gnostica.Client.Screens.Tabletop.Animations;
 using Gnostica.Game;
 using Godot;
 

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Gnostica.Client.Components;
 using Gnostica.Client.Components.Card;
-using Gnostica.Client.Screens.Tabletop.Animations;
 using Gnostica.Game;
 using Godot;
 

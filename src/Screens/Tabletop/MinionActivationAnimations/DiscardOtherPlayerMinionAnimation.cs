@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Gnostica.Client.Components;
 using Gnostica.Client.Components.Card;
 using Gnostica.Client.Components.Minion;
-using Gnostica.Client.Screens.Tabletop.Animations;
 using Gnostica.Game;
 using Godot;
 

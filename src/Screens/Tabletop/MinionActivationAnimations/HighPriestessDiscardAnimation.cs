@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Gnostica.Client.Screens.Tabletop.Animations;
 using Gnostica.Game;
 
 namespace Gnostica.Client.Screens.Tabletop.MinionActivationAnimations;

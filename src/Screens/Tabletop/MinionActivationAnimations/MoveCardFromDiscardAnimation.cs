@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Card = Gnostica.Client.Components.Card.Card;
 using CardFacing = Gnostica.Client.Components.Card.Card.CardFacing;
-using CardPile = Gnostica.Client.Components.CardPile.CardPile;
 using DropZone = Gnostica.Client.Components.Minion.DropZone;
 using Minion = Gnostica.Client.Components.Minion;
 using Wasteland = Gnostica.Client.Components.Wasteland;

@@ -1,5 +1,4 @@
 using Gnostica.Client.Components.Minion;
-using Gnostica.Client.Resources;
 using Gnostica.Game;
 using Godot;
 using System.Linq;

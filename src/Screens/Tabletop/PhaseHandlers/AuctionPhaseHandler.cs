@@ -1,4 +1,3 @@
-using Chronicler;
 using Gnostica.Client.Components;
 using Gnostica.Client.Components.Card;
 using Gnostica.Game;

@@ -1,6 +1,5 @@
 using Gnostica.Game;
 using Gnostica.Client.Components.Wasteland;
-using Gnostica.Client.Screens.Tabletop.Animations;
 using Godot;
 
 using GGolemPlayer = Gnostica.Game.Player;

@@ -368,19 +368,19 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
 
         // These range checks rely on the enum order of CardIdentifier, with each numbered suit
         // block contiguous from its first to its last value.
-        if (cardId is >= CardIdentifier.A23One and <= CardIdentifier.A36Six)
+        if (cardId is >= CardIdentifier.C01 and <= CardIdentifier.C14)
         {
             _activationHandlers.Add(new CreateActivationHandler(_tabletop, cardId, this));
         }
-        else if (cardId is >= CardIdentifier.A37Two and <= CardIdentifier.A50Three)
+        else if (cardId is >= CardIdentifier.G01 and <= CardIdentifier.G14)
         {
             _activationHandlers.Add(new GrowActivationHandler(_tabletop, cardId, this));
         }
-        else if (cardId is >= CardIdentifier.A51Two and <= CardIdentifier.A64Seven)
+        else if (cardId is >= CardIdentifier.M01 and <= CardIdentifier.M14)
         {
             _activationHandlers.Add(new MoveActivationHandler(_tabletop, cardId, this));
         }
-        else if (cardId is >= CardIdentifier.A65Four and <= CardIdentifier.A78Nine)
+        else if (cardId is >= CardIdentifier.S01 and <= CardIdentifier.S14)
         {
             _activationHandlers.Add(new ShrinkActivationHandler(_tabletop, cardId, this));
         }
@@ -754,10 +754,10 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     {
         var drawnCard = activation.InnerAction?.InnerCard?.Card;
         var nested = activation.InnerAction?.InnerCard?.MinionActivations;
-        // AUnspecified marks a draw that has been resolved with no card left to execute.
+        // Unspecified marks a draw that has been resolved with no card left to execute.
         return activation.Type == MinionActionType.UseDrawnCard
                && drawnCard != null
-               && drawnCard.Id != CardIdentifier.AUnspecified
+               && drawnCard.Id != CardIdentifier.Unspecified
                && (nested == null || nested.Count == 0 || ContainsContinuation(nested));
     }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using Gnostica.Client.Components.Board;
 using Gnostica.Client.Components.Card;
 using Gnostica.Client.Components;
 using Gnostica.Client.Components.Minion;

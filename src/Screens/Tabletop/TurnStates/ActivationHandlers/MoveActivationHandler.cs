@@ -5,7 +5,6 @@ using Gnostica.Game;
 using Gnostica.Client.Screens.Tabletop.MinionActivationAnimations;
 using System.Collections.Generic;
 using System.Linq;
-using Gnostica.Client.Utils;
 using System;
 using System.Threading.Tasks;
 using Gnostica.Client.Components.Minion;

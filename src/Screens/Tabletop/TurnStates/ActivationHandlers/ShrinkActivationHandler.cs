@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Gnostica.Client.Components;
-using Gnostica.Client.Components.BoardSpace;
 using Gnostica.Client.Components.Card;
 using Gnostica.Client.Components.Minion;
 using Gnostica.Client.Components.Wasteland;

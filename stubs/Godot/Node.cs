@@ -1,0 +1,118 @@
+// Stand-in for the Godot engine (not the engine): the scene tree's nodes, written from the calls in src/.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Godot;
+
+/// <summary>Base of every engine object.</summary>
+public class GodotObject
+{
+}
+
+/// <summary>A node of the scene tree: a name, a parent and ordered children.</summary>
+public class Node : GodotObject
+{
+    private readonly List<Node> _children = new();
+    private Node? _parent;
+    private bool _ready;
+
+    public StringName Name { get; set; } = "";
+
+    /// <summary>The tree this node is in, or null outside a tree.</summary>
+    internal SceneTree? Tree { get; set; }
+
+    public bool IsInsideTree() => Tree != null;
+
+    public bool IsNodeReady() => _ready;
+
+    public Node? GetParent() => _parent;
+
+    public virtual void _EnterTree() { }
+    public virtual void _Ready() { }
+    public virtual void _ExitTree() { }
+
+    /// <summary>Adds a child; inside a tree it enters the tree and becomes ready at once.</summary>
+    public void AddChild(Node node)
+    {
+        node._parent?.RemoveChild(node);
+        node._parent = this;
+        if (string.IsNullOrEmpty(node.Name)) node.Name = node.GetType().Name;
+        _children.Add(node);
+        if (Tree != null) node.Enter(Tree);
+    }
+
+    public void RemoveChild(Node node)
+    {
+        if (!_children.Remove(node)) return;
+        if (node.Tree != null) node.Exit();
+        node._parent = null;
+    }
+
+    public int GetChildCount() => _children.Count;
+
+    public Node GetChild(int index) => _children[index];
+
+    /// <summary>Removes the node from its parent at once (the stand-in frees nothing).</summary>
+    public void QueueFree() => _parent?.RemoveChild(this);
+
+    private void Enter(SceneTree tree)
+    {
+        Tree = tree;
+        _EnterTree();
+        foreach (var child in _children.ToList()) child.Enter(tree);
+        if (_ready) return;
+        _ready = true;
+        _Ready();
+    }
+
+    private void Exit()
+    {
+        foreach (var child in _children.ToList()) child.Exit();
+        _ExitTree();
+        Tree = null;
+    }
+
+    /// <summary>
+    /// Finds a node by path ("a/b", "..", "%Unique"). Where the (unwritten) scene would have held it
+    /// and it is missing, a node of type T is created under that name and added.
+    /// </summary>
+    public T GetNode<T>(NodePath path) where T : Node, new()
+    {
+        if (GetNodeOrNull<T>(path) is { } found) return found;
+        var text = path.ToString();
+        var slash = text.LastIndexOf('/');
+        var parent = slash < 0 ? this : GetNode<Node>(text[..slash]);
+        var node = new T { Name = text[(slash + 1)..].TrimStart('%') };
+        parent.AddChild(node);
+        return node;
+    }
+
+    public T? GetNodeOrNull<T>(NodePath path) where T : class
+    {
+        Node? node = this;
+        foreach (var part in path.ToString().Split('/', StringSplitOptions.RemoveEmptyEntries))
+        {
+            node = part switch
+            {
+                "." => node,
+                ".." => node?._parent,
+                _ when part.StartsWith('%') => node?.FindUnique(part[1..]),
+                _ => node?._children.FirstOrDefault(c => c.Name == part),
+            };
+            if (node == null) return null;
+        }
+        return node as T;
+    }
+
+    /// <summary>A unique name (%Name) is looked up among all descendants.</summary>
+    private Node? FindUnique(string name)
+    {
+        foreach (var child in _children)
+        {
+            if (child.Name == name) return child;
+            if (child.FindUnique(name) is { } found) return found;
+        }
+        return null;
+    }
+}

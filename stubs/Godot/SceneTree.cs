@@ -1,0 +1,95 @@
+// Stand-in for the Godot engine (not the engine): the scene tree and the project settings, written from the calls in src/.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
+
+namespace Godot;
+
+/// <summary>Delivers input to the controls under it.</summary>
+public class Viewport : Node
+{
+    /// <summary>Gives the event to each visible control, deepest last-added first, until one accepts it.</summary>
+    public void PushInput(InputEvent @event)
+    {
+        InputEvent.Current = @event;
+        try { Deliver(this, @event); }
+        finally { InputEvent.Current = null; }
+    }
+
+    private static bool Deliver(Node node, InputEvent @event)
+    {
+        for (var i = node.GetChildCount() - 1; i >= 0; i--)
+        {
+            var child = node.GetChild(i);
+            if (child is CanvasItem { Visible: false }) continue;
+            if (Deliver(child, @event)) return true;
+        }
+        if (node is Control control) control._GuiInput(@event);
+        return @event.IsAccepted;
+    }
+}
+
+public class Window : Viewport { }
+
+/// <summary>The tree of nodes the host runs; nodes added under Root enter it.</summary>
+public class SceneTree : GodotObject
+{
+    public SceneTree()
+    {
+        Root = new Window { Name = "root" };
+        Root.Tree = this;
+    }
+
+    public Window Root { get; }
+}
+
+/// <summary>Reads project.godot and maps res:// and user:// to folders.</summary>
+public static class ProjectSettings
+{
+    private static Dictionary<string, string>? _settings;
+
+    /// <summary>The folder that holds project.godot: found upwards from the working and the program folder.</summary>
+    public static string ProjectDirectory { get; set; } = FindProjectDirectory();
+
+    /// <summary>The folder user:// stands for; the host sets it from --user-dir.</summary>
+    public static string UserDirectory { get; set; } = Path.GetFullPath("user");
+
+    public static string GlobalizePath(string path)
+    {
+        if (path.StartsWith("res://")) return Path.Combine(ProjectDirectory, path[6..]);
+        if (!path.StartsWith("user://")) return path;
+        Directory.CreateDirectory(UserDirectory);
+        return Path.Combine(UserDirectory, path[7..]);
+    }
+
+    /// <summary>A setting as "section/key" (e.g. "application/config/version"), or default.</summary>
+    public static Variant GetSetting(string name, Variant @default = default)
+    {
+        _settings ??= Read(Path.Combine(ProjectDirectory, "project.godot"));
+        return _settings.TryGetValue(name, out var value) ? new Variant(value) : @default;
+    }
+
+    private static Dictionary<string, string> Read(string file)
+    {
+        var settings = new Dictionary<string, string>();
+        var section = "";
+        foreach (var line in File.Exists(file) ? File.ReadAllLines(file) : [])
+        {
+            if (Regex.Match(line, @"^\[(.+)\]$") is { Success: true } header) section = header.Groups[1].Value + "/";
+            else if (Regex.Match(line, @"^([\w/]+)=(.*)$") is { Success: true } entry)
+                settings[section + entry.Groups[1].Value] = entry.Groups[2].Value.Trim('"');
+        }
+        return settings;
+    }
+
+    private static string FindProjectDirectory()
+    {
+        foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+        {
+            for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                if (File.Exists(Path.Combine(dir.FullName, "project.godot"))) return dir.FullName;
+        }
+        return Directory.GetCurrentDirectory();
+    }
+}

@@ -1,0 +1,57 @@
+// Stand-in for the Godot engine (not the engine): its value types, written from the calls in src/.
+using System;
+using System.Globalization;
+
+namespace Godot;
+
+/// <summary>An interned name; here a plain string.</summary>
+public sealed record StringName(string Value)
+{
+    public static implicit operator StringName(string value) => new(value);
+    public static implicit operator string(StringName name) => name.Value;
+    public override string ToString() => Value;
+}
+
+/// <summary>A path to a node ("a/b", "..", "%Unique") or, after ':', to a property.</summary>
+public sealed record NodePath(string Path)
+{
+    public static implicit operator NodePath(string path) => new(path);
+    public override string ToString() => Path;
+}
+
+/// <summary>Any engine value.</summary>
+public readonly record struct Variant(object? Obj)
+{
+    public override string ToString() => Obj?.ToString() ?? "";
+}
+
+public readonly record struct Vector2(float X, float Y)
+{
+    public static readonly Vector2 Zero = new(0, 0);
+}
+
+/// <summary>An RGBA colour with components from 0 to 1.</summary>
+public readonly record struct Color(float R, float G, float B, float A = 1f)
+{
+    /// <summary>Reads "#rrggbb" or "#rrggbbaa".</summary>
+    public static Color FromHtml(string rgba)
+    {
+        var hex = rgba.TrimStart('#');
+        float Part(int i) => int.Parse(hex.Substring(i, 2), NumberStyles.HexNumber) / 255f;
+        return new Color(Part(0), Part(2), Part(4), hex.Length >= 8 ? Part(6) : 1f);
+    }
+}
+
+/// <summary>The named colours that src/ uses.</summary>
+public static class Colors
+{
+    public static readonly Color Transparent = new(1, 1, 1, 0);
+    public static readonly Color White = new(1, 1, 1);
+    public static readonly Color Gray = Color.FromHtml("#bebebe");
+    public static readonly Color WebGray = Color.FromHtml("#808080");
+    public static readonly Color LimeGreen = Color.FromHtml("#32cd32");
+}
+
+/// <summary>Marks a property the editor may set.</summary>
+[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+public sealed class ExportAttribute : Attribute { }
