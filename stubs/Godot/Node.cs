@@ -6,12 +6,12 @@ using System.Linq;
 namespace Godot;
 
 /// <summary>Base of every engine object.</summary>
-public class GodotObject
+public partial class GodotObject
 {
 }
 
 /// <summary>A node of the scene tree: a name, a parent and ordered children.</summary>
-public class Node : GodotObject
+public partial class Node : GodotObject
 {
     private readonly List<Node> _children = new();
     private Node? _parent;
@@ -52,9 +52,6 @@ public class Node : GodotObject
     public int GetChildCount() => _children.Count;
 
     public Node GetChild(int index) => _children[index];
-
-    /// <summary>Removes the node from its parent at once (the stand-in frees nothing).</summary>
-    public void QueueFree() => _parent?.RemoveChild(this);
 
     private void Enter(SceneTree tree)
     {

@@ -33,7 +33,7 @@ public class Viewport : Node
 public class Window : Viewport { }
 
 /// <summary>The tree of nodes the host runs; nodes added under Root enter it.</summary>
-public class SceneTree : GodotObject
+public partial class SceneTree : GodotObject
 {
     public SceneTree()
     {

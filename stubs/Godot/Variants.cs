@@ -20,7 +20,7 @@ public sealed record NodePath(string Path)
 }
 
 /// <summary>Any engine value.</summary>
-public readonly record struct Variant(object? Obj)
+public readonly partial record struct Variant(object? Obj)
 {
     public override string ToString() => Obj?.ToString() ?? "";
 }

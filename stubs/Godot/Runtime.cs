@@ -1,0 +1,7 @@
+// Stand-in for the Godot engine (not the engine): the main loop's part of nodes.
+namespace Godot;
+
+public partial class Node
+{
+    public void QueueFree() => GetParent()?.RemoveChild(this);
+}
