@@ -7,9 +7,10 @@ public enum HorizontalAlignment { Left, Center, Right, Fill }
 public enum VerticalAlignment { Top, Center, Bottom, Fill }
 
 /// <summary>A node that is drawn.</summary>
-public class CanvasItem : Node
+public partial class CanvasItem : Node
 {
     public bool Visible { get; set; } = true;
+    public int ZIndex { get; set; }
 }
 
 /// <summary>A GUI control: minimum size, theme overrides, input.</summary>

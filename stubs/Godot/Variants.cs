@@ -28,6 +28,22 @@ public readonly partial record struct Variant(object? Obj)
 public readonly record struct Vector2(float X, float Y)
 {
     public static readonly Vector2 Zero = new(0, 0);
+    public static readonly Vector2 One = new(1, 1);
+
+    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
+    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
+    public static Vector2 operator -(Vector2 a) => new(-a.X, -a.Y);
+    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
+    public static Vector2 operator *(Vector2 a, float f) => new(a.X * f, a.Y * f);
+    public static Vector2 operator *(float f, Vector2 a) => a * f;
+    public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.X / b.X, a.Y / b.Y);
+    public static Vector2 operator /(Vector2 a, float f) => new(a.X / f, a.Y / f);
+
+    public float Length() => MathF.Sqrt(X * X + Y * Y);
+
+    public float DistanceTo(Vector2 to) => (to - this).Length();
+
+    public Vector2 Rotated(float angle) => new(X * MathF.Cos(angle) - Y * MathF.Sin(angle), X * MathF.Sin(angle) + Y * MathF.Cos(angle));
 }
 
 /// <summary>An RGBA colour with components from 0 to 1.</summary>
