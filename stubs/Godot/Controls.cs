@@ -11,6 +11,15 @@ public partial class CanvasItem : Node
 {
     public bool Visible { get; set; } = true;
     public int ZIndex { get; set; }
+    public Material? Material { get; set; }
+    public Color Modulate { get; set; } = Colors.White;
+    public Color SelfModulate { get; set; } = Colors.White;
+
+    /// <summary>The world of the tree the item is in.</summary>
+    public World2D GetWorld2D() => GetTree().World;
+
+    /// <summary>The pointer's position in the world (the stand-in draws with no camera offset).</summary>
+    public Vector2 GetGlobalMousePosition() => GetViewport().MousePosition;
 }
 
 /// <summary>A GUI control: minimum size, theme overrides, input.</summary>
@@ -31,6 +40,7 @@ public class Control : CanvasItem
 }
 
 public class Container : Control { }
+public class GridContainer : Container { }
 public class BoxContainer : Container { }
 public class HBoxContainer : BoxContainer { }
 public class VBoxContainer : BoxContainer { }
@@ -46,6 +56,33 @@ public class TabContainer : Container
 
     public Texture2D? GetTabIcon(int tabIdx) => _icons.GetValueOrDefault(tabIdx);
 }
+
+/// <summary>A layer drawn apart from its parents; it does not inherit their visibility.</summary>
+public partial class CanvasLayer : Node
+{
+    public bool Visible { get; set; } = true;
+    public int Layer { get; set; } = 1;
+}
+
+public partial class BaseButton : Control
+{
+    public bool Disabled { get; set; }
+    public bool ToggleMode { get; set; }
+    public bool ButtonPressed { get; set; }
+
+    /// <summary>Raised when the button is pressed.</summary>
+    public event System.Action? Pressed;
+
+    /// <summary>Raised when a toggle button changes state.</summary>
+    public event System.Action<bool>? Toggled;
+}
+
+public partial class Button : BaseButton
+{
+    public string Text { get; set; } = "";
+}
+
+public partial class CheckBox : Button { }
 
 public class Label : Control
 {

@@ -13,7 +13,14 @@ public class InputEvent : Resource
     internal void Accept() => IsAccepted = true;
 }
 
-public class InputEventMouseButton : InputEvent
+public class InputEventMouse : InputEvent
+{
+    public Vector2 Position { get; set; }
+}
+
+public class InputEventMouseMotion : InputEventMouse { }
+
+public class InputEventMouseButton : InputEventMouse
 {
     public MouseButton ButtonIndex { get; set; }
     public bool Pressed { get; set; }

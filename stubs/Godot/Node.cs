@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Godot.Collections;
 
 namespace Godot;
 
@@ -28,6 +29,30 @@ public partial class Node : GodotObject
 
     public Node? GetParent() => _parent;
 
+    public Array<Node> GetChildren(bool includeInternal = false) => new(_children);
+
+    /// <summary>The child at the index; where the (unwritten) scene would have held it, a new T is added there.</summary>
+    public T GetChild<T>(int index) where T : Node, new()
+    {
+        if (index == _children.Count) AddChild(new T());
+        return (T)_children[index];
+    }
+
+    public T? GetChildOrNull<T>(int index) where T : class
+        => index >= 0 && index < _children.Count ? _children[index] as T : null;
+
+    /// <summary>The viewport the node is drawn in: the tree's root.</summary>
+    public Viewport GetViewport() => GetTree().Root;
+
+    /// <summary>Moves the node under a new parent, keeping its place in the world.</summary>
+    public void Reparent(Node newParent, bool keepGlobalTransform = true)
+    {
+        var global = (this as Node2D)?.GlobalPosition;
+        _parent?.RemoveChild(this);
+        newParent.AddChild(this);
+        if (keepGlobalTransform && global is { } position) ((Node2D)this).GlobalPosition = position;
+    }
+
     public virtual void _EnterTree() { }
     public virtual void _Ready() { }
     public virtual void _ExitTree() { }
@@ -50,8 +75,6 @@ public partial class Node : GodotObject
     }
 
     public int GetChildCount() => _children.Count;
-
-    public Node GetChild(int index) => _children[index];
 
     private void Enter(SceneTree tree)
     {

@@ -1,5 +1,6 @@
 // Stand-in for the Godot engine (not the engine): resources and files. Missing art loads as a blank resource.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace Godot;
@@ -7,14 +8,60 @@ namespace Godot;
 public class Resource : GodotObject
 {
     public string ResourcePath { get; set; } = "";
+
+    /// <summary>A copy of the resource (shallow: the stand-in's resources hold plain values).</summary>
+    public Resource Duplicate(bool subresources = false) => (Resource)MemberwiseClone();
 }
 
-public class Texture2D : Resource { }
+public class Texture : Resource { }
+
+/// <summary>An image; the stand-in's blank images have the size they are given (none by default).</summary>
+public class Texture2D : Texture
+{
+    public Vector2 Size { get; set; }
+
+    public virtual Vector2 GetSize() => Size;
+}
+
+/// <summary>A texture made of a diffuse image (and, in the engine, normal and specular maps).</summary>
+public class CanvasTexture : Texture2D
+{
+    public Texture2D? DiffuseTexture { get; set; }
+
+    public override Vector2 GetSize() => DiffuseTexture?.GetSize() ?? Size;
+}
+
+public class Material : Resource { }
+
+/// <summary>A shader's material: the stand-in only keeps the parameters.</summary>
+public class ShaderMaterial : Material
+{
+    private readonly Dictionary<StringName, Variant> _parameters = new();
+
+    public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
+
+    public Variant GetShaderParameter(StringName param) => _parameters.GetValueOrDefault(param);
+}
+
+/// <summary>A curve resource; a blank one samples 0 everywhere.</summary>
+public class Curve : Resource
+{
+    public float Sample(float offset) => 0f;
+}
+
+/// <summary>A scene file. Scenes are not written: instantiating one constructs the scripted class.</summary>
+public class PackedScene : Resource
+{
+    public T Instantiate<T>() where T : Node, new() => new();
+}
 
 public static class ResourceLoader
 {
+    public enum CacheMode { Ignore, Reuse, Replace, IgnoreDeep, ReplaceDeep }
+
     /// <summary>Loads a resource: here a blank instance of T that remembers its path.</summary>
-    public static T Load<T>(string path) where T : Resource, new() => new() { ResourcePath = path };
+    public static T Load<T>(string path, string? typeHint = null, CacheMode cacheMode = CacheMode.Reuse) where T : Resource, new()
+        => new() { ResourcePath = path };
 }
 
 /// <summary>Reads and writes files under res:// (the project folder) and user:// (the host's user folder).</summary>

@@ -5,3 +5,8 @@ public partial class Node
 {
     public void QueueFree() => GetParent()?.RemoveChild(this);
 }
+// TEMP until the runtime lands
+public partial class Node
+{
+    public SceneTree GetTree() => Tree!;
+}

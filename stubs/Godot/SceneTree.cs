@@ -9,9 +9,16 @@ namespace Godot;
 /// <summary>Delivers input to the controls under it.</summary>
 public class Viewport : Node
 {
+    /// <summary>Where the pointer is, from the last mouse event pushed.</summary>
+    public Vector2 MousePosition { get; private set; }
+
+    /// <summary>Stops the event being delivered from going further.</summary>
+    public void SetInputAsHandled() => InputEvent.Current?.Accept();
+
     /// <summary>Gives the event to each visible control, deepest last-added first, until one accepts it.</summary>
     public void PushInput(InputEvent @event)
     {
+        if (@event is InputEventMouse mouse) MousePosition = mouse.Position;
         InputEvent.Current = @event;
         try { Deliver(this, @event); }
         finally { InputEvent.Current = null; }
@@ -21,7 +28,7 @@ public class Viewport : Node
     {
         for (var i = node.GetChildCount() - 1; i >= 0; i--)
         {
-            var child = node.GetChild(i);
+            var child = node.GetChild<Node>(i);
             if (child is CanvasItem { Visible: false }) continue;
             if (Deliver(child, @event)) return true;
         }
@@ -42,6 +49,11 @@ public partial class SceneTree : GodotObject
     }
 
     public Window Root { get; }
+
+    /// <summary>The world of the tree's 2D nodes.</summary>
+    internal World2D World => _world ??= new World2D(Root);
+
+    private World2D? _world;
 }
 
 /// <summary>Reads project.godot and maps res:// and user:// to folders.</summary>

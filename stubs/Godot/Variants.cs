@@ -25,6 +25,8 @@ public readonly partial record struct Variant(object? Obj)
     public override string ToString() => Obj?.ToString() ?? "";
 }
 
+public readonly record struct Vector2I(int X, int Y);
+
 public readonly record struct Vector2(float X, float Y)
 {
     public static readonly Vector2 Zero = new(0, 0);
@@ -56,6 +58,12 @@ public readonly record struct Color(float R, float G, float B, float A = 1f)
         float Part(int i) => int.Parse(hex.Substring(i, 2), NumberStyles.HexNumber) / 255f;
         return new Color(Part(0), Part(2), Part(4), hex.Length >= 8 ? Part(6) : 1f);
     }
+
+    /// <summary>The colour moved toward black by the amount (0 to 1).</summary>
+    public Color Darkened(float amount) => new(R * (1 - amount), G * (1 - amount), B * (1 - amount), A);
+
+    /// <summary>The colour moved toward white by the amount (0 to 1).</summary>
+    public Color Lightened(float amount) => new(R + (1 - R) * amount, G + (1 - G) * amount, B + (1 - B) * amount, A);
 }
 
 /// <summary>The named colours that src/ uses.</summary>
@@ -71,3 +79,11 @@ public static class Colors
 /// <summary>Marks a property the editor may set.</summary>
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
 public sealed class ExportAttribute : Attribute { }
+
+/// <summary>Marks a delegate as a signal of its class.</summary>
+[AttributeUsage(AttributeTargets.Delegate)]
+public sealed class SignalAttribute : Attribute { }
+
+/// <summary>Makes a class known to the editor.</summary>
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class GlobalClassAttribute : Attribute { }

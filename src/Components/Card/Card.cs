@@ -212,9 +212,9 @@ public partial class Card : Area2D, IBoardSpaceNode
   private void ApplyActivatedColor(Color color)
   {
     
-    // PlayerColor.None means no owning player, so white is used instead of whatever colour None
-    // maps to.
-    if (_activatedByPlayerColor == PlayerColor.None)
+    // PlayerColor.Unspecified means no owning player, so white is used instead of the
+    // transparent colour Unspecified maps to.
+    if (_activatedByPlayerColor == PlayerColor.Unspecified)
     {
       color = Colors.White;
     }

@@ -1,0 +1,91 @@
+// Stand-in for the Godot engine (not the engine): areas, shapes and the point queries of 2D physics, written from the calls in src/.
+using System.Collections.Generic;
+using System.Linq;
+using Godot.Collections;
+
+namespace Godot;
+
+/// <summary>A 2D region that detects the pointer and other areas through its rectangle shapes.</summary>
+public partial class Area2D : Node2D
+{
+    public uint CollisionLayer { get; set; } = 1;
+    public uint CollisionMask { get; set; } = 1;
+    public bool InputPickable { get; set; } = true;
+
+    /// <summary>Whether a point in the world falls inside one of the area's enabled rectangles.</summary>
+    public bool ContainsGlobalPoint(Vector2 point)
+        => GetChildren().OfType<CollisionShape2D>().Any(c => !c.Disabled && c.Shape is RectangleShape2D rect
+            && c.ToLocal(point) is var local && System.Math.Abs(local.X) <= rect.Size.X / 2 && System.Math.Abs(local.Y) <= rect.Size.Y / 2);
+
+    /// <summary>The other areas, in the tree, on the layers this area watches, whose shapes hold this area's position.</summary>
+    public Array<Area2D> GetOverlappingAreas()
+        => new(World2D.AreasIn(this).Where(a => a != this && (a.CollisionLayer & CollisionMask) != 0 && a.ContainsGlobalPoint(GlobalPosition)));
+}
+
+public class Shape2D : Resource { }
+
+public class RectangleShape2D : Shape2D
+{
+    public Vector2 Size { get; set; } = new(20, 20);
+}
+
+public partial class CollisionShape2D : Node2D
+{
+    public Shape2D? Shape { get; set; } = new RectangleShape2D();
+    public bool Disabled { get; set; }
+}
+
+/// <summary>The world of a tree's 2D nodes.</summary>
+public class World2D : Resource
+{
+    private readonly Node _root;
+
+    internal World2D(Node root)
+    {
+        _root = root;
+        DirectSpaceState = new PhysicsDirectSpaceState2D(this);
+    }
+
+    public PhysicsDirectSpaceState2D DirectSpaceState { get; }
+
+    internal IEnumerable<Area2D> Areas => Descendants(_root).OfType<Area2D>();
+
+    internal static IEnumerable<Area2D> AreasIn(Node node)
+    {
+        var root = node;
+        while (root.GetParent() is { } parent) root = parent;
+        return Descendants(root).OfType<Area2D>();
+    }
+
+    private static IEnumerable<Node> Descendants(Node node)
+    {
+        foreach (var child in node.GetChildren())
+        {
+            yield return child;
+            foreach (var below in Descendants(child)) yield return below;
+        }
+    }
+}
+
+public class PhysicsPointQueryParameters2D : GodotObject
+{
+    public Vector2 Position { get; set; }
+    public bool CollideWithAreas { get; set; }
+    public bool CollideWithBodies { get; set; } = true;
+    public uint CollisionMask { get; set; } = uint.MaxValue;
+}
+
+/// <summary>Answers point queries against the areas of a world.</summary>
+public class PhysicsDirectSpaceState2D : GodotObject
+{
+    private readonly World2D _world;
+
+    internal PhysicsDirectSpaceState2D(World2D world) => _world = world;
+
+    /// <summary>The areas on the query's layers whose shapes hold the point, each as a dictionary with "collider".</summary>
+    public Array<Dictionary> IntersectPoint(PhysicsPointQueryParameters2D parameters, int maxResults = 32)
+        => new(_world.Areas
+            .Where(a => parameters.CollideWithAreas && (a.CollisionLayer & parameters.CollisionMask) != 0 && a.ContainsGlobalPoint(parameters.Position))
+            .Take(maxResults)
+            .Select(a => new Dictionary { ["collider"] = new Variant(a) }));
+}
