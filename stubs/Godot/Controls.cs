@@ -9,7 +9,26 @@ public enum VerticalAlignment { Top, Center, Bottom, Fill }
 /// <summary>A node that is drawn.</summary>
 public partial class CanvasItem : Node
 {
-    public bool Visible { get; set; } = true;
+    private bool _visible = true;
+
+    /// <summary>Raised when Visible changes.</summary>
+    public event System.Action? VisibilityChanged;
+
+    public bool Visible
+    {
+        get => _visible;
+        set
+        {
+            if (_visible == value) return;
+            _visible = value;
+            VisibilityChanged?.Invoke();
+        }
+    }
+
+    public void Show() => Visible = true;
+
+    public void Hide() => Visible = false;
+
     public int ZIndex { get; set; }
     public Material? Material { get; set; }
     public Color Modulate { get; set; } = Colors.White;
@@ -25,9 +44,21 @@ public partial class CanvasItem : Node
 /// <summary>A GUI control: minimum size, theme overrides, input.</summary>
 public class Control : CanvasItem
 {
+    public enum MouseFilterEnum { Stop, Pass, Ignore }
+
     private readonly Dictionary<StringName, int> _themeOverrides = new();
 
     public Vector2 CustomMinimumSize { get; set; }
+    public Vector2 Position { get; set; }
+    public Vector2 Size { get; set; }
+    public MouseFilterEnum MouseFilter { get; set; }
+
+    /// <summary>Whether the control has the keyboard focus (the stand-in keeps one flag per control).</summary>
+    public bool HasFocus() => _hasFocus;
+
+    public void GrabFocus() => _hasFocus = true;
+
+    private bool _hasFocus;
 
     public void AddThemeConstantOverride(StringName name, int constant) => _themeOverrides[name] = constant;
 
@@ -87,6 +118,8 @@ public partial class CheckBox : Button { }
 public class Label : Control
 {
     public string Text { get; set; } = "";
+    public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
+    public TextServer.AutowrapMode AutowrapMode { get; set; }
     public HorizontalAlignment HorizontalAlignment { get; set; }
     public VerticalAlignment VerticalAlignment { get; set; }
 }
@@ -104,7 +137,16 @@ public class ColorRect : Control
 public class TextureRect : Control
 {
     public enum ExpandModeEnum { KeepSize, IgnoreSize, FitWidth, FitWidthProportional, FitHeight, FitHeightProportional }
+    public enum StretchModeEnum { Scale, Tile, Keep, KeepCentered, KeepAspect, KeepAspectCentered, KeepAspectCovered }
 
+    public StretchModeEnum StretchMode { get; set; }
     public Texture2D? Texture { get; set; }
     public ExpandModeEnum ExpandMode { get; set; }
+}
+
+/// <summary>The text server's settings.</summary>
+public static class TextServer
+{
+    public enum OverrunBehavior { NoTrimming, TrimChar, TrimWord, TrimEllipsis, TrimWordEllipsis }
+    public enum AutowrapMode { Off, Arbitrary, Word, WordSmart }
 }

@@ -57,8 +57,10 @@ public partial class Node : GodotObject
     public virtual void _Ready() { }
     public virtual void _ExitTree() { }
 
+    public enum InternalMode { Disabled, Front, Back }
+
     /// <summary>Adds a child; inside a tree it enters the tree and becomes ready at once.</summary>
-    public void AddChild(Node node)
+    public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
     {
         node._parent?.RemoveChild(node);
         node._parent = this;
@@ -76,6 +78,8 @@ public partial class Node : GodotObject
 
     public int GetChildCount() => _children.Count;
 
+    public Node GetChild(int index) => _children[index];
+
     private void Enter(SceneTree tree)
     {
         Tree = tree;
@@ -90,6 +94,7 @@ public partial class Node : GodotObject
     {
         foreach (var child in _children.ToList()) child.Exit();
         _ExitTree();
+        Tree?.OnNodeExited(this);
         Tree = null;
     }
 

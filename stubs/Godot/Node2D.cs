@@ -9,6 +9,12 @@ public partial class Node2D : CanvasItem
     public Vector2 Scale { get; set; } = Vector2.One;
     public float Skew { get; set; }
 
+    public float RotationDegrees
+    {
+        get => Mathf.RadToDeg(Rotation);
+        set => Rotation = Mathf.DegToRad(value);
+    }
+
     /// <summary>The position in the world: the parent 2D nodes' transforms applied to Position.</summary>
     public Vector2 GlobalPosition
     {

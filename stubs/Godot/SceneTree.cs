@@ -37,7 +37,28 @@ public class Viewport : Node
     }
 }
 
-public class Window : Viewport { }
+/// <summary>The window; its size can be set by the host, which raises SizeChanged.</summary>
+public class Window : Viewport
+{
+    private Vector2I _size = new(1920, 1080);
+
+    public event System.Action? SizeChanged;
+
+    public Vector2I Size
+    {
+        get => _size;
+        set
+        {
+            _size = value;
+            SizeChanged?.Invoke();
+        }
+    }
+}
+
+public static class DisplayServer
+{
+    public static Vector2I WindowGetSize(int windowId = 0) => SceneTree.Current?.Root.Size ?? new Vector2I(1920, 1080);
+}
 
 /// <summary>The tree of nodes the host runs; nodes added under Root enter it.</summary>
 public partial class SceneTree : GodotObject
@@ -46,6 +67,7 @@ public partial class SceneTree : GodotObject
     {
         Root = new Window { Name = "root" };
         Root.Tree = this;
+        Install();
     }
 
     public Window Root { get; }

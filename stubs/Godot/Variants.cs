@@ -25,7 +25,10 @@ public readonly partial record struct Variant(object? Obj)
     public override string ToString() => Obj?.ToString() ?? "";
 }
 
-public readonly record struct Vector2I(int X, int Y);
+public readonly record struct Vector2I(int X, int Y)
+{
+    public static implicit operator Vector2(Vector2I v) => new(v.X, v.Y);
+}
 
 public readonly record struct Vector2(float X, float Y)
 {
@@ -74,15 +77,17 @@ public static class Colors
     public static readonly Color Gray = Color.FromHtml("#bebebe");
     public static readonly Color WebGray = Color.FromHtml("#808080");
     public static readonly Color LimeGreen = Color.FromHtml("#32cd32");
+    public static readonly Color Gold = Color.FromHtml("#ffd700");
+    public static readonly Color Green = Color.FromHtml("#00ff00");
+    public static readonly Color LightGray = Color.FromHtml("#d3d3d3");
+    public static readonly Color LightGreen = Color.FromHtml("#90ee90");
+    public static readonly Color Red = Color.FromHtml("#ff0000");
+    public static readonly Color Yellow = Color.FromHtml("#ffff00");
 }
 
 /// <summary>Marks a property the editor may set.</summary>
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
 public sealed class ExportAttribute : Attribute { }
-
-/// <summary>Marks a delegate as a signal of its class.</summary>
-[AttributeUsage(AttributeTargets.Delegate)]
-public sealed class SignalAttribute : Attribute { }
 
 /// <summary>Makes a class known to the editor.</summary>
 [AttributeUsage(AttributeTargets.Class)]

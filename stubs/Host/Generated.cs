@@ -1,0 +1,13 @@
+// The members Godot's source generators would write for the client's scripts; the host compiles without them.
+using Godot;
+
+namespace Gnostica.Client.Components.Card;
+
+public partial class Card
+{
+    /// <summary>The names of the card's own signals.</summary>
+    public new class SignalName : Node.SignalName
+    {
+        public static readonly StringName FaceChangeAnimationCompleted = "FaceChangeAnimationCompleted";
+    }
+}
