@@ -10,7 +10,7 @@ namespace Gnostica.Client;
 public interface IBoardSpaceNode
 {
     /// <summary>The board space, read back from the node's name.</summary>
-    BoardSpace BoardSpace { get; }
+    BoardSpace? BoardSpace { get; }
 
     /// <summary>Moves the minions on the space to their places.</summary>
     Task UpdateMinionLayout();

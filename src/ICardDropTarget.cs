@@ -15,7 +15,7 @@ public interface ICardDropTarget
     Node2D Node { get; }
 
     /// <summary>The board space this target stands for; null when it is not on the board.</summary>
-    Gnostica.Game.BoardSpace BoardSpace { get; }
+    Gnostica.Game.BoardSpace? BoardSpace { get; }
 
     /// <summary>Highlights the target while a card hovers over it.</summary>
     void SetTargeted();

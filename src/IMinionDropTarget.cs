@@ -19,7 +19,7 @@ public interface IMinionDropTarget
     MinionOrientation Orientation { get; }
 
     /// <summary>The board space this target stands for; null when it is not on the board.</summary>
-    BoardSpace BoardSpace { get; }
+    BoardSpace? BoardSpace { get; }
 
     /// <summary>Where a dropped minion comes to rest, relative to <see cref="Node"/>.</summary>
     Vector2 DropPosition { get; }

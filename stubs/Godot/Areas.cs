@@ -22,9 +22,9 @@ public partial class Area2D : Node2D
         => new(World2D.AreasIn(this).Where(a => a != this && (a.CollisionLayer & CollisionMask) != 0 && a.ContainsGlobalPoint(GlobalPosition)));
 }
 
-public class Shape2D : Resource { }
+public partial class Shape2D : Resource { }
 
-public class RectangleShape2D : Shape2D
+public partial class RectangleShape2D : Shape2D
 {
     public Vector2 Size { get; set; } = new(20, 20);
 }
@@ -36,7 +36,7 @@ public partial class CollisionShape2D : Node2D
 }
 
 /// <summary>The world of a tree's 2D nodes.</summary>
-public class World2D : Resource
+public partial class World2D : Resource
 {
     private readonly Node _root;
 
@@ -67,7 +67,7 @@ public class World2D : Resource
     }
 }
 
-public class PhysicsPointQueryParameters2D : GodotObject
+public partial class PhysicsPointQueryParameters2D : GodotObject
 {
     public Vector2 Position { get; set; }
     public bool CollideWithAreas { get; set; }
@@ -76,7 +76,7 @@ public class PhysicsPointQueryParameters2D : GodotObject
 }
 
 /// <summary>Answers point queries against the areas of a world.</summary>
-public class PhysicsDirectSpaceState2D : GodotObject
+public partial class PhysicsDirectSpaceState2D : GodotObject
 {
     private readonly World2D _world;
 

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 namespace Godot.Collections;
 
 /// <summary>An untyped engine array; src/ only names it.</summary>
-public sealed class Array { }
+public partial class Array { }
 
 /// <summary>A typed engine array; here a read-only list.</summary>
-public sealed class Array<T> : IReadOnlyList<T>
+public partial class Array<T> : IReadOnlyList<T>
 {
     private readonly List<T> _items;
 
@@ -24,7 +24,7 @@ public sealed class Array<T> : IReadOnlyList<T>
 }
 
 /// <summary>A dictionary of engine values.</summary>
-public class Dictionary : Dictionary<Variant, Variant>
+public partial class Dictionary : Dictionary<Variant, Variant>
 {
     public Variant this[string key]
     {

@@ -42,7 +42,7 @@ public partial class CanvasItem : Node
 }
 
 /// <summary>A GUI control: minimum size, theme overrides, input.</summary>
-public class Control : CanvasItem
+public partial class Control : CanvasItem
 {
     public enum MouseFilterEnum { Stop, Pass, Ignore }
 
@@ -70,16 +70,16 @@ public class Control : CanvasItem
     public void AcceptEvent() => InputEvent.Current?.Accept();
 }
 
-public class Container : Control { }
-public class GridContainer : Container { }
-public class BoxContainer : Container { }
-public class HBoxContainer : BoxContainer { }
-public class VBoxContainer : BoxContainer { }
-public class MarginContainer : Container { }
-public class PanelContainer : Container { }
-public class ScrollContainer : Container { }
+public partial class Container : Control { }
+public partial class GridContainer : Container { }
+public partial class BoxContainer : Container { }
+public partial class HBoxContainer : BoxContainer { }
+public partial class VBoxContainer : BoxContainer { }
+public partial class MarginContainer : Container { }
+public partial class PanelContainer : Container { }
+public partial class ScrollContainer : Container { }
 
-public class TabContainer : Container
+public partial class TabContainer : Container
 {
     private readonly Dictionary<int, Texture2D?> _icons = new();
 
@@ -101,11 +101,25 @@ public partial class BaseButton : Control
     public bool ToggleMode { get; set; }
     public bool ButtonPressed { get; set; }
 
-    /// <summary>Raised when the button is pressed.</summary>
-    public event System.Action? Pressed;
+    public new class SignalName : Control.SignalName
+    {
+        public static readonly StringName Pressed = "pressed";
+        public static readonly StringName Toggled = "toggled";
+    }
 
-    /// <summary>Raised when a toggle button changes state.</summary>
-    public event System.Action<bool>? Toggled;
+    /// <summary>The pressed signal: the scene or the host emits it.</summary>
+    public event System.Action Pressed
+    {
+        add => Connect(SignalName.Pressed, Callable.From(value));
+        remove => Disconnect(SignalName.Pressed, Callable.From(value));
+    }
+
+    /// <summary>The toggled signal, with the new state.</summary>
+    public event System.Action<bool> Toggled
+    {
+        add => Connect(SignalName.Toggled, Callable.From(value));
+        remove => Disconnect(SignalName.Toggled, Callable.From(value));
+    }
 }
 
 public partial class Button : BaseButton
@@ -115,7 +129,7 @@ public partial class Button : BaseButton
 
 public partial class CheckBox : Button { }
 
-public class Label : Control
+public partial class Label : Control
 {
     public string Text { get; set; } = "";
     public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
@@ -124,17 +138,17 @@ public class Label : Control
     public VerticalAlignment VerticalAlignment { get; set; }
 }
 
-public class RichTextLabel : Control
+public partial class RichTextLabel : Control
 {
     public string Text { get; set; } = "";
 }
 
-public class ColorRect : Control
+public partial class ColorRect : Control
 {
     public Color Color { get; set; } = Colors.White;
 }
 
-public class TextureRect : Control
+public partial class TextureRect : Control
 {
     public enum ExpandModeEnum { KeepSize, IgnoreSize, FitWidth, FitWidthProportional, FitHeight, FitHeightProportional }
     public enum StretchModeEnum { Scale, Tile, Keep, KeepCentered, KeepAspect, KeepAspectCentered, KeepAspectCovered }
@@ -145,7 +159,7 @@ public class TextureRect : Control
 }
 
 /// <summary>The text server's settings.</summary>
-public static class TextServer
+public static partial class TextServer
 {
     public enum OverrunBehavior { NoTrimming, TrimChar, TrimWord, TrimEllipsis, TrimWordEllipsis }
     public enum AutowrapMode { Off, Arbitrary, Word, WordSmart }

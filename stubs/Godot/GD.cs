@@ -3,7 +3,7 @@ using System;
 
 namespace Godot;
 
-public static class GD
+public static partial class GD
 {
     private static readonly Random Random = new();
 

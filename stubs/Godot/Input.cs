@@ -3,7 +3,7 @@ namespace Godot;
 
 public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 3, WheelUp = 4, WheelDown = 5, WheelLeft = 6, WheelRight = 7 }
 
-public class InputEvent : Resource
+public partial class InputEvent : Resource
 {
     /// <summary>The event being delivered, so that a control can accept it.</summary>
     internal static InputEvent? Current { get; set; }
@@ -13,14 +13,14 @@ public class InputEvent : Resource
     internal void Accept() => IsAccepted = true;
 }
 
-public class InputEventMouse : InputEvent
+public partial class InputEventMouse : InputEvent
 {
     public Vector2 Position { get; set; }
 }
 
-public class InputEventMouseMotion : InputEventMouse { }
+public partial class InputEventMouseMotion : InputEventMouse { }
 
-public class InputEventMouseButton : InputEventMouse
+public partial class InputEventMouseButton : InputEventMouse
 {
     public MouseButton ButtonIndex { get; set; }
     public bool Pressed { get; set; }

@@ -4,7 +4,7 @@ using System;
 namespace Godot;
 
 /// <summary>The maths helpers that src/ calls.</summary>
-public static class Mathf
+public static partial class Mathf
 {
     public static float DegToRad(float deg) => deg * (MathF.PI / 180f);
 

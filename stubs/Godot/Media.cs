@@ -13,9 +13,9 @@ public partial class GpuParticles2D : Node2D
     public bool Emitting { get; set; }
 }
 
-public class AudioStream : Resource { }
+public partial class AudioStream : Resource { }
 
-public class AudioStreamRandomizer : AudioStream { }
+public partial class AudioStreamRandomizer : AudioStream { }
 
 /// <summary>A sound player: the stand-in tracks play and stop; a sound ends on the next Stop.</summary>
 public partial class AudioStreamPlayer2D : Node2D

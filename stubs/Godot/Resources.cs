@@ -5,7 +5,7 @@ using System.IO;
 
 namespace Godot;
 
-public class Resource : GodotObject
+public partial class Resource : GodotObject
 {
     public string ResourcePath { get; set; } = "";
 
@@ -13,10 +13,10 @@ public class Resource : GodotObject
     public Resource Duplicate(bool subresources = false) => (Resource)MemberwiseClone();
 }
 
-public class Texture : Resource { }
+public partial class Texture : Resource { }
 
 /// <summary>An image; the stand-in's blank images have the size they are given (none by default).</summary>
-public class Texture2D : Texture
+public partial class Texture2D : Texture
 {
     public Vector2 Size { get; set; }
 
@@ -24,17 +24,17 @@ public class Texture2D : Texture
 }
 
 /// <summary>A texture made of a diffuse image (and, in the engine, normal and specular maps).</summary>
-public class CanvasTexture : Texture2D
+public partial class CanvasTexture : Texture2D
 {
     public Texture2D? DiffuseTexture { get; set; }
 
     public override Vector2 GetSize() => DiffuseTexture?.GetSize() ?? Size;
 }
 
-public class Material : Resource { }
+public partial class Material : Resource { }
 
 /// <summary>A shader's material: the stand-in only keeps the parameters.</summary>
-public class ShaderMaterial : Material
+public partial class ShaderMaterial : Material
 {
     private readonly Dictionary<StringName, Variant> _parameters = new();
 
@@ -44,18 +44,18 @@ public class ShaderMaterial : Material
 }
 
 /// <summary>A curve resource; a blank one samples 0 everywhere.</summary>
-public class Curve : Resource
+public partial class Curve : Resource
 {
     public float Sample(float offset) => 0f;
 }
 
 /// <summary>A scene file. Scenes are not written: instantiating one constructs the scripted class.</summary>
-public class PackedScene : Resource
+public partial class PackedScene : Resource
 {
     public T Instantiate<T>() where T : Node, new() => new();
 }
 
-public static class ResourceLoader
+public static partial class ResourceLoader
 {
     public enum CacheMode { Ignore, Reuse, Replace, IgnoreDeep, ReplaceDeep }
 
@@ -65,7 +65,7 @@ public static class ResourceLoader
 }
 
 /// <summary>Reads and writes files under res:// (the project folder) and user:// (the host's user folder).</summary>
-public sealed class FileAccess : IDisposable
+public partial class FileAccess : IDisposable
 {
     public enum ModeFlags { Read = 1, Write = 2, ReadWrite = 3, WriteRead = 7 }
 
@@ -96,7 +96,7 @@ public sealed class FileAccess : IDisposable
     public void Dispose() => _stream.Dispose();
 }
 
-public static class OS
+public static partial class OS
 {
     /// <summary>The stand-in has no desktop: it records the last address it was asked to open.</summary>
     public static string? LastShellOpened { get; private set; }

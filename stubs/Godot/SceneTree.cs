@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace Godot;
 
 /// <summary>Delivers input to the controls under it.</summary>
-public class Viewport : Node
+public partial class Viewport : Node
 {
     /// <summary>Where the pointer is, from the last mouse event pushed.</summary>
     public Vector2 MousePosition { get; private set; }
@@ -38,7 +38,7 @@ public class Viewport : Node
 }
 
 /// <summary>The window; its size can be set by the host, which raises SizeChanged.</summary>
-public class Window : Viewport
+public partial class Window : Viewport
 {
     private Vector2I _size = new(1920, 1080);
 
@@ -55,7 +55,7 @@ public class Window : Viewport
     }
 }
 
-public static class DisplayServer
+public static partial class DisplayServer
 {
     public static Vector2I WindowGetSize(int windowId = 0) => SceneTree.Current?.Root.Size ?? new Vector2I(1920, 1080);
 }
@@ -79,7 +79,7 @@ public partial class SceneTree : GodotObject
 }
 
 /// <summary>Reads project.godot and maps res:// and user:// to folders.</summary>
-public static class ProjectSettings
+public static partial class ProjectSettings
 {
     private static Dictionary<string, string>? _settings;
 

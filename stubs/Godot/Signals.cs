@@ -9,7 +9,7 @@ namespace Godot;
 
 /// <summary>Marks a delegate that declares a signal.</summary>
 [AttributeUsage(AttributeTargets.Delegate)]
-public sealed class SignalAttribute : Attribute { }
+public partial class SignalAttribute : Attribute { }
 
 public partial class GodotObject
 {
@@ -67,7 +67,7 @@ public partial class Node
 }
 
 /// <summary>Awaits a signal; the code after the await resumes on the main loop with the signal's arguments.</summary>
-public sealed class SignalAwaiter : INotifyCompletion
+public partial class SignalAwaiter : INotifyCompletion
 {
     private Action? _continuation;
     private Variant[]? _result;

@@ -22,7 +22,7 @@ public partial class Node
 /// Animates properties. Here a finite tween skips the animation: on the next frame it sets each
 /// final value in order, then emits Finished. A tween that loops forever sets nothing and never ends.
 /// </summary>
-public class Tween : GodotObject
+public partial class Tween : GodotObject
 {
     public enum TransitionType { Linear, Sine, Quint, Quart, Quad, Expo, Elastic, Cubic, Circ, Bounce, Back, Spring }
 
@@ -102,7 +102,7 @@ public class Tween : GodotObject
 }
 
 /// <summary>Moves one property to a final value; property paths are snake_case with an optional ":x"-style component.</summary>
-public class PropertyTweener : GodotObject
+public partial class PropertyTweener : GodotObject
 {
     private readonly GodotObject _object;
     private readonly NodePath _property;

@@ -70,7 +70,7 @@ public readonly record struct Color(float R, float G, float B, float A = 1f)
 }
 
 /// <summary>The named colours that src/ uses.</summary>
-public static class Colors
+public static partial class Colors
 {
     public static readonly Color Transparent = new(1, 1, 1, 0);
     public static readonly Color White = new(1, 1, 1);
@@ -87,8 +87,8 @@ public static class Colors
 
 /// <summary>Marks a property the editor may set.</summary>
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
-public sealed class ExportAttribute : Attribute { }
+public partial class ExportAttribute : Attribute { }
 
 /// <summary>Makes a class known to the editor.</summary>
 [AttributeUsage(AttributeTargets.Class)]
-public sealed class GlobalClassAttribute : Attribute { }
+public partial class GlobalClassAttribute : Attribute { }
