@@ -12,10 +12,19 @@ public partial class Area2D : Node2D
     public uint CollisionMask { get; set; } = 1;
     public bool InputPickable { get; set; } = true;
 
-    /// <summary>Whether a point in the world falls inside one of the area's enabled rectangles.</summary>
+    /// <summary>
+    /// Whether a point in the world falls inside one of the area's enabled rectangles. An area
+    /// whose (unwritten) scene would have given it its shape has the default rectangle.
+    /// </summary>
     public bool ContainsGlobalPoint(Vector2 point)
-        => GetChildren().OfType<CollisionShape2D>().Any(c => !c.Disabled && c.Shape is RectangleShape2D rect
-            && c.ToLocal(point) is var local && System.Math.Abs(local.X) <= rect.Size.X / 2 && System.Math.Abs(local.Y) <= rect.Size.Y / 2);
+    {
+        var shapes = GetChildren().OfType<CollisionShape2D>().ToList();
+        if (shapes.Count == 0) return Holds(ToLocal(point), new RectangleShape2D());
+        return shapes.Any(c => !c.Disabled && c.Shape is RectangleShape2D rect && Holds(c.ToLocal(point), rect));
+    }
+
+    private static bool Holds(Vector2 local, RectangleShape2D rect)
+        => System.Math.Abs(local.X) <= rect.Size.X / 2 && System.Math.Abs(local.Y) <= rect.Size.Y / 2;
 
     /// <summary>The other areas, in the tree, on the layers this area watches, whose shapes hold this area's position.</summary>
     public Array<Area2D> GetOverlappingAreas()

@@ -66,13 +66,20 @@ public partial class Node : GodotObject
         node._parent = this;
         if (string.IsNullOrEmpty(node.Name)) node.Name = node.GetType().Name;
         _children.Add(node);
-        if (Tree != null) node.Enter(Tree);
+        if (Tree == null) return;
+        node.Enter(Tree);
+        EmitSignal(SignalName.ChildEnteredTree, new Variant(node));
     }
 
     public void RemoveChild(Node node)
     {
-        if (!_children.Remove(node)) return;
-        if (node.Tree != null) node.Exit();
+        if (!_children.Contains(node)) return;
+        if (node.Tree != null)
+        {
+            EmitSignal(SignalName.ChildExitingTree, new Variant(node));
+            node.Exit();
+        }
+        _children.Remove(node);
         node._parent = null;
     }
 

@@ -52,7 +52,15 @@ public partial class Curve : Resource
 /// <summary>A scene file. Scenes are not written: instantiating one constructs the scripted class.</summary>
 public partial class PackedScene : Resource
 {
-    public T Instantiate<T>() where T : Node, new() => new();
+    /// <summary>Raised for each node instantiated, so the host can make the scene's connections.</summary>
+    public static event Action<Node>? Instantiated;
+
+    public T Instantiate<T>() where T : Node, new()
+    {
+        var node = new T();
+        Instantiated?.Invoke(node);
+        return node;
+    }
 }
 
 public static partial class ResourceLoader

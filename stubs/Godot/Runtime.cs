@@ -127,7 +127,7 @@ public partial class Node
 }
 
 /// <summary>A delegate the engine can call, now or later on the main loop.</summary>
-public readonly record struct Callable
+public readonly partial record struct Callable
 {
     private readonly Delegate _delegate;
 

@@ -14,27 +14,6 @@ public partial class Viewport : Node
 
     /// <summary>Stops the event being delivered from going further.</summary>
     public void SetInputAsHandled() => InputEvent.Current?.Accept();
-
-    /// <summary>Gives the event to each visible control, deepest last-added first, until one accepts it.</summary>
-    public void PushInput(InputEvent @event)
-    {
-        if (@event is InputEventMouse mouse) MousePosition = mouse.Position;
-        InputEvent.Current = @event;
-        try { Deliver(this, @event); }
-        finally { InputEvent.Current = null; }
-    }
-
-    private static bool Deliver(Node node, InputEvent @event)
-    {
-        for (var i = node.GetChildCount() - 1; i >= 0; i--)
-        {
-            var child = node.GetChild<Node>(i);
-            if (child is CanvasItem { Visible: false }) continue;
-            if (Deliver(child, @event)) return true;
-        }
-        if (node is Control control) control._GuiInput(@event);
-        return @event.IsAccepted;
-    }
 }
 
 /// <summary>The window; its size can be set by the host, which raises SizeChanged.</summary>
@@ -125,5 +104,15 @@ public static partial class ProjectSettings
                 if (File.Exists(Path.Combine(dir.FullName, "project.godot"))) return dir.FullName;
         }
         return Directory.GetCurrentDirectory();
+    }
+}
+
+public partial class SceneTree
+{
+    /// <summary>Ends the tree: every node leaves it, and it stops being the current tree.</summary>
+    public void Quit(int exitCode = 0)
+    {
+        foreach (var child in Root.GetChildren()) Root.RemoveChild(child);
+        if (_current == this) _current = null;
     }
 }

@@ -61,10 +61,6 @@ public partial class GodotObject
     }
 }
 
-public partial class Node
-{
-    public new class SignalName : GodotObject.SignalName { }
-}
 
 /// <summary>Awaits a signal; the code after the await resumes on the main loop with the signal's arguments.</summary>
 public partial class SignalAwaiter : INotifyCompletion

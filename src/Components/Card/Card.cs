@@ -112,14 +112,12 @@ public partial class Card : Area2D, IBoardSpaceNode
     get => _face;
     set
     {
-      // SetCardId runs before _face changes, so it loads the old face's texture. The animation
-      // flips _face and reloads the texture at its midpoint, and the line after the if then sets
-      // _face to the requested value. When the node is not ready, only the field changes and
-      // _Ready loads the texture.
+      // When ready, the animation flips _face and the texture at its midpoint; otherwise only the
+      // field is set and _Ready loads the texture.
       if (value != _face && IsNodeReady())
       {
-        SetCardId();
         TriggerFaceChangeAnimation();
+        return;
       }
       _face = value;
     }
@@ -580,6 +578,9 @@ public partial class Card : Area2D, IBoardSpaceNode
   {
     if (_isDragging)
     {
+      _isDragging = false;
+      _dropTarget = null;
+      SetInteractableState();
       Tween tween = CreateTween().SetParallel();
       tween.TweenProperty(this, PropertyNodePaths.Scale,
         _predragScale, 0.3);
@@ -589,11 +590,6 @@ public partial class Card : Area2D, IBoardSpaceNode
       tween.TweenProperty(this, PropertyNodePaths.Position,
         _predragPosition, 0.3);
       await ToSignal(tween, Tween.SignalName.Finished);
-      // _isDragging is cleared only after the return tween. During the tween, _Process still moves
-      // the card with the mouse, and another release would start a second return.
-      _isDragging = false;
-      _dropTarget = null;
-      SetInteractableState();
       var eventArgs = new CardEventArgs { Card = this };
       DragEnded?.Invoke(this, eventArgs);
       EventBus.BroadcastCardDragEnded(eventArgs);
@@ -602,6 +598,7 @@ public partial class Card : Area2D, IBoardSpaceNode
 
   private async void DropInto(ICardDropTarget target)
   {
+    _isDragging = false;
     SetInteractableState();
     // Reparenting with keepGlobalTransform true keeps the card where it is on screen. The tween
     // then slides it to the target's origin at Position zero.
@@ -609,15 +606,13 @@ public partial class Card : Area2D, IBoardSpaceNode
     Scale = Vector2.One;
     Rotation = 0;
     ZIndex = 0;
-    // The card can't be interacted with once dropped. _isDragging stays true until the slide ends,
-    // so _Process keeps tracking the mouse until then.
+    // The card can't be interacted with once dropped.
     PermittedInteractions = InteractionFlags.None;
     Tween tween = CreateTween().SetTrans(Tween.TransitionType.Back);
     tween.TweenProperty(this, PropertyNodePaths.Position,
       Vector2.Zero, 0.2);
     var eventArgs = new CardDroppedEventArgs { Card = this, DropTarget = target };
     await ToSignal(tween, Tween.SignalName.Finished);
-    _isDragging = false;
     PlayTableSfx();
     Dropped?.Invoke(this, eventArgs);
     EventBus.BroadcastCardDropped(eventArgs);

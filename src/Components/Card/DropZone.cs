@@ -25,6 +25,7 @@ public partial class DropZone : Area2D, ICardDropTarget
     public override void _Ready()
     {
         _image = GetChild<Sprite2D>(0);
+        AddToGroup(NodeGroupNames.DropZones);
     }
 
     public void RemoveTargeted()

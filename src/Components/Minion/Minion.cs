@@ -145,6 +145,7 @@ public partial class Minion : Area2D
     public override void _Ready()
     {
         _minionImage = GetNode<Sprite2D>("%MinionImage");
+        AddToGroup(NodeGroupNames.Minions);
         _sfx = GetNode<AudioStreamPlayer2D>("%Sfx");
 
         _smallCollision = GetNode<CollisionShape2D>("%SmallCollision");

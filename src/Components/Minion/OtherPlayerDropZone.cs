@@ -46,5 +46,6 @@ public partial class OtherPlayerDropZone : Area2D, IMinionDropTarget
     public override void _Ready()
     {
         _image = GetNode<Sprite2D>("%DropImage");
+        AddToGroup(NodeGroupNames.DropZones);
     }
 }

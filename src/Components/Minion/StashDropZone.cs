@@ -44,5 +44,6 @@ public partial class StashDropZone : Area2D, IMinionDropTarget
     public override void _Ready()
     {
         _image = GetNode<Sprite2D>("%DropImage");
+        AddToGroup(NodeGroupNames.DropZones);
     }
 }

@@ -35,6 +35,7 @@ public partial class Wasteland : Area2D, ICardDropTarget, IBoardSpaceNode
     public override void _Ready()
     {
         _image = GetNode<Sprite2D>("%ShadedLines");
+        AddToGroup(NodeGroupNames.BoardSpaces);
         CollisionShape2D collisionShape = GetNode<CollisionShape2D>("WastelandCollision");
         // Assumes the collision shape is a RectangleShape2D; any other shape makes this cast
         // throw. The rectangle's size is the area the minions are laid out in.

@@ -1,0 +1,40 @@
+// Stands in for the client's scene files, which are not written: the signal connections and the
+// settings each scene would give the node the scene loader instantiates.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Godot;
+
+namespace Gnostica.Client;
+
+internal static class Scenes
+{
+    /// <summary>The script methods a scene connects to its root's own signals, by script class name.</summary>
+    private static readonly Dictionary<string, (StringName Signal, string Method)[]> Connections = new()
+    {
+        ["Card"] = [(Area2D.SignalName.MouseEntered, "OnMouseEntered"), (Area2D.SignalName.MouseExited, "OnMouseExited"),
+            (Area2D.SignalName.InputEvent, "OnInputEvent"), (Node.SignalName.ChildExitingTree, "OnChildExitingTree")],
+        ["Minion"] = [(Area2D.SignalName.MouseEntered, "OnMouseEntered"), (Area2D.SignalName.MouseExited, "OnMouseExited"),
+            (Area2D.SignalName.InputEvent, "OnInputEvent")],
+        ["Wasteland"] = [(Node.SignalName.ChildExitingTree, "OnChildExitingTree")],
+        ["Stash"] = [(Node.SignalName.ChildExitingTree, "OnChildExitingTree")],
+        ["CardPlayZone"] = [(Node.SignalName.ChildEnteredTree, "ChildChanged"), (Node.SignalName.ChildExitingTree, "ChildChanged")],
+        ["Discard"] = [(Area2D.SignalName.InputEvent, "OnInputEvent")],
+        ["AuctionPile"] = [(Area2D.SignalName.InputEvent, "OnInputEvent")],
+    };
+
+    [ModuleInitializer]
+    internal static void Register() => PackedScene.Instantiated += Load;
+
+    private static void Load(Node node)
+    {
+        // Minions sit on physics layer 2, apart from the cards on layer 1.
+        if (node is Components.Minion.Minion minion) minion.CollisionLayer = 2;
+        // A card's image is a canvas texture whose diffuse image the card sets.
+        if (node is Components.Card.Card card) card.AddChild(new Sprite2D { Name = "CardImage", Texture = new CanvasTexture() });
+        foreach (var (signal, method) in Connections.GetValueOrDefault(node.GetType().Name, []))
+        {
+            node.Connect(signal, new Callable(node, method));
+        }
+    }
+}
