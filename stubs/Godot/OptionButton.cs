@@ -1,0 +1,19 @@
+// Stand-in for the Godot engine (not the engine): the option button, written from the calls in src/.
+using System.Collections.Generic;
+
+namespace Godot;
+
+/// <summary>A button that drops down a list of items, each with an id; Selected is an item index (-1 for none).</summary>
+public partial class OptionButton : Button
+{
+    private readonly List<int> _ids = new();
+
+    public int Selected { get; set; } = -1;
+
+    /// <summary>Adds an item; an id of -1 takes the item's index.</summary>
+    public void AddItem(string label, int id = -1) => _ids.Add(id == -1 ? _ids.Count : id);
+
+    public int GetItemId(int idx) => _ids[idx];
+
+    public int GetItemIndex(int id) => _ids.IndexOf(id);
+}
