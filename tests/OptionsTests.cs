@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Gnostica.Client;
+using Gnostica.Client.Components.Pregame;
+using Gnostica.Client.Screens.Options;
+using Godot;
+using Xunit;
+
+namespace Gnostica.Tests;
+
+/// <summary>The options panel's tabs, the options they save, and the pregame background.</summary>
+[Collection("Engine")]
+public sealed class OptionsTests : IDisposable
+{
+    private readonly SceneTree _tree = new();
+    private readonly string _userDirectory = Directory.CreateTempSubdirectory("gnostica-options-").FullName;
+
+    public OptionsTests() => ProjectSettings.UserDirectory = _userDirectory;
+
+    public void Dispose() => Directory.Delete(_userDirectory, recursive: true);
+
+    private static float BusDb(string bus) => AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex(bus));
+
+    [Fact]
+    public void VolumeSlidersSetTheBusesAndAreSavedWhenTheTabCloses()
+    {
+        var audio = new Audio();
+        _tree.Root.AddChild(audio);
+        audio.Call("OnMasterVolumeChanged", 0.5f);
+        audio.Call("OnMusicVolumeChanged", 0.25f);
+        audio.Call("OnSfxVolumeChanged", 1f);
+        Assert.Equal(Mathf.LinearToDb(0.5f), BusDb("Master"), 3);
+        Assert.Equal(Mathf.LinearToDb(0.25f), BusDb("Music"), 3);
+        Assert.Equal(0f, BusDb("SFX"), 3);
+
+        audio.QueueFree();
+        _tree.Step();
+        AudioServer.SetBusVolumeDb(AudioServer.GetBusIndex("Music"), 0);
+        var next = new AudioOptions();
+
+        Assert.Equal((0.5f, 0.25f, 1f), (next.MasterVolume, next.MusicVolume, next.SfxVolume));
+        Assert.Equal(Mathf.LinearToDb(0.25f), BusDb("Music"), 3);
+    }
+
+    [Fact]
+    public void TrackSwitchedOffInTheAudioTabIsSavedAtOnceAndAnnounced()
+    {
+        var track = MusicLibrary.Tracks.First(t => t.Playlist == MusicPlaylistGroup.Ingame);
+        var changes = 0;
+        EventHandler onChanged = (_, _) => changes++;
+        EventBus.MusicOptionsChanged += onChanged;
+        try
+        {
+            var audio = new Audio();
+            _tree.Root.AddChild(audio);
+            var box = audio.GetNode<VBoxContainer>("%IngameTrackList").GetChildren().OfType<CheckBox>().Single(b => b.Text == track.Title);
+            Assert.True(box.ButtonPressed);
+
+            box.EmitSignal(BaseButton.SignalName.Toggled, false);
+
+            Assert.Equal(1, changes);
+            Assert.False(new MusicOptions().IsTrackEnabled(track.Id));
+            Assert.True(new MusicOptions().IsTrackEnabled(MusicLibrary.Tracks[0].Id));
+        }
+        finally
+        {
+            EventBus.MusicOptionsChanged -= onChanged;
+        }
+    }
+
+    [Fact]
+    public void VideoTabChoiceIsSavedBroadcastAndBroadcastAgainAtStart()
+    {
+        var effects = new List<ScreenEffectType>();
+        EventHandler<ScreenEffectEventArgs> onChanged = (_, e) => effects.Add(e.ScreenEffect);
+        EventBus.ScreenEffectChanged += onChanged;
+        try
+        {
+            var video = new Video();
+            _tree.Root.AddChild(video);
+            var choice = video.GetNode<OptionButton>("%ScreenEffect");
+            effects.Clear();
+            video.Call("OnScreenEffectSelected", choice.GetItemIndex((int)ScreenEffectType.Fog));
+            Assert.Equal([ScreenEffectType.Fog], effects);
+
+            effects.Clear();
+            _ = new VideoOptions();
+            Assert.Equal([ScreenEffectType.Fog], effects);
+        }
+        finally
+        {
+            EventBus.ScreenEffectChanged -= onChanged;
+        }
+    }
+
+    [Fact]
+    public void ControlsTabListsTheControlRows()
+    {
+        var controls = new Controls();
+        _tree.Root.AddChild(controls);
+
+        var rows = controls.GetNode<VBoxContainer>("%ControlRowList").GetChildren().OfType<HBoxContainer>().ToList();
+
+        Assert.Equal(["Interact", "Pan Camera", "Zoom Camera", "Pan Camera", "Toggle History"],
+            rows.Select(r => r.GetChildren().OfType<Label>().Single().Text));
+        Assert.Equal([1, 1, 1, 2, 1], rows.Select(r => r.GetChildren().OfType<TextureRect>().Count()));
+    }
+
+    [Fact]
+    public void AboutTabShowsAboutTextAndOpensItsLink()
+    {
+        var about = new AboutText();
+        _tree.Root.AddChild(about);
+
+        Assert.Equal(File.ReadAllText(Path.Combine(ProjectSettings.ProjectDirectory, "scenes/screens/options/about.txt")), about.Text);
+        var link = Regex.Match(about.Text, @"\[url=([^\]]+)\]").Groups[1].Value;
+        Assert.NotEmpty(link);
+        about.Call("OnMetaClicked", link);
+        Assert.Equal(link, OS.LastShellOpened);
+    }
+
+    [Fact]
+    public void ClosingThePanelRaisesOnClosedAndFreesIt()
+    {
+        var panel = new OptionsPanel();
+        _tree.Root.AddChild(panel);
+        var closed = 0;
+        panel.OnClosed += (_, _) => closed++;
+
+        panel.Call("OnCloseClicked");
+        _tree.Step();
+
+        Assert.Equal(1, closed);
+        Assert.False(GodotObject.IsInstanceValid(panel));
+    }
+
+    [Fact]
+    public void PregameBackgroundScrollsAndFollowsTheWindowSize()
+    {
+        var screen = new Node2D();
+        _tree.Root.AddChild(screen);
+        var root = new BackgroundScrollRoot();
+        screen.AddChild(root);
+        var layer = root.GetNode<BackgroundScrollLayer>("%BackgroundScrollLayer");
+
+        _tree.Root.Size = new Vector2I(1000, 600);
+        _tree.Step();
+
+        Assert.Equal(new Vector2(1000, 600), root.GetNode<ColorRect>("%Background").Size);
+        var columns = layer.GetChildren().OfType<TextureRect>().ToList();
+        Assert.Equal([0f, 275f, 550f, 825f], columns.Select(c => c.Position.X));
+        Assert.All(columns, c => Assert.Equal(new Vector2(270, 1140), c.Size));
+
+        var scroll = Assert.Single(_tree.GetProcessedTweens());
+        scroll.CustomStep(12);
+        Assert.Equal([-540f, 0f, -540f, 0f], columns.Select(c => c.Position.Y));
+    }
+}
