@@ -60,3 +60,8 @@ public class ScreenEffectEventArgs : EventArgs
 {
     public ScreenEffectType ScreenEffect { get; set; }
 }
+
+public class MagicianActionDisambiguationEventArgs : EventArgs
+{
+    public MinionActionType ActionType { get; init; }
+}

@@ -36,6 +36,20 @@ public static class ModelExtensions
            && activations.All(a => a.Type != MinionActionType.Continuation);
 
     /// <summary>
+    /// The activations of the card nested in this activation (Fool, World), made empty where the
+    /// activation carries none yet.
+    /// </summary>
+    public static RepeatedField<MinionActivation> EnsureInnerActivations(this MinionActivation activation)
+    {
+        activation.InnerAction ??= new Action();
+        if (activation.InnerAction.ActionCase != Action.ActionOneofCase.InnerCard)
+        {
+            activation.InnerAction.InnerCard = new InnerCardAction();
+        }
+        return activation.InnerAction.InnerCard.MinionActivations;
+    }
+
+    /// <summary>
     /// Sets a minion's size from its ordinal: each player has 15 minions, ordinals 1-5 are small,
     /// 6-10 medium and 11-15 large.
     /// </summary>

@@ -13,4 +13,5 @@ public static class PropertyNodePaths
     public static readonly NodePath ScaleX = "scale:x";
     public static readonly NodePath Skew = "skew";
     public static readonly NodePath Zoom = "zoom";
+    public static readonly NodePath ModulateAlpha = "modulate:a";
 }

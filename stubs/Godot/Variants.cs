@@ -74,6 +74,7 @@ public static partial class Colors
 {
     public static readonly Color Transparent = new(1, 1, 1, 0);
     public static readonly Color White = new(1, 1, 1);
+    public static readonly Color Black = new(0, 0, 0);
     public static readonly Color Gray = Color.FromHtml("#bebebe");
     public static readonly Color WebGray = Color.FromHtml("#808080");
     public static readonly Color LimeGreen = Color.FromHtml("#32cd32");

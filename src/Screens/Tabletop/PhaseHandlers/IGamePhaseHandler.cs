@@ -9,6 +9,19 @@ using System.Threading.Tasks;
 namespace Gnostica.Client.Screens.Tabletop.PhaseHandlers;
 
 /// <summary>
+/// What the tabletop does in one game phase: it applies the server's updates and answers the turn
+/// controls. The tabletop enters the handler of the phase the game is in and exits the old one.
+/// </summary>
+internal interface IGamePhaseHandler
+{
+    void Enter();
+    void Exit();
+    Task HandleGameStateUpdate(GameStateUpdate update);
+    void EndTurn();
+    void RestartTurn();
+}
+
+/// <summary>
 /// Handles the setup phase, where the server shuffles, deals cards to players and to the board,
 /// then advances the phase. Turn controls do nothing here.
 /// </summary>

@@ -1,0 +1,25 @@
+using System;
+using Gnostica.Game;
+using Godot;
+
+namespace Gnostica.Client.Screens.Tabletop;
+
+/// <summary>
+/// Asks which action the Magician performs: one button each for Create, Grow, Move and Shrink.
+/// </summary>
+public partial class MagicianDisambiguationPanel : Node2D
+{
+    private static readonly MinionActionType[] Choices =
+        [MinionActionType.Create, MinionActionType.Grow, MinionActionType.Move, MinionActionType.Shrink];
+
+    public event EventHandler<MagicianActionDisambiguationEventArgs>? OnMagicianActionDisambiguated;
+
+    public override void _Ready()
+    {
+        foreach (var choice in Choices)
+        {
+            GetNode<Button>($"%{choice}").Pressed += () => OnMagicianActionDisambiguated?.Invoke(
+                this, new MagicianActionDisambiguationEventArgs { ActionType = choice });
+        }
+    }
+}
