@@ -3,8 +3,6 @@ namespace Gnostica.Client.Components.Minion;
 /// <summary>How many minions a board space may already hold for a minion drop to be offered there.</summary>
 public enum MinionLimit
 {
-    /// <summary>Empress and Emperor: may ignore the three-piece limit.</summary>
-    One,
     /// <summary>Only while the space holds fewer than three minions.</summary>
     Three,
     /// <summary>The same as <see cref="Three"/>.</summary>

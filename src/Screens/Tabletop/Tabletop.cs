@@ -317,7 +317,7 @@ public partial class Tabletop : Node2D
         }
     }
 
-    private static readonly SemaphoreSlim gameStateUpdateSerializationSemapore = new SemaphoreSlim(1);
+    private readonly SemaphoreSlim gameStateUpdateSerializationSemapore = new SemaphoreSlim(1);
     /// <summary>
     /// async void because it is invoked through a deferred Callable; exceptions here cannot be
     /// awaited by the caller.
@@ -327,7 +327,7 @@ public partial class Tabletop : Node2D
         var state = GameStateUpdate.Parser.ParseFrom(gameStateUpdateProto);
         // Updates are processed one at a time; a handler awaits animations, and without this gate
         // a later update could start patching state while an earlier one is still mid-animation.
-        // The semaphore is static, so it is shared by every Tabletop instance.
+        // Per instance; serialises this table's updates.
         await gameStateUpdateSerializationSemapore.WaitAsync();
 
         try
@@ -857,11 +857,11 @@ public partial class Tabletop : Node2D
 
     internal void ResetToCurrentState()
     {
-        SetActiveCard();
         OverwriteDeckAndDiscardStates();
         OverwritePlayerStates();
         OverwriteAuctionState();
         OverwriteBoardState();
+        SetActiveCard();
     }
 
     internal Vector2 GetPlayerHandAnimationTargetPosition()

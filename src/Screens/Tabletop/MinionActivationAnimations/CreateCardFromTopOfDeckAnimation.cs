@@ -43,6 +43,7 @@ public class CreateCardFromTopOfDeckAnimation : IMinionActivationAnimation
         }
 
         cardToAnimate.Name = $"bs_{activation.DestinationBoardSpace.X}_{activation.DestinationBoardSpace.Y}";
+        cardToAnimate.AddToGroup(NodeGroupNames.BoardSpaces);
         cardToAnimate.Face = Card.CardFacing.FaceDown;
         // A ZIndex of 10 draws the card above the deck while it moves; it is set back to 0 at the
         // end.

@@ -26,7 +26,7 @@ public class DiscardOtherPlayerMinionAnimation : IMinionActivationAnimation
 
     public static async Task Animate(Tabletop tabletop, Gnostica.Game.Player player, Minion minion)
     {
-        var targetPosition = tabletop.OtherPlayers.GetNode<OtherPlayer>(player.Id).GetMinionIconGlobalPosition(minion.Size);
+        var targetPosition = tabletop.GetOtherPlayerPanel(minion.OwnerId).GetMinionIconGlobalPosition(minion.Size);
 
         // The canvas position is read before reparenting to the HUD layer, so the minion does not
         // jump when it changes coordinate space.

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Gnostica.Client.Components;
 using Gnostica.Client.Components.Card;
 using Gnostica.Game;
@@ -444,7 +448,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         card.ZIndex = 100;
 
         var tween = pt.CreateTween().SetParallel();
-        tween.TweenProperty(card, PropertyNodePaths.Scale, Components.Hand.CardScale, 0.5);
+        tween.TweenProperty(card, PropertyNodePaths.Scale, Hand.CardScale, 0.5);
         tween.SetTrans(Tween.TransitionType.Cubic);
         tween.TweenProperty(card, PropertyNodePaths.Position, pt.GetPlayerHandAnimationTargetPositionOnHudLayer(), 0.5);
         await tween.ToSignal(tween, Tween.SignalName.Finished);

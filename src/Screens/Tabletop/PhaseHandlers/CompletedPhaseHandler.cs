@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Gnostica.Game;
 
 namespace Gnostica.Client.Screens.Tabletop.PhaseHandlers;

@@ -11,6 +11,7 @@ using Gnostica.Game;
 using Action = Gnostica.Game.Action;
 using Card = Gnostica.Game.Card;
 using Minion = Gnostica.Client.Components.Minion.Minion;
+using DropZone = Gnostica.Client.Components.Minion.DropZone;
 
 namespace Gnostica.Client.Screens.Tabletop.PhaseHandlers;
 
@@ -82,8 +83,8 @@ internal class MainPhaseHandler(Tabletop tabletop) : IGamePhaseHandler, IDisposa
         tabletop.ProcessFullStateUpdate(update);
         break;
       case GameStateUpdate.DataOneofCase.ForcedFullState:
-        // Forced full states change the interaction state only in debug builds. In release builds
-        // this case does nothing.
+        // Applied only in DEBUG builds (the call is compiled out otherwise).
+        tabletop.ForceOverwriteFullState(update);
         if (OS.IsDebugBuild())
         {
           if (tabletop.Self.IsCurrentTurn)

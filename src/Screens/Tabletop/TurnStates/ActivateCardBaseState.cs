@@ -22,7 +22,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     
     internal readonly MainPhaseHandler _handler;
     protected readonly Tabletop _tabletop;
-    protected readonly Gnostica.Client.Components.Card.Card _card;
+    protected Gnostica.Client.Components.Card.Card _card;
 
     protected SubState _subState = SubState.AwaitingMinionActivationAction;
     
@@ -647,7 +647,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
 
         // The partial proposal is sent before the first step, so the server and board reflect the
         // Magician choice while the player acts.
-        _tabletop.ProposePlayerAction(allActivationsProposed: false);
+        _tabletop.ProposePlayerAction(canEndTurn: false);
 
         // Ensure the first activation handler enters with the current state visible (e.g. move
         // draggables hidden because there's no stored minion to move yet) and gets a chance to
@@ -677,7 +677,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
             _subState = SubState.AwaitingMinionActivationAction;
         }
 
-        _tabletop.ProposePlayerAction(allActivationsProposed:_subState == SubState.AllActivationsProposed);
+        _tabletop.ProposePlayerAction(canEndTurn: _subState == SubState.AllActivationsProposed);
 
         // The next step is begun only after the proposal is sent, so the new handler sees the
         // board state that includes the activation just proposed.
@@ -778,6 +778,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
             if (minionActivations[i].Type == MinionActionType.Continuation)
             {
                 minionActivations.RemoveAt(i);
+                i--;
             }
             else
             {

@@ -39,7 +39,7 @@ internal class ActivateCardFromHandState : ActivateCardBaseState
                                  }
                              };
         _tabletop.ProposedAction = proposedAction;
-        _tabletop.ProposePlayerAction(false, enableConfirm: true);
+        _tabletop.ProposePlayerAction(false, canUndo: true);
 
         // The list passed on belongs to the action just set as ProposedAction.
         Enter(proposedAction.Action.CardFromHand.MinionActivations);

@@ -40,7 +40,7 @@ internal class ActivateCardOnBoardState : ActivateCardBaseState
                                  }
                              };
         _tabletop.ProposedAction = proposedAction;
-        _tabletop.ProposePlayerAction(false, enableConfirm: true);
+        _tabletop.ProposePlayerAction(false, canUndo: true);
 
         Enter(proposedAction.Action.CardFromBoard.MinionActivations);
         DetermineActionTypesForCard();

@@ -211,7 +211,7 @@ internal class ActivateInnerCardState : ActivateCardBaseState
             _tabletop.PlayArea.AddChild(_magicianDisambiguationPanel);
         }
 
-        _tabletop.ProposePlayerAction(false, enableConfirm: true);
+        _tabletop.ProposePlayerAction(false, canUndo: true);
     }
 
     private void OnMagicianDisambiguated(object sender, MagicianActionDisambiguationEventArgs e)

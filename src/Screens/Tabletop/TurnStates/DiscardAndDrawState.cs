@@ -104,7 +104,7 @@ internal class DiscardAndDrawState : IPlayerTurnState
    void SetInteractionStates ()
    {
       var proposedAction = GetProposedAction();
-      _tabletop.ProposePlayerAction(requiredItemsDetermined: true);
+      _tabletop.ProposePlayerAction(canEndTurn: true);
 
       // Handle hand and discard pile
       if (_substate == DiscardAndDrawSubstate.Discard)

@@ -79,7 +79,7 @@ internal class PlacingMinionState : IPlayerTurnState
          }
       };
 
-      _tabletop.ProposePlayerAction(requiredItemsDetermined: true);
+      _tabletop.ProposePlayerAction(canEndTurn: true);
       _handler.ChangeState(null); // Return to default state
    }
 

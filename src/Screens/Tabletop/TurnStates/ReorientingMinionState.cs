@@ -97,7 +97,7 @@ internal class ReorientingMinionState : IPlayerTurnState
          }
       };
 
-      _tabletop.ProposePlayerAction(requiredItemsDetermined: true);
+      _tabletop.ProposePlayerAction(canEndTurn: true);
       // Null returns the handler to its default state once the action is proposed.
       _handler.ChangeState(null);
    }

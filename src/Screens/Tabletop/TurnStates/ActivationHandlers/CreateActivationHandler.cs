@@ -89,7 +89,7 @@ internal class CreateActivationHandler(
             MinionBoardSpace = selectedCandidate.BoardSpace,
             TargetCard = new Gnostica.Game.Card { Id = e.Card.CardId },
             DestinationBoardSpace = new BoardSpace { X = targetBoardSpace.X, Y = targetBoardSpace.Y },
-            CardSource = e.Card.Face == Components.Card.Card.CardFacing.FaceUp ? CardSourceType.Hand : CardSourceType.Deck
+            CardSource = e.Card.Face == Components.Card.Card.CardFacing.FaceUp ? CardSourceType.Hand : CardSourceType.TopDeck
         };
         _state.AppendActivationToList(minionActivation);
         _state.ProposeMinionActivation();
@@ -124,8 +124,8 @@ internal class CreateActivationHandler(
 
     public void OnMinionDragStarted(object sender, MinionEventArgs e)
     {
-        // Empress and Emperor allow one minion per space, and other cards allow three.
-        var maxMinions = _cardId is CardIdentifier.A03Empress or CardIdentifier.A04Emperor ? MinionLimit.One : MinionLimit.Three;
+        // The Empress may ignore the 3-minion limit; other cards allow three.
+        var maxMinions = _cardId == CardIdentifier.A03Empress ? MinionLimit.MoreThanThree : MinionLimit.Three;
 
         var candidateSpaces = _eligibleMinions.Where(
             candidate => CandidateCouldAllowMinionDrop(candidate, maxMinions, e.Minion)
@@ -206,8 +206,7 @@ internal class CreateActivationHandler(
 
             var minionsInTargetSpace = candidate.BoardSpacePointedAt.Minions.Count;
 
-            // Empress lifts the per-space cap on this check, while the drag check still caps her
-            // at one.
+            // The Empress lifts the per-space cap here and in the drag check.
             var minionLimit = _cardId == CardIdentifier.A03Empress ? int.MaxValue : 3;
             if (minionsInTargetSpace < minionLimit)
             {
@@ -251,11 +250,11 @@ internal class CreateActivationHandler(
             if (boardSpaceIsOpen)
             {
                 // if there's a open space, then you can play it
-                _tabletop.Hand.SetPermittedInteractions(PlayMode.Create, InteractionFlags.Drag);
+                _tabletop.Hand.SetPermittedInteractions(1, InteractionFlags.Drag);
 
                 if (_cardId == CardIdentifier.A19Sun)
                 {
-                    _tabletop.Hand.SetPermittedInteractions(PlayMode.Impregnate, InteractionFlags.Drag);
+                    _tabletop.Hand.SetPermittedInteractions(2, InteractionFlags.Drag);
                 }
 
                 if (_cardId == CardIdentifier.A10WheelOfFortune)

@@ -157,9 +157,9 @@ internal class DrawFromDiscardActivationHandler(
         var drawnCount = _activationInProgress.DrawFromDiscard.Cards.Count;
         // The minion size enum is read as a card count.
         var minionSizeLimit = (int)_activationInProgress.Minion.Size;
-        // Cards still in flight have not joined the Hand node yet, so they are added here; the
-        // limit is 6, as in discard-and-draw.
-        var handCount = _tabletop.Hand.GetChildren().Count + drawnCount;
+        // Self.Hand is unchanged until the server replies, so each card drawn here is added once;
+        // the played Judgement is not counted. The limit is 6, as in discard-and-draw.
+        var handCount = _tabletop.Self.Hand.Count(c => c.Id != CardIdentifier.A20Judgement) + drawnCount;
         return drawnCount < minionSizeLimit && handCount < 6;
     }
 

@@ -122,7 +122,7 @@ internal class MoveActivationHandler : MinionActivationHandlerBase, IMinionActiv
 		// Candidates whose pointed-at space is the dragged minion's space can move it; as with
 		// cards, only the largest per origin space is kept.
 		var distinctMinionBoardSpaces = _eligibleMinions
-			.Where(candidate => e.Minion.BoardSpace.X == candidate.BoardSpacePointedAt.X && e.Minion.BoardSpace.Y == candidate.BoardSpacePointedAt.Y);
+			.Where(candidate => candidate.BoardSpacePointedAt != null && e.Minion.BoardSpace.X == candidate.BoardSpacePointedAt.X && e.Minion.BoardSpace.Y == candidate.BoardSpacePointedAt.Y);
 
 		foreach (var group in distinctMinionBoardSpaces.GroupBy(candidate => candidate.BoardSpace))
 		{

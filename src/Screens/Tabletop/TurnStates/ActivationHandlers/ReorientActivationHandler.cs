@@ -22,7 +22,7 @@ internal class ReorientActivationHandler : MinionActivationHandlerBase, IMinionA
 		_activeMinion = _eligibleMinions.FirstOrDefault(candidate => candidate.OwnerId.Equals(e.Minion.OwnerId) && candidate.Ordinal == e.Minion.Ordinal);
 		if (_activeMinion == null)
 		{
-			_activeMinion = _eligibleMinions.First(candidate => candidate.BoardSpacePointedAt.Minions.Any(m => m.Id.OwnerId.Equals(e.Minion.OwnerId) && m.Id.Ordinal == e.Minion.Ordinal));
+			_activeMinion = _eligibleMinions.First(candidate => candidate.BoardSpacePointedAt != null && candidate.BoardSpacePointedAt.Minions.Any(m => m.Id.OwnerId.Equals(e.Minion.OwnerId) && m.Id.Ordinal == e.Minion.Ordinal));
 		}
 
 		BoardSpace minionBoardSpace = e.Minion.BoardSpace;

@@ -43,7 +43,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
                 // When several eligible minions point at the dragged card's space, the largest one
                 // does the shrinking, since it permits the biggest shrink.
                 _activeCandidateForDiscard = _eligibleMinions
-                    .Where(candidate => candidate.BoardSpacePointedAt.X == e.Card.BoardSpace.X &&
+                    .Where(candidate => candidate.BoardSpacePointedAt != null && candidate.BoardSpacePointedAt.X == e.Card.BoardSpace.X &&
                                         candidate.BoardSpacePointedAt.Y == e.Card.BoardSpace.Y)
                     .MaxBy(candidate => candidate.Size);
 
@@ -51,18 +51,18 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
             }
             else
             {
-                bool isDeath = _cardId == Game.CardIdentifier.A13Death;
+                bool isDeath = _cardId == Game.CardIdentifier.A13Death && _state.IsFirstAction;
 
                 // A replacement is only offered on spaces where every minion belongs to this
                 // player, and where the replacement is worth fewer points than the card it covers.
-                // The drop in points may not exceed the shrinking minion's size; with Death, the
-                // limit is fixed at the Medium size value instead.
+                // The drop in points may not exceed the shrinking minion's size; with Death on the
+                // first action the limit is doubled.
                 foreach (var group in _eligibleMinions
                              .Where(candidate =>
                                  candidate.BoardSpacePointedAt?.Card != null &&
                                  candidate.BoardSpacePointedAt.Card.GetPointValue() > e.Card.GetPointValue() &&
                                  candidate.BoardSpacePointedAt.Card.GetPointValue() - e.Card.GetPointValue() <=
-                                 (int)(isDeath ? Game.MinionSize.Medium : candidate.Size) &&
+                                 (int)candidate.Size * (isDeath ? 2 : 1) &&
                                  candidate.BoardSpacePointedAt.Minions.All(m =>
                                      m.Id.OwnerId.Equals(_tabletop.Self.Id)))
                              .GroupBy(candidate => candidate.BoardSpacePointedAt))
@@ -351,7 +351,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
             if (e.DropTarget.BoardSpace == null)
             {
                 var minion = _activeCandidateForDiscard!;
-                var minionShrinkingCardComponent = CreateActiveMinionFromCandidate(minion);
+                var shrinkingMinion = CreateActiveMinionFromCandidate(minion);
 
                 // The dragged minion sits on the candidate's own space when it is the candidate
                 // itself. Otherwise it sits on the space the candidate points at.
@@ -363,7 +363,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
 
                 Game.MinionActivation activation = new()
                 {
-                    Minion = minionShrinkingCardComponent,
+                    Minion = shrinkingMinion,
                     MinionBoardSpace = minion.BoardSpace,
                     Type = Game.MinionActionType.Shrink,
                     TargetMinion = new Game.Minion
@@ -458,9 +458,8 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
 
             int maxShrinkAmount = (int)minionShrinkingCardComponent.Size;
 
-            // Doubling here does not check for the first action, unlike the drag-time filter. This
-            // only matters when more than one matching target remains on the space.
-            if (_cardId == Game.CardIdentifier.A13Death)
+            // Doubled only on Death's first action, as at drag time.
+            if (_cardId == Game.CardIdentifier.A13Death && _state.IsFirstAction)
             {
                 maxShrinkAmount = maxShrinkAmount * 2;
             }

@@ -86,7 +86,7 @@ internal class TeleportActivationHandler(Tabletop tabletop, CardIdentifier cardI
                                e.Minion.OwnerId.Equals(candidate.OwnerId) &&
                                e.Minion.Ordinal == candidate.Ordinal) ??
                            _eligibleMinions.First(candidate =>
-                               candidate.BoardSpacePointedAt.Minions.Any(m =>
+                               candidate.BoardSpacePointedAt != null && candidate.BoardSpacePointedAt.Minions.Any(m =>
                                    m.Id.OwnerId.Equals(e.Minion.OwnerId) &&
                                    m.Id.Ordinal == e.Minion.Ordinal)
                            );

@@ -69,7 +69,7 @@ internal class UseDrawnCardActivationHandler(Tabletop tabletop, CardIdentifier c
     public void SetInteractionStates()
     {
         _tabletop.Deck.SetPermittedInteractions(
-            _mode == HandlerMode.DrawingCard ? InteractionFlags.Activated : InteractionFlags.None);
+            _mode == HandlerMode.DrawingCard ? InteractionFlags.Click : InteractionFlags.None);
     }
 
     public void Exit()
