@@ -1,9 +1,11 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Gnostica.Client.Components;
 using Gnostica.Client.Components.Card;
 using Gnostica.Game;
 using Godot;
+using Card = Gnostica.Client.Components.Card.Card;
 
 namespace Gnostica.Client.Screens.Tabletop;
 

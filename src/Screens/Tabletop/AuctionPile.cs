@@ -1,5 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Gnostica.Client.Components.Card;
+using Gnostica.Game;
 using Godot;
+using Card = Gnostica.Client.Components.Card.Card;
 
 namespace Gnostica.Client.Screens.Tabletop;
 

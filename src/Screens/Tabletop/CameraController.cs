@@ -29,6 +29,7 @@ public partial class CameraController : Control
   public override void _Ready()
   {
     _camera = GetNode<Camera2D>("../Camera");
+    AddToGroup(NodeGroupNames.PlayArea);
     // Until UpdateCameraBoundaries runs, the camera may move anywhere inside one viewport-sized
     // area.
     Vector2I viewportSize = GetTree().Root.Size;
@@ -43,6 +44,7 @@ public partial class CameraController : Control
   // Control that handles it never pans the camera.
   public override void _UnhandledInput(InputEvent @event)
   {
+    if (CameraLock is CameraLockState.Locked) return;
     if (@event is InputEventMouseButton buttonEvent
         && buttonEvent.ButtonIndex == MouseButton.Right)
     {

@@ -97,11 +97,10 @@ public partial class Discard : Area2D, ICardDropTarget
 
     private void OnInputEvent(Node _, InputEvent @event, int __)
     {
-        // Clicks only fire with at least two cards; an empty or single-card pile is not clickable
-        // and the input passes on.
+        // An empty pile is not clickable and the input passes on.
         if (@event is InputEventMouseButton mouseButtonEvent &&
             mouseButtonEvent.ButtonIndex == MouseButton.Left &&
-            mouseButtonEvent.Pressed && _cards.Count > 1)
+            mouseButtonEvent.Pressed && _cards.Count > 0)
         {
             GetViewport().SetInputAsHandled();
 
