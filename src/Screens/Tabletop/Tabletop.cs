@@ -708,16 +708,16 @@ public partial class Tabletop : Node2D
         return dropZone;
     }
 
-    internal DropZone InstantiateCardDropZone(BoardSpace boardspace)
+    internal Components.Card.DropZone InstantiateCardDropZone(BoardSpace boardspace)
     {
         var existing = PlayArea.GetChildren(false)
-            .OfType<DropZone>()
+            .OfType<Components.Card.DropZone>()
             .FirstOrDefault(dz => !dz.IsQueuedForDeletion() && dz.BoardSpace.X == boardspace.X && dz.BoardSpace.Y == boardspace.Y);
 
         if (existing != null)
             return existing;
 
-        var newDropZone = _cardDropZoneScene.Instantiate<DropZone>();
+        var newDropZone = _cardDropZoneScene.Instantiate<Components.Card.DropZone>();
         newDropZone.ZIndex = 2;
         newDropZone.BoardSpace = boardspace;
         newDropZone.Position = ComputeBoardSpacePosition(boardspace.X, boardspace.Y);
