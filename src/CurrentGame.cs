@@ -3,6 +3,7 @@ using Godot;
 using Gnostica.Game.Hub;
 
 namespace Gnostica.Client;
+using Game = Gnostica.Game.Game;
 
 /// <summary>
 /// Static methods for saving, loading and deleting the reference to the current game

@@ -7,6 +7,7 @@ using Gnostica.Game.Hub;
 using Grpc.Core;
 
 namespace Gnostica.Client.Networking;
+using Game = Gnostica.Game.Game;
 
 public sealed class GameClient : IDisposable
 {
@@ -102,25 +103,23 @@ public sealed class GameClient : IDisposable
             grpcCall,
         GameReference gameRef, CancellationToken ct)
     {
-        // Each connection reads the access token afresh, so a refreshed login is used on the next
-        // connect.
-        var metadata = new Metadata
-        {
-            { "authorization", $"Bearer {Game.Instance.User.AccessToken}" },
-            { "x-game-id", gameRef.GameId }
-        };
         var client = new GameService.GameServiceClient(Game.Instance.GetGameGrpcChannel(gameRef.GameServer));
 
         try
         {
-            GameStreamStatusChanged?.Invoke(this, GameStreamStatus.Connecting);
-            using var streamingCall = grpcCall(client, metadata, ct);
-            GameStreamStatusChanged?.Invoke(this, GameStreamStatus.Connected);
-            
-            // The same streaming call is reused on every pass, so a loop after a transient fault
-            // reuses the call already opened.
             while (!ct.IsCancellationRequested) // disconnect reconnect loop
             {
+                // Each pass opens a new call and reads the access token afresh, so a reconnect
+                // uses a fresh stream and a refreshed login.
+                var metadata = new Metadata
+                {
+                    { "authorization", $"Bearer {Game.Instance.User.AccessToken}" },
+                    { "x-game-id", gameRef.GameId }
+                };
+                GameStreamStatusChanged?.Invoke(this, GameStreamStatus.Connecting);
+                using var streamingCall = grpcCall(client, metadata, ct);
+                GameStreamStatusChanged?.Invoke(this, GameStreamStatus.Connected);
+
                 using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 // The linked source lets one pass cancel its own send and receive tasks without
                 // cancelling the whole client.

@@ -52,7 +52,7 @@ public readonly record struct Vector2(float X, float Y)
 }
 
 /// <summary>An RGBA colour with components from 0 to 1.</summary>
-public readonly record struct Color(float R, float G, float B, float A = 1f)
+public readonly partial record struct Color(float R, float G, float B, float A = 1f)
 {
     /// <summary>Reads "#rrggbb" or "#rrggbbaa".</summary>
     public static Color FromHtml(string rgba)

@@ -3,6 +3,7 @@ using Gnostica.Client.Networking;
 using Godot;
 
 namespace Gnostica.Client.Screens.CreateGame;
+using Game = Gnostica.Game.Game;
 
 /// <summary>
 /// The CreateGame class handles the logic for creating new games. It is a
@@ -127,11 +128,14 @@ public partial class CreateGame : Node2D
     /// </summary>
     private void OnCreateGameButtonPressed()
     {
+        // Each item's id holds its seat count; with nothing selected (-1) nothing is sent.
+        var seats = _seatsDropdown.GetSelectedId();
+        if (seats < 1)
+        {
+            return;
+        }
         _uiPrimarySfx.Play();
-        // The selected item's id, not its index, is sent as the seat count, so each dropdown
-        // item's id must hold its seat number; with nothing selected GetSelectedId returns -1,
-        // which the uint cast turns into a very large count.
-        _gameHubClient.CreateGame(_nameTextBox.Text, _passwordTextBox.Text, (uint)_seatsDropdown.GetSelectedId());
+        _gameHubClient.CreateGame(_nameTextBox.Text, _passwordTextBox.Text, (uint)seats);
     }
 
     /// <summary>

@@ -159,7 +159,7 @@ namespace Gnostica.Client.Screens.Welcome
 
                 // Only a locally saved game reference triggers a lookup; the rejoin button stays
                 // hidden until the hub confirms the game is still active.
-                var gameReference = Gnostica.Game.Hub.CurrentGame.Load();
+                var gameReference = CurrentGame.Load();
                 if (gameReference != null)
                 {
                      // Failure reports through the retrieval-failed event, which hides the rejoin

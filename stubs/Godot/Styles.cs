@@ -1,0 +1,38 @@
+// Stand-in for the Godot engine (not the engine): style boxes, size flags and colours from text, written from the calls in src/.
+using System.Collections.Generic;
+
+namespace Godot;
+
+public partial class StyleBox : Resource
+{
+    public float ContentMarginLeft { get; set; }
+}
+
+/// <summary>A box drawn with a flat colour and borders.</summary>
+public partial class StyleBoxFlat : StyleBox
+{
+    public Color BorderColor { get; set; }
+    public int BorderWidthBottom { get; set; }
+    public int BorderWidthLeft { get; set; }
+    public int BorderWidthRight { get; set; }
+    public int BorderWidthTop { get; set; }
+    public bool DrawCenter { get; set; } = true;
+}
+
+public partial class Control
+{
+    /// <summary>How a control fills the space its container gives it.</summary>
+    public enum SizeFlags { Fill = 1 }
+
+    private readonly Dictionary<StringName, StyleBox> _styleboxOverrides = new();
+
+    public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
+
+    public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _styleboxOverrides[name] = stylebox;
+}
+
+public readonly partial record struct Color
+{
+    /// <summary>A colour from "#rrggbb" or "#rrggbbaa".</summary>
+    public Color(string code) : this(0, 0, 0) => this = FromHtml(code);
+}
