@@ -16,4 +16,10 @@ public partial class OptionButton : Button
     public int GetItemId(int idx) => _ids[idx];
 
     public int GetItemIndex(int id) => _ids.IndexOf(id);
+
+    /// <summary>Selects the item at the index (-1 selects none).</summary>
+    public void Select(int idx) => Selected = idx;
+
+    /// <summary>The id of the selected item, or -1 when none is selected.</summary>
+    public int GetSelectedId() => Selected < 0 ? -1 : _ids[Selected];
 }

@@ -21,12 +21,7 @@ public partial class StyleBoxFlat : StyleBox
 
 public partial class Control
 {
-    /// <summary>How a control fills the space its container gives it.</summary>
-    public enum SizeFlags { Fill = 1 }
-
     private readonly Dictionary<StringName, StyleBox> _styleboxOverrides = new();
-
-    public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
 
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _styleboxOverrides[name] = stylebox;
 }

@@ -15,23 +15,6 @@ public partial class BaseButton
     public void SetPressedNoSignal(bool pressed) => ButtonPressed = pressed;
 }
 
-/// <summary>A button that picks one of its items; each item has an id (its index when none is given).</summary>
-public partial class OptionButton : Button
-{
-    private readonly List<int> _ids = new();
-
-    /// <summary>The index of the selected item, or -1 when none is.</summary>
-    public int Selected { get; private set; } = -1;
-
-    public void AddItem(string label, int id = -1) => _ids.Add(id < 0 ? _ids.Count : id);
-
-    /// <summary>Selects the item at the index (-1 selects none).</summary>
-    public void Select(int idx) => Selected = idx;
-
-    /// <summary>The id of the selected item, or -1 when none is selected.</summary>
-    public int GetSelectedId() => Selected < 0 ? -1 : _ids[Selected];
-}
-
 /// <summary>A window: the root, a popup or a dialog.</summary>
 public partial class Window
 {
