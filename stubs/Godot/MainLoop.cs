@@ -82,12 +82,12 @@ public partial class SceneTree
         RunDeferred();
         foreach (var node in NodesInTree())
         {
-            if (node.Tree == this && node.IsNodeReady() && Node.Overrides(node.GetType(), nameof(Node._Process)))
+            if (node.Tree == this && node.IsNodeReady() && node.CanProcess() && Node.Overrides(node.GetType(), nameof(Node._Process)))
                 Run(() => node._Process(FrameDelta));
         }
         foreach (var node in NodesInTree())
         {
-            if (node.Tree == this && node.IsNodeReady() && node.IsPhysicsProcessing())
+            if (node.Tree == this && node.IsNodeReady() && node.CanProcess() && node.IsPhysicsProcessing())
                 Run(() => node._PhysicsProcess(FrameDelta));
         }
         foreach (var tween in _tweens.ToList())

@@ -101,6 +101,7 @@ public partial class Node : GodotObject
     {
         foreach (var child in _children.ToList()) child.Exit();
         _ExitTree();
+        EmitSignal(SignalName.TreeExiting);
         Tree?.OnNodeExited(this);
         Tree = null;
     }

@@ -22,13 +22,13 @@ public partial class Viewport
         try
         {
             var nodes = InTreeOrder(this).Reverse().ToList();
-            foreach (var node in nodes.Where(n => n.IsProcessingInput()))
+            foreach (var node in nodes.Where(n => n.IsProcessingInput() && n.CanProcess()))
             {
                 if (@event.IsAccepted) return;
                 node._Input(@event);
             }
             if (@event.IsAccepted || DeliverGui(this, @event)) return;
-            foreach (var node in nodes.Where(n => Node.Overrides(n.GetType(), nameof(_UnhandledInput))))
+            foreach (var node in nodes.Where(n => n.IsProcessingUnhandledInput() && n.CanProcess()))
             {
                 if (@event.IsAccepted) return;
                 node._UnhandledInput(@event);
@@ -44,7 +44,7 @@ public partial class Viewport
     private void Pick(InputEvent @event)
     {
         var under = World2D.AreasIn(this)
-            .Where(a => a.InputPickable && a.IsVisibleInTree() && a.ContainsGlobalPoint(MousePosition))
+            .Where(a => a.InputPickable && a.IsVisibleInTree() && a.CanProcess() && a.ContainsGlobalPoint(MousePosition))
             .OrderByDescending(a => a.ZIndex)
             .ToList();
         foreach (var left in _hovered.Except(under).ToList())
@@ -103,7 +103,7 @@ public partial class Area2D
 
 public partial class Node
 {
-    public new class SignalName : GodotObject.SignalName
+    public new partial class SignalName : GodotObject.SignalName
     {
         public static readonly StringName ChildEnteredTree = "child_entered_tree";
         public static readonly StringName ChildExitingTree = "child_exiting_tree";

@@ -25,12 +25,12 @@ public readonly partial record struct Variant(object? Obj)
     public override string ToString() => Obj?.ToString() ?? "";
 }
 
-public readonly record struct Vector2I(int X, int Y)
+public readonly partial record struct Vector2I(int X, int Y)
 {
     public static implicit operator Vector2(Vector2I v) => new(v.X, v.Y);
 }
 
-public readonly record struct Vector2(float X, float Y)
+public readonly partial record struct Vector2(float X, float Y)
 {
     public static readonly Vector2 Zero = new(0, 0);
     public static readonly Vector2 One = new(1, 1);

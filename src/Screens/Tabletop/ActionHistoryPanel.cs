@@ -9,6 +9,7 @@ using Gnostica.Game.Hub;
 using Grpc.Core;
 
 namespace Gnostica.Client.Screens.Tabletop;
+using Game = Gnostica.Game.Game;
 
 public partial class ActionHistoryPanel : PanelContainer
 {

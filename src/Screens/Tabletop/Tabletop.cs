@@ -20,6 +20,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace Gnostica.Client.Screens.Tabletop;
+using Game = Gnostica.Game.Game;
 
 public partial class Tabletop : Node2D
 {

@@ -58,7 +58,7 @@ public class CreateCardAnimation : IMinionActivationAnimation
             // The global transform is kept during the reparent, then the position is reset to the
             // slot for the minion's orientation on the card.
             minion.Reparent(newCard, keepGlobalTransform: true);
-            minion.Position = DropZone.PositionForOrientation[minion.Orientation];
+            minion.Position = Components.Minion.DropZone.PositionForOrientation[minion.Orientation];
         }
         wasteland.QueueFree();
     }

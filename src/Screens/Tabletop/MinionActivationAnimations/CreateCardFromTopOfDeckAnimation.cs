@@ -64,7 +64,7 @@ public class CreateCardFromTopOfDeckAnimation : IMinionActivationAnimation
         foreach (var minion in children.OfType<Minion>())
         {
             minion.Reparent(cardToAnimate, keepGlobalTransform: true);
-            minion.Position = DropZone.PositionForOrientation[minion.Orientation];
+            minion.Position = Components.Minion.DropZone.PositionForOrientation[minion.Orientation];
         }
         wasteland.QueueFree();
         

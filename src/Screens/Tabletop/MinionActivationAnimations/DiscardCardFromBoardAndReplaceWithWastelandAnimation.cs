@@ -43,7 +43,7 @@ public class DiscardCardFromBoardAndReplaceWithWastelandAnimation : IMinionActiv
             // Minions are moved before the card animates away, so they stay on the board instead
             // of travelling with the card.
             minion.Reparent(wasteland);
-            minion.Position = DropZone.PositionForOrientation[minion.Orientation];
+            minion.Position = Components.Minion.DropZone.PositionForOrientation[minion.Orientation];
         }
 
         // animate movement of the card from the board space to the discard

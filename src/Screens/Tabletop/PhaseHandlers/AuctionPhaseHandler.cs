@@ -11,6 +11,7 @@ using Action = Gnostica.Game.Action;
 using Card = Gnostica.Client.Components.Card.Card;
 
 namespace Gnostica.Client.Screens.Tabletop.PhaseHandlers;
+using Game = Gnostica.Game.Game;
 
 /// <summary>
 /// Drives the auction phase on the tabletop: bidding cards face down, then drawing won cards,

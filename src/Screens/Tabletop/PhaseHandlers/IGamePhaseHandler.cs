@@ -7,6 +7,7 @@ using GGolemGameState = Gnostica.Game.GameState;
 using System.Threading.Tasks;
 
 namespace Gnostica.Client.Screens.Tabletop.PhaseHandlers;
+using Game = Gnostica.Game.Game;
 
 /// <summary>
 /// What the tabletop does in one game phase: it applies the server's updates and answers the turn

@@ -14,6 +14,7 @@ using Minion = Gnostica.Client.Components.Minion.Minion;
 using DropZone = Gnostica.Client.Components.Minion.DropZone;
 
 namespace Gnostica.Client.Screens.Tabletop.PhaseHandlers;
+using Game = Gnostica.Game.Game;
 
 internal class MainPhaseHandler(Tabletop tabletop) : IGamePhaseHandler, IDisposable
 {

@@ -11,6 +11,7 @@ using Gnostica.Client.Screens.Tabletop.PhaseHandlers;
 using Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers;
 
 namespace Gnostica.Client.Screens.Tabletop.TurnStates;
+using Game = Gnostica.Game.Game;
 
 internal abstract class ActivateCardBaseState : IPlayerTurnState
 {
