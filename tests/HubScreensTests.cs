@@ -1,16 +1,12 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using Gnostica.Client;
-using Gnostica.Client.Networking;
 using Gnostica.Client.Screens.CreateGame;
 using Gnostica.Client.Screens.JoinGame;
 using Gnostica.Client.Screens.Welcome;
 using Gnostica.Game.Hub;
 using Gnostica.Server;
 using Godot;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Gnostica.Tests;
@@ -18,27 +14,8 @@ using Game = Gnostica.Game.Game;
 
 /// <summary>Sign-in and the welcome, create, join and rejoin screens, against the stand-in server.</summary>
 [Collection("Engine")]
-public sealed class HubScreensTests : IDisposable
+public sealed class HubScreensTests : StandInServerTests
 {
-    private const string HubAddress = "gnostica/hub/address";
-    private readonly WebApplication _server = Task.Run(() => StandInServer.StartAsync(0)).GetAwaiter().GetResult();
-    private readonly SceneTree _tree = new();
-
-    public HubScreensTests()
-    {
-        ProjectSettings.UserDirectory = Directory.CreateTempSubdirectory().FullName;
-        ProjectSettings.SetSetting(HubAddress, StandInServer.AddressOf(_server));
-        Restart();
-    }
-
-    public void Dispose()
-    {
-        Task.Run(() => _server.DisposeAsync().AsTask()).Wait();
-        Directory.Delete(ProjectSettings.UserDirectory, true);
-    }
-
-    private void Restart() => _tree.Root.AddChild(new Game()); // the autoload at a program start: nobody signed in
-
     private T Show<T>() where T : Node, new()
     {
         var screen = new T();
@@ -46,28 +23,7 @@ public sealed class HubScreensTests : IDisposable
         return screen;
     }
 
-    private void Until(Func<bool> condition) => Assert.True(_tree.StepUntil(condition, 5000));
-
-    private static string Text(Node screen, string path) => screen.GetNode<Label>(path).Text;
-
     private void UntilGreeted(Welcome welcome, string end) => Until(() => Text(welcome, "%WelcomeText").EndsWith(end));
-
-    private void SignIn(string name)
-    {
-        Environment.SetEnvironmentVariable("PLAYER_NAME", name);
-        new GameHubClient().LoginToHub(false);
-        Until(() => Game.Instance.User?.DisplayName == name);
-    }
-
-    private GameReference CreateAtHub(string name, string password)
-    {
-        var hub = new GameHubClient();
-        GameReference? game = null;
-        hub.GameCreated += (_, e) => game = e.GameReference;
-        hub.CreateGame(name, password, 2);
-        Until(() => game != null);
-        return game!;
-    }
 
     [Fact]
     public void StartShowsLoginWithoutASessionAndSignsInSilentlyWithOne()

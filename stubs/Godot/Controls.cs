@@ -99,7 +99,19 @@ public partial class BaseButton : Control
 {
     public bool Disabled { get; set; }
     public bool ToggleMode { get; set; }
-    public bool ButtonPressed { get; set; }
+    private bool _buttonPressed;
+
+    /// <summary>The pressed state; setting it to a new value emits toggled (SetPressedNoSignal does not).</summary>
+    public bool ButtonPressed
+    {
+        get => _buttonPressed;
+        set
+        {
+            if (_buttonPressed == value) return;
+            _buttonPressed = value;
+            EmitSignal(SignalName.Toggled, value);
+        }
+    }
 
     public new class SignalName : Control.SignalName
     {

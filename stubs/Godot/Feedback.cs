@@ -3,8 +3,8 @@ namespace Godot;
 
 public static partial class Input
 {
-    /// <summary>Sets the mouse cursor's image (null: the system cursor); the stand-in shows no cursor.</summary>
-    public static void SetCustomMouseCursor(Resource? image) { }
+    /// <summary>Sets the mouse cursor's image (null: the system cursor); the stand-in shows no cursor, it keeps the image.</summary>
+    public static void SetCustomMouseCursor(Resource? image) => CustomMouseCursor = image;
 }
 
 /// <summary>A sound player without a position (interface sounds); the stand-in only tracks Play.</summary>

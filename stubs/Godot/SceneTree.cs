@@ -14,6 +14,11 @@ public partial class Viewport : Node
 
     /// <summary>Stops the event being delivered from going further.</summary>
     public void SetInputAsHandled() => InputEvent.Current?.Accept();
+
+    /// <summary>Raised when the size changes (the stand-in's only sized viewport is the window).</summary>
+    public event System.Action? SizeChanged;
+
+    private protected void OnSizeChanged() => SizeChanged?.Invoke();
 }
 
 /// <summary>The window; its size can be set by the host, which raises SizeChanged.</summary>
@@ -21,15 +26,13 @@ public partial class Window : Viewport
 {
     private Vector2I _size = new(1920, 1080);
 
-    public event System.Action? SizeChanged;
-
     public Vector2I Size
     {
         get => _size;
         set
         {
             _size = value;
-            SizeChanged?.Invoke();
+            OnSizeChanged();
         }
     }
 }

@@ -12,7 +12,7 @@ public partial class LineEdit : Control
 public partial class BaseButton
 {
     /// <summary>Sets ButtonPressed without emitting toggled.</summary>
-    public void SetPressedNoSignal(bool pressed) => ButtonPressed = pressed;
+    public void SetPressedNoSignal(bool pressed) => _buttonPressed = pressed;
 }
 
 /// <summary>A window: the root, a popup or a dialog.</summary>

@@ -23,6 +23,13 @@ internal static class Scenes
         ["AuctionPile"] = [(Area2D.SignalName.InputEvent, "OnInputEvent")],
     };
 
+    /// <summary>The script methods a scene connects to its children's signals (path from the root), made once the root is ready.</summary>
+    private static readonly Dictionary<string, (string Path, StringName Signal, string Method)[]> ChildConnections = new()
+    {
+        ["Lobby"] = [("%Auction", BaseButton.SignalName.Toggled, "OnAuctionChanged"),
+            ("%IsLobbyOpen", BaseButton.SignalName.Toggled, "OnLobbyStateChanged")],
+    };
+
     [ModuleInitializer]
     internal static void Register() => PackedScene.Instantiated += Load;
 
@@ -35,6 +42,11 @@ internal static class Scenes
         foreach (var (signal, method) in Connections.GetValueOrDefault(node.GetType().Name, []))
         {
             node.Connect(signal, new Callable(node, method));
+        }
+        // Here the root's _Ready makes the children its scene would hold (GetNode), so they are connected on the next frame.
+        foreach (var (path, signal, method) in ChildConnections.GetValueOrDefault(node.GetType().Name, []))
+        {
+            Callable.From(() => node.GetNodeOrNull<Node>(path)?.Connect(signal, new Callable(node, method))).CallDeferred();
         }
     }
 }

@@ -11,6 +11,7 @@ using Godot;
 using Google.Protobuf;
 
 namespace Gnostica.Client.Screens.Lobby;
+using Game = Gnostica.Game.Game;
 
 public partial class Lobby : Node2D
 {
@@ -179,7 +180,6 @@ public partial class Lobby : Node2D
     {
         switch (state.DataCase)
         {
-            case Gnostica.Game.GameStateUpdate.DataOneofCase.PlayerStatusUpdate:
             case Gnostica.Game.GameStateUpdate.DataOneofCase.FullState:
                 // The update arrives on the network thread; it is serialized and parsed again on
                 // the main thread, because Godot nodes may only be touched there.
@@ -244,11 +244,11 @@ public partial class Lobby : Node2D
         {
             // The lobby icon follows the server's lifecycle rather than the local toggle.
             case GameLifecycle.LobbyOpen:
-                _isLobbyOpen.ButtonPressed = true;
+                _isLobbyOpen.SetPressedNoSignal(true);
                 _lobbyState.Texture = _lobbyOpen;
                 break;
             case GameLifecycle.LobbyClosed:
-                _isLobbyOpen.ButtonPressed = false;
+                _isLobbyOpen.SetPressedNoSignal(false);
                 _lobbyState.Texture = _lobbyClosed;
                 break;
             // Once the match is running the lobby connection is dropped before handing over, so no
@@ -261,10 +261,10 @@ public partial class Lobby : Node2D
                 });
                 break;
         }
-        // Controls are set from every update, not only full state; their change handlers are
-        // expected to fire here and are held back by _isNotFirstUpdate or IAmTheOwner.
-        _auction.ButtonPressed = gameStateUpdate.IsAuctionPhaseEnabled;
-        _isLobbyOpen.ButtonPressed = gameStateUpdate.Lifecycle == GameLifecycle.LobbyOpen;
+        // Controls are set from every update, not only full state, and without signals, so the
+        // server's state is not sent back to it as the owner's change.
+        _auction.SetPressedNoSignal(gameStateUpdate.IsAuctionPhaseEnabled);
+        _isLobbyOpen.SetPressedNoSignal(gameStateUpdate.Lifecycle == GameLifecycle.LobbyOpen);
         _gameLength.Selected = _gameLength.GetItemIndex((int)gameStateUpdate.GameLength);
 
         if(gameStateUpdate.DataCase == GameStateUpdate.DataOneofCase.FullState)
@@ -319,8 +319,7 @@ public partial class Lobby : Node2D
             _startGame.Disabled = state.Players.Any(p => !p.IsConnected);
 
             // Owner toggles and length changes are ignored until the first full state has been
-            // applied, so setting the controls from server data does not echo actions back to the
-            // server.
+            // applied, so none is sent before the controls show the server's settings.
             _isNotFirstUpdate = true;
         }
     }
