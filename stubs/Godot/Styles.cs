@@ -30,4 +30,7 @@ public readonly partial record struct Color
 {
     /// <summary>A colour from "#rrggbb" or "#rrggbbaa".</summary>
     public Color(string code) : this(0, 0, 0) => this = FromHtml(code);
+
+    /// <summary>A colour packed as 0xRRGGBBAA.</summary>
+    public Color(uint rgba) : this((rgba >> 24) / 255f, (rgba >> 16 & 0xff) / 255f, (rgba >> 8 & 0xff) / 255f, (rgba & 0xff) / 255f) { }
 }

@@ -1,5 +1,14 @@
-// The host that stands in for the Godot engine's player: it runs the client's code on the engine stand-in.
-// It starts Main once Main compiles (see README.md); until then it only builds the tree.
+// The host that stands in for the Godot engine's player: it builds the tree with the autoloaded Game
+// and the main scene's Main, steps frames, and takes short commands on standard input:
+//   call <node path> <method> [args]   deliver a signal the scene would connect to a script method
+//   set <node path> <property> <value> type into a field, choose an option
+//   wait <frames>                      let frames pass
+//   show                               print the visible labels, buttons and fields
+// Options: --user-dir <folder> (user://, default ./user), --frames <n> (stop after n frames).
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
 using Godot;
 
 namespace Gnostica.Client;
@@ -8,8 +17,77 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        string? Option(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
+        ProjectSettings.UserDirectory = System.IO.Path.GetFullPath(Option("--user-dir") ?? "user");
+        var maxFrames = int.TryParse(Option("--frames"), out var frames) ? frames : int.MaxValue;
+
         var tree = new SceneTree();
-        System.Console.WriteLine($"{ProjectSettings.GetSetting("application/config/name")} {ProjectSettings.GetSetting("application/config/version")}: the host cannot start the client yet (src/Main.cs does not compile).");
-        return tree.Root.GetChildCount() == 0 ? 0 : 1;
+        tree.Root.AddChild(new Gnostica.Game.Game { Name = "Game" });
+        tree.Root.AddChild(ResourceLoader.Load<PackedScene>(ProjectSettings.GetSetting("application/run/main_scene").ToString()).Instantiate<Main>());
+
+        var commands = new BlockingCollection<string>();
+        new Thread(() =>
+        {
+            while (Console.ReadLine() is { } line) commands.Add(line);
+            commands.CompleteAdding();
+        }) { IsBackground = true }.Start();
+
+        var waitFrames = 0;
+        for (var frame = 0; frame < maxFrames; frame++)
+        {
+            tree.Step();
+            Thread.Sleep(16);
+            if (waitFrames > 0) { waitFrames--; continue; }
+            if (commands.IsCompleted) break;
+            if (!commands.TryTake(out var line)) continue;
+            try { waitFrames = Run(tree, line.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
+            catch (Exception e) { Console.WriteLine($"! {e.GetBaseException().Message}"); }
+        }
+        tree.Quit();
+        return 0;
+    }
+
+    /// <summary>Runs one command; returns the frames to wait before the next.</summary>
+    private static int Run(SceneTree tree, string[] words)
+    {
+        if (words.Length == 0) return 0;
+        Node Find(string path) => tree.Root.GetNodeOrNull<Node>(path) ?? throw new ArgumentException($"no node {path}");
+        switch (words[0])
+        {
+            case "call":
+                Find(words[1]).Call(words[2], words.Skip(3).Select(a => new Variant(a)).ToArray());
+                return 0;
+            case "set":
+                var node = Find(words[1]);
+                var property = node.GetType().GetProperty(words[2]) ?? throw new ArgumentException($"no property {words[2]}");
+                var text = string.Join(' ', words.Skip(3));
+                property.SetValue(node, property.PropertyType.IsEnum ? Enum.Parse(property.PropertyType, text) : Convert.ChangeType(text, property.PropertyType));
+                return 0;
+            case "wait":
+                return int.Parse(words[1]);
+            case "show":
+                Show(tree.Root, "");
+                return 0;
+            default:
+                throw new ArgumentException($"unknown command {words[0]}");
+        }
+    }
+
+    private static void Show(Node node, string path)
+    {
+        foreach (var child in node.GetChildren())
+        {
+            if (child is CanvasItem { Visible: false } or CanvasLayer { Visible: false }) continue;
+            var childPath = path.Length == 0 ? child.Name.ToString() : $"{path}/{child.Name}";
+            var text = child switch
+            {
+                Label label => $"label \"{label.Text}\"",
+                Button button => $"button \"{button.Text}\"{(button.Disabled ? " (disabled)" : "")}",
+                LineEdit field => $"field \"{field.Text}\"",
+                _ => null,
+            };
+            if (text != null) Console.WriteLine($"{childPath}: {text}");
+            Show(child, childPath);
+        }
     }
 }
