@@ -149,4 +149,32 @@ public sealed class LobbyTests : StandInServerTests
         Assert.True(closed);
         Until(() => Image(bobSeat, "%ConnectionStateIcon") == Disconnected);
     }
+
+    [Fact]
+    public void ActionHistoryPanelListsTheGamesActionsAndFollowsNewOnesOnlyAtTheBottom()
+    {
+        var ann = Enter(_ann);
+        Pick(ann, PlayerColor.Orange, PlayerFaction.Bones);
+        var panel = new Gnostica.Client.Screens.Tabletop.ActionHistoryPanel { GameReference = _game, Visible = false };
+        _tree.Root.AddChild(panel);
+        var rows = panel.GetNode<VBoxContainer>("%GridContainer");
+        panel.Visible = true;
+        Until(() => rows.GetChildren().OfType<HBoxContainer>().Count() == 2);
+        var summaries = rows.GetChildren().OfType<HBoxContainer>().Select(row => row.GetChild<Label>(2).Text).ToList();
+        Assert.DoesNotContain("(action unavailable)", summaries);
+        Assert.All(summaries, summary => Assert.NotEmpty(summary));
+
+        _tree.StepUntil(() => false, 5);
+        var scroll = panel.GetNode<ScrollContainer>("%ScrollContainer");
+        var bar = scroll.GetVScrollBar();
+        (bar.MaxValue, bar.Page, scroll.ScrollVertical) = (500, 300, 0);
+        panel.AppendEntry(new ActionHistoryEntry { Sequence = 90, Action = new PlayerAction { Player = new Player { Id = _ann.Id }, Action = new Action { Pass = new PassAction() } } });
+        _tree.StepUntil(() => false, 5);
+        Assert.Equal(0, scroll.ScrollVertical);
+        scroll.ScrollVertical = 200;
+        panel.AppendEntry(new ActionHistoryEntry { Sequence = 91, Action = new PlayerAction { Player = new Player { Id = _ann.Id }, Action = new Action { Pass = new PassAction() } } });
+        _tree.StepUntil(() => false, 5);
+        Assert.Equal(500, scroll.ScrollVertical);
+        Assert.Equal(4, rows.GetChildren().OfType<HBoxContainer>().Count());
+    }
 }
