@@ -34,8 +34,11 @@ public sealed class GameServerService(Accounts accounts, GameDirectory games) : 
             (g, id, _, position) => g.RelayCursor(id, position));
 
     /// <inheritdoc />
-    public override Task<GetActionHistoryResponse> GetActionHistory(GetActionHistoryRequest request, ServerCallContext context) =>
-        Task.FromResult(Authorize(context).Game.GetActionHistory(request));
+    public override Task<GetActionHistoryResponse> GetActionHistory(GetActionHistoryRequest request, ServerCallContext context)
+    {
+        (UserReference user, GameSession game) = Authorize(context);
+        return Task.FromResult(game.GetActionHistory(request, user.Id));
+    }
 
     private (UserReference User, GameSession Game) Authorize(ServerCallContext context)
     {

@@ -1,10 +1,11 @@
 // A stand-in for the game server's game state (the lobby part), not the real one.
-// The game itself goes beside it in GameSession.Play.cs.
+// The game itself is beside it in GameSession.Play.cs, its rules in GameRules.cs.
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Channels;
 using Gnostica.Game;
 using Gnostica.Game.Hub;
+using Google.Protobuf.Collections;
 using Grpc.Core;
 using Case = Gnostica.Game.Action.ActionOneofCase;
 
@@ -14,12 +15,11 @@ namespace Gnostica.Server;
 public sealed partial class GameSession(string id, string gameId, string name, string password, uint seats, UserReference owner)
 {
     private readonly object _lock = new();
-    private readonly List<Player> _players = [new Player { Id = owner.Id, Name = owner.DisplayName, IsConnected = false }];
+    private GameTable _table = new() { State = { Players = { new Player { Id = owner.Id, Name = owner.DisplayName, IsConnected = false } } } };
     private readonly List<(GamePhase Phase, ActionHistoryEntry Entry)> _history = [];
     private readonly List<(string, ChannelWriter<GameStateUpdate>)> _lobbyStreams = [];
     private readonly List<(string PlayerId, ChannelWriter<CursorPositionUpdate> Outbox)> _cursorStreams = [];
     private GameLifecycle _lifecycle = GameLifecycle.LobbyOpen;
-    private GamePhase _phase = GamePhase.Unspecified;
     private bool _isAuctionPhaseEnabled;
     private GameLength _gameLength = GameLength.Standard;
     private uint _sequence;
@@ -31,6 +31,8 @@ public sealed partial class GameSession(string id, string gameId, string name, s
 
     /// <summary>True while the lobby is open and a seat is free.</summary>
     public bool IsOpenToJoin { get { lock (_lock) return _lifecycle == GameLifecycle.LobbyOpen && _players.Count < seats; } }
+
+    private RepeatedField<Player> _players => _table.State.Players;
 
     private bool IsLobby => _lifecycle is GameLifecycle.LobbyOpen or GameLifecycle.LobbyClosed;
 
@@ -71,7 +73,7 @@ public sealed partial class GameSession(string id, string gameId, string name, s
         {
             SetStream(_lobbyStreams, playerId, outbox, open);
             if (open && !IsLobby)
-                outbox.TryWrite(FullUpdate());
+                outbox.TryWrite(FullUpdate(playerId));
         }
     }
 
@@ -93,8 +95,11 @@ public sealed partial class GameSession(string id, string gameId, string name, s
         }
     }
 
-    /// <summary>Recorded actions, lobby ones under SETUP. Phase Unspecified: all; range inclusive, end 0: no end.</summary>
-    public GetActionHistoryResponse GetActionHistory(GetActionHistoryRequest request)
+    /// <summary>
+    /// Recorded actions, lobby ones under SETUP, as <paramref name="viewerId"/> may see them. Phase
+    /// Unspecified: all; range inclusive, end 0: no end.
+    /// </summary>
+    public GetActionHistoryResponse GetActionHistory(GetActionHistoryRequest request, string viewerId)
     {
         lock (_lock)
         {
@@ -107,7 +112,7 @@ public sealed partial class GameSession(string id, string gameId, string name, s
                     _history.Where(h => (phase == GamePhase.Unspecified || h.Phase == phase)
                             && (range is null || (h.Entry.Sequence >= range.StartSequence
                                 && (range.EndSequence == 0 || h.Entry.Sequence <= range.EndSequence))))
-                        .Select(h => h.Entry.Clone()),
+                        .Select(h => new ActionHistoryEntry { Sequence = h.Entry.Sequence, Action = Masked(h.Entry.Action, viewerId).Clone() }),
                 },
             };
         }
@@ -162,8 +167,7 @@ public sealed partial class GameSession(string id, string gameId, string name, s
                 _lifecycle = action.ChangeLobbyState.State;
                 return null;
             case Case.StartGame when _players.All(p => p.IsConnected):
-                _lifecycle = GameLifecycle.InProgress;
-                _phase = GamePhase.Setup;
+                StartGame();
                 return null;
             default:
                 return Reject(MoveRejectionReason.InvalidMove, action?.ActionCase == Case.StartGame
@@ -186,17 +190,14 @@ public sealed partial class GameSession(string id, string gameId, string name, s
 
     private void BroadcastLobby()
     {
-        GameStateUpdate update = FullUpdate();
-        foreach (var (_, outbox) in _lobbyStreams)
-            outbox.TryWrite(update);
+        foreach (var (playerId, outbox) in _lobbyStreams)
+            outbox.TryWrite(FullUpdate(playerId));
     }
 
-    private GameStateUpdate FullUpdate()
+    private GameStateUpdate FullUpdate(string viewerId)
     {
-        var state = new GameState { Phase = _phase, Sequence = _sequence };
-        state.Players.AddRange(_players.Select(p => p.Clone()));
         GameStateUpdate update = Update(null);
-        update.FullState = new FullGameState { State = state };
+        update.FullState = new FullGameState { State = ViewFor(viewerId) };
         return update;
     }
 
