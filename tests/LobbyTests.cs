@@ -114,7 +114,7 @@ public sealed class LobbyTests : StandInServerTests
             && Image(bob, "%LobbyStateIcon") == "res://assets/ui_icons/lobby_closed.svg");
         _tree.StepUntil(() => false, 30); // room for states sent back to the server
         var session = _server.Services.GetRequiredService<GameDirectory>().FindByGameId(_game.GameId)!;
-        Assert.Equal(3, session.GetActionHistory(new GetActionHistoryRequest()).Entries.Count);
+        Assert.Equal(3, session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.Count);
         Assert.False(ann.GetNode<CheckButton>("%IsLobbyOpen").ButtonPressed);
     }
 
@@ -155,6 +155,7 @@ public sealed class LobbyTests : StandInServerTests
     {
         var ann = Enter(_ann);
         Pick(ann, PlayerColor.Orange, PlayerFaction.Bones);
+        Until(() => ann.GetNode<TextureRect>("%MinionTexture").Texture != null);
         var panel = new Gnostica.Client.Screens.Tabletop.ActionHistoryPanel { GameReference = _game, Visible = false };
         _tree.Root.AddChild(panel);
         var rows = panel.GetNode<VBoxContainer>("%GridContainer");
