@@ -29,11 +29,12 @@ public static class ModelExtensions
     }
 
     /// <summary>
-    /// True once a card's activations fill its slots and none waits for a continuation.
+    /// True once a card's activations fill its slots and the last does not wait for a continuation
+    /// (on a resumed turn the slots played before stand as continuation markers).
     /// </summary>
     public static bool AllFullyResolved(this RepeatedField<MinionActivation> activations, int expectedActivationCount)
         => activations.Count >= expectedActivationCount
-           && activations.All(a => a.Type != MinionActionType.Continuation);
+           && activations.LastOrDefault()?.Type != MinionActionType.Continuation;
 
     /// <summary>
     /// The activations of the card nested in this activation (Fool, World), made empty where the
