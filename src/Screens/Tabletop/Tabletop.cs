@@ -1591,6 +1591,8 @@ public partial class Tabletop : Node2D
             {
                 if (cardOnBoard.Face == Card.CardFacing.FaceDown)
                 {
+                    // The drawn card was unknown when dropped; the server's answer names it.
+                    cardOnBoard.CardId = activation.TargetCard.Id;
                     await cardOnBoard.AnimateFaceUp();
                 }
             }
