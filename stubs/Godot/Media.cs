@@ -17,7 +17,7 @@ public partial class AudioStream : Resource { }
 
 public partial class AudioStreamRandomizer : AudioStream { }
 
-/// <summary>A sound player: the stand-in tracks play and stop; a sound ends on the next Stop.</summary>
+/// <summary>A sound player: the stand-in tracks play and stop; its streams are blank, so a sound ends with the main loop's next deferred calls, or on Stop.</summary>
 public partial class AudioStreamPlayer2D : Node2D
 {
     public AudioStream? Stream { get; set; }
@@ -26,7 +26,11 @@ public partial class AudioStreamPlayer2D : Node2D
     /// <summary>Raised when a sound has ended.</summary>
     public event Action? Finished;
 
-    public void Play(float fromPosition = 0) => Playing = true;
+    public void Play(float fromPosition = 0)
+    {
+        Playing = true;
+        SceneTree.EnqueueOnMainLoop(Stop);
+    }
 
     public void Stop()
     {
