@@ -39,6 +39,8 @@ internal static class Scenes
         if (node is Components.Minion.Minion minion) minion.CollisionLayer = 2;
         // A card's image is a canvas texture whose diffuse image the card sets.
         if (node is Components.Card.Card card) card.AddChild(new Sprite2D { Name = "CardImage", Texture = new CanvasTexture() });
+        // The tabletop's action history panel starts hidden, as its toggle button starts up.
+        if (node is Screens.Tabletop.Tabletop table) table.AddChild(new Screens.Tabletop.ActionHistoryPanel { Name = "ActionHistoryPanel", Visible = false });
         foreach (var (signal, method) in Connections.GetValueOrDefault(node.GetType().Name, []))
         {
             node.Connect(signal, new Callable(node, method));
