@@ -1,0 +1,2 @@
+// Lets the tests (tests/) reach the internal members of the client code compiled here.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gnostica.Tests")]
