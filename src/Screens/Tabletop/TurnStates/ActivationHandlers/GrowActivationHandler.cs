@@ -14,13 +14,8 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers;
 /// eligible minion points at, or drags a larger minion from the target's owner's stash over a
 /// minion that an eligible minion points at (or over the eligible minion itself).
 /// </summary>
-internal class GrowActivationHandler : MinionActivationHandlerBase, IMinionActivationHandler
+internal class GrowActivationHandler : DiscardBrowserActivationHandlerBase, IMinionActivationHandler
 {
-    private static readonly PackedScene CardBrowserScene = ResourceLoader.Load<PackedScene>(
-        "res://scenes/screens/tabletop/card_browser.tscn");
-
-    private CardBrowser? _browser;
-
     /// <summary>The candidate that grows the card on each offered space; rebuilt at every card drag.</summary>
     private Dictionary<CandidateBoardSpace, CandidateMinion> _provenanceForDrag = new();
 
@@ -314,50 +309,11 @@ internal class GrowActivationHandler : MinionActivationHandlerBase, IMinionActiv
         LockOtherPlayersPanelForPermittedInteractions();
     }
 
-    private void ToggleBrowser()
-    {
-        if (_browser != null)
-        {
-            CloseBrowser();
-        }
-        else
-        {
-            OpenBrowser();
-        }
-    }
-
-    private void OpenBrowser()
-    {
-        if (_browser != null)
-        {
-            return;
-        }
-
-        _browser = CardBrowserScene.Instantiate<CardBrowser>();
-        _browser.Mode = CardBrowserMode.Discard;
-        _browser.Cards = GetAvailableDiscardCards();
-        _browser.PanelClosed += OnBrowserPanelClosed;
-        _tabletop.HudLayer.AddChild(_browser);
-        UpdateBrowserCardInteractions();
-    }
-
-    private void CloseBrowser()
-    {
-        if (_browser == null)
-        {
-            return;
-        }
-
-        _browser.PanelClosed -= OnBrowserPanelClosed;
-        _browser.QueueFree();
-        _browser = null;
-    }
-
     /// <summary>
     /// The discard pile, plus the Star itself while it is in the play zone: it may be placed as
     /// its own new territory, and then stays on the board.
     /// </summary>
-    private List<Game.Card> GetAvailableDiscardCards()
+    protected override List<Game.Card> GetAvailableDiscardCards()
     {
         var cards = _tabletop.Discard.Cards.ToList();
 
@@ -369,7 +325,7 @@ internal class GrowActivationHandler : MinionActivationHandlerBase, IMinionActiv
         return cards;
     }
 
-    private void UpdateBrowserCardInteractions()
+    protected override void UpdateBrowserCardInteractions()
     {
         if (_browser == null)
         {
@@ -391,14 +347,5 @@ internal class GrowActivationHandler : MinionActivationHandlerBase, IMinionActiv
                 }
             }
         }
-    }
-
-    private void OnBrowserPanelClosed(object? sender, EventArgs e)
-    {
-        // The panel closed on its own, so the handler is detached and the reference cleared. This
-        // lets the next click on the discard pile open a new browser.
-        _browser!.PanelClosed -= OnBrowserPanelClosed;
-        _browser!.QueueFree();
-        _browser = null;
     }
 }

@@ -14,12 +14,8 @@ using GodotDictionary = Godot.Collections.Dictionary;
 
 namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
 {
-    internal class ShrinkActivationHandler : MinionActivationHandlerBase, IMinionActivationHandler
+    internal class ShrinkActivationHandler : DiscardBrowserActivationHandlerBase, IMinionActivationHandler
     {
-        private static readonly PackedScene CardBrowserScene = ResourceLoader.Load<PackedScene>(
-            "res://scenes/screens/tabletop/card_browser.tscn");
-
-        private CardBrowser? _browser;
         private CandidateMinion? _activeCandidateForDiscard;
         private Dictionary<CandidateBoardSpace, CandidateMinion> _provenanceForDrag = new();
         private TwoTieredProvenance<CandidateBoardSpace, Game.Minion, CandidateMinion>? _provenanceForShrinkOwnMinions;
@@ -645,51 +641,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
             LockOtherPlayersPanelForPermittedInteractions();
         }
 
-        private void ToggleBrowser()
-        {
-            if (_browser != null)
-            {
-                CloseBrowser();
-            }
-            else
-            {
-                OpenBrowser();
-            }
-        }
-
-        private void OpenBrowser()
-        {
-            if (_browser != null)
-            {
-                return;
-            }
-
-            _browser = CardBrowserScene.Instantiate<CardBrowser>();
-            _browser.Mode = CardBrowserMode.Discard;
-            _browser.Cards = GetAvailableDiscardCards();
-            _browser.PanelClosed += OnBrowserPanelClosed;
-            _tabletop.HudLayer.AddChild(_browser);
-            UpdateBrowserCardInteractions();
-        }
-
-        private void CloseBrowser()
-        {
-            if (_browser == null)
-            {
-                return;
-            }
-
-            _browser.PanelClosed -= OnBrowserPanelClosed;
-            _browser.QueueFree();
-            _browser = null;
-        }
-
-        private List<Game.Card> GetAvailableDiscardCards()
-        {
-            return _tabletop.Discard.Cards.ToList();
-        }
-
-        private void UpdateBrowserCardInteractions()
+        protected override void UpdateBrowserCardInteractions()
         {
             if (_browser == null)
             {
@@ -716,15 +668,6 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
                     }
                 }
             }
-        }
-
-        private void OnBrowserPanelClosed(object? sender, EventArgs e)
-        {
-            // The panel closed on its own, so the handler is detached and the reference cleared.
-            // This lets the next click on the discard pile open a new browser.
-            _browser!.PanelClosed -= OnBrowserPanelClosed;
-            _browser!.QueueFree();
-            _browser = null;
         }
     }
 }
