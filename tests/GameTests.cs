@@ -1,0 +1,325 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Gnostica.Client;
+using Gnostica.Client.Components;
+using Gnostica.Client.Networking;
+using Gnostica.Client.Screens.Tabletop;
+using Gnostica.Game;
+using Gnostica.Game.Hub;
+using Gnostica.Server;
+using Godot;
+using Google.Protobuf;
+using Grpc.Core;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using Action = Gnostica.Game.Action;
+using Card = Gnostica.Client.Components.Card.Card;
+using Minion = Gnostica.Client.Components.Minion.Minion;
+using MinionZone = Gnostica.Client.Components.Minion.DropZone;
+
+namespace Gnostica.Tests;
+using Game = Gnostica.Game.Game;
+
+/// <summary>
+/// Ann and Bob play through their own tabletops in one tree against the stand-in game server. Each
+/// table's updates are delivered (as the network path does, as bytes) while its player is signed in,
+/// the way each would run in its own process.
+/// </summary>
+[Collection("Engine")]
+public sealed class GameTests : StandInServerTests
+{
+    private sealed record Seat(User User, Tabletop Table, ConcurrentQueue<byte[]> Inbox, List<string> Hints);
+
+    private readonly User _ann;
+    private readonly User _bob;
+    private readonly GameReference _game;
+    private readonly List<Seat> _seats = [];
+
+    public GameTests()
+    {
+        _ann = SignIn("Ann");
+        _game = CreateAtHub("Ann's game", "");
+        _bob = SignIn("Bob");
+        GameReference? joined = null;
+        var hub = new GameHubClient();
+        hub.GameJoined += (_, e) => joined = e.GameReference;
+        hub.JoinGame(_game.Id, "");
+        Until(() => joined != null);
+    }
+
+    public override void Dispose()
+    {
+        foreach (var seat in _seats) seat.Table.Free(); // in the tree or not
+        base.Dispose();
+    }
+
+    private GameSession Session => _server.Services.GetRequiredService<GameDirectory>().FindByGameId(_game.GameId)!;
+
+    /// <summary>Both players in the lobby, Ann starts (with the auction when asked), then each sits at a table.</summary>
+    private (Seat Ann, Seat Bob) Start(bool auction = false)
+    {
+        var client = new GameService.GameServiceClient(Game.Instance.GetGameGrpcChannel(_game.GameServer));
+        AsyncDuplexStreamingCall<PlayerAction, GameStateUpdate> Lobby(User user)
+        {
+            var call = client.JoinLobby(new Metadata { { "authorization", $"Bearer {user.AccessToken}" }, { "x-game-id", _game.GameId } });
+            Assert.True(call.ResponseStream.MoveNext().Wait(5000));
+            return call;
+        }
+        using var ann = Lobby(_ann);
+        using var bob = Lobby(_bob);
+        if (auction)
+            ann.RequestStream.WriteAsync(new PlayerAction { Action = new Action { ToggleAuctionPhase = new ToggleAuctionPhaseAction { EnableAuctionPhase = true } } }).Wait();
+        ann.RequestStream.WriteAsync(new PlayerAction { Action = new Action { StartGame = new StartGameAction() } }).Wait();
+        while (ann.ResponseStream.MoveNext().Wait(5000) && ann.ResponseStream.Current.Lifecycle != GameLifecycle.InProgress) { }
+        return (Sit(_ann), Sit(_bob));
+    }
+
+    /// <summary>The table as Main builds it, connected while its player is signed in, once it shows its first state.</summary>
+    private Seat Sit(User user)
+    {
+        var table = ResourceLoader.Load<PackedScene>("res://scenes/screens/tabletop/tabletop.tscn").Instantiate<Tabletop>();
+        table.GameReference = _game;
+        var seat = new Seat(user, table, new ConcurrentQueue<byte[]>(), []);
+        _seats.Add(seat);
+        Drive(seat);
+        // The update takes its own player's queue instead of the shared main loop, see Pump.
+        var network = (GameClient)typeof(Tabletop).GetField("_network", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(table)!;
+        network.GameStateUpdated -= (EventHandler<GameStateUpdate>)Delegate.CreateDelegate(typeof(EventHandler<GameStateUpdate>), table,
+            typeof(Tabletop).GetMethod("OnGameStateUpdated", BindingFlags.NonPublic | BindingFlags.Instance)!);
+        network.GameStateUpdated += (_, update) => seat.Inbox.Enqueue(update.ToByteArray());
+        table.Go();
+        Until(() => !seat.Inbox.IsEmpty);
+        Pump(seat);
+        _tree.StepUntil(() => false, 20); // the cursor stream opens with this player's token too
+        return seat;
+    }
+
+    /// <summary>Delivers the seat's queued updates one at a time while it runs, each until the table is done with it.</summary>
+    private bool Pump(Seat seat)
+    {
+        var gate = (SemaphoreSlim)typeof(Tabletop).GetField("gameStateUpdateSerializationSemapore", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(seat.Table)!;
+        var any = false;
+        while (seat.Inbox.TryDequeue(out var bytes))
+        {
+            if (!any) Drive(seat);
+            any = true;
+            seat.Table.Call("HandleGameStateUpdate", bytes);
+            Until(() =>
+            {
+                var hint = seat.Table.HintPanel.GetNode<Label>("%HintText").Text;
+                if (seat.Table.HintPanel.Visible && !seat.Hints.Contains(hint)) seat.Hints.Add(hint);
+                return gate.CurrentCount == 1;
+            });
+        }
+        if (any) _tree.StepUntil(() => false, 3); // fire-and-forget hints
+        return any;
+    }
+
+    /// <summary>Lets updates arrive and delivers them, <paramref name="first"/>'s before <paramref name="last"/>'s, until none comes for 30 frames; <paramref name="last"/> stays signed in.</summary>
+    private void Settle(Seat first, Seat last)
+    {
+        for (var quiet = 0; quiet < 30; quiet++)
+        {
+            if (Pump(first) | Pump(last)) quiet = 0;
+            _tree.Step();
+            Thread.Sleep(1);
+        }
+        Drive(last);
+    }
+
+    /// <summary>
+    /// Runs this seat as its own process would: its player signed in and only its table in the tree
+    /// (a table looks its pieces up in the whole tree, and the tables overlap under the pointer).
+    /// </summary>
+    private void Drive(Seat seat)
+    {
+        foreach (var other in _seats.Where(s => s != seat && s.Table.IsInsideTree())) _tree.Root.RemoveChild(other.Table);
+        if (!seat.Table.IsInsideTree()) _tree.Root.AddChild(seat.Table);
+        Game.Instance.LoginUser(seat.User);
+    }
+
+    private void Mouse(Vector2 at, bool? pressed = null)
+    {
+        _tree.Root.PushInput(pressed is { } down
+            ? new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = down }
+            : new InputEventMouseMotion { Position = at });
+        _tree.Step();
+    }
+
+    private void Drag(Vector2 from, Vector2 to)
+    {
+        Mouse(from);
+        Mouse(from, true);
+        Mouse(to);
+        Mouse(to, false);
+        _tree.StepUntil(() => false, 10);
+    }
+
+    /// <summary>Each board node by name: its card (or "-") and its minions as owner ordinal orientation.</summary>
+    private string Board(Tabletop table) => string.Join(" ", table.PlayArea.GetChildren()
+        .Where(n => n.Name.ToString().StartsWith("bs_") && !n.IsQueuedForDeletion()).OrderBy(n => n.Name.ToString())
+        .Select(n => $"{n.Name}:{(n as Card)?.CardId.ToString() ?? "-"}"
+            + string.Concat(n.GetChildren().OfType<Minion>().OrderBy(m => m.OwnerId + m.Ordinal).Select(m => $",{(m.OwnerId == _ann.Id ? "Ann" : "Bob")}{m.Ordinal}{m.Orientation}"))));
+
+    private static List<CardIdentifier> Hand(Tabletop table) => [.. table.Hand.GetChildren().OfType<Card>().Select(c => c.CardId)];
+
+    private static List<Minion> Stash(Tabletop table) => [.. table.Stash.GetChildren().OfType<Minion>()];
+
+    /// <summary>Drags the first small minion of the seat's stash onto the upward zone of the space.</summary>
+    private void PlaceMinion(Seat seat, int x, int y)
+    {
+        Drive(seat);
+        var minion = Stash(seat.Table).First(m => m.Size == MinionSize.Small);
+        Drag(minion.GlobalPosition, Tabletop.ComputeBoardSpacePosition(x, y) + MinionZone.PositionForOrientation[MinionOrientation.Up]);
+    }
+
+    /// <summary>A space without minions, for a first minion.</summary>
+    private static BoardSpace Empty(Seat seat) => seat.Table.GameState.Board.First(s => s.Minions.Count == 0 && s.Card != null);
+
+    private void EndTurn(Seat seat, Seat next)
+    {
+        Assert.NotNull(seat.Table.ProposedAction.Action);
+        seat.Table.Call("OnEndTurnButtonPressed");
+        Settle(seat, next);
+    }
+
+    [Fact]
+    public void BothTablesShowTheDealtBoardTheirOwnHandAndTheOthersHiddenHandCount()
+    {
+        var (ann, bob) = Start();
+        Settle(bob, ann);
+        var board = Board(ann.Table);
+        Assert.Equal(board, Board(bob.Table));
+        Assert.Equal(9, ann.Table.PlayArea.GetChildren().OfType<Card>().Count(c => c.Name.ToString().StartsWith("bs_") && c.CardId != CardIdentifier.Unspecified));
+        Assert.Equal(21, board.Split(' ').Length); // the 3x3 square and a wasteland beside each edge card
+        foreach (var seat in new[] { ann, bob })
+        {
+            var dealt = Session.GetActionHistory(new GetActionHistoryRequest(), seat.User.Id).Entries.Select(e => e.Action.Action?.DealCard).Where(d => d != null);
+            Assert.Equal(dealt.Where(d => d!.Player.Id == seat.User.Id).Select(d => d!.Card.Id).Order(), Hand(seat.Table).Order());
+            Assert.DoesNotContain(CardIdentifier.Unspecified, Hand(seat.Table));
+            var other = seat.Table.GetAllOtherPlayerPanels().Single();
+            Assert.Equal("x 6", other.GetNode<Label>("%HandSize").Text);
+            Assert.Equal(78 - 12 - 9, seat.Table.Deck.Cards.Count);
+            Assert.Empty(_tree.Errors);
+        }
+    }
+
+    [Fact]
+    public void TheFirstPlayerPlacesAMinionAndBothTablesShowIt()
+    {
+        var (ann, bob) = Start();
+        Settle(bob, ann);
+        var at = Empty(ann);
+        PlaceMinion(ann, at.X, at.Y);
+        EndTurn(ann, bob);
+        Assert.Contains($"{at.GetNodeName()}:{at.Card.Id},Ann1Up", Board(bob.Table));
+        Assert.Equal(Board(ann.Table), Board(bob.Table));
+        Assert.Equal(14, Stash(ann.Table).Count);
+        Assert.Equal("x 4", bob.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%SmallMinionCount").Text);
+        Assert.True(bob.Table.Self.IsCurrentTurn);
+        Assert.Empty(_tree.Errors);
+    }
+
+    [Fact]
+    public void UndoBeforeEndTurnPutsTheMinionBackAndTheTurnCanBeTakenAgain()
+    {
+        var (ann, bob) = Start();
+        Settle(bob, ann);
+        var before = Board(ann.Table);
+        var at = Empty(ann);
+        PlaceMinion(ann, at.X, at.Y);
+        Assert.NotEqual(before, Board(ann.Table));
+        ann.Table.Call("OnUndoButtonPressed");
+        _tree.StepUntil(() => false, 5);
+        Assert.Equal(before, Board(ann.Table));
+        Assert.Equal(15, Stash(ann.Table).Count);
+        Assert.Null(ann.Table.ProposedAction.Action);
+        Assert.All(Stash(ann.Table).Where(m => m.Size == MinionSize.Small), m => Assert.Equal(InteractionFlags.Drag, m.PermittedInteractions));
+        PlaceMinion(ann, at.X, at.Y);
+        EndTurn(ann, bob);
+        Assert.Equal(Board(ann.Table), Board(bob.Table));
+        Assert.Contains(",Ann1Up", Board(bob.Table));
+    }
+
+    [Fact]
+    public void AMoveOutOfTurnIsRejectedRolledBackAndHinted()
+    {
+        var (ann, bob) = Start();
+        Settle(ann, bob);
+        var before = Board(bob.Table);
+        var at = Empty(bob);
+        bob.Table.ProposedAction = new PlayerAction { Action = new Action { PlaceInitialMinion = new PlaceInitialMinionAction { BoardSpace = new BoardSpace { X = at.X, Y = at.Y },
+            Minion = new Gnostica.Game.Minion { Id = new MinionIdentifier { OwnerId = _bob.Id, Ordinal = 1 }, Orientation = MinionOrientation.Up } } } };
+        Stash(bob.Table).First().Reparent(bob.Table.GetBoardSpaceNode(at)!); // as the drag left it
+        EndTurn(bob, bob);
+        Assert.Contains("It is not your turn.\nIt is not your turn.", bob.Hints);
+        Assert.Equal(before, Board(bob.Table));
+        Assert.Equal(15, Stash(bob.Table).Count);
+        Assert.False(bob.Table.Self.IsCurrentTurn);
+        Settle(bob, ann);
+        Assert.True(ann.Table.Self.IsCurrentTurn);
+        Assert.Equal(before, Board(ann.Table));
+    }
+
+    [Fact]
+    public void AnotherPlayersCursorShowsAndFollows()
+    {
+        var (ann, bob) = Start();
+        Settle(bob, ann);
+        Mouse(new Vector2(200, 150)); // Ann's pointer, sent every 8th physics frame
+        Sprite2D? Cursor(Tabletop table) => table.GetChildren().OfType<Sprite2D>().FirstOrDefault(s => s.Texture?.ResourcePath.Contains("cursors/player_") == true);
+        Until(() => Cursor(bob.Table) is { } s && s.GlobalPosition == new Vector2(200, 150));
+        Mouse(new Vector2(700, 500));
+        _tree.StepUntil(() => false, 20);
+        Drive(bob);
+        Assert.Equal(new Vector2(200, 150), Cursor(bob.Table)!.GlobalPosition);
+        Until(() => Cursor(bob.Table)!.GlobalPosition.DistanceTo(new Vector2(700, 500)) < 1);
+        Assert.EndsWith($"player_{bob.Table.GameState.Players.First(p => p.Id == _ann.Id).Color.ToString().ToLowerInvariant()}.png", Cursor(bob.Table)!.Texture!.ResourcePath);
+    }
+
+    [Fact]
+    public void TheActionHistoryListsTheGamesActions()
+    {
+        var (ann, bob) = Start();
+        Settle(bob, ann);
+        var at = Empty(ann);
+        PlaceMinion(ann, at.X, at.Y);
+        EndTurn(ann, bob);
+        Drive(ann);
+        ann.Table.GetNode<Button>("%ActionHistoryButton").ButtonPressed = true;
+        var rows = ann.Table.GetNode<VBoxContainer>("%GridContainer");
+        var expected = Session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.Count;
+        Until(() => rows.GetChildren().OfType<HBoxContainer>().Count() == expected);
+        var summaries = rows.GetChildren().OfType<HBoxContainer>().Select(row => row.GetChild<Label>(2).Text).ToList();
+        Assert.All(summaries, s => Assert.False(string.IsNullOrEmpty(s) || s == "(action unavailable)"));
+    }
+
+    [Fact]
+    public void AnnouncingTheFinalTurnEndsTheGameWhenTheTurnComesBackAndCloseLeaves()
+    {
+        var (ann, bob) = Start();
+        Settle(bob, ann);
+        CurrentGame.Save(_game);
+        var at = Empty(ann);
+        PlaceMinion(ann, at.X, at.Y);
+        ann.Table.Call("OnAnnounceVictoryButtonToggled", true);
+        EndTurn(ann, bob);
+        Assert.Contains("Ann announced their final turn!", bob.Hints);
+        at = Empty(bob);
+        PlaceMinion(bob, at.X, at.Y);
+        EndTurn(bob, ann);
+        Settle(bob, ann);
+        foreach (var seat in new[] { ann, bob })
+            Assert.True(seat.Table.GetNode<GameOverOverlay>("%GameOverOverlay").Visible);
+        Assert.Null(CurrentGame.Load());
+        var closed = false;
+        ann.Table.ScreenClosed += (_, _) => closed = true;
+        ann.Table.Call("OnCloseGamePressed");
+        Assert.True(closed);
+        Assert.Empty(_tree.Errors);
+    }
+}
