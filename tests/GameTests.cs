@@ -20,6 +20,7 @@ using Action = Gnostica.Game.Action;
 using Card = Gnostica.Client.Components.Card.Card;
 using Minion = Gnostica.Client.Components.Minion.Minion;
 using MinionZone = Gnostica.Client.Components.Minion.DropZone;
+using ActionOneof = Gnostica.Game.Action.ActionOneofCase;
 
 namespace Gnostica.Tests;
 using Game = Gnostica.Game.Game;
@@ -86,6 +87,7 @@ public sealed class GameTests : StandInServerTests
         var seat = new Seat(user, table, new ConcurrentQueue<byte[]>(), []);
         _seats.Add(seat);
         Drive(seat);
+        (table.Hand.Position, table.Deck.Position, table.Discard.Position) = (new(0, 700), new(-700, 0), new(700, 0)); // apart, as in the scene's panels
         // The update takes its own player's queue instead of the shared main loop, see Pump.
         var network = (GameClient)typeof(Tabletop).GetField("_network", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(table)!;
         network.GameStateUpdated -= (EventHandler<GameStateUpdate>)Delegate.CreateDelegate(typeof(EventHandler<GameStateUpdate>), table,
@@ -150,10 +152,11 @@ public sealed class GameTests : StandInServerTests
         _tree.Step();
     }
 
-    private void Drag(Vector2 from, Vector2 to)
+    /// <summary>Presses on the piece (where it stands once hovered, as a hand card rises) and releases at <paramref name="to"/>.</summary>
+    private void Drag(Node2D piece, Vector2 to)
     {
-        Mouse(from);
-        Mouse(from, true);
+        Mouse(piece.GlobalPosition);
+        Mouse(piece.GlobalPosition, true);
         Mouse(to);
         Mouse(to, false);
         _tree.StepUntil(() => false, 10);
@@ -174,7 +177,7 @@ public sealed class GameTests : StandInServerTests
     {
         Drive(seat);
         var minion = Stash(seat.Table).First(m => m.Size == MinionSize.Small);
-        Drag(minion.GlobalPosition, Tabletop.ComputeBoardSpacePosition(x, y) + MinionZone.PositionForOrientation[MinionOrientation.Up]);
+        Drag(minion, Tabletop.ComputeBoardSpacePosition(x, y) + MinionZone.PositionForOrientation[MinionOrientation.Up]);
     }
 
     /// <summary>A space without minions, for a first minion.</summary>
@@ -221,6 +224,64 @@ public sealed class GameTests : StandInServerTests
         Assert.Equal(14, Stash(ann.Table).Count);
         Assert.Equal("x 4", bob.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%SmallMinionCount").Text);
         Assert.True(bob.Table.Self.IsCurrentTurn);
+        Assert.Empty(_tree.Errors);
+    }
+
+    /// <summary>Ann and Bob have each placed a first minion; Ann's turn again.</summary>
+    private (Seat Ann, Seat Bob) Opening()
+    {
+        var (ann, bob) = Start();
+        Settle(bob, ann);
+        foreach (var (seat, next) in new[] { (ann, bob), (bob, ann) })
+        {
+            var at = Empty(seat);
+            PlaceMinion(seat, at.X, at.Y);
+            EndTurn(seat, next);
+        }
+        return (ann, bob);
+    }
+
+    private void Click(Node2D node)
+    {
+        Mouse(node.GlobalPosition);
+        Mouse(node.GlobalPosition, true);
+        Mouse(node.GlobalPosition, false);
+        _tree.StepUntil(() => false, 40);
+    }
+
+    [Fact]
+    public void ReorientingAMinionIsAWholeTurnThatBothTablesShow()
+    {
+        var (ann, bob) = Opening();
+        Drive(ann);
+        var minion = ann.Table.PlayArea.GetChildren().OfType<Card>().SelectMany(c => c.GetChildren().OfType<Minion>()).Single(m => m.OwnerId == _ann.Id);
+        var space = (Node2D)minion.GetParent();
+        Drag(minion, space.GlobalPosition + MinionZone.PositionForOrientation[MinionOrientation.East]);
+        Assert.Equal(ActionOneof.ReorientMinion, ann.Table.ProposedAction.Action?.ActionCase);
+        EndTurn(ann, bob);
+        Assert.Contains($"{space.Name}:{((Card)space).CardId},Ann1East", Board(bob.Table));
+        Assert.Equal(Board(ann.Table), Board(bob.Table));
+        Assert.True(bob.Table.Self.IsCurrentTurn);
+        Assert.Empty(_tree.Errors);
+    }
+
+    [Fact]
+    public void DiscardingAndDrawingReplacesTheCardOnBothTables()
+    {
+        var (ann, bob) = Opening();
+        Drive(ann);
+        var card = ann.Table.Hand.GetChildren().OfType<Card>().First();
+        var discarded = card.CardId;
+        Drag(card, ann.Table.Discard.GlobalPosition);
+        Click(ann.Table.Deck.TopCard);
+        Assert.Equal("1 1", $"{ann.Table.ProposedAction.Action?.DiscardAndDraw?.Discards.Count} {ann.Table.ProposedAction.Action?.DiscardAndDraw?.DrawCount}");
+        EndTurn(ann, bob);
+        Assert.DoesNotContain(discarded, Hand(ann.Table));
+        Assert.Equal(6, Hand(ann.Table).Count);
+        Assert.DoesNotContain(CardIdentifier.Unspecified, Hand(ann.Table));
+        Assert.Equal("x 6", bob.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%HandSize").Text);
+        foreach (var seat in new[] { ann, bob })
+            Assert.Equal((discarded, 56), (seat.Table.Discard.Node.GetChildren().OfType<Card>().Last().CardId, seat.Table.Deck.Cards.Count));
         Assert.Empty(_tree.Errors);
     }
 

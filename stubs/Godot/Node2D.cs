@@ -15,24 +15,24 @@ public partial class Node2D : CanvasItem
         set => Rotation = Mathf.DegToRad(value);
     }
 
-    /// <summary>The position in the world: the parent 2D nodes' transforms applied to Position.</summary>
+    /// <summary>The position in the world: the parent canvas items' transforms applied to Position.</summary>
     public Vector2 GlobalPosition
     {
-        get => GetParent() is Node2D parent ? parent.ToGlobal(Position) : Position;
-        set => Position = GetParent() is Node2D parent ? parent.ToLocal(value) : value;
+        get => GetParent() is CanvasItem parent ? parent.GetGlobalTransform() * Position : Position;
+        set => Position = GetParent() is CanvasItem parent ? parent.GetGlobalTransform().AffineInverse() * value : value;
     }
 
     /// <summary>Turns a point in this node's space into the world's.</summary>
     public Vector2 ToGlobal(Vector2 localPoint)
     {
         var point = (localPoint * Scale).Rotated(Rotation) + Position;
-        return GetParent() is Node2D parent ? parent.ToGlobal(point) : point;
+        return GetParent() is CanvasItem parent ? parent.GetGlobalTransform() * point : point;
     }
 
     /// <summary>Turns a point in the world into this node's space.</summary>
     public Vector2 ToLocal(Vector2 globalPoint)
     {
-        var point = GetParent() is Node2D parent ? parent.ToLocal(globalPoint) : globalPoint;
+        var point = GetParent() is CanvasItem parent ? parent.GetGlobalTransform().AffineInverse() * globalPoint : globalPoint;
         return (point - Position).Rotated(-Rotation) / Scale;
     }
 }
