@@ -160,7 +160,11 @@ public sealed class GameTests : StandInServerTests
         Mouse(to);
         Mouse(to, false);
         _tree.StepUntil(() => false, 10);
+        Mouse(Away);
     }
+
+    /// <summary>Where the pointer rests between moves: over nothing, so pieces flying in are not hovered.</summary>
+    private static readonly Vector2 Away = new(-5000, -5000);
 
     /// <summary>Each board node by name: its card (or "-") and its minions as owner ordinal orientation.</summary>
     private string Board(Tabletop table) => string.Join(" ", table.PlayArea.GetChildren()
@@ -246,6 +250,7 @@ public sealed class GameTests : StandInServerTests
         Mouse(node.GlobalPosition);
         Mouse(node.GlobalPosition, true);
         Mouse(node.GlobalPosition, false);
+        Mouse(Away);
         _tree.StepUntil(() => false, 40);
     }
 
@@ -284,6 +289,42 @@ public sealed class GameTests : StandInServerTests
             Assert.Equal((discarded, 56), (seat.Table.Discard.Node.GetChildren().OfType<Card>().Last().CardId, seat.Table.Deck.Cards.Count));
         Assert.Empty(_tree.Errors);
     }
+
+    [Fact]
+    public void TheAuctionIsBidAndWonAndTheWinnerDrawsTheBidsAndPlaysFirst()
+    {
+        var (ann, bob) = Start(auction: true);
+        Settle(bob, ann);
+        Assert.All(_seats, seat => Assert.Equal(GamePhase.Auction, seat.Table.GameState.Phase));
+        // One round decides it: Ann bids her best card and Bob his worst, or the other way round.
+        var annWins = Hand(ann.Table).Max(GameTable.PointValue) > Hand(bob.Table).Min(GameTable.PointValue);
+        var (winner, loser) = annWins ? (ann, bob) : (bob, ann);
+        var bids = new List<CardIdentifier>();
+        foreach (var (seat, next, best) in new[] { (ann, bob, annWins), (bob, winner, !annWins) })
+        {
+            var hand = Hand(seat.Table);
+            bids.Add(best ? hand.MaxBy(GameTable.PointValue) : hand.MinBy(GameTable.PointValue));
+            Drive(seat);
+            Drag(seat.Table.Hand.GetChildren().OfType<Card>().First(c => c.CardId == bids[^1]), seat.Table.AuctionCardPlayZone.GlobalPosition);
+            Settle(seat == next ? loser : seat, next);
+        }
+        Assert.True(winner.Table.Self.IsFirstPlayer, string.Join("\n", Session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.TakeLast(3).Select(e => e.Action.ToString())) + annWins + string.Join(",", bids) + string.Join("\n", _tree.Errors));
+        while (winner.Table.GameState.Phase == GamePhase.Auction)
+        {
+            // The card's click, as the card raises it (a pointer click here sets off a hover loop in the stand-in, see the report).
+            EventBus.BroadcastCardClicked(new CardEventArgs { Card = All(winner.Table._auctionPanel).OfType<Card>().First(c => c.PermittedInteractions.HasFlag(InteractionFlags.Click)) });
+            Settle(loser, winner);
+        }
+        Assert.All(_seats, seat => Assert.Equal(GamePhase.Main, seat.Table.GameState.Phase));
+        Assert.Subset(Hand(winner.Table).ToHashSet(), bids.ToHashSet());
+        Assert.Equal((7, "x 7", "x 5"), (Hand(winner.Table).Count, loser.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%HandSize").Text,
+            winner.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%HandSize").Text));
+        Assert.True(winner.Table.Self.IsCurrentTurn);
+        Assert.All(Stash(winner.Table).Where(m => m.Size == MinionSize.Small), m => Assert.Equal(InteractionFlags.Drag, m.PermittedInteractions));
+        Assert.Empty(_tree.Errors);
+    }
+
+    private static IEnumerable<Node> All(Node node) => node.GetChildren().SelectMany(child => All(child).Prepend(child));
 
     [Fact]
     public void UndoBeforeEndTurnPutsTheMinionBackAndTheTurnCanBeTakenAgain()

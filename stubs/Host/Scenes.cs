@@ -41,6 +41,13 @@ internal static class Scenes
         if (node is Components.Card.Card card) card.AddChild(new Sprite2D { Name = "CardImage", Texture = new CanvasTexture() });
         // The tabletop's action history panel starts hidden, as its toggle button starts up.
         if (node is Screens.Tabletop.Tabletop table) table.AddChild(new Screens.Tabletop.ActionHistoryPanel { Name = "ActionHistoryPanel", Visible = false });
+        // Its auction panel holds the auction's card play zone, which the panel and the tabletop both name.
+        if (node is Screens.Tabletop.Tabletop auctionTable)
+        {
+            var auction = new Screens.Tabletop.Auction { Name = "Auction" };
+            auction.AddChild(new Screens.Tabletop.CardPlayZone { Name = "AuctionCardPlayZone" });
+            auctionTable.AddChild(auction);
+        }
         foreach (var (signal, method) in Connections.GetValueOrDefault(node.GetType().Name, []))
         {
             node.Connect(signal, new Callable(node, method));
