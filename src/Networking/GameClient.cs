@@ -158,8 +158,10 @@ public sealed class GameClient : IDisposable
                 }
 
                 // Completing the request stream here comes before cancelling, so the server sees
-                // the client's half close.
-                await streamingCall.RequestStream.CompleteAsync();
+                // the client's half close; not when the client itself is cancelled (Dispose,
+                // Disconnect), where a write may still be in progress and the call ends anyway.
+                if (!ct.IsCancellationRequested)
+                    await streamingCall.RequestStream.CompleteAsync();
                 GameStreamStatusChanged?.Invoke(this, GameStreamStatus.ConnectionLost);
                 
                 // Cancel both tasks to prevent hanging, suppress errors
