@@ -45,11 +45,7 @@ public sealed class GameTests : StandInServerTests
         _ann = SignIn("Ann");
         _game = CreateAtHub("Ann's game", "");
         _bob = SignIn("Bob");
-        GameReference? joined = null;
-        var hub = new GameHubClient();
-        hub.GameJoined += (_, e) => joined = e.GameReference;
-        hub.JoinGame(_game.Id, "");
-        Until(() => joined != null);
+        JoinAtHub(_game);
     }
 
     public override void Dispose()

@@ -30,11 +30,7 @@ public sealed class LobbyTests : StandInServerTests
         _ann = SignIn("Ann");
         _game = CreateAtHub("Ann's game", "", 3);
         _bob = SignIn("Bob");
-        GameReference? joined = null;
-        var hub = new GameHubClient();
-        hub.GameJoined += (_, e) => joined = e.GameReference;
-        hub.JoinGame(_game.Id, "");
-        Until(() => joined != null);
+        JoinAtHub(_game);
     }
 
     /// <summary>Frees the lobbies, as Main does, which ends their streams.</summary>

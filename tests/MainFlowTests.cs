@@ -79,16 +79,6 @@ public sealed class MainFlowTests : StandInServerTests
         return lobby;
     }
 
-    private GameReference JoinAtHub(GameReference game)
-    {
-        GameReference? joined = null;
-        var hub = new GameHubClient();
-        hub.GameJoined += (_, e) => joined = e.GameReference;
-        hub.JoinGame(game.Id, "");
-        Until(() => joined != null);
-        return joined!;
-    }
-
     private void Start(Lobby owner, User user)
     {
         var start = owner.GetNode<Button>("%StartGame");

@@ -48,6 +48,17 @@ public abstract class StandInServerTests : IDisposable
         return Game.Instance.User!;
     }
 
+    /// <summary>Joins the game at the hub as the user signed in.</summary>
+    protected GameReference JoinAtHub(GameReference game)
+    {
+        GameReference? joined = null;
+        var hub = new GameHubClient();
+        hub.GameJoined += (_, e) => joined = e.GameReference;
+        hub.JoinGame(game.Id, "");
+        Until(() => joined != null);
+        return joined!;
+    }
+
     protected GameReference CreateAtHub(string name, string password, uint seats = 2)
     {
         var hub = new GameHubClient();
