@@ -21,36 +21,9 @@ using Game = Gnostica.Game.Game;
 
 /// <summary>The tabletop fed crafted game state updates the way the network path delivers them (deferred, as bytes).</summary>
 [Collection("Engine")]
-public sealed class TabletopTests : IDisposable
+public sealed class TabletopTests : CraftedTableTests
 {
-    private readonly SceneTree _tree = new();
-    private readonly Tabletop _table;
-
-    public TabletopTests()
-    {
-        ProjectSettings.UserDirectory = Directory.CreateTempSubdirectory().FullName;
-        _tree.Root.AddChild(new Game());
-        Game.Instance.LoginUser(new User { Id = "me", DisplayName = "Me" });
-        _table = ResourceLoader.Load<PackedScene>("res://scenes/screens/tabletop/tabletop.tscn").Instantiate<Tabletop>();
-        _table.GameReference = new GameReference { Id = "ref", GameId = "g1", Name = "Table" };
-        _tree.Root.AddChild(_table);
-    }
-
-    public void Dispose()
-    {
-        _table.Free();
-        _tree.Quit();
-        Directory.Delete(ProjectSettings.UserDirectory, true);
-    }
-
     private static Gnostica.Game.Card C(Id id) => new() { Id = id };
-
-    private static Gnostica.Game.Minion Piece(string owner, uint ordinal, Facing orientation = Facing.Up)
-    {
-        var minion = new Gnostica.Game.Minion { Id = new MinionIdentifier { OwnerId = owner, Ordinal = ordinal }, Orientation = orientation };
-        minion.SetToNaturalSize();
-        return minion;
-    }
 
     private static Player NewPlayer(string id, PlayerColor color, PlayerFaction faction, bool turn, Id[] hand, params uint[] onBoard)
     {

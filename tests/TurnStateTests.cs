@@ -27,20 +27,13 @@ using Game = Gnostica.Game.Game;
 /// through the stand-in's input, the turn state offers the legal targets and proposes the action.
 /// </summary>
 [Collection("Engine")]
-public sealed class TurnStateTests : IDisposable
+public sealed class TurnStateTests : CraftedTableTests
 {
     private const string Me = "me", Op = "op";
     private const CardIdentifier Waste = CardIdentifier.Unspecified;
-    private readonly SceneTree _tree = new();
-    private readonly Tabletop _table;
 
     public TurnStateTests()
     {
-        ProjectSettings.UserDirectory = Directory.CreateTempSubdirectory().FullName;
-        _tree.Root.AddChild(new Game());
-        Game.Instance.LoginUser(new User { Id = Me, DisplayName = "Me" });
-        _table = ResourceLoader.Load<PackedScene>("res://scenes/screens/tabletop/tabletop.tscn").Instantiate<Tabletop>();
-        _tree.Root.AddChild(_table);
         // Where the scene lays out the hand, deck, discard pile and play zone: apart from each other.
         _table.Hand.Size = new Vector2(600, 200);
         _table.Deck.Position = new Vector2(-400, -400);
@@ -48,22 +41,7 @@ public sealed class TurnStateTests : IDisposable
         _table.CardPlayZone.Position = new Vector2(-700, 0);
     }
 
-    /// <summary>Frees the table, as Main does, so its handlers leave the event bus.</summary>
-    public void Dispose()
-    {
-        _table.Free();
-        _tree.Quit();
-        Directory.Delete(ProjectSettings.UserDirectory, true);
-    }
-
     // ---- the crafted table: ordinals 1-5 are small, 6-10 medium, 11-15 large; the rest is in the stash ----
-
-    private static Minion Piece(string owner, uint ordinal, MinionOrientation facing = Up) => new()
-    {
-        Id = new MinionIdentifier { OwnerId = owner, Ordinal = ordinal },
-        Size = ordinal <= 5 ? MinionSize.Small : ordinal <= 10 ? MinionSize.Medium : MinionSize.Large,
-        Orientation = facing,
-    };
 
     private static BoardSpace Space(int x, int y, CardIdentifier card, params Minion[] minions)
     {
