@@ -1,4 +1,4 @@
-// The members Godot's source generators would write for the client's scripts; the host compiles without them.
+// Stands in for Godot's source generators: the members they would write for the client's scripts, which the host compiles without them.
 using Godot;
 
 namespace Gnostica.Client.Components.Card;
