@@ -60,6 +60,9 @@ public sealed class GameTests : StandInServerTests
 
     private GameSession Session => _server.Services.GetRequiredService<GameDirectory>().FindByGameId(_game.GameId)!;
 
+    /// <summary>The stand-in server's own state, real card ids and all.</summary>
+    private GameState ServerState => ((GameTable)typeof(GameSession).GetField("_table", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Session)!).State;
+
     /// <summary>Both players in the lobby, Ann starts (with the auction when asked), then each sits at a table.</summary>
     private (Seat Ann, Seat Bob) Start(bool auction = false)
     {
@@ -266,6 +269,45 @@ public sealed class GameTests : StandInServerTests
         EndTurn(ann, bob);
         Assert.Contains($"{space.Name}:{((Card)space).CardId},Ann1East", Board(bob.Table));
         Assert.Equal(Board(ann.Table), Board(bob.Table));
+        Assert.True(bob.Table.Self.IsCurrentTurn);
+        Assert.Empty(_tree.Errors);
+    }
+
+    /// <summary>The server's board in the format of <see cref="Board(Tabletop)"/>.</summary>
+    private string Board(GameState state) => string.Join(" ", state.Board.OrderBy(s => s.GetNodeName())
+        .Select(s => $"{s.GetNodeName()}:{s.Card?.Id.ToString() ?? "-"}"
+            + string.Concat(s.Minions.OrderBy(m => m.Id.OwnerId + m.Id.Ordinal).Select(m => $",{(m.Id.OwnerId == _ann.Id ? "Ann" : "Bob")}{m.Id.Ordinal}{m.Orientation}"))));
+
+    [Fact]
+    public void PlayingACardFromHandShowsItAnimatedOnTheOtherTableAndBothEndAsTheServer()
+    {
+        var (ann, bob) = Opening();
+        Drive(ann);
+        // The deal is shuffled: Ann's Create, Grow or Shrink card; her minion stands up, so it acts on its own space.
+        var card = ann.Table.Hand.GetChildren().OfType<Card>().Where(c => c.CardId >= CardIdentifier.C01 && c.CardId is < CardIdentifier.M01 or >= CardIdentifier.S01).MinBy(c => c.CardId)!;
+        var played = card.CardId;
+        var actor = ann.Table.PlayArea.GetChildren().OfType<Card>().SelectMany(c => c.GetChildren().OfType<Minion>()).Single(m => m.OwnerId == _ann.Id);
+        var space = ((Node2D)actor.GetParent()).GlobalPosition + MinionZone.PositionForOrientation[MinionOrientation.Up];
+        Drag(card, ann.Table.CardPlayZone.GlobalPosition);
+        var (piece, to, expected) = played switch
+        {
+            <= CardIdentifier.C14 => (Stash(ann.Table).First(m => m.Size == MinionSize.Small), space, ",Ann1Up,Ann2Up"), // a small minion beside it
+            <= CardIdentifier.G14 => (Stash(ann.Table).First(m => m.Size == MinionSize.Medium), space, ",Ann6Up"), // it grows
+            _ => (actor, ann.Table.Stash.GlobalPosition, ":"), // it shrinks away (the boards below show it gone)
+        };
+        Drag(piece, to);
+        Assert.Equal(ActionOneof.CardFromHand, ann.Table.ProposedAction.Action?.ActionCase);
+        ann.Table.Call("OnEndTurnButtonPressed");
+        Until(() => ServerState.Players.Single(p => p.Id == _bob.Id).IsCurrentTurn); // Ann's table in the tree until the server has the turn
+        Settle(ann, bob);
+        Settle(bob, ann);
+        var server = Board(ServerState);
+        Assert.Contains(expected, server);
+        Assert.Equal(server, Board(ann.Table));
+        Assert.Equal(server, Board(bob.Table)); // the card Ann played, shown on Bob's table as it plays out
+        Assert.DoesNotContain(played, Hand(ann.Table));
+        Assert.Equal(5, Hand(ann.Table).Count);
+        Assert.Equal("x 5", bob.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%HandSize").Text);
         Assert.True(bob.Table.Self.IsCurrentTurn);
         Assert.Empty(_tree.Errors);
     }
