@@ -57,22 +57,13 @@ public partial class World2D : Resource
 
     public PhysicsDirectSpaceState2D DirectSpaceState { get; }
 
-    internal IEnumerable<Area2D> Areas => Descendants(_root).OfType<Area2D>();
+    internal IEnumerable<Area2D> Areas => _root.InTreeOrder().OfType<Area2D>();
 
     internal static IEnumerable<Area2D> AreasIn(Node node)
     {
         var root = node;
         while (root.GetParent() is { } parent) root = parent;
-        return Descendants(root).OfType<Area2D>();
-    }
-
-    private static IEnumerable<Node> Descendants(Node node)
-    {
-        foreach (var child in node.GetChildren())
-        {
-            yield return child;
-            foreach (var below in Descendants(child)) yield return below;
-        }
+        return root.InTreeOrder().OfType<Area2D>();
     }
 }
 

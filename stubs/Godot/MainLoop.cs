@@ -127,17 +127,7 @@ public partial class SceneTree
     internal void QueueFree(Node node) => _freeQueue.Add(node);
 
     /// <summary>Every node from Root down, parents before children.</summary>
-    private List<Node> NodesInTree()
-    {
-        var nodes = new List<Node>();
-        void Collect(Node node)
-        {
-            nodes.Add(node);
-            for (var i = 0; i < node.GetChildCount(); i++) Collect(node.GetChild(i));
-        }
-        Collect(Root);
-        return nodes;
-    }
+    private List<Node> NodesInTree() => Root.InTreeOrder().ToList();
 
     /// <summary>Runs the queued calls, and those they queue, until none are left (at most 1000 rounds).</summary>
     private void RunDeferred()

@@ -85,6 +85,16 @@ public partial class Node : GodotObject
 
     public int GetChildCount() => _children.Count;
 
+    /// <summary>The node and everything below it, parents before children.</summary>
+    internal IEnumerable<Node> InTreeOrder()
+    {
+        yield return this;
+        foreach (var child in _children.ToList())
+        {
+            foreach (var below in child.InTreeOrder()) yield return below;
+        }
+    }
+
     public Node GetChild(int index) => _children[index];
 
     private void Enter(SceneTree tree)

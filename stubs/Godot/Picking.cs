@@ -21,7 +21,7 @@ public partial class Viewport
         InputEvent.Current = @event;
         try
         {
-            var nodes = InTreeOrder(this).Reverse().ToList();
+            var nodes = InTreeOrder().Reverse().ToList();
             foreach (var node in nodes.Where(n => n.IsProcessingInput() && n.CanProcess()))
             {
                 if (@event.IsAccepted) return;
@@ -73,15 +73,6 @@ public partial class Viewport
         }
         if (node is Control control) control._GuiInput(@event);
         return @event.IsAccepted;
-    }
-
-    private static IEnumerable<Node> InTreeOrder(Node node)
-    {
-        yield return node;
-        foreach (var child in node.GetChildren())
-        {
-            foreach (var below in InTreeOrder(child)) yield return below;
-        }
     }
 }
 
