@@ -21,6 +21,8 @@ using Card = Gnostica.Client.Components.Card.Card;
 using Minion = Gnostica.Client.Components.Minion.Minion;
 using MinionZone = Gnostica.Client.Components.Minion.DropZone;
 using ActionOneof = Gnostica.Game.Action.ActionOneofCase;
+using static Gnostica.Game.CardIdentifier;
+using static Gnostica.Game.MinionOrientation;
 
 namespace Gnostica.Tests;
 using Game = Gnostica.Game.Game;
@@ -56,11 +58,16 @@ public sealed class GameTests : StandInServerTests
 
     private GameSession Session => _server.Services.GetRequiredService<GameDirectory>().FindByGameId(_game.GameId)!;
 
-    /// <summary>The stand-in server's own state, real card ids and all.</summary>
-    private GameState ServerState => ((GameTable)typeof(GameSession).GetField("_table", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Session)!).State;
+    /// <summary>The stand-in server's own table, real card ids and all.</summary>
+    private GameTable ServerTable => (GameTable)typeof(GameSession).GetField("_table", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Session)!;
 
-    /// <summary>Both players in the lobby, Ann starts (with the auction when asked), then each sits at a table.</summary>
-    private (Seat Ann, Seat Bob) Start(bool auction = false)
+    private GameState ServerState => ServerTable.State;
+
+    /// <summary>
+    /// Both players in the lobby, Ann starts (with the auction when asked), then each sits at a table.
+    /// Given a hand, the deck is stacked instead of shuffled (see <see cref="Stack"/>).
+    /// </summary>
+    private (Seat Ann, Seat Bob) Start(bool auction = false, CardIdentifier[]? hand = null, CardIdentifier[]? square = null)
     {
         var client = new GameService.GameServiceClient(Game.Instance.GetGameGrpcChannel(_game.GameServer));
         AsyncDuplexStreamingCall<PlayerAction, GameStateUpdate> Lobby(User user)
@@ -75,7 +82,31 @@ public sealed class GameTests : StandInServerTests
             ann.RequestStream.WriteAsync(new PlayerAction { Action = new Action { ToggleAuctionPhase = new ToggleAuctionPhaseAction { EnableAuctionPhase = true } } }).Wait();
         ann.RequestStream.WriteAsync(new PlayerAction { Action = new Action { StartGame = new StartGameAction() } }).Wait();
         while (ann.ResponseStream.MoveNext().Wait(5000) && ann.ResponseStream.Current.Lifecycle != GameLifecycle.InProgress) { }
+        if (hand != null)
+            Stack(hand, square!);
         return (Sit(_ann), Sit(_bob));
+    }
+
+    /// <summary>
+    /// Before the deal: the deck is not shuffled, Ann is dealt <paramref name="hand"/> (filled up from the
+    /// rest), the 3x3 square gets <paramref name="square"/> row by row from (-1, -1), and the rest stays
+    /// in order (Bob's hand is dealt from its top).
+    /// </summary>
+    private void Stack(CardIdentifier[] hand, CardIdentifier[] square)
+    {
+        var table = ServerTable;
+        table.Random = new Unshuffled();
+        var rest = new Queue<CardIdentifier>(table.State.Deck.Select(c => c.Id).Except(hand).Except(square));
+        var dealt = Enumerable.Range(0, 6).SelectMany(i => new[] { i < hand.Length ? hand[i] : rest.Dequeue(), rest.Dequeue() });
+        var order = dealt.Concat(square).Concat(rest).Select(id => new Gnostica.Game.Card { Id = id }).ToList();
+        table.State.Deck.Clear();
+        table.State.Deck.AddRange(order);
+    }
+
+    /// <summary>A shuffle that leaves every card where it is.</summary>
+    private sealed class Unshuffled : Random
+    {
+        public override int Next(int minValue, int maxValue) => minValue;
     }
 
     /// <summary>The table as Main builds it, connected while its player is signed in, once it shows its first state.</summary>
@@ -175,21 +206,30 @@ public sealed class GameTests : StandInServerTests
 
     private static List<Minion> Stash(Tabletop table) => [.. table.Stash.GetChildren().OfType<Minion>()];
 
-    /// <summary>Drags the first small minion of the seat's stash onto the upward zone of the space.</summary>
-    private void PlaceMinion(Seat seat, int x, int y)
+    /// <summary>Drags the first small minion of the seat's stash onto the space, facing <paramref name="facing"/>.</summary>
+    private void PlaceMinion(Seat seat, int x, int y, MinionOrientation facing = MinionOrientation.Up)
     {
         Drive(seat);
         var minion = Stash(seat.Table).First(m => m.Size == MinionSize.Small);
-        Drag(minion, Tabletop.ComputeBoardSpacePosition(x, y) + MinionZone.PositionForOrientation[MinionOrientation.Up]);
+        Drag(minion, At(x, y, facing));
     }
+
+    /// <summary>A board space's centre, or where a minion dropped there faces the side.</summary>
+    private static Vector2 At(int x, int y, MinionOrientation side = MinionOrientation.Up)
+        => Tabletop.ComputeBoardSpacePosition(x, y) + MinionZone.PositionForOrientation[side];
 
     /// <summary>A space without minions, for a first minion.</summary>
     private static BoardSpace Empty(Seat seat) => seat.Table.GameState.Board.First(s => s.Minions.Count == 0 && s.Card != null);
 
+    /// <summary>How many actions the server has applied.</summary>
+    private int Applied => Session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.Count;
+
     private void EndTurn(Seat seat, Seat next)
     {
         Assert.NotNull(seat.Table.ProposedAction.Action);
+        var applied = Applied;
         seat.Table.Call("OnEndTurnButtonPressed");
+        Until(() => Applied > applied || !seat.Inbox.IsEmpty); // the server applied it, or rejected it
         Settle(seat, next);
     }
 
@@ -230,25 +270,24 @@ public sealed class GameTests : StandInServerTests
         Assert.Empty(_tree.Errors);
     }
 
-    /// <summary>Ann and Bob have each placed a first minion; Ann's turn again.</summary>
-    private (Seat Ann, Seat Bob) Opening()
+    /// <summary>Ann has placed a first minion on (0, 0) facing <paramref name="facing"/> and Bob his on (1, 0); Ann's turn again.</summary>
+    private (Seat Ann, Seat Bob) Opening(CardIdentifier[]? hand = null, CardIdentifier[]? square = null, MinionOrientation facing = MinionOrientation.Up)
     {
-        var (ann, bob) = Start();
+        var (ann, bob) = Start(hand: hand, square: square);
         Settle(bob, ann);
-        foreach (var (seat, next) in new[] { (ann, bob), (bob, ann) })
-        {
-            var at = Empty(seat);
-            PlaceMinion(seat, at.X, at.Y);
-            EndTurn(seat, next);
-        }
+        PlaceMinion(ann, 0, 0, facing);
+        EndTurn(ann, bob);
+        PlaceMinion(bob, 1, 0);
+        EndTurn(bob, ann);
         return (ann, bob);
     }
 
-    private void Click(Node2D node)
+    private void Click(Node2D node, Vector2 offset = default)
     {
-        Mouse(node.GlobalPosition);
-        Mouse(node.GlobalPosition, true);
-        Mouse(node.GlobalPosition, false);
+        var at = node.GlobalPosition + offset;
+        Mouse(at);
+        Mouse(at, true);
+        Mouse(at, false);
         Mouse(Away);
         _tree.StepUntil(() => false, 40);
     }
@@ -274,38 +313,126 @@ public sealed class GameTests : StandInServerTests
         .Select(s => $"{s.GetNodeName()}:{s.Card?.Id.ToString() ?? "-"}"
             + string.Concat(s.Minions.OrderBy(m => m.Id.OwnerId + m.Id.Ordinal).Select(m => $",{(m.Id.OwnerId == _ann.Id ? "Ann" : "Bob")}{m.Id.Ordinal}{m.Orientation}"))));
 
-    [Fact]
-    public void PlayingACardFromHandShowsItAnimatedOnTheOtherTableAndBothEndAsTheServer()
+    /// <summary>The square dealt for the card plays: one-point cards, C11 on (1, 0) and the Wheel of Fortune on (1, 1).</summary>
+    private static readonly CardIdentifier[] Square = [C04, C06, C07, C03, C02, C11, C08, C09, A10WheelOfFortune];
+
+    /// <summary>
+    /// Ann (her small minion on (0, 0) facing <paramref name="facing"/>, Bob's on (1, 0)) plays the card:
+    /// <paramref name="play"/> brings it into play and picks its targets; she ends her turn and Bob's
+    /// table plays it out. Both tables end as the server, which has the board of the result.
+    /// </summary>
+    private string PlayCard(CardIdentifier card, MinionOrientation facing, System.Action<Seat> play, CardIdentifier[]? square = null)
     {
-        var (ann, bob) = Opening();
+        var (ann, bob) = Opening([card], square ?? Square, facing);
         Drive(ann);
-        // The deal is shuffled: Ann's Create, Grow or Shrink card; her minion stands up, so it acts on its own space.
-        var card = ann.Table.Hand.GetChildren().OfType<Card>().Where(c => c.CardId >= CardIdentifier.C01 && c.CardId is < CardIdentifier.M01 or >= CardIdentifier.S01).MinBy(c => c.CardId)!;
-        var played = card.CardId;
-        var actor = ann.Table.PlayArea.GetChildren().OfType<Card>().SelectMany(c => c.GetChildren().OfType<Minion>()).Single(m => m.OwnerId == _ann.Id);
-        var space = ((Node2D)actor.GetParent()).GlobalPosition + MinionZone.PositionForOrientation[MinionOrientation.Up];
-        Drag(card, ann.Table.CardPlayZone.GlobalPosition);
-        var (piece, to, expected) = played switch
-        {
-            <= CardIdentifier.C14 => (Stash(ann.Table).First(m => m.Size == MinionSize.Small), space, ",Ann1Up,Ann2Up"), // a small minion beside it
-            <= CardIdentifier.G14 => (Stash(ann.Table).First(m => m.Size == MinionSize.Medium), space, ",Ann6Up"), // it grows
-            _ => (actor, ann.Table.Stash.GlobalPosition, ":"), // it shrinks away (the boards below show it gone)
-        };
-        Drag(piece, to);
-        Assert.Equal(ActionOneof.CardFromHand, ann.Table.ProposedAction.Action?.ActionCase);
-        ann.Table.Call("OnEndTurnButtonPressed");
-        Until(() => ServerState.Players.Single(p => p.Id == _bob.Id).IsCurrentTurn); // Ann's table in the tree until the server has the turn
-        Settle(ann, bob);
+        play(ann);
+        EndTurn(ann, bob);
         Settle(bob, ann);
         var server = Board(ServerState);
-        Assert.Contains(expected, server);
         Assert.Equal(server, Board(ann.Table));
         Assert.Equal(server, Board(bob.Table)); // the card Ann played, shown on Bob's table as it plays out
-        Assert.DoesNotContain(played, Hand(ann.Table));
-        Assert.Equal(5, Hand(ann.Table).Count);
-        Assert.Equal("x 5", bob.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%HandSize").Text);
+        Assert.Equal(ServerState.Players.Single(p => p.Id == _ann.Id).Hand.Select(c => c.Id).Order(), Hand(ann.Table).Order());
+        Assert.Equal($"x {Hand(ann.Table).Count}", bob.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%HandSize").Text);
         Assert.True(bob.Table.Self.IsCurrentTurn);
         Assert.Empty(_tree.Errors);
+        return server;
+    }
+
+    /// <summary>Drags the hand card to the card play zone.</summary>
+    private void FromHand(Seat seat, CardIdentifier card) => Drag(seat.Table.Hand.GetNode<Card>(card.ToString()), seat.Table.CardPlayZone.GlobalPosition);
+
+    private static Card BoardCard(Seat seat, int x, int y) => seat.Table.PlayArea.GetNode<Card>(new BoardSpace { X = x, Y = y }.GetNodeName());
+
+    private Minion Piece(Seat seat, string ownerId) => seat.Table.PlayArea.GetChildren().OfType<Card>().SelectMany(c => c.GetChildren().OfType<Minion>()).Single(m => m.OwnerId == ownerId);
+
+    private static Minion FromStash(Seat seat, MinionSize size) => Stash(seat.Table).First(m => m.Size == size);
+
+    /// <summary>The entry of <see cref="Board(GameState)"/> for one space.</summary>
+    private static string Entry(string board, int x, int y) => board.Split(' ').Single(e => e.StartsWith(new BoardSpace { X = x, Y = y }.GetNodeName() + ":"));
+
+    [Fact]
+    public void ACreateCardFromHandPutsASmallMinionOnTheSpacePointedAt()
+    {
+        var board = PlayCard(C05, East, ann => { FromHand(ann, C05); Drag(FromStash(ann, MinionSize.Small), At(1, 0)); });
+        Assert.Contains(",Ann2Up", Entry(board, 1, 0));
+    }
+
+    [Fact]
+    public void AGrowCardFromHandGrowsTheMinionOnItsOwnSpace()
+    {
+        var board = PlayCard(G05, Up, ann => { FromHand(ann, G05); Drag(FromStash(ann, MinionSize.Medium), At(0, 0)); });
+        Assert.Equal("bs_0_0:C02,Ann6Up", Entry(board, 0, 0));
+    }
+
+    [Fact]
+    public void AShrinkCardFromHandDiscardsTheCardPointedAt()
+    {
+        var board = PlayCard(S05, West, ann => { FromHand(ann, S05); Drag(BoardCard(ann, -1, 0), ann.Table.Discard.GlobalPosition); });
+        Assert.Equal("bs_-1_0:-", Entry(board, -1, 0));
+    }
+
+    [Fact]
+    public void AMoveCardFromHandSlidesTheCardPointedAtOntoTheWasteland()
+    {
+        var board = PlayCard(M05, West, ann => { FromHand(ann, M05); Drag(BoardCard(ann, -1, 0), At(-2, 0)); });
+        Assert.Equal(("bs_-2_0:C03", "bs_-1_0:-"), (Entry(board, -2, 0), Entry(board, -1, 0)));
+    }
+
+    [Fact]
+    public void TheDevilFromHandTurnsTheOpponentsMinionPointedAt()
+    {
+        var board = PlayCard(A15Devil, East, ann => { FromHand(ann, A15Devil); Drag(Piece(ann, _bob.Id), At(1, 0, West)); });
+        Assert.EndsWith(",Bob1West", Entry(board, 1, 0));
+    }
+
+    [Fact]
+    public void TheHierophantFromHandConvertsTheOpponentsMinionPointedAt()
+    {
+        var board = PlayCard(A05Hierophant, East, ann => { FromHand(ann, A05Hierophant); Drag(FromStash(ann, MinionSize.Small), At(1, 0, South)); });
+        Assert.Equal("bs_1_0:C11,Ann2South", Entry(board, 1, 0));
+    }
+
+    [Fact]
+    public void TheHermitFromHandTeleportsTheMinionToASpaceWithoutMinions()
+    {
+        var board = PlayCard(A09Hermit, East, ann => { FromHand(ann, A09Hermit); Drag(Piece(ann, _ann.Id), At(-1, -1, North)); });
+        Assert.Equal(("bs_-1_-1:C04,Ann1North", "bs_0_0:C02"), (Entry(board, -1, -1), Entry(board, 0, 0)));
+    }
+
+    [Fact]
+    public void JudgementFromHandDrawsItselfFromTheDiscards()
+    {
+        PlayCard(A20Judgement, East, ann =>
+        {
+            FromHand(ann, A20Judgement);
+            var offered = All(ann.Table.HudLayer).OfType<CardBrowser>().Single().GetNode<GridContainer>("%CardGrid").GetChildren().OfType<Control>().Single();
+            offered.EmitSignal(Control.SignalName.GuiInput, new Variant(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }));
+            _tree.StepUntil(() => false, 5);
+        });
+        Assert.Contains(A20Judgement, ServerState.Players.Single(p => p.Id == _ann.Id).Hand.Select(c => c.Id));
+    }
+
+    [Fact]
+    public void TheWorldFromHandUsesTheWheelOfFortuneOnTheBoard()
+    {
+        var board = PlayCard(A21World, East, ann =>
+        {
+            FromHand(ann, A21World);
+            Click(BoardCard(ann, 1, 1));
+            Drag(FromStash(ann, MinionSize.Small), At(1, 0));
+        });
+        Assert.Contains(",Ann2Up", Entry(board, 1, 0));
+    }
+
+    [Fact]
+    public void AMoveCardOnTheBoardUnderTheMinionSlidesTheCardPointedAt()
+    {
+        var board = PlayCard(C05, West, ann =>
+        {
+            Click(BoardCard(ann, 0, 0), new Vector2(8, 0)); // beside her own minion
+            Drag(BoardCard(ann, -1, 0), At(-2, 0));
+        }, [C04, C06, C07, C03, M03, C11, C08, C09, A10WheelOfFortune]);
+        Assert.Equal(("bs_-2_0:C03", "bs_0_0:M03,Ann1West"), (Entry(board, -2, 0), Entry(board, 0, 0)));
     }
 
     [Fact]

@@ -40,20 +40,23 @@ public sealed class GameTable
     /// <summary>Drawn cards whose activations have been applied in the action in progress.</summary>
     private HashSet<CardIdentifier> _executed = [];
 
+    /// <summary>What shuffles the deck.</summary>
+    public Random Random { get; set; } = Random.Shared;
+
     /// <summary>A deep copy, to restore when a move fails halfway.</summary>
-    public GameTable Clone() => new() { State = State.Clone(), _inPlay = [.. _inPlay], _executed = [.. _executed] };
+    public GameTable Clone() => new() { State = State.Clone(), _inPlay = [.. _inPlay], _executed = [.. _executed], Random = Random };
 
     /// <summary>The 78 cards in order.</summary>
     public static IEnumerable<Card> NewDeck() =>
         Enumerable.Range((int)CardIdentifier.A00Fool, (int)CardIdentifier.S14).Select(id => new Card { Id = (CardIdentifier)id });
 
-    /// <summary>Shuffles in place.</summary>
-    public static void Shuffle(RepeatedField<Card> cards)
+    /// <summary>Shuffles the deck in place.</summary>
+    public void ShuffleDeck()
     {
-        Card[] shuffled = [.. cards];
-        Random.Shared.Shuffle(shuffled);
-        cards.Clear();
-        cards.AddRange(shuffled);
+        Card[] shuffled = [.. State.Deck];
+        Random.Shuffle(shuffled);
+        State.Deck.Clear();
+        State.Deck.AddRange(shuffled);
     }
 
     /// <summary>Minor 01-10: 1 point, 11-14: 2, major arcana: 3.</summary>

@@ -83,7 +83,7 @@ public sealed partial class GameSession
     /// <summary>Shuffles, deals the hands and the board, then begins the auction or the main phase.</summary>
     private void Deal()
     {
-        GameTable.Shuffle(_table.State.Deck);
+        _table.ShuffleDeck();
         Broadcast(null, new Action { ShuffleDrawPile = new ShuffleDrawPileAction() });
         for (int round = 0; round < HandSize; round++)
         {
@@ -215,7 +215,7 @@ public sealed partial class GameSession
         {
             _table.State.Deck.AddRange(_table.State.Discard);
             _table.State.Discard.Clear();
-            GameTable.Shuffle(_table.State.Deck);
+            _table.ShuffleDeck();
             Broadcast(null, new Action { ShuffleDrawPile = new ShuffleDrawPileAction() });
         }
         return null;
