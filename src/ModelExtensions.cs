@@ -29,12 +29,14 @@ public static class ModelExtensions
     }
 
     /// <summary>
-    /// True once a card's activations fill its slots and the last does not wait for a continuation
-    /// (on a resumed turn the slots played before stand as continuation markers).
+    /// True once a card's activations fill its slots, the last does not wait for a continuation (on a
+    /// resumed turn the slots played before stand as continuation markers) and no drawn card waits to
+    /// be played.
     /// </summary>
     public static bool AllFullyResolved(this RepeatedField<MinionActivation> activations, int expectedActivationCount)
         => activations.Count >= expectedActivationCount
-           && activations.LastOrDefault()?.Type != MinionActionType.Continuation;
+           && activations.LastOrDefault()?.Type != MinionActionType.Continuation
+           && !activations.Any(a => a.Type == MinionActionType.UseDrawnCard && a.InnerAction?.InnerCard?.MinionActivations.Count is null or 0);
 
     /// <summary>
     /// The activations of the card nested in this activation (Fool, World), made empty where the

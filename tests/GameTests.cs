@@ -89,8 +89,8 @@ public sealed class GameTests : StandInServerTests
 
     /// <summary>
     /// Before the deal: the deck is not shuffled, Ann is dealt <paramref name="hand"/> (filled up from the
-    /// rest), the 3x3 square gets <paramref name="square"/> row by row from (-1, -1), and the rest stays
-    /// in order (Bob's hand is dealt from its top).
+    /// rest), the 3x3 square gets <paramref name="square"/> row by row from (-1, -1) and its further cards
+    /// lie on top of the deck, and the rest stays in order (Bob's hand is dealt from its top).
     /// </summary>
     private void Stack(CardIdentifier[] hand, CardIdentifier[] square)
     {
@@ -182,11 +182,11 @@ public sealed class GameTests : StandInServerTests
         _tree.Step();
     }
 
-    /// <summary>Presses on the piece (where it stands once hovered, as a hand card rises) and releases at <paramref name="to"/>.</summary>
-    private void Drag(Node2D piece, Vector2 to)
+    /// <summary>Presses on the piece (where it stands once hovered, as a hand card rises), or beside its middle by <paramref name="grip"/>, and releases at <paramref name="to"/>.</summary>
+    private void Drag(Node2D piece, Vector2 to, Vector2 grip = default)
     {
-        Mouse(piece.GlobalPosition);
-        Mouse(piece.GlobalPosition, true);
+        Mouse(piece.GlobalPosition + grip);
+        Mouse(piece.GlobalPosition + grip, true);
         Mouse(to);
         Mouse(to, false);
         _tree.StepUntil(() => false, 10);
@@ -270,14 +270,14 @@ public sealed class GameTests : StandInServerTests
         Assert.Empty(_tree.Errors);
     }
 
-    /// <summary>Ann has placed a first minion on (0, 0) facing <paramref name="facing"/> and Bob his on (1, 0); Ann's turn again.</summary>
+    /// <summary>Ann has placed a first minion on (0, 0) facing <paramref name="facing"/> and Bob his on (1, 0) facing south; Ann's turn again.</summary>
     private (Seat Ann, Seat Bob) Opening(CardIdentifier[]? hand = null, CardIdentifier[]? square = null, MinionOrientation facing = MinionOrientation.Up)
     {
         var (ann, bob) = Start(hand: hand, square: square);
         Settle(bob, ann);
         PlaceMinion(ann, 0, 0, facing);
         EndTurn(ann, bob);
-        PlaceMinion(bob, 1, 0);
+        PlaceMinion(bob, 1, 0, South);
         EndTurn(bob, ann);
         return (ann, bob);
     }
@@ -433,6 +433,78 @@ public sealed class GameTests : StandInServerTests
             Drag(BoardCard(ann, -1, 0), At(-2, 0));
         }, [C04, C06, C07, C03, M03, C11, C08, C09, A10WheelOfFortune]);
         Assert.Equal(("bs_-2_0:C03", "bs_0_0:M03,Ann1West"), (Entry(board, -2, 0), Entry(board, 0, 0)));
+    }
+
+    /// <summary>Ends a turn that a card's Continuation keeps with Ann: the server applies the first part and she resumes the card.</summary>
+    private void Resume(Seat ann)
+    {
+        EndTurn(ann, ann);
+        Assert.NotNull(ann.Table.GameState.InProgressAction);
+        Assert.True(ann.Table.Self.IsCurrentTurn);
+    }
+
+    private static MinionActivation[] Activations(Seat seat) => [.. seat.Table.ProposedAction.Action?.CardFromHand?.MinionActivations ?? []];
+
+    [Fact]
+    public void TheFoolDrawsTheTopCardAndResumesToPlayItThenDrawsAndPlaysASecond()
+    {
+        var board = PlayCard(A00Fool, East, ann =>
+        {
+            FromHand(ann, A00Fool);
+            foreach (var drawn in new[] { C05, C12 })
+            {
+                Click(ann.Table.Deck.TopCard);
+                Resume(ann); // the server draws it for all to see
+                Assert.Equal([A00Fool, drawn], ann.Table.CardPlayZone.GetAllCards().Select(c => c.CardId));
+                Drag(FromStash(ann, MinionSize.Small), At(1, 0));
+                if (drawn == C05) Resume(ann);
+            }
+        }, [.. Square, C05, C12]);
+        Assert.Contains(",Ann2Up,Ann3Up", Entry(board, 1, 0));
+        Assert.Equal([A00Fool, C05, C12], ServerState.Discard.Select(c => c.Id).Order());
+    }
+
+    [Fact]
+    public void TheHighPriestessDiscardsAndDrawsThenResumesForASecondDiscardAndDraw()
+    {
+        var discarded = new List<CardIdentifier>();
+        PlayCard(A02HighPriestess, East, ann =>
+        {
+            FromHand(ann, A02HighPriestess);
+            foreach (var round in new[] { 1, 2 })
+            {
+                discarded.Add(Hand(ann.Table)[0]);
+                Drag(ann.Table.Hand.GetChildren().OfType<Card>().First(), ann.Table.Discard.GlobalPosition);
+                Click(ann.Table.Deck.TopCard);
+                if (round == 1) Resume(ann);
+            }
+        }, [.. Square, G01, G02]);
+        Assert.Equal([.. discarded, A02HighPriestess], ServerState.Discard.Select(c => c.Id));
+        Assert.Contains(G02, Hand(_seats[0].Table));
+    }
+
+    [Fact]
+    public void JusticeTradesHandsThenResumesToShrinkTheMinionPointedAt()
+    {
+        var bobsHand = new List<CardIdentifier>();
+        var board = PlayCard(A11Justice, East, ann =>
+        {
+            FromHand(ann, A11Justice);
+            bobsHand.AddRange(ServerState.Players.Single(p => p.Id == _bob.Id).Hand.Select(c => c.Id));
+            Click(Piece(ann, _bob.Id));
+            Until(() => Activations(ann).Any()); // once the hands have flown
+            Resume(ann);
+            Assert.Equal(bobsHand.Order(), Hand(ann.Table).Order()); // shown to her as the server sends them
+            var shrunk = Piece(ann, _bob.Id); // his minion shrinks away to his panel (a card shrinks only under her own minions)
+            Mouse(shrunk.GlobalPosition);
+            Mouse(shrunk.GlobalPosition, true);
+            var panel = ann.Table.PlayArea.GetChildren().OfType<Gnostica.Client.Components.Minion.OtherPlayerDropZone>().Single();
+            Mouse(panel.GlobalPosition);
+            Mouse(panel.GlobalPosition, false);
+            _tree.StepUntil(() => false, 10);
+        });
+        Assert.Equal(bobsHand.Order(), Hand(_seats[0].Table).Order());
+        Assert.Equal("bs_1_0:C11", Entry(board, 1, 0));
     }
 
     [Fact]
