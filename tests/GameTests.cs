@@ -224,13 +224,19 @@ public sealed class GameTests : StandInServerTests
     /// <summary>How many actions the server has applied.</summary>
     private int Applied => Session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.Count;
 
+    /// <summary>Makes the move, waits until the server has applied it (or a rejection has come), then settles as <see cref="Settle"/>.</summary>
+    private void Move(Seat first, Seat last, System.Action move)
+    {
+        var applied = Applied;
+        move();
+        Until(() => Applied > applied || !first.Inbox.IsEmpty);
+        Settle(first, last);
+    }
+
     private void EndTurn(Seat seat, Seat next)
     {
         Assert.NotNull(seat.Table.ProposedAction.Action);
-        var applied = Applied;
-        seat.Table.Call("OnEndTurnButtonPressed");
-        Until(() => Applied > applied || !seat.Inbox.IsEmpty); // the server applied it, or rejected it
-        Settle(seat, next);
+        Move(seat, next, () => seat.Table.Call("OnEndTurnButtonPressed"));
     }
 
     [Fact]
@@ -542,15 +548,13 @@ public sealed class GameTests : StandInServerTests
             var hand = Hand(seat.Table);
             bids.Add(best ? hand.MaxBy(GameTable.PointValue) : hand.MinBy(GameTable.PointValue));
             Drive(seat);
-            Drag(seat.Table.Hand.GetChildren().OfType<Card>().First(c => c.CardId == bids[^1]), seat.Table.AuctionCardPlayZone.GlobalPosition);
-            Settle(seat == next ? loser : seat, next);
+            Move(seat == next ? loser : seat, next, () => Drag(seat.Table.Hand.GetChildren().OfType<Card>().First(c => c.CardId == bids[^1]), seat.Table.AuctionCardPlayZone.GlobalPosition));
         }
         Assert.True(winner.Table.Self.IsFirstPlayer, string.Join("\n", Session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.TakeLast(3).Select(e => e.Action.ToString())) + annWins + string.Join(",", bids) + string.Join("\n", _tree.Errors));
         while (winner.Table.GameState.Phase == GamePhase.Auction)
         {
-            // The card's click, as the card raises it (a pointer click here sets off a hover loop in the stand-in, see the report).
-            EventBus.BroadcastCardClicked(new CardEventArgs { Card = All(winner.Table._auctionPanel).OfType<Card>().First(c => c.PermittedInteractions.HasFlag(InteractionFlags.Click)) });
-            Settle(loser, winner);
+            // The card's click, as the card raises it: the stand-in does not lay out the auction panel, so the card lies at the origin under others.
+            Move(loser, winner, () => EventBus.BroadcastCardClicked(new CardEventArgs { Card = All(winner.Table._auctionPanel).OfType<Card>().First(c => c.PermittedInteractions.HasFlag(InteractionFlags.Click)) }));
         }
         Assert.All(_seats, seat => Assert.Equal(GamePhase.Main, seat.Table.GameState.Phase));
         Assert.Subset(Hand(winner.Table).ToHashSet(), bids.ToHashSet());
