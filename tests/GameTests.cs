@@ -642,6 +642,35 @@ public sealed class GameTests : StandInServerTests
     }
 
     [Fact]
+    public void ReachingTheGameLengthEndsTheGameWithTheStandingsOnBothTables()
+    {
+        // Arcana (3 points each) on (0, 0), (1, 0) and (1, 1): Ann holds all three after three turns, 9 points.
+        var (ann, bob) = Start(hand: [C05, C06], square: [C01, C02, C03, C04, A03Empress, A04Emperor, C07, C08, A06Lovers]);
+        Settle(bob, ann);
+        PlaceMinion(ann, 0, 0, East);
+        EndTurn(ann, bob);
+        PlaceMinion(bob, -1, -1);
+        EndTurn(bob, ann);
+        FromHand(ann, C05);
+        Drag(FromStash(ann, MinionSize.Small), At(1, 0, South));
+        EndTurn(ann, bob);
+        Drag(Piece(bob, _bob.Id), At(-1, -1, East)); // Bob reorients, a whole turn
+        EndTurn(bob, ann);
+        FromHand(ann, C06);
+        Drag(FromStash(ann, MinionSize.Small), At(1, 1));
+        EndTurn(ann, bob);
+        Settle(ann, bob);
+        foreach (var seat in new[] { ann, bob })
+        {
+            Drive(seat);
+            var overlay = seat.Table.GetNode<GameOverOverlay>("%GameOverOverlay");
+            Assert.True(overlay.Visible);
+            Assert.Equal("9 Ann 1 Bob", string.Join(" ", overlay.GetNode<GridContainer>("%StandingsGrid").GetChildren().OfType<Label>().Where(l => !l.IsQueuedForDeletion()).Select(l => l.Text)));
+        }
+        Assert.Empty(_tree.Errors);
+    }
+
+    [Fact]
     public void AnnouncingTheFinalTurnEndsTheGameWhenTheTurnComesBackAndCloseLeaves()
     {
         var (ann, bob) = Start();
