@@ -40,7 +40,7 @@ public sealed class LobbyTests : StandInServerTests
         base.Dispose();
     }
 
-    /// <summary>The lobby as Main builds it, for the user, with the scene's length items; once it shows its first state.</summary>
+    /// <summary>The lobby as Main builds it, for the user, once it shows its first state.</summary>
     private Lobby Enter(User user)
     {
         Game.Instance.LoginUser(user);
@@ -48,8 +48,6 @@ public sealed class LobbyTests : StandInServerTests
         lobby.GameReference = _game;
         _tree.Root.AddChild(lobby);
         _lobbies.Add(lobby);
-        var lengths = lobby.GetNode<OptionButton>("%GameLength");
-        foreach (var length in new[] { GameLength.Short, GameLength.Standard, GameLength.Long }) lengths.AddItem(length.ToString(), (int)length);
         Until(() => lobby.GetNode<TextureRect>("%LobbyStateIcon").Texture != null);
         return lobby;
     }

@@ -3,10 +3,13 @@
 //   call <node path> <method> [args]   deliver a signal the scene would connect to a script method
 //   set <node path> <property> <value> type into a field, choose an option
 //   wait <frames>                      let frames pass
-//   show                               print the visible labels, buttons and fields
+//   mouse <x> <y> [down|up]            move the pointer there, then press or release the left button
+//   show                               print the visible labels, buttons and fields, and where the
+//                                      cards, minions and drop zones are
 // Options: --user-dir <folder> (user://, default ./user), --frames <n> (stop after n frames).
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Godot;
@@ -63,6 +66,12 @@ public static class Program
                 var text = string.Join(' ', words.Skip(3));
                 property.SetValue(node, property.PropertyType.IsEnum ? Enum.Parse(property.PropertyType, text) : Convert.ChangeType(text, property.PropertyType));
                 return 0;
+            case "mouse":
+                var at = new Vector2(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture));
+                tree.Root.PushInput(new InputEventMouseMotion { Position = at });
+                if (words.Length > 3)
+                    tree.Root.PushInput(new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = words[3] == "down" });
+                return 0;
             case "wait":
                 return int.Parse(words[1]);
             case "show":
@@ -84,6 +93,9 @@ public static class Program
                 Label label => $"label \"{label.Text}\"",
                 Button button => $"button \"{button.Text}\"{(button.Disabled ? " (disabled)" : "")}",
                 LineEdit field => $"field \"{field.Text}\"",
+                Components.Card.Card card => $"card {card.CardId} at {card.GlobalPosition}",
+                Components.Minion.Minion minion => $"minion {minion.OwnerId} {minion.Ordinal} {minion.Size} {minion.Orientation} at {minion.GlobalPosition}",
+                Node2D zone and (ICardDropTarget or IMinionDropTarget) => $"drop zone at {zone.GlobalPosition}",
                 _ => null,
             };
             if (text != null) Console.WriteLine($"{childPath}: {text}");

@@ -48,6 +48,24 @@ internal static class Scenes
             auction.AddChild(new Screens.Tabletop.CardPlayZone { Name = "AuctionCardPlayZone" });
             auctionTable.AddChild(auction);
         }
+        // The create game screen's seat choices, none selected: each item's id is its seat count, two to six.
+        if (node is Screens.CreateGame.CreateGame create)
+        {
+            var seats = create.GetNode<OptionButton>("%Seats");
+            for (var count = 2; count <= 6; count++) seats.AddItem($"{count} players", count);
+        }
+        // The welcome screen offers no game until the hub knows the player, nor a rejoin until it confirms the game.
+        if (node is Screens.Welcome.Welcome welcome)
+        {
+            welcome.GetNode<Label>("%ServerVersion").Visible = false;
+            foreach (var button in new[] { "%NewGame", "%JoinGame", "%RejoinGame" }) welcome.GetNode<Button>(button).Visible = false;
+        }
+        // The lobby's game lengths: each item's id is its GameLength.
+        if (node is Screens.Lobby.Lobby lobby)
+        {
+            var lengths = lobby.GetNode<OptionButton>("%GameLength");
+            foreach (var length in new[] { Game.GameLength.Short, Game.GameLength.Standard, Game.GameLength.Long }) lengths.AddItem(length.ToString(), (int)length);
+        }
         foreach (var (signal, method) in Connections.GetValueOrDefault(node.GetType().Name, []))
         {
             node.Connect(signal, new Callable(node, method));
