@@ -323,7 +323,7 @@ public sealed class GameTests : StandInServerTests
     private static readonly CardIdentifier[] Square = [C04, C06, C07, C03, C02, C11, C08, C09, A10WheelOfFortune];
 
     /// <summary>
-    /// Ann (her small minion on (0, 0) facing <paramref name="facing"/>, Bob's on (1, 0)) plays the card:
+    /// Ann (her small minion on (0, 0) facing <paramref name="facing"/>, Bob's on (1, 0) facing south) plays the card:
     /// <paramref name="play"/> brings it into play and picks its targets; she ends her turn and Bob's
     /// table plays it out. Both tables end as the server, which has the board of the result.
     /// </summary>
