@@ -182,11 +182,11 @@ public sealed class GameTests : StandInServerTests
         _tree.Step();
     }
 
-    /// <summary>Presses on the piece (where it stands once hovered, as a hand card rises), or beside its middle by <paramref name="grip"/>, and releases at <paramref name="to"/>.</summary>
-    private void Drag(Node2D piece, Vector2 to, Vector2 grip = default)
+    /// <summary>Presses on the piece (where it stands once hovered, as a hand card rises) and releases at <paramref name="to"/>.</summary>
+    private void Drag(Node2D piece, Vector2 to)
     {
-        Mouse(piece.GlobalPosition + grip);
-        Mouse(piece.GlobalPosition + grip, true);
+        Mouse(piece.GlobalPosition);
+        Mouse(piece.GlobalPosition, true);
         Mouse(to);
         Mouse(to, false);
         _tree.StepUntil(() => false, 10);
@@ -210,8 +210,7 @@ public sealed class GameTests : StandInServerTests
     private void PlaceMinion(Seat seat, int x, int y, MinionOrientation facing = MinionOrientation.Up)
     {
         Drive(seat);
-        var minion = Stash(seat.Table).First(m => m.Size == MinionSize.Small);
-        Drag(minion, At(x, y, facing));
+        Drag(FromStash(seat, MinionSize.Small), At(x, y, facing));
     }
 
     /// <summary>A board space's centre, or where a minion dropped there faces the side.</summary>
@@ -303,7 +302,7 @@ public sealed class GameTests : StandInServerTests
     {
         var (ann, bob) = Opening();
         Drive(ann);
-        var minion = ann.Table.PlayArea.GetChildren().OfType<Card>().SelectMany(c => c.GetChildren().OfType<Minion>()).Single(m => m.OwnerId == _ann.Id);
+        var minion = Piece(ann, _ann.Id);
         var space = (Node2D)minion.GetParent();
         Drag(minion, space.GlobalPosition + MinionZone.PositionForOrientation[MinionOrientation.East]);
         Assert.Equal(ActionOneof.ReorientMinion, ann.Table.ProposedAction.Action?.ActionCase);
@@ -349,7 +348,7 @@ public sealed class GameTests : StandInServerTests
 
     private static Card BoardCard(Seat seat, int x, int y) => seat.Table.PlayArea.GetNode<Card>(new BoardSpace { X = x, Y = y }.GetNodeName());
 
-    private Minion Piece(Seat seat, string ownerId) => seat.Table.PlayArea.GetChildren().OfType<Card>().SelectMany(c => c.GetChildren().OfType<Minion>()).Single(m => m.OwnerId == ownerId);
+    private static Minion Piece(Seat seat, string ownerId) => seat.Table.PlayArea.GetChildren().OfType<Card>().SelectMany(c => c.GetChildren().OfType<Minion>()).Single(m => m.OwnerId == ownerId);
 
     private static Minion FromStash(Seat seat, MinionSize size) => Stash(seat.Table).First(m => m.Size == size);
 
