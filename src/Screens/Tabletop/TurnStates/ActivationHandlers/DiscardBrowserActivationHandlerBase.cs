@@ -25,6 +25,20 @@ internal abstract class DiscardBrowserActivationHandlerBase : MinionActivationHa
     /// <summary>Makes the browser's cards that the handler accepts draggable.</summary>
     protected abstract void UpdateBrowserCardInteractions();
 
+    /// <summary>While the handler runs, a click on the discard pile opens or closes the browser.</summary>
+    protected void TakeOverDiscardClicks()
+    {
+        _tabletop.DiscardClickedOverride = ToggleBrowser;
+        UpdateBrowserCardInteractions();
+    }
+
+    /// <summary>Gives the discard pile's clicks back and closes the browser.</summary>
+    protected void ReleaseDiscardClicks()
+    {
+        _tabletop.DiscardClickedOverride = null;
+        CloseBrowser();
+    }
+
     protected void ToggleBrowser()
     {
         if (_browser != null)

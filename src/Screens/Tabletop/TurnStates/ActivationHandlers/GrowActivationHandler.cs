@@ -256,8 +256,7 @@ internal class GrowActivationHandler : DiscardBrowserActivationHandlerBase, IMin
         // override back and close the browser.
         if (_cardId == Game.CardIdentifier.A17Star)
         {
-            _tabletop.DiscardClickedOverride = null;
-            CloseBrowser();
+            ReleaseDiscardClicks();
         }
     }
 
@@ -266,8 +265,7 @@ internal class GrowActivationHandler : DiscardBrowserActivationHandlerBase, IMin
         // The Star may take the new territory from the discard pile.
         if (_cardId == Game.CardIdentifier.A17Star)
         {
-            _tabletop.DiscardClickedOverride = ToggleBrowser;
-            UpdateBrowserCardInteractions();
+            TakeOverDiscardClicks();
         }
 
         foreach (var candidate in _eligibleMinions)

@@ -547,8 +547,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
             // that override back and close the browser.
             if (_cardId == Game.CardIdentifier.A16Tower)
             {
-                _tabletop.DiscardClickedOverride = null;
-                CloseBrowser();
+                ReleaseDiscardClicks();
             }
         }
 
@@ -556,8 +555,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
         {
             if (_cardId == Game.CardIdentifier.A16Tower)
             {
-                _tabletop.DiscardClickedOverride = ToggleBrowser;
-                UpdateBrowserCardInteractions();
+                TakeOverDiscardClicks();
             }
 
             foreach (var eligibleMinion in _eligibleMinions)
