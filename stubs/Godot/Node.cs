@@ -59,12 +59,15 @@ public partial class Node : GodotObject
 
     public enum InternalMode { Disabled, Front, Back }
 
-    /// <summary>Adds a child; inside a tree it enters the tree and becomes ready at once.</summary>
+    /// <summary>Adds a child, named apart from its siblings; inside a tree it enters the tree and becomes ready at once.</summary>
     public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
     {
         node._parent?.RemoveChild(node);
         node._parent = this;
         if (string.IsNullOrEmpty(node.Name)) node.Name = node.GetType().Name;
+        // A name a sibling already has gets the first free number after it, so each child is reached by its own name.
+        var name = node.Name.ToString();
+        for (var number = 2; _children.Any(c => c.Name == node.Name); number++) node.Name = $"{name}{number}";
         _children.Add(node);
         if (Tree == null) return;
         node.Enter(Tree);
