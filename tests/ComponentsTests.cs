@@ -186,12 +186,12 @@ public class ComponentsTests : IDisposable
         Assert.EndsWith("_back.png", image.DiffuseTexture!.ResourcePath);
 
         card.Face = Card.CardFacing.FaceUp;
-        _tree.StepUntil(() => false, 5);
+        _tree.Animate();
         Assert.Equal(Card.CardFacing.FaceUp, card.Face);
         Assert.EndsWith("c01.png", image.DiffuseTexture!.ResourcePath);
 
         card.Face = Card.CardFacing.FaceDown;
-        _tree.StepUntil(() => false, 5);
+        _tree.Animate();
         Assert.Equal(Card.CardFacing.FaceDown, card.Face);
         Assert.EndsWith("_back.png", image.DiffuseTexture!.ResourcePath);
     }

@@ -189,7 +189,7 @@ public sealed class GameTests : StandInServerTests
         Mouse(piece.GlobalPosition, true);
         Mouse(to);
         Mouse(to, false);
-        _tree.StepUntil(() => false, 10);
+        _tree.Animate();
         Mouse(Away);
     }
 
@@ -294,7 +294,7 @@ public sealed class GameTests : StandInServerTests
         Mouse(at, true);
         Mouse(at, false);
         Mouse(Away);
-        _tree.StepUntil(() => false, 40);
+        _tree.Animate();
     }
 
     [Fact]
@@ -412,7 +412,7 @@ public sealed class GameTests : StandInServerTests
             FromHand(ann, A20Judgement);
             var offered = All(ann.Table.HudLayer).OfType<CardBrowser>().Single().GetNode<GridContainer>("%CardGrid").GetChildren().OfType<Control>().Single();
             offered.EmitSignal(Control.SignalName.GuiInput, new Variant(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }));
-            _tree.StepUntil(() => false, 5);
+            _tree.Animate();
         });
         Assert.Contains(A20Judgement, ServerState.Players.Single(p => p.Id == _ann.Id).Hand.Select(c => c.Id));
     }
@@ -506,7 +506,7 @@ public sealed class GameTests : StandInServerTests
             var panel = ann.Table.PlayArea.GetChildren().OfType<Gnostica.Client.Components.Minion.OtherPlayerDropZone>().Single();
             Mouse(panel.GlobalPosition);
             Mouse(panel.GlobalPosition, false);
-            _tree.StepUntil(() => false, 10);
+            _tree.Animate();
         });
         Assert.Equal(bobsHand.Order(), Hand(_seats[0].Table).Order());
         Assert.Equal("bs_1_0:C11", Entry(board, 1, 0));
@@ -576,7 +576,7 @@ public sealed class GameTests : StandInServerTests
         PlaceMinion(ann, at.X, at.Y);
         Assert.NotEqual(before, Board(ann.Table));
         ann.Table.Call("OnUndoButtonPressed");
-        _tree.StepUntil(() => false, 5);
+        _tree.Animate();
         Assert.Equal(before, Board(ann.Table));
         Assert.Equal(15, Stash(ann.Table).Count);
         Assert.Null(ann.Table.ProposedAction.Action);

@@ -146,6 +146,7 @@ public class HudTests : IDisposable
         {
             strip.EnableHoverGrowShrink = hover;
             Push(new InputEventMouseMotion { Position = new Vector2(x, 10) });
+            _tree.Animate();
             scales.Add(strip.Scale.X);
         }
         Assert.Equal([0.5f, 1f, 1f], scales);
@@ -159,7 +160,8 @@ public class HudTests : IDisposable
         var tasks = new[] { hints.SetHintMoveRejection(MoveRejectionReason.InvalidMove, "No card there."), hints.SetAnnounceFinalTurnHint(bob),
             hints.SetHintPlayerEliminated(bob, false), hints.SetHintOtherPlayerTurn(bob), hints.SetHintPlayerEliminated(bob, true) };
         var shown = new List<string> { Text(hints, "HintText") };
-        for (var i = 0; i < 3; i++, shown.Add(Text(hints, "HintText"))) _tree.Step();
+        for (var i = 0; i < 3; i++, shown.Add(Text(hints, "HintText")))
+            Assert.True(_tree.StepUntil(() => Text(hints, "HintText") != shown[^1], 300));
         Assert.Equal(["That move is not allowed.\nNo card there.", "Bob announced their final turn!", "Bob has been eliminated.", "It is Bob's turn."], shown);
         Assert.Equal((ColorExtensions.Teal, 3), (hints.GetNode<Label>("%HintText").SelfModulate, tasks.Count(t => t.IsCompleted)));
         hints.CancelAllHints();

@@ -147,7 +147,6 @@ public sealed class OptionsTests : IDisposable
         var layer = root.GetNode<BackgroundScrollLayer>("%BackgroundScrollLayer");
 
         _tree.Root.Size = new Vector2I(1000, 600);
-        _tree.Step();
 
         Assert.Equal(new Vector2(1000, 600), root.GetNode<ColorRect>("%Background").Size);
         var columns = layer.GetChildren().OfType<TextureRect>().ToList();

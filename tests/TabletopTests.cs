@@ -47,11 +47,7 @@ public sealed class TabletopTests : CraftedTableTests
     {
         _flown.Clear();
         _table.Call("HandleGameStateUpdate", update.ToByteArray());
-        _tree.StepUntil(() => // every tween (finished within the next frame) and its awaiters
-        {
-            _flown.AddRange(_table.HudLayer.GetChildren().OfType<Card>().Select(c => c.CardId).Where(id => !_flown.Contains(id)));
-            return false;
-        }, 90);
+        _tree.Animate(() => _flown.AddRange(_table.HudLayer.GetChildren().OfType<Card>().Select(c => c.CardId).Where(id => !_flown.Contains(id))));
     }
 
     private void Full(GameState state) => Deliver(new GameStateUpdate { GameLength = GameLength.Short, FullState = new FullGameState { State = state } });

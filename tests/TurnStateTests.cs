@@ -70,13 +70,11 @@ public sealed class TurnStateTests : CraftedTableTests
         };
         var update = new GameStateUpdate { FullState = new FullGameState { State = state }, GameLength = GameLength.Standard };
         _table.Call("HandleGameStateUpdate", update.ToByteArray());
-        Frames(3);
+        _tree.Animate();
         Assert.Equal(GamePhase.Main, _table.GameState.Phase);
     }
 
     // ---- the player's hand on the mouse ----
-
-    private void Frames(int count) => _tree.StepUntil(() => false, count);
 
     private void Mouse(Vector2 at, bool? pressed = null)
     {
@@ -97,7 +95,7 @@ public sealed class TurnStateTests : CraftedTableTests
     {
         Mouse(at);
         Mouse(at, false);
-        Frames(5);
+        _tree.Animate();
     }
 
     private void Drag(Node2D piece, Vector2 to)
@@ -111,7 +109,7 @@ public sealed class TurnStateTests : CraftedTableTests
         Mouse(at);
         Mouse(at, true);
         Mouse(at, false);
-        Frames(5);
+        _tree.Animate();
     }
 
     /// <summary>Plays a hand card: drags it to the card play zone.</summary>
@@ -326,7 +324,7 @@ public sealed class TurnStateTests : CraftedTableTests
         {
             // The stand-in hands no press to a control's gui_input, so the press is emitted there.
             offered[pick].EmitSignal(Control.SignalName.GuiInput, new Variant(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }));
-            Frames(5);
+            _tree.Animate();
         }
 
         var draw = new MinionActivation { Type = Type.DrawFromDiscards, Minion = actor, MinionBoardSpace = Xy(0, 0), DrawFromDiscard = new() { Cards = { Of(G04), Of(C03) } } };
@@ -373,7 +371,7 @@ public sealed class TurnStateTests : CraftedTableTests
         Drag(HandCard(C05), _table.Discard.GlobalPosition);
         Click(_table.Deck.TopCard.GlobalPosition);
         _table.Call("OnEndTurnButtonPressed");
-        Frames(5);
+        _tree.Animate();
 
         Assert.Empty(_tree.Errors);
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
@@ -395,7 +393,7 @@ public sealed class TurnStateTests : CraftedTableTests
         Assert.Single(Activations());
 
         _table.Call("OnUndoButtonPressed");
-        Frames(5);
+        _tree.Animate();
 
         Assert.Empty(_tree.Errors);
         Assert.Null(_table.ProposedAction.Action);

@@ -12,16 +12,30 @@ public partial class Area2D : Node2D
     public uint CollisionMask { get; set; } = 1;
     public bool InputPickable { get; set; } = true;
 
+    private static int _frame;
+    private int _seenFrame = -1;
+    private Transform2D _seenTransform;
+
     /// <summary>
-    /// Whether a point in the world falls inside one of the area's enabled rectangles. An area
-    /// whose (unwritten) scene would have given it its shape has the default rectangle.
+    /// Whether a point in the world falls inside one of the area's enabled rectangles, where the
+    /// physics world sees the area (see <see cref="FlushTransforms"/>). An area whose (unwritten)
+    /// scene would have given it its shape has the default rectangle.
     /// </summary>
     public bool ContainsGlobalPoint(Vector2 point)
     {
+        if (_seenFrame != _frame) (_seenTransform, _seenFrame) = (GetGlobalTransform(), _frame);
+        var local = _seenTransform.AffineInverse() * point;
         var shapes = GetChildren().OfType<CollisionShape2D>().ToList();
-        if (shapes.Count == 0) return Holds(ToLocal(point), new RectangleShape2D());
-        return shapes.Any(c => !c.Disabled && c.Shape is RectangleShape2D rect && Holds(c.ToLocal(point), rect));
+        if (shapes.Count == 0) return Holds(local, new RectangleShape2D());
+        return shapes.Any(c => !c.Disabled && c.Shape is RectangleShape2D rect && Holds(c.LocalTransform.AffineInverse() * local, rect));
     }
+
+    /// <summary>
+    /// Called at each frame's start and end. As in the engine, a move reaches the physics world
+    /// only with the frame's transform updates: within a frame, queries see each area where the
+    /// frame's first query found it, not where handlers of that query have since moved it.
+    /// </summary>
+    internal static void FlushTransforms() => _frame++;
 
     private static bool Holds(Vector2 local, RectangleShape2D rect)
         => System.Math.Abs(local.X) <= rect.Size.X / 2 && System.Math.Abs(local.Y) <= rect.Size.Y / 2;

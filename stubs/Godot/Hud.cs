@@ -103,14 +103,6 @@ public partial class Control
     }
 }
 
-public partial class Tween
-{
-    /// <summary>A pause between tweeners; the stand-in's tweens take no time, so it adds nothing.</summary>
-    public IntervalTweener TweenInterval(double time) => new();
-}
-
-public partial class IntervalTweener : GodotObject { }
-
 [Flags]
 public enum MouseButtonMask { Left = 1 }
 

@@ -73,11 +73,13 @@ public partial class SceneTree
 
     /// <summary>
     /// Runs one frame: process_frame, deferred calls, _Process, _PhysicsProcess, tweens, the calls
-    /// those queued (signal awaiters), then frees the nodes queued by QueueFree.
+    /// those queued (signal awaiters), then frees the nodes queued by QueueFree. Moved areas are
+    /// seen by physics queries from its start and its end.
     /// </summary>
     public void Step()
     {
         if (_current != this || SynchronizationContext.Current != _context) Install();
+        Area2D.FlushTransforms();
         Run(() => EmitSignal(SignalName.ProcessFrame));
         RunDeferred();
         foreach (var node in NodesInTree())
@@ -92,10 +94,11 @@ public partial class SceneTree
         }
         foreach (var tween in _tweens.ToList())
         {
-            if (!tween.Advance()) _tweens.Remove(tween);
+            if (!tween.Advance(FrameDelta)) _tweens.Remove(tween);
         }
         RunDeferred();
         FreeQueued();
+        Area2D.FlushTransforms();
     }
 
     /// <summary>

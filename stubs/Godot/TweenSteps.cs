@@ -1,4 +1,4 @@
-// Stand-in for the Godot engine (not the engine): the tree's running tweens and stepping a tween by hand, so the tests and the host can watch a tween that loops forever (the main loop's frames never play one).
+// Stand-in for the Godot engine (not the engine): the tree's running tweens and stepping a tween by hand, for the tests and the host to watch tweens.
 using System.Linq;
 
 namespace Godot;
@@ -13,15 +13,9 @@ public partial class Tween
 {
     public bool IsRunning() => !_dead && IsInstanceValid(_boundNode);
 
-    /// <summary>
-    /// Plays the tween by hand: a finite tween finishes as on a frame; one that loops forever plays
-    /// one loop, each tweener to its final value, whatever the delta. True while the tween goes on.
-    /// </summary>
-    public bool CustomStep(double delta)
-    {
-        if (_loops != 0) return Advance();
-        if (!IsRunning()) return false;
-        foreach (var tweener in _tweeners) tweener.Apply();
-        return true;
-    }
+    /// <summary>The loops still to play: -1 for a tween that loops forever, 0 once it has finished.</summary>
+    public int GetLoopsLeft() => _loops == 0 ? -1 : _dead ? 0 : _loops - _loopsDone;
+
+    /// <summary>Moves the tween on by delta seconds, as frames do. True while the tween goes on.</summary>
+    public bool CustomStep(double delta) => Advance(delta);
 }
