@@ -208,8 +208,8 @@ public class ComponentsTests : IDisposable
         }
         card.SnapMinionLayout();
 
-        Assert.Equal(new Vector2(-2, -20 / 3f), minions[0].Position);
-        Assert.Equal(new Vector2(2, -20 / 3f), minions[1].Position);
-        Assert.Equal(new Vector2(20 / 3f, 0), minions[2].Position);
+        Assert.Equal(new Vector2(-2, -90), minions[0].Position); // a third of the 270 space
+        Assert.Equal(new Vector2(2, -90), minions[1].Position);
+        Assert.Equal(new Vector2(90, 0), minions[2].Position);
     }
 }

@@ -117,7 +117,6 @@ public sealed class GameTests : StandInServerTests
         var seat = new Seat(user, table, new ConcurrentQueue<byte[]>(), []);
         _seats.Add(seat);
         Drive(seat);
-        (table.Hand.Position, table.Deck.Position, table.Discard.Position) = (new(0, 700), new(-700, 0), new(700, 0)); // apart, as in the scene's panels
         // The update takes its own player's queue instead of the shared main loop, see Pump.
         var network = (GameClient)typeof(Tabletop).GetField("_network", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(table)!;
         network.GameStateUpdated -= (EventHandler<GameStateUpdate>)Delegate.CreateDelegate(typeof(EventHandler<GameStateUpdate>), table,

@@ -32,15 +32,6 @@ public sealed class TurnStateTests : CraftedTableTests
     private const string Me = "me", Op = "op";
     private const CardIdentifier Waste = CardIdentifier.Unspecified;
 
-    public TurnStateTests()
-    {
-        // Where the scene lays out the hand, deck, discard pile and play zone: apart from each other.
-        _table.Hand.Size = new Vector2(600, 200);
-        _table.Deck.Position = new Vector2(-400, -400);
-        _table.Discard.Position = new Vector2(-700, -400);
-        _table.CardPlayZone.Position = new Vector2(-700, 0);
-    }
-
     // ---- the crafted table: ordinals 1-5 are small, 6-10 medium, 11-15 large; the rest is in the stash ----
 
     private static BoardSpace Space(int x, int y, CardIdentifier card, params Minion[] minions)

@@ -11,8 +11,17 @@ public partial class CanvasItem : Node
 {
     private bool _visible = true;
 
-    /// <summary>Raised when Visible changes.</summary>
-    public event System.Action? VisibilityChanged;
+    public new class SignalName : Node.SignalName
+    {
+        public static readonly StringName VisibilityChanged = "visibility_changed";
+    }
+
+    /// <summary>The visibility_changed signal: emitted when Visible changes.</summary>
+    public event System.Action VisibilityChanged
+    {
+        add => Connect(SignalName.VisibilityChanged, Callable.From(value));
+        remove => Disconnect(SignalName.VisibilityChanged, Callable.From(value));
+    }
 
     public bool Visible
     {
@@ -21,7 +30,7 @@ public partial class CanvasItem : Node
         {
             if (_visible == value) return;
             _visible = value;
-            VisibilityChanged?.Invoke();
+            EmitSignal(SignalName.VisibilityChanged);
         }
     }
 
@@ -153,6 +162,12 @@ public partial class Label : Control
 public partial class RichTextLabel : Control
 {
     public string Text { get; set; } = "";
+
+    public new class SignalName : Control.SignalName
+    {
+        /// <summary>A link in the text clicked, with its meta value.</summary>
+        public static readonly StringName MetaClicked = "meta_clicked";
+    }
 }
 
 public partial class ColorRect : Control

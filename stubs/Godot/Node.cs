@@ -121,7 +121,8 @@ public partial class Node : GodotObject
 
     /// <summary>
     /// Finds a node by path ("a/b", "..", "%Unique"). Where the (unwritten) scene would have held it
-    /// and it is missing, a node of type T is created under that name and added.
+    /// and it is missing, a node of type T is created under that name, handed to the host as a
+    /// scene's node (where the host does not place it, it is added under the path's parent).
     /// </summary>
     public T GetNode<T>(NodePath path) where T : Node, new()
     {
@@ -130,7 +131,8 @@ public partial class Node : GodotObject
         var slash = text.LastIndexOf('/');
         var parent = slash < 0 ? this : GetNode<Node>(text[..slash]);
         var node = new T { Name = text[(slash + 1)..].TrimStart('%') };
-        parent.AddChild(node);
+        PackedScene.MadeFor(this, node);
+        if (node.GetParent() == null) parent.AddChild(node);
         return node;
     }
 

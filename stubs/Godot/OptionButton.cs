@@ -10,6 +10,12 @@ public partial class OptionButton : Button
 
     public int Selected { get; set; } = -1;
 
+    public new class SignalName : BaseButton.SignalName
+    {
+        /// <summary>An item chosen from the list, with its index (setting Selected does not emit it).</summary>
+        public static readonly StringName ItemSelected = "item_selected";
+    }
+
     /// <summary>Adds an item; an id of -1 takes the item's index.</summary>
     public void AddItem(string label, int id = -1) => _ids.Add(id == -1 ? _ids.Count : id);
 

@@ -52,15 +52,21 @@ public partial class Curve : Resource
 /// <summary>A scene file. Scenes are not written: instantiating one constructs the scripted class.</summary>
 public partial class PackedScene : Resource
 {
-    /// <summary>Raised for each node instantiated, so the host can make the scene's connections.</summary>
-    public static event Action<Node>? Instantiated;
+    /// <summary>
+    /// Raised for each node that stands in for a scene's, so the host can give it what its scene
+    /// would: with no owner for a scene instantiated, with the node that looked it up for a node
+    /// made where the scene would have held it (see <see cref="Node.GetNode{T}"/>).
+    /// </summary>
+    public static event Action<Node, Node?>? Instantiated;
 
     public T Instantiate<T>() where T : Node, new()
     {
         var node = new T();
-        Instantiated?.Invoke(node);
+        Instantiated?.Invoke(node, null);
         return node;
     }
+
+    internal static void MadeFor(Node owner, Node node) => Instantiated?.Invoke(node, owner);
 }
 
 public static partial class ResourceLoader

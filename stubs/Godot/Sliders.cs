@@ -1,10 +1,26 @@
 // Stand-in for the Godot engine (not the engine): ranges and sliders, written from the calls in src/.
 namespace Godot;
 
-/// <summary>A control holding a number; setting Value here emits nothing (scenes connect value_changed).</summary>
+/// <summary>A control holding a number; setting Value to a new number emits value_changed.</summary>
 public partial class Range : Control
 {
-    public double Value { get; set; }
+    private double _value;
+
+    public new class SignalName : Control.SignalName
+    {
+        public static readonly StringName ValueChanged = "value_changed";
+    }
+
+    public double Value
+    {
+        get => _value;
+        set
+        {
+            if (_value == value) return;
+            _value = value;
+            EmitSignal(SignalName.ValueChanged, value);
+        }
+    }
 }
 
 public partial class Slider : Range { }
