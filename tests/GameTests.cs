@@ -551,8 +551,7 @@ public sealed class GameTests : StandInServerTests
         Assert.True(winner.Table.Self.IsFirstPlayer, string.Join("\n", Session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.TakeLast(3).Select(e => e.Action.ToString())) + annWins + string.Join(",", bids) + string.Join("\n", _tree.Errors));
         while (winner.Table.GameState.Phase == GamePhase.Auction)
         {
-            // The card's click, as the card raises it: the stand-in does not lay out the auction panel, so the card lies at the origin under others.
-            Move(loser, winner, () => EventBus.BroadcastCardClicked(new CardEventArgs { Card = All(winner.Table._auctionPanel).OfType<Card>().First(c => c.PermittedInteractions.HasFlag(InteractionFlags.Click)) }));
+            Move(loser, winner, () => Click(All(winner.Table._auctionPanel).OfType<Card>().First(c => c.PermittedInteractions.HasFlag(InteractionFlags.Click))));
         }
         Assert.All(_seats, seat => Assert.Equal(GamePhase.Main, seat.Table.GameState.Phase));
         Assert.Subset(Hand(winner.Table).ToHashSet(), bids.ToHashSet());
@@ -675,8 +674,9 @@ public sealed class GameTests : StandInServerTests
         Settle(bob, ann);
         CurrentGame.Save(_game);
         var at = Empty(ann);
+        Assert.False(ann.Table.GetNode<GameOverOverlay>("%GameOverOverlay").Visible);
         PlaceMinion(ann, at.X, at.Y);
-        ann.Table.Call("OnAnnounceVictoryButtonToggled", true);
+        ann.Table.GetNode<Button>("%AnnounceVictoryButton").ButtonPressed = true;
         EndTurn(ann, bob);
         Assert.Contains("Ann announced their final turn!", bob.Hints);
         at = Empty(bob);
@@ -688,7 +688,7 @@ public sealed class GameTests : StandInServerTests
         Assert.Null(CurrentGame.Load());
         var closed = false;
         ann.Table.ScreenClosed += (_, _) => closed = true;
-        ann.Table.Call("OnCloseGamePressed");
+        ann.Table.GetNode<Button>("%CloseGameButton").EmitSignal(BaseButton.SignalName.Pressed);
         Assert.True(closed);
         Assert.Empty(_tree.Errors);
     }

@@ -223,11 +223,13 @@ public class HudTests : IDisposable
         foreach (var step in new[] { "move_left", "move_right", "move_down", "zoom_in", "drag", "lock", "move_right", "drag" })
         {
             if (step == "lock") controller.CameraLock = Lock.Locked;
+            else if (step == "zoom_in") Push(Mouse(true, MouseButton.WheelUp)); // the wheel, as project.godot maps it
             else if (step != "drag") Push(new InputEventAction { Action = step, Pressed = true });
             else foreach (var e in new InputEvent[] { Mouse(true, MouseButton.Right), new InputEventMouseMotion { Position = new Vector2(470, 500) } }) Push(e);
             positions.Add(camera.Position);
         }
         Assert.Equal([new(300, 800), new(350, 800), new(350, 850), new(350, 850), new(380, 850), new(380, 850), new(380, 850), new(380, 850)], positions);
+        _tree.Animate();
         Assert.Equal(new Vector2(1.1f, 1.1f), camera.Zoom);
     }
 

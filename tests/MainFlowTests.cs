@@ -98,9 +98,7 @@ public sealed class MainFlowTests : StandInServerTests
         var create = Shown<CreateGame>();
         create.GetNode<LineEdit>("%Name").Text = "Ann's game";
         create.GetNode<LineEdit>("%Password").Text = "";
-        var seats = create.GetNode<OptionButton>("%Seats");
-        seats.AddItem("2 players", 2);
-        seats.Select(0);
+        create.GetNode<OptionButton>("%Seats").Select(0); // two players
         create.Call("OnCreateGameButtonPressed");
         var lobby = Connected(Shown<Lobby>());
         Assert.Equal(("Ann's game", 2u), (lobby.GameReference!.Name, lobby.GameReference.Seats));
@@ -109,8 +107,9 @@ public sealed class MainFlowTests : StandInServerTests
         Start(lobby, ann);
         var table = Shown<Tabletop>();
         Until(() => table.GetNodeOrNull<CanvasLayer>("%GameLoadingOverlay") == null); // Go connected; the first full state came
+        Assert.True(table.HudLayer.Visible); // shown with the table, which Main added hidden
         Assert.Equal((true, false), (Playing("%IngameMusic"), Playing("%PregameMusic")));
-        table.Call("OnCloseGamePressed");
+        table.GetNode<Button>("%CloseGameButton").EmitSignal(BaseButton.SignalName.Pressed);
         Shown<Welcome>();
         Assert.Equal((false, true), (Playing("%IngameMusic"), Playing("%PregameMusic")));
         }

@@ -24,20 +24,29 @@ public sealed class OptionsTests : IDisposable
 
     private static float BusDb(string bus) => AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex(bus));
 
-    [Fact]
-    public void VolumeSlidersSetTheBusesAndAreSavedWhenTheTabCloses()
+    /// <summary>The options panel as the welcome screen's Options button opens it.</summary>
+    private OptionsPanel Open()
     {
-        var audio = new Audio();
-        _tree.Root.AddChild(audio);
-        audio.Call("OnMasterVolumeChanged", 0.5f);
-        audio.Call("OnMusicVolumeChanged", 0.25f);
-        audio.Call("OnSfxVolumeChanged", 1f);
+        _tree.Root.AddChild(new Gnostica.Game.Game());
+        var welcome = ResourceLoader.Load<PackedScene>("res://scenes/screens/welcome/welcome.tscn").Instantiate<Gnostica.Client.Screens.Welcome.Welcome>();
+        _tree.Root.AddChild(welcome);
+        welcome.GetNode<Button>("%Options").EmitSignal(BaseButton.SignalName.Pressed);
+        return welcome.GetNode<OptionsPanel>("OptionsPanel");
+    }
+
+    [Fact]
+    public void VolumeSlidersSetTheBusesAndAreSavedWhenThePanelCloses()
+    {
+        var panel = Open();
+        panel.GetNode<Slider>("%MasterVolume").Value = 0.5;
+        panel.GetNode<Slider>("%MusicVolume").Value = 0.25;
         Assert.Equal(Mathf.LinearToDb(0.5f), BusDb("Master"), 3);
         Assert.Equal(Mathf.LinearToDb(0.25f), BusDb("Music"), 3);
         Assert.Equal(0f, BusDb("SFX"), 3);
 
-        audio.QueueFree();
+        panel.GetNode<Button>("%Close").EmitSignal(BaseButton.SignalName.Pressed);
         _tree.Step();
+        Assert.False(GodotObject.IsInstanceValid(panel));
         AudioServer.SetBusVolumeDb(AudioServer.GetBusIndex("Music"), 0);
         var next = new AudioOptions();
 
@@ -54,12 +63,10 @@ public sealed class OptionsTests : IDisposable
         EventBus.MusicOptionsChanged += onChanged;
         try
         {
-            var audio = new Audio();
-            _tree.Root.AddChild(audio);
-            var box = audio.GetNode<VBoxContainer>("%IngameTrackList").GetChildren().OfType<CheckBox>().Single(b => b.Text == track.Title);
+            var box = Open().GetNode<VBoxContainer>("%IngameTrackList").GetChildren().OfType<CheckBox>().Single(b => b.Text == track.Title);
             Assert.True(box.ButtonPressed);
 
-            box.EmitSignal(BaseButton.SignalName.Toggled, false);
+            box.ButtonPressed = false;
 
             Assert.Equal(1, changes);
             Assert.False(new MusicOptions().IsTrackEnabled(track.Id));
@@ -79,11 +86,9 @@ public sealed class OptionsTests : IDisposable
         EventBus.ScreenEffectChanged += onChanged;
         try
         {
-            var video = new Video();
-            _tree.Root.AddChild(video);
-            var choice = video.GetNode<OptionButton>("%ScreenEffect");
+            var choice = Open().GetNode<OptionButton>("%ScreenEffect");
             effects.Clear();
-            video.Call("OnScreenEffectSelected", choice.GetItemIndex((int)ScreenEffectType.Fog));
+            choice.EmitSignal(OptionButton.SignalName.ItemSelected, choice.GetItemIndex((int)ScreenEffectType.Fog));
             Assert.Equal([ScreenEffectType.Fog], effects);
 
             effects.Clear();
@@ -99,10 +104,7 @@ public sealed class OptionsTests : IDisposable
     [Fact]
     public void ControlsTabListsTheControlRows()
     {
-        var controls = new Controls();
-        _tree.Root.AddChild(controls);
-
-        var rows = controls.GetNode<VBoxContainer>("%ControlRowList").GetChildren().OfType<HBoxContainer>().ToList();
+        var rows = Open().GetNode<VBoxContainer>("%ControlRowList").GetChildren().OfType<HBoxContainer>().ToList();
 
         Assert.Equal(["Interact", "Pan Camera", "Zoom Camera", "Pan Camera", "Toggle History"],
             rows.Select(r => r.GetChildren().OfType<Label>().Single().Text));
@@ -112,29 +114,13 @@ public sealed class OptionsTests : IDisposable
     [Fact]
     public void AboutTabShowsAboutTextAndOpensItsLink()
     {
-        var about = new AboutText();
-        _tree.Root.AddChild(about);
+        var about = Open().GetNode<AboutText>("%AboutText");
 
         Assert.Equal(File.ReadAllText(Path.Combine(ProjectSettings.ProjectDirectory, "scenes/screens/options/about.txt")), about.Text);
         var link = Regex.Match(about.Text, @"\[url=([^\]]+)\]").Groups[1].Value;
         Assert.NotEmpty(link);
-        about.Call("OnMetaClicked", link);
+        about.EmitSignal(RichTextLabel.SignalName.MetaClicked, link);
         Assert.Equal(link, OS.LastShellOpened);
-    }
-
-    [Fact]
-    public void ClosingThePanelRaisesOnClosedAndFreesIt()
-    {
-        var panel = new OptionsPanel();
-        _tree.Root.AddChild(panel);
-        var closed = 0;
-        panel.OnClosed += (_, _) => closed++;
-
-        panel.Call("OnCloseClicked");
-        _tree.Step();
-
-        Assert.Equal(1, closed);
-        Assert.False(GodotObject.IsInstanceValid(panel));
     }
 
     [Fact]

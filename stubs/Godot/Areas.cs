@@ -71,13 +71,14 @@ public partial class World2D : Resource
 
     public PhysicsDirectSpaceState2D DirectSpaceState { get; }
 
-    internal IEnumerable<Area2D> Areas => _root.InTreeOrder().OfType<Area2D>();
+    internal IEnumerable<Area2D> Areas => AreasIn(_root);
 
+    /// <summary>The areas of the node's tree, the one drawn on top first: higher z index, then later in the tree.</summary>
     internal static IEnumerable<Area2D> AreasIn(Node node)
     {
         var root = node;
         while (root.GetParent() is { } parent) root = parent;
-        return root.InTreeOrder().OfType<Area2D>();
+        return root.InTreeOrder().OfType<Area2D>().Reverse().OrderByDescending(a => a.ZIndex);
     }
 }
 
@@ -96,7 +97,7 @@ public partial class PhysicsDirectSpaceState2D : GodotObject
 
     internal PhysicsDirectSpaceState2D(World2D world) => _world = world;
 
-    /// <summary>The areas on the query's layers whose shapes hold the point, each as a dictionary with "collider".</summary>
+    /// <summary>The areas on the query's layers whose shapes hold the point, the one on top first, each as a dictionary with "collider".</summary>
     public Array<Dictionary> IntersectPoint(PhysicsPointQueryParameters2D parameters, int maxResults = 32)
         => new(_world.Areas
             .Where(a => parameters.CollideWithAreas && (a.CollisionLayer & parameters.CollisionMask) != 0 && a.ContainsGlobalPoint(parameters.Position))

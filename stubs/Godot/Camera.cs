@@ -16,14 +16,27 @@ public partial class InputEventAction : InputEvent
 
 public partial class InputEvent
 {
-    /// <summary>Whether the event presses the action; the stand-in's events name their action outright.</summary>
-    public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false)
-        => this is InputEventAction { Pressed: true } pressed && pressed.Action == action;
+    /// <summary>
+    /// Whether the event presses the action: an action event names it outright, a mouse button
+    /// press is one of the action's events in project.godot's input map.
+    /// </summary>
+    public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) => IsPressed() && this switch
+    {
+        InputEventAction named => named.Action == action,
+        InputEventMouseButton button => System.Text.RegularExpressions.Regex.IsMatch(ProjectSettings.GetSetting("input/" + action).ToString(),
+            $@"InputEventMouseButton,""button_index"":{(int)button.ButtonIndex}\b"),
+        _ => false,
+    };
 
     public virtual bool IsPressed() => false;
 }
 
 public partial class InputEventMouseButton
+{
+    public override bool IsPressed() => Pressed;
+}
+
+public partial class InputEventAction
 {
     public override bool IsPressed() => Pressed;
 }

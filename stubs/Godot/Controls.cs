@@ -148,7 +148,11 @@ public partial class Button : BaseButton
     public string Text { get; set; } = "";
 }
 
-public partial class CheckBox : Button { }
+/// <summary>A button that toggles a check mark.</summary>
+public partial class CheckBox : Button
+{
+    public CheckBox() => ToggleMode = true;
+}
 
 public partial class Label : Control
 {

@@ -2,7 +2,10 @@
 namespace Godot;
 
 /// <summary>A button that toggles a switch.</summary>
-public partial class CheckButton : Button { }
+public partial class CheckButton : Button
+{
+    public CheckButton() => ToggleMode = true;
+}
 
 public static partial class Input
 {
@@ -35,12 +38,14 @@ public partial class OptionButton
             return;
         }
         _ids.RemoveAt(idx);
+        _labels.RemoveAt(idx);
     }
 
     /// <summary>Removes every item; nothing is selected then.</summary>
     public void Clear()
     {
         _ids.Clear();
+        _labels.Clear();
         Selected = -1;
     }
 }

@@ -16,8 +16,18 @@ public partial class OptionButton : Button
         public static readonly StringName ItemSelected = "item_selected";
     }
 
+    private readonly List<string> _labels = new();
+
     /// <summary>Adds an item; an id of -1 takes the item's index.</summary>
-    public void AddItem(string label, int id = -1) => _ids.Add(id == -1 ? _ids.Count : id);
+    public void AddItem(string label, int id = -1)
+    {
+        _ids.Add(id == -1 ? _ids.Count : id);
+        _labels.Add(label);
+    }
+
+    public int ItemCount => _ids.Count;
+
+    public string GetItemText(int idx) => _labels[idx];
 
     public int GetItemId(int idx) => _ids[idx];
 

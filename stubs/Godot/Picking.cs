@@ -45,7 +45,6 @@ public partial class Viewport
     {
         var under = World2D.AreasIn(this)
             .Where(a => a.InputPickable && a.IsVisibleInTree() && a.CanProcess() && a.ContainsGlobalPoint(MousePosition))
-            .OrderByDescending(a => a.ZIndex)
             .ToList();
         foreach (var left in _hovered.Except(under).ToList())
         {
@@ -106,9 +105,9 @@ public readonly partial record struct Callable
     /// <summary>A method of an object, by name: how a scene connects a signal to a script.</summary>
     public Callable(GodotObject target, StringName method)
     {
-        var info = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+        var info = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
             ?? throw new System.MissingMethodException(target.GetType().Name, method);
         var types = info.GetParameters().Select(p => p.ParameterType).Append(info.ReturnType).ToArray();
-        _delegate = info.CreateDelegate(Expression.GetDelegateType(types), target);
+        _delegate = info.IsStatic ? info.CreateDelegate(Expression.GetDelegateType(types)) : info.CreateDelegate(Expression.GetDelegateType(types), target);
     }
 }

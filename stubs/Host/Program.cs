@@ -3,14 +3,23 @@
 //   call <node path> <method> [args]   deliver a signal the scene would connect to a script method
 //   set <node path> <property> <value> type into a field, choose an option
 //   wait <frames>                      let frames pass
-//   mouse <x> <y> [down|up]            move the pointer there, then press or release the left button
-//   show                               print the visible labels, buttons and fields, and where the
-//                                      cards, minions and drop zones are
+//   mouse <x> <y> [down|up|rightdown|rightup|wheelup|wheeldown]
+//                                      move the pointer there, then press or release the left or the
+//                                      right button, or turn the wheel a notch
+//   click <node path> [n]              click the control there (or the one holding the node there)
+//                                      as a pointer would: its gui_input, and a button's toggled and
+//                                      pressed; an option button's n-th item, a rich text's n-th link
+//   press <action>                     press and release an input action of project.godot (move_left,
+//                                      zoom_in, toggle_action_history ...)
+//   show                               print the visible labels, buttons, fields, choices and
+//                                      sliders, where the camera looks, and where the cards,
+//                                      minions and drop zones are
 // Options: --user-dir <folder> (user://, default ./user), --frames <n> (stop after n frames).
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Godot;
 
@@ -69,8 +78,22 @@ public static class Program
             case "mouse":
                 var at = new Vector2(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture));
                 tree.Root.PushInput(new InputEventMouseMotion { Position = at });
-                if (words.Length > 3)
-                    tree.Root.PushInput(new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = words[3] == "down" });
+                var (button, presses) = words.ElementAtOrDefault(3) switch
+                {
+                    null => (MouseButton.None, Array.Empty<bool>()),
+                    "down" or "up" => (MouseButton.Left, [words[3] == "down"]),
+                    "rightdown" or "rightup" => (MouseButton.Right, [words[3] == "rightdown"]),
+                    "wheelup" => (MouseButton.WheelUp, [true, false]),
+                    "wheeldown" => (MouseButton.WheelDown, [true, false]),
+                    _ => throw new ArgumentException($"unknown button {words[3]}"),
+                };
+                foreach (var pressed in presses) tree.Root.PushInput(new InputEventMouseButton { Position = at, ButtonIndex = button, Pressed = pressed });
+                return 0;
+            case "click":
+                Click(Find(words[1]), words.Length > 2 ? int.Parse(words[2]) : 0);
+                return 0;
+            case "press":
+                foreach (var pressed in new[] { true, false }) tree.Root.PushInput(new InputEventAction { Action = words[1], Pressed = pressed });
                 return 0;
             case "wait":
                 return int.Parse(words[1]);
@@ -79,6 +102,34 @@ public static class Program
                 return 0;
             default:
                 throw new ArgumentException($"unknown command {words[0]}");
+        }
+    }
+
+    /// <summary>A pointer click on the control (or the one holding the node): pressed and released on it.</summary>
+    private static void Click(Node node, int n)
+    {
+        while (node is not Control) node = node.GetParent() ?? throw new ArgumentException($"{node.Name} is in no control");
+        var control = (Control)node;
+        foreach (var pressed in new[] { true, false })
+        {
+            var click = new InputEventMouseButton { Position = control.GlobalPosition, ButtonIndex = MouseButton.Left, Pressed = pressed };
+            control._GuiInput(click);
+            control.EmitSignal(Control.SignalName.GuiInput, new Variant(click));
+        }
+        switch (control)
+        {
+            case OptionButton { Disabled: false } options:
+                options.Select(n);
+                options.EmitSignal(OptionButton.SignalName.ItemSelected, n);
+                break;
+            case BaseButton { Disabled: false } button:
+                if (button.ToggleMode) button.ButtonPressed = !button.ButtonPressed;
+                button.EmitSignal(BaseButton.SignalName.Pressed);
+                break;
+            case RichTextLabel text:
+                var link = Regex.Matches(text.Text, @"\[url=([^\]]+)\]")[n].Groups[1].Value;
+                text.EmitSignal(RichTextLabel.SignalName.MetaClicked, link);
+                break;
         }
     }
 
@@ -91,8 +142,12 @@ public static class Program
             var text = child switch
             {
                 Label label => $"label \"{label.Text}\"",
-                Button button => $"button \"{button.Text}\"{(button.Disabled ? " (disabled)" : "")}",
+                OptionButton options => $"options {string.Join(", ", Enumerable.Range(0, options.ItemCount).Select(i => (i == options.Selected ? "*" : "") + options.GetItemText(i)))}",
+                Button button => $"button \"{button.Text}\"{(button.ButtonPressed ? " (pressed)" : "")}{(button.Disabled ? " (disabled)" : "")}",
                 LineEdit field => $"field \"{field.Text}\"",
+                Godot.Range range => $"slider {range.Value.ToString(CultureInfo.InvariantCulture)}",
+                RichTextLabel rich => $"text \"{rich.Text.ReplaceLineEndings(" ")}\"",
+                Camera2D camera => $"camera at {camera.Position} zoom {camera.Zoom.X.ToString(CultureInfo.InvariantCulture)}",
                 Components.Card.Card card => $"card {card.CardId} at {card.GlobalPosition}",
                 Components.Minion.Minion minion => $"minion {minion.OwnerId} {minion.Ordinal} {minion.Size} {minion.Orientation} at {minion.GlobalPosition}",
                 Node2D zone and (ICardDropTarget or IMinionDropTarget) => $"drop zone at {zone.GlobalPosition}",

@@ -144,8 +144,10 @@ internal static class Scenes
         {
             if (node.Name == name) node.Connect(signal, new Callable(owner, method));
         }
-        // The tabletop's other controls are its HUD's.
-        if (owner is Tabletop && node is Control && node.GetParent() == null) owner.GetNode<CanvasLayer>("%HUDLayer").AddChild(node);
+        if (owner is not Tabletop) return;
+        // The tabletop's announce and history buttons are toggles; its other controls are its HUD's.
+        if (node is BaseButton toggle && (toggle.Name == "AnnounceVictoryButton" || toggle.Name == "ActionHistoryButton")) toggle.ToggleMode = true;
+        if (node is Control && node.GetParent() == null) owner.GetNode<CanvasLayer>("%HUDLayer").AddChild(node);
     }
 
     /// <summary>
