@@ -622,7 +622,7 @@ public sealed class GameTests : StandInServerTests
     }
 
     [Fact]
-    public void TheActionHistoryListsTheGamesActions()
+    public void TheHistoryKeyShowsTheGamesActionsAndHidesThemAgain()
     {
         var (ann, bob) = Start();
         Settle(bob, ann);
@@ -630,12 +630,16 @@ public sealed class GameTests : StandInServerTests
         PlaceMinion(ann, at.X, at.Y);
         EndTurn(ann, bob);
         Drive(ann);
-        ann.Table.GetNode<Button>("%ActionHistoryButton").ButtonPressed = true;
+        void HistoryKey() => _tree.Root.PushInput(new InputEventAction { Action = "toggle_action_history", Pressed = true });
+        HistoryKey();
+        Assert.True(ann.Table.GetNode<Button>("%ActionHistoryButton").ButtonPressed);
         var rows = ann.Table.GetNode<VBoxContainer>("%GridContainer");
         var expected = Session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.Count;
         Until(() => rows.GetChildren().OfType<HBoxContainer>().Count() == expected);
         var summaries = rows.GetChildren().OfType<HBoxContainer>().Select(row => row.GetChild<Label>(2).Text).ToList();
         Assert.All(summaries, s => Assert.False(string.IsNullOrEmpty(s) || s == "(action unavailable)"));
+        HistoryKey();
+        Assert.False(ann.Table.GetNode<ActionHistoryPanel>("%ActionHistoryPanel").Visible);
     }
 
     [Fact]

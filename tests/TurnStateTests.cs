@@ -252,6 +252,20 @@ public sealed class TurnStateTests : CraftedTableTests
     }
 
     [Fact]
+    public void MagicianAsksForItsActionAndPlaysTheOnePressed()
+    {
+        var actor = Piece(Me, 1, East);
+        Start([Space(0, 0, C02, actor), Space(1, 0, C03)], [A01Magician]);
+
+        Play(A01Magician);
+        _table.CardPlayZone.GetNode<MagicianDisambiguationPanel>("MagicianDisambiguationPanel").GetNode<Button>("%Shrink").EmitSignal(BaseButton.SignalName.Pressed);
+        Pick(BoardCard(1, 0));
+        Drop(_table.Discard.GlobalPosition);
+
+        Proposed(Act(Type.Shrink, actor, Xy(1, 0), a => (a.TargetCard, a.ReplacementCard) = (Of(C03), Of(Waste))));
+    }
+
+    [Fact]
     public void DevilTurnsAnOpponentsMinionOnTheSpacePointedAt()
     {
         var actor = Piece(Me, 1, East);

@@ -26,12 +26,7 @@ public partial class CanvasItem : Node
     public bool Visible
     {
         get => _visible;
-        set
-        {
-            if (_visible == value) return;
-            _visible = value;
-            EmitSignal(SignalName.VisibilityChanged);
-        }
+        set => SetAndEmit(ref _visible, value, SignalName.VisibilityChanged);
     }
 
     public void Show() => Visible = true;
@@ -114,12 +109,7 @@ public partial class BaseButton : Control
     public bool ButtonPressed
     {
         get => _buttonPressed;
-        set
-        {
-            if (_buttonPressed == value) return;
-            _buttonPressed = value;
-            EmitSignal(SignalName.Toggled, value);
-        }
+        set => SetAndEmit(ref _buttonPressed, value, SignalName.Toggled, value);
     }
 
     public new class SignalName : Control.SignalName

@@ -36,6 +36,14 @@ public partial class GodotObject
         return Error.Ok;
     }
 
+    /// <summary>Sets the field to a new value and emits the signal; a value the field already holds emits nothing.</summary>
+    private protected void SetAndEmit<T>(ref T field, T value, StringName signal, params Variant[] args)
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value)) return;
+        field = value;
+        EmitSignal(signal, args);
+    }
+
     public Error Connect(StringName signal, Callable callable)
     {
         _connections ??= new();

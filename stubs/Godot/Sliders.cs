@@ -14,12 +14,7 @@ public partial class Range : Control
     public double Value
     {
         get => _value;
-        set
-        {
-            if (_value == value) return;
-            _value = value;
-            EmitSignal(SignalName.ValueChanged, value);
-        }
+        set => SetAndEmit(ref _value, value, SignalName.ValueChanged, value);
     }
 }
 
