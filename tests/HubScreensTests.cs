@@ -18,7 +18,7 @@ public sealed class HubScreensTests : StandInServerTests
 {
     private T Show<T>() where T : Node, new()
     {
-        var screen = new T();
+        var screen = new PackedScene().Instantiate<T>(); // from its scene, as Main shows it
         _tree.Root.AddChild(screen);
         return screen;
     }
@@ -71,17 +71,16 @@ public sealed class HubScreensTests : StandInServerTests
         screen.GameCreated += (_, e) => created = e.GameReference;
         screen.GetNode<LineEdit>("%Name").Text = "Ann's game";
         var seats = screen.GetNode<OptionButton>("%Seats");
-        seats.AddItem("3 players", 3);
-        seats.AddItem("7 players", 7);
+        var create = screen.GetNode<Button>("%Create");
         var dialog = screen.GetNode<AcceptDialog>("%CreationFailedDialog");
-        screen.Call("OnCreateGameButtonPressed"); // nothing selected: nothing is sent
+        create.EmitSignal(BaseButton.SignalName.Pressed); // nothing selected: nothing is sent
         Assert.False(_tree.StepUntil(() => dialog.Visible, 100));
-        seats.Select(0);
-        screen.Call("OnCreateGameButtonPressed");
+        seats.Select(seats.GetItemIndex(3));
+        create.EmitSignal(BaseButton.SignalName.Pressed);
         Until(() => created != null);
         Assert.Equal(("Ann's game", 3u, "Ann"), (created!.Name, created.Seats, created.Owner.DisplayName));
-        seats.Select(1); // the hub refuses more than six seats
-        screen.Call("OnCreateGameButtonPressed");
+        ProjectSettings.SetSetting(HubAddress, "http://127.0.0.1:1"); // nothing listens there
+        create.EmitSignal(BaseButton.SignalName.Pressed);
         Until(() => dialog.Visible);
     }
 
