@@ -679,8 +679,8 @@ public sealed class GameTests : StandInServerTests
         CurrentGame.Save(_game);
         var at = Empty(ann);
         Assert.False(ann.Table.GetNode<GameOverOverlay>("%GameOverOverlay").Visible);
+        ann.Table.GetNode<Button>("%AnnounceVictoryButton").ButtonPressed = true; // before the move
         PlaceMinion(ann, at.X, at.Y);
-        ann.Table.GetNode<Button>("%AnnounceVictoryButton").ButtonPressed = true;
         EndTurn(ann, bob);
         Assert.Contains("Ann announced their final turn!", bob.Hints);
         at = Empty(bob);

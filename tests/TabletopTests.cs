@@ -111,6 +111,24 @@ public sealed class TabletopTests : CraftedTableTests
         Assert.Empty(_tree.Errors);
     }
 
+    [Fact]
+    public void AnotherPlayersTradeHandsWithMeGivesMeHisHandWithoutTheCardHePlayed()
+    {
+        var bobSouth = Piece("bob", 1, Facing.South);
+        BoardSpace[] board = [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(0, -1, Id.C07, bobSouth)];
+        Full(MainState([Id.Unspecified, Id.Unspecified, Id.Unspecified], board, 1)); // Justice and two more, hidden from me
+
+        // Justice: Bob's minion trades hands with the owner of the minion it points at, then pauses.
+        var traded = MainState([Id.Unspecified, Id.Unspecified], board, 1);
+        traded.Players[0].Hand.Clear();
+        traded.Players[0].Hand.Add([C(Id.C04), C(Id.M04)]);
+        BobActs(traded, new Action { CardFromHand = new ActivateCardFromHandAction { Card = C(Id.A11Justice), MinionActivations =
+        {
+            new MinionActivation { Type = MinionActionType.TradeHands, Minion = bobSouth, MinionBoardSpace = At(0, -1), TargetMinion = Piece("me", 1), DestinationBoardSpace = At(0, 0) },
+            new MinionActivation { Type = MinionActionType.Continuation },
+        } } });
+    }
+
     /// <summary>The main phase on Bob's turn: me with minion 1 on the Magician, Bob with the hand and the minions on the board given.</summary>
     private static GameState MainState(Id[] bobHand, BoardSpace[] board, params uint[] bobOnBoard) => new()
     {
@@ -133,6 +151,7 @@ public sealed class TabletopTests : CraftedTableTests
             + string.Concat(bs.Minions.OrderBy(m => m.Id.Ordinal).Select(m => $",{m.Id.OwnerId}{m.Id.Ordinal}{m.Orientation}"))));
         Assert.Equal(expected, Board());
         var me = after.Players.First(p => p.Id == "me");
+        _tree.StepUntil(() => HandCards() == string.Join(",", me.Hand.Select(c => c.Id)), 2000); // traded cards fly one by one, each on its own timer
         var bob = after.Players.First(p => p.Id == "bob");
         Assert.Equal((me.Hand.Count, me.Stash.Count), (_table.Hand.GetChildren().OfType<Card>().Count(), _table.Stash.GetChildren().OfType<Minion>().Count()));
         Assert.Equal(($"x {bob.Hand.Count}", $"x {bob.Stash.Count(m => m.Size == MinionSize.Small)}"), (Text(Bob, "HandSize"), Text(Bob, "SmallMinionCount")));

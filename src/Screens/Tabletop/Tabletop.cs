@@ -565,6 +565,9 @@ public partial class Tabletop : Node2D
         _uiAcceptSfx.Play();
         // The outgoing action carries only the player's id, not the full player record.
         action.Player = new Player { Id = Self.Id };
+        // A pressed announce toggle announces the final turn with the move sent, whichever state
+        // made the move's action after the toggle was pressed.
+        action.IsAnnouncingFinalTurn = _announceVictoryButton.ButtonPressed;
         // Marked as not our turn before sending, so the UI stops offering moves while the server
         // responds.
         Self.IsCurrentTurn = false;

@@ -30,15 +30,11 @@ public class TradeHandsAnimation : IMinionActivationAnimation
                 : player.Id;
             
             // Record the list of cards each player is trading.
-            List<Game.Card> otherPlayerHand =
-                tabletop.GameState.Players.First(p => p.Id.Equals(otherPlayerId)).Hand
-                    .Where(c => !c.Id.Equals(activatedCard.Id)).ToList();
+            List<Game.Card> otherPlayerHand = TradedHand(tabletop, otherPlayerId, player, activatedCard);
             
             // This is the local hand; it is the acting player's or the target minion owner's,
             // depending on which side the local player is.
-            List<Game.Card> playerHand =
-                tabletop.GameState.Players.First(p => p.Id.Equals(tabletop.Self.Id)).Hand
-                    .Where(c => !c.Id.Equals(activatedCard.Id)).ToList();
+            List<Game.Card> playerHand = TradedHand(tabletop, tabletop.Self.Id, player, activatedCard);
 
             OtherPlayer otherPlayerPanel = tabletop.GetOtherPlayerPanel(otherPlayerId);
             List<Task> animationTasks = [];
@@ -77,13 +73,9 @@ public class TradeHandsAnimation : IMinionActivationAnimation
             OtherPlayer fromPlayerPanel = tabletop.GetOtherPlayerPanel(fromPlayerId);
             OtherPlayer toPlayerPanel= tabletop.GetOtherPlayerPanel(toPlayerId);
             
-            List<Game.Card> fromPlayerHand =
-                tabletop.GameState.Players.First(p => p.Id.Equals(fromPlayerId)).Hand
-                    .Where(c => !c.Id.Equals(activatedCard.Id)).ToList();
+            List<Game.Card> fromPlayerHand = TradedHand(tabletop, fromPlayerId, player, activatedCard);
 
-            List<Game.Card> toPlayerHand =
-                tabletop.GameState.Players.First(p => p.Id.Equals(toPlayerId)).Hand
-                    .Where(c => !c.Id.Equals(activatedCard.Id)).ToList();
+            List<Game.Card> toPlayerHand = TradedHand(tabletop, toPlayerId, player, activatedCard);
 
             List<Task> animationTasks = [];
 
@@ -109,6 +101,19 @@ public class TradeHandsAnimation : IMinionActivationAnimation
 
             await Task.WhenAll(animationTasks);
         }
+    }
+
+    /// <summary>
+    /// A player's hand as this table holds it, less the activated card, which the acting player's
+    /// hand still holds: by its id, or where that hand is hidden from this table, one hidden card.
+    /// </summary>
+    private static List<Game.Card> TradedHand(Tabletop tabletop, string playerId, Player actor, Game.Card activatedCard)
+    {
+        List<Game.Card> hand = [.. tabletop.GameState.Players.First(p => p.Id.Equals(playerId)).Hand];
+        int played = hand.FindIndex(c => c.Id.Equals(activatedCard.Id));
+        if (played < 0 && playerId.Equals(actor.Id)) played = hand.FindIndex(c => c.Id == CardIdentifier.Unspecified);
+        if (played >= 0) hand.RemoveAt(played);
+        return hand;
     }
 
     /// <summary>
