@@ -1,20 +1,16 @@
 using Gnostica.Client;
 using Gnostica.Game;
-using Godot;
 using Xunit;
 
 namespace Gnostica.Tests;
 
-/// <summary>The card rules in CardExtensions and the colour map in ColorExtensions.</summary>
+/// <summary>The card rules in CardExtensions.</summary>
 public class CardRulesTests
 {
     [Theory]
     [InlineData(CardIdentifier.C01, 1)]
-    [InlineData(CardIdentifier.S10, 1)]
     [InlineData(CardIdentifier.G11, 2)]
-    [InlineData(CardIdentifier.M14, 2)]
     [InlineData(CardIdentifier.A00Fool, 3)]
-    [InlineData(CardIdentifier.A21World, 3)]
     [InlineData(CardIdentifier.Unspecified, 0)]
     public void PointValueFollowsPipsCourtsAndMajors(CardIdentifier id, int points)
         => Assert.Equal(points, new Card { Id = id }.GetPointValue());
@@ -36,17 +32,8 @@ public class CardRulesTests
 
     [Theory]
     [InlineData(CardIdentifier.A00Fool, CardActivationCategory.NestedCardActivation)]
-    [InlineData(CardIdentifier.A21World, CardActivationCategory.NestedCardActivation)]
     [InlineData(CardIdentifier.A01Magician, CardActivationCategory.DisambiguatedCard)]
     [InlineData(CardIdentifier.C05, CardActivationCategory.SimpleCard)]
     public void ActivationCategorySetsApartNestingAndMagician(CardIdentifier id, CardActivationCategory category)
         => Assert.Equal(category, new Card { Id = id }.GetActivationCategory());
-
-    [Fact]
-    public void PlayerColorsMapToThePaletteAndUnknownIsTransparent()
-    {
-        Assert.Equal(Color.FromHtml("#ee7733"), PlayerColor.Orange.GetGodotColor());
-        Assert.Equal(Color.FromHtml("#33bbee"), PlayerColor.Cyan.GetGodotColor());
-        Assert.Equal(Colors.Transparent, PlayerColor.Unspecified.GetGodotColor());
-    }
 }

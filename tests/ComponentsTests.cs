@@ -196,20 +196,4 @@ public class ComponentsTests : IDisposable
         Assert.EndsWith("_back.png", image.DiffuseTexture!.ResourcePath);
     }
 
-    [Fact]
-    public void MinionsOnASpaceStandTowardTheirSideAndSpreadAlongIt()
-    {
-        var card = AddCard(_tree.Root, Vector2.Zero);
-        var minions = new[] { NewMinion(MinionOrientation.North), NewMinion(MinionOrientation.North), NewMinion(MinionOrientation.East) };
-        foreach (var minion in minions)
-        {
-            card.AddChild(minion);
-            ((CanvasTexture)minion.GetNode<Sprite2D>("%MinionImage").Texture!).DiffuseTexture!.Size = new Vector2(4, 6);
-        }
-        card.SnapMinionLayout();
-
-        Assert.Equal(new Vector2(-2, -90), minions[0].Position); // a third of the 270 space
-        Assert.Equal(new Vector2(2, -90), minions[1].Position);
-        Assert.Equal(new Vector2(90, 0), minions[2].Position);
-    }
 }

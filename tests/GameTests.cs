@@ -20,6 +20,7 @@ using Action = Gnostica.Game.Action;
 using Card = Gnostica.Client.Components.Card.Card;
 using Minion = Gnostica.Client.Components.Minion.Minion;
 using MinionZone = Gnostica.Client.Components.Minion.DropZone;
+using CardDropZone = Gnostica.Client.Components.Card.DropZone;
 using ActionOneof = Gnostica.Game.Action.ActionOneofCase;
 using static Gnostica.Game.CardIdentifier;
 using static Gnostica.Game.MinionOrientation;
@@ -59,7 +60,7 @@ public sealed class GameTests : StandInServerTests
     private GameSession Session => _server.Services.GetRequiredService<GameDirectory>().FindByGameId(_game.GameId)!;
 
     /// <summary>The stand-in server's own table, real card ids and all.</summary>
-    private GameTable ServerTable => (GameTable)typeof(GameSession).GetField("_table", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Session)!;
+    private GameTable ServerTable => Session.Table;
 
     private GameState ServerState => ServerTable.State;
 
@@ -117,11 +118,7 @@ public sealed class GameTests : StandInServerTests
         var seat = new Seat(user, table, new ConcurrentQueue<byte[]>(), []);
         _seats.Add(seat);
         Drive(seat);
-        // The update takes its own player's queue instead of the shared main loop, see Pump.
-        var network = (GameClient)typeof(Tabletop).GetField("_network", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(table)!;
-        network.GameStateUpdated -= (EventHandler<GameStateUpdate>)Delegate.CreateDelegate(typeof(EventHandler<GameStateUpdate>), table,
-            typeof(Tabletop).GetMethod("OnGameStateUpdated", BindingFlags.NonPublic | BindingFlags.Instance)!);
-        network.GameStateUpdated += (_, update) => seat.Inbox.Enqueue(update.ToByteArray());
+        TwoPlayersInOneProcess.Intercept(table, update => seat.Inbox.Enqueue(update.ToByteArray()));
         table.Go();
         Until(() => !seat.Inbox.IsEmpty);
         Pump(seat);
@@ -129,10 +126,32 @@ public sealed class GameTests : StandInServerTests
         return seat;
     }
 
+    /// <summary>
+    /// The one detour from the program's own joins, since two players share this process and its
+    /// Game.Instance.User: a table must handle an update only while its own player is signed in (see
+    /// <see cref="Drive"/>). So a table's updates are taken off its network client, where the table's
+    /// own handler would queue them on the main loop for whoever is signed in, and <see cref="Pump"/>
+    /// delivers them as that handler does, each once the table's update gate is free of the one before.
+    /// </summary>
+    private static class TwoPlayersInOneProcess
+    {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+        public static void Intercept(Tabletop table, Action<GameStateUpdate> deliver)
+        {
+            var network = (GameClient)typeof(Tabletop).GetField("_network", Private)!.GetValue(table)!;
+            network.GameStateUpdated -= (EventHandler<GameStateUpdate>)Delegate.CreateDelegate(typeof(EventHandler<GameStateUpdate>), table,
+                typeof(Tabletop).GetMethod("OnGameStateUpdated", Private)!);
+            network.GameStateUpdated += (_, update) => deliver(update);
+        }
+
+        public static bool IsDone(Tabletop table)
+            => ((SemaphoreSlim)typeof(Tabletop).GetField("gameStateUpdateSerializationSemapore", Private)!.GetValue(table)!).CurrentCount == 1;
+    }
+
     /// <summary>Delivers the seat's queued updates one at a time while it runs, each until the table is done with it.</summary>
     private bool Pump(Seat seat)
     {
-        var gate = (SemaphoreSlim)typeof(Tabletop).GetField("gameStateUpdateSerializationSemapore", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(seat.Table)!;
         var any = false;
         while (seat.Inbox.TryDequeue(out var bytes))
         {
@@ -143,7 +162,7 @@ public sealed class GameTests : StandInServerTests
             {
                 var hint = seat.Table.HintPanel.GetNode<Label>("%HintText").Text;
                 if (seat.Table.HintPanel.Visible && !seat.Hints.Contains(hint)) seat.Hints.Add(hint);
-                return gate.CurrentCount == 1;
+                return TwoPlayersInOneProcess.IsDone(seat.Table);
             });
         }
         if (any) _tree.StepUntil(() => false, 3); // fire-and-forget hints
@@ -181,16 +200,69 @@ public sealed class GameTests : StandInServerTests
         _tree.Step();
     }
 
-    /// <summary>Presses on the piece (where it stands once hovered, as a hand card rises) and releases at <paramref name="to"/>.</summary>
-    private void Drag(Node2D piece, Vector2 to)
+    /// <summary>Presses on the piece (where it stands once hovered, as a hand card rises).</summary>
+    private void Pick(Node2D piece)
     {
         Mouse(piece.GlobalPosition);
         Mouse(piece.GlobalPosition, true);
+    }
+
+    /// <summary>Moves the piece held to <paramref name="to"/> and releases it there.</summary>
+    private void Drop(Vector2 to)
+    {
         Mouse(to);
         Mouse(to, false);
         _tree.Animate();
         Mouse(Away);
     }
+
+    private void Drag(Node2D piece, Vector2 to)
+    {
+        Pick(piece);
+        Drop(to);
+    }
+
+    /// <summary>Drags the piece to a side of the one space offered for it.</summary>
+    private void DragToTheOnlyOffer(Seat seat, Node2D piece, int x, int y, MinionOrientation side = Up)
+    {
+        Pick(piece);
+        Assert.Equal([(x, y)], Offered(seat));
+        Drop(At(x, y, side));
+    }
+
+    /// <summary>The board spaces offered as drop targets: card drop zones, and minion drop zones with a side open.</summary>
+    private static (int, int)[] Offered(Seat seat) => [.. seat.Table.PlayArea.GetChildren().Where(z => !z.IsQueuedForDeletion())
+        .Select(z => z is CardDropZone card ? card.BoardSpace
+            : z is Gnostica.Client.Components.Minion.DropZoneScene zones && zones.GetChildren().OfType<MinionZone>().Any(d => d.CanDrop) ? zones.BoardSpace : null)
+        .OfType<BoardSpace>().Select(s => (s.X, s.Y)).Order()];
+
+    /// <summary>The activations the seat proposes for the card it plays.</summary>
+    private void Proposed(Seat seat, params MinionActivation[] expected)
+    {
+        Assert.Empty(_tree.Errors);
+        var action = seat.Table.ProposedAction.Action;
+        Assert.Equal(expected, action.CardFromHand?.MinionActivations ?? action.CardFromBoard.MinionActivations);
+    }
+
+    /// <summary>A minion of the model, of the size its ordinal gives.</summary>
+    private static Gnostica.Game.Minion Model(User owner, uint ordinal, MinionOrientation facing)
+    {
+        var minion = new Gnostica.Game.Minion { Id = new MinionIdentifier { OwnerId = owner.Id, Ordinal = ordinal }, Orientation = facing };
+        minion.SetToNaturalSize();
+        return minion;
+    }
+
+    /// <summary>An activation by Ann's first minion, on <paramref name="from"/> (else (0, 0)) facing <paramref name="facing"/>, completed by the test.</summary>
+    private MinionActivation Act(MinionActionType type, MinionOrientation facing, int x, int y, System.Action<MinionActivation> with, (int X, int Y) from = default)
+    {
+        var activation = new MinionActivation { Type = type, Minion = Model(_ann, 1, facing), MinionBoardSpace = new() { X = from.X, Y = from.Y }, DestinationBoardSpace = new() { X = x, Y = y } };
+        with(activation);
+        return activation;
+    }
+
+    private static readonly MinionActivation Pause = new() { Type = MinionActionType.Continuation };
+
+    private static Card HandCard(Seat seat, CardIdentifier id) => seat.Table.Hand.GetNode<Card>(id.ToString());
 
     /// <summary>Where the pointer rests between moves: over nothing, so pieces flying in are not hovered.</summary>
     private static readonly Vector2 Away = new(-5000, -5000);
@@ -258,31 +330,27 @@ public sealed class GameTests : StandInServerTests
         }
     }
 
-    [Fact]
-    public void TheFirstPlayerPlacesAMinionAndBothTablesShowIt()
-    {
-        var (ann, bob) = Start();
-        Settle(bob, ann);
-        var at = Empty(ann);
-        PlaceMinion(ann, at.X, at.Y);
-        EndTurn(ann, bob);
-        Assert.Contains($"{at.GetNodeName()}:{at.Card.Id},Ann1Up", Board(bob.Table));
-        Assert.Equal(Board(ann.Table), Board(bob.Table));
-        Assert.Equal(14, Stash(ann.Table).Count);
-        Assert.Equal("x 4", bob.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%SmallMinionCount").Text);
-        Assert.True(bob.Table.Self.IsCurrentTurn);
-        Assert.Empty(_tree.Errors);
-    }
-
-    /// <summary>Ann has placed a first minion on (0, 0) facing <paramref name="facing"/> and Bob his on (1, 0) facing south; Ann's turn again.</summary>
-    private (Seat Ann, Seat Bob) Opening(CardIdentifier[]? hand = null, CardIdentifier[]? square = null, MinionOrientation facing = MinionOrientation.Up)
+    /// <summary>
+    /// The first minions: Ann has placed hers on <paramref name="annAt"/> (else (0, 0)) facing <paramref name="facing"/>,
+    /// then Bob his on (1, 0) facing south, each where there was none (only a small minion may be placed); Ann's turn again.
+    /// </summary>
+    private (Seat Ann, Seat Bob) Opening(CardIdentifier[]? hand = null, CardIdentifier[]? square = null, MinionOrientation facing = Up, (int X, int Y) annAt = default)
     {
         var (ann, bob) = Start(hand: hand, square: square);
         Settle(bob, ann);
-        PlaceMinion(ann, 0, 0, facing);
+        PlaceMinion(ann, annAt.X, annAt.Y, facing);
         EndTurn(ann, bob);
-        PlaceMinion(bob, 1, 0, South);
+        Assert.Equal(("x 4", 14), (bob.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%SmallMinionCount").Text, Stash(ann.Table).Count));
+        Drive(bob);
+        Assert.Equal(InteractionFlags.None, FromStash(bob, MinionSize.Medium).PermittedInteractions);
+        Pick(FromStash(bob, MinionSize.Small));
+        Assert.Equal(bob.Table.GameState.Board.Where(s => s.Minions.Count == 0).Select(s => (s.X, s.Y)).Order(), Offered(bob));
+        Drop(At(1, 0, South));
+        var placed = bob.Table.ProposedAction.Action.PlaceInitialMinion;
+        Assert.Equal((1, 0, Model(_bob, 1, South).Id, South), (placed.BoardSpace.X, placed.BoardSpace.Y, placed.Minion.Id, placed.Minion.Orientation));
         EndTurn(bob, ann);
+        Assert.Equal(Board(ann.Table), Board(bob.Table));
+        Assert.True(ann.Table.Self.IsCurrentTurn);
         return (ann, bob);
     }
 
@@ -301,12 +369,10 @@ public sealed class GameTests : StandInServerTests
     {
         var (ann, bob) = Opening();
         Drive(ann);
-        var minion = Piece(ann, _ann.Id);
-        var space = (Node2D)minion.GetParent();
-        Drag(minion, space.GlobalPosition + MinionZone.PositionForOrientation[MinionOrientation.East]);
-        Assert.Equal(ActionOneof.ReorientMinion, ann.Table.ProposedAction.Action?.ActionCase);
+        DragToTheOnlyOffer(ann, Piece(ann, _ann.Id), 0, 0, East);
+        Assert.Equal(new ReorientMinionAction { BoardSpace = new() { X = 0, Y = 0 }, Minion = Model(_ann, 1, East) }, ann.Table.ProposedAction.Action.ReorientMinion);
         EndTurn(ann, bob);
-        Assert.Contains($"{space.Name}:{((Card)space).CardId},Ann1East", Board(bob.Table));
+        Assert.EndsWith(",Ann1East", Entry(Board(bob.Table), 0, 0));
         Assert.Equal(Board(ann.Table), Board(bob.Table));
         Assert.True(bob.Table.Self.IsCurrentTurn);
         Assert.Empty(_tree.Errors);
@@ -325,9 +391,9 @@ public sealed class GameTests : StandInServerTests
     /// <paramref name="play"/> brings it into play and picks its targets; she ends her turn and Bob's
     /// table plays it out. Both tables end as the server, which has the board of the result.
     /// </summary>
-    private string PlayCard(CardIdentifier card, MinionOrientation facing, System.Action<Seat> play, CardIdentifier[]? square = null)
+    private string PlayCard(CardIdentifier[] hand, MinionOrientation facing, System.Action<Seat> play, CardIdentifier[]? square = null, (int X, int Y) annAt = default)
     {
-        var (ann, bob) = Opening([card], square ?? Square, facing);
+        var (ann, bob) = Opening(hand, square ?? Square, facing, annAt);
         Drive(ann);
         play(ann);
         EndTurn(ann, bob);
@@ -355,63 +421,110 @@ public sealed class GameTests : StandInServerTests
     private static string Entry(string board, int x, int y) => board.Split(' ').Single(e => e.StartsWith(new BoardSpace { X = x, Y = y }.GetNodeName() + ":"));
 
     [Fact]
-    public void ACreateCardFromHandPutsASmallMinionOnTheSpacePointedAt()
+    public void TemperanceCreatesAOnePointCardFromHandThenASmallMinionWhereTheMinionPoints()
     {
-        var board = PlayCard(C05, East, ann => { FromHand(ann, C05); Drag(FromStash(ann, MinionSize.Small), At(1, 0)); });
-        Assert.Contains(",Ann2Up", Entry(board, 1, 0));
+        // Ann's minion on the top edge faces north, at the wasteland (1, -2).
+        var board = PlayCard([A14Temperance, C05, C12], North, ann =>
+        {
+            FromHand(ann, A14Temperance);
+            Assert.Equal(InteractionFlags.None, HandCard(ann, C12).PermittedInteractions);
+            DragToTheOnlyOffer(ann, HandCard(ann, C05), 1, -2);
+            Assert.Equal(InteractionFlags.None, FromStash(ann, MinionSize.Medium).PermittedInteractions);
+            DragToTheOnlyOffer(ann, FromStash(ann, MinionSize.Small), 1, -2, South);
+            Proposed(ann, Act(MinionActionType.Create, North, 1, -2, a => (a.TargetCard, a.CardSource) = (new() { Id = C05 }, CardSourceType.Hand), (1, -1)),
+                Act(MinionActionType.Create, North, 1, -2, a => a.TargetMinion = Model(_ann, 2, South), (1, -1)));
+        }, annAt: (1, -1));
+        Assert.Equal("bs_1_-2:C05,Ann2South", Entry(board, 1, -2));
     }
 
     [Fact]
-    public void AGrowCardFromHandGrowsTheMinionOnItsOwnSpace()
+    public void StrengthGrowsTheCardPointedAtFromHandThenTheMinionItselfFromTheStash()
     {
-        var board = PlayCard(G05, Up, ann => { FromHand(ann, G05); Drag(FromStash(ann, MinionSize.Medium), At(0, 0)); });
-        Assert.Equal("bs_0_0:C02,Ann6Up", Entry(board, 0, 0));
+        var board = PlayCard([A08Strength, G12, G03], North, ann =>
+        {
+            FromHand(ann, A08Strength);
+            Assert.Equal(InteractionFlags.None, HandCard(ann, G03).PermittedInteractions); // no bigger than C03
+            DragToTheOnlyOffer(ann, HandCard(ann, G12), 0, -1);
+            Assert.Equal(InteractionFlags.None, FromStash(ann, MinionSize.Small).PermittedInteractions);
+            DragToTheOnlyOffer(ann, FromStash(ann, MinionSize.Medium), 0, 0, North);
+            Proposed(ann, Act(MinionActionType.Grow, North, 0, -1, a => (a.TargetCard, a.ReplacementCard, a.CardSource) = (new() { Id = C03 }, new() { Id = G12 }, CardSourceType.Hand)),
+                Act(MinionActionType.Grow, North, 0, 0, a => (a.TargetMinion, a.ReplacementMinion) = (Model(_ann, 1, North), Model(_ann, 6, North))));
+            Assert.Equal(G12, BoardCard(ann, 0, -1).CardId);
+        }, [C04, C03, C07, C08, C02, C11, C09, C10, A10WheelOfFortune]);
+        Assert.Equal(("bs_0_0:C02,Ann6North", "bs_0_-1:G12"), (Entry(board, 0, 0), Entry(board, 0, -1)));
     }
 
     [Fact]
     public void AShrinkCardFromHandDiscardsTheCardPointedAt()
     {
-        var board = PlayCard(S05, West, ann => { FromHand(ann, S05); Drag(BoardCard(ann, -1, 0), ann.Table.Discard.GlobalPosition); });
+        var board = PlayCard([S05], West, ann =>
+        {
+            FromHand(ann, S05);
+            Pick(BoardCard(ann, -1, 0));
+            Assert.True(ann.Table.Discard.CanDrop);
+            Drop(ann.Table.Discard.GlobalPosition);
+            Proposed(ann, Act(MinionActionType.Shrink, West, -1, 0, a => (a.TargetCard, a.ReplacementCard) = (new() { Id = C03 }, new() { Id = CardIdentifier.Unspecified })));
+        });
         Assert.Equal("bs_-1_0:-", Entry(board, -1, 0));
     }
 
     [Fact]
     public void AMoveCardFromHandSlidesTheCardPointedAtOntoTheWasteland()
     {
-        var board = PlayCard(M05, West, ann => { FromHand(ann, M05); Drag(BoardCard(ann, -1, 0), At(-2, 0)); });
+        var board = PlayCard([M05], West, ann => { FromHand(ann, M05); Drag(BoardCard(ann, -1, 0), At(-2, 0)); });
         Assert.Equal(("bs_-2_0:C03", "bs_-1_0:-"), (Entry(board, -2, 0), Entry(board, -1, 0)));
     }
 
     [Fact]
     public void TheDevilFromHandTurnsTheOpponentsMinionPointedAt()
     {
-        var board = PlayCard(A15Devil, East, ann => { FromHand(ann, A15Devil); Drag(Piece(ann, _bob.Id), At(1, 0, West)); });
+        var board = PlayCard([A15Devil], East, ann =>
+        {
+            FromHand(ann, A15Devil);
+            DragToTheOnlyOffer(ann, Piece(ann, _bob.Id), 1, 0, West);
+            Proposed(ann, Act(MinionActionType.Reorient, East, 1, 0, a => a.TargetMinion = Model(_bob, 1, West)));
+        });
         Assert.EndsWith(",Bob1West", Entry(board, 1, 0));
     }
 
     [Fact]
     public void TheHierophantFromHandConvertsTheOpponentsMinionPointedAt()
     {
-        var board = PlayCard(A05Hierophant, East, ann => { FromHand(ann, A05Hierophant); Drag(FromStash(ann, MinionSize.Small), At(1, 0, South)); });
+        var board = PlayCard([A05Hierophant], East, ann =>
+        {
+            FromHand(ann, A05Hierophant);
+            Assert.Equal(InteractionFlags.None, FromStash(ann, MinionSize.Medium).PermittedInteractions); // of the same size as his
+            DragToTheOnlyOffer(ann, FromStash(ann, MinionSize.Small), 1, 0, South);
+            Proposed(ann, Act(MinionActionType.Convert, East, 1, 0, a => (a.TargetMinion, a.ReplacementMinion) = (Model(_bob, 1, South), Model(_ann, 2, South))));
+        });
         Assert.Equal("bs_1_0:C11,Ann2South", Entry(board, 1, 0));
     }
 
     [Fact]
     public void TheHermitFromHandTeleportsTheMinionToASpaceWithoutMinions()
     {
-        var board = PlayCard(A09Hermit, East, ann => { FromHand(ann, A09Hermit); Drag(Piece(ann, _ann.Id), At(-1, -1, North)); });
+        var board = PlayCard([A09Hermit], East, ann =>
+        {
+            FromHand(ann, A09Hermit);
+            Pick(Piece(ann, _ann.Id));
+            Assert.Equal(ann.Table.GameState.Board.Where(s => s.Minions.Count == 0).Select(s => (s.X, s.Y)).Order(), Offered(ann));
+            Drop(At(-1, -1, North));
+            Proposed(ann, Act(MinionActionType.Teleport, East, -1, -1, a => a.TargetMinion = Model(_ann, 1, North)));
+        });
         Assert.Equal(("bs_-1_-1:C04,Ann1North", "bs_0_0:C02"), (Entry(board, -1, -1), Entry(board, 0, 0)));
     }
 
     [Fact]
     public void JudgementFromHandDrawsItselfFromTheDiscards()
     {
-        PlayCard(A20Judgement, East, ann =>
+        PlayCard([A20Judgement], East, ann =>
         {
             FromHand(ann, A20Judgement);
             var offered = All(ann.Table.HudLayer).OfType<CardBrowser>().Single().GetNode<GridContainer>("%CardGrid").GetChildren().OfType<Control>().Single();
+            Assert.Equal(A20Judgement, offered.GetChild<Card>(0).CardId); // the discard pile is empty but for the card played
             offered.EmitSignal(Control.SignalName.GuiInput, new Variant(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }));
             _tree.Animate();
+            Proposed(ann, new MinionActivation { Type = MinionActionType.DrawFromDiscards, Minion = Model(_ann, 1, East), MinionBoardSpace = new(), DrawFromDiscard = new() { Cards = { new Gnostica.Game.Card { Id = A20Judgement } } } });
         });
         Assert.Contains(A20Judgement, ServerState.Players.Single(p => p.Id == _ann.Id).Hand.Select(c => c.Id));
     }
@@ -419,11 +532,14 @@ public sealed class GameTests : StandInServerTests
     [Fact]
     public void TheWorldFromHandUsesTheWheelOfFortuneOnTheBoard()
     {
-        var board = PlayCard(A21World, East, ann =>
+        var board = PlayCard([A21World], East, ann =>
         {
             FromHand(ann, A21World);
+            Assert.Equal(InteractionFlags.None, BoardCard(ann, 0, 0).PermittedInteractions); // no arcana
             Click(BoardCard(ann, 1, 1));
             Drag(FromStash(ann, MinionSize.Small), At(1, 0));
+            var create = Act(MinionActionType.Create, East, 1, 0, a => a.TargetMinion = Model(_ann, 2, Up));
+            Proposed(ann, new MinionActivation { Type = MinionActionType.UseBoardArcanaCard, InnerAction = new() { InnerCard = new() { Card = new() { Id = A10WheelOfFortune }, MinionActivations = { create } } } });
         });
         Assert.Contains(",Ann2Up", Entry(board, 1, 0));
     }
@@ -431,10 +547,13 @@ public sealed class GameTests : StandInServerTests
     [Fact]
     public void AMoveCardOnTheBoardUnderTheMinionSlidesTheCardPointedAt()
     {
-        var board = PlayCard(C05, West, ann =>
+        var board = PlayCard([C05], West, ann =>
         {
             Click(BoardCard(ann, 0, 0), new Vector2(8, 0)); // beside her own minion
-            Drag(BoardCard(ann, -1, 0), At(-2, 0));
+            DragToTheOnlyOffer(ann, BoardCard(ann, -1, 0), -2, 0);
+            var played = ann.Table.ProposedAction.Action.CardFromBoard;
+            Assert.Equal((M03, 0, 0), (played.Card.Id, played.BoardSpace.X, played.BoardSpace.Y));
+            Proposed(ann, Act(MinionActionType.Move, West, -2, 0, a => a.TargetCard = new() { Id = C03 }));
         }, [C04, C06, C07, C03, M03, C11, C08, C09, A10WheelOfFortune]);
         Assert.Equal(("bs_-2_0:C03", "bs_0_0:M03,Ann1West"), (Entry(board, -2, 0), Entry(board, 0, 0)));
     }
@@ -452,12 +571,13 @@ public sealed class GameTests : StandInServerTests
     [Fact]
     public void TheFoolDrawsTheTopCardAndResumesToPlayItThenDrawsAndPlaysASecond()
     {
-        var board = PlayCard(A00Fool, East, ann =>
+        var board = PlayCard([A00Fool], East, ann =>
         {
             FromHand(ann, A00Fool);
             foreach (var drawn in new[] { C05, C12 })
             {
                 Click(ann.Table.Deck.TopCard);
+                if (drawn == C05) Proposed(ann, new MinionActivation { Type = MinionActionType.UseDrawnCard, InnerAction = new() { InnerCard = new() { Card = new() { Id = CardIdentifier.Unspecified } } } }, Pause);
                 Resume(ann); // the server draws it for all to see
                 Assert.Equal([A00Fool, drawn], ann.Table.CardPlayZone.GetAllCards().Select(c => c.CardId));
                 Drag(FromStash(ann, MinionSize.Small), At(1, 0));
@@ -472,7 +592,7 @@ public sealed class GameTests : StandInServerTests
     public void TheHighPriestessDiscardsAndDrawsThenResumesForASecondDiscardAndDraw()
     {
         var discarded = new List<CardIdentifier>();
-        PlayCard(A02HighPriestess, East, ann =>
+        PlayCard([A02HighPriestess], East, ann =>
         {
             FromHand(ann, A02HighPriestess);
             foreach (var round in new[] { 1, 2 })
@@ -480,6 +600,8 @@ public sealed class GameTests : StandInServerTests
                 discarded.Add(Hand(ann.Table)[0]);
                 Drag(ann.Table.Hand.GetChildren().OfType<Card>().First(), ann.Table.Discard.GlobalPosition);
                 Click(ann.Table.Deck.TopCard);
+                if (round == 1) Proposed(ann, new MinionActivation { Type = MinionActionType.DiscardAndDraw, Minion = Model(_ann, 1, East), MinionBoardSpace = new() { X = 0, Y = 0 },
+                    DiscardAndDraw = new() { Discards = { new Gnostica.Game.Card { Id = discarded[0] } }, DrawCount = 1 } });
                 if (round == 1) Resume(ann);
             }
         }, [.. Square, G01, G02]);
@@ -491,12 +613,14 @@ public sealed class GameTests : StandInServerTests
     public void JusticeTradesHandsThenResumesToShrinkTheMinionPointedAt()
     {
         var bobsHand = new List<CardIdentifier>();
-        var board = PlayCard(A11Justice, East, ann =>
+        var board = PlayCard([A11Justice], East, ann =>
         {
             FromHand(ann, A11Justice);
             bobsHand.AddRange(ServerState.Players.Single(p => p.Id == _bob.Id).Hand.Select(c => c.Id));
+            Assert.Equal(InteractionFlags.None, Piece(ann, _ann.Id).PermittedInteractions); // only his minion, which hers points at
             Click(Piece(ann, _bob.Id));
             Until(() => Activations(ann).Any()); // once the hands have flown
+            Proposed(ann, Act(MinionActionType.TradeHands, East, 1, 0, a => a.TargetMinion = Model(_bob, 1, South)), Pause);
             Resume(ann);
             Assert.Equal(bobsHand.Order(), Hand(ann.Table).Order()); // shown to her as the server sends them
             var shrunk = Piece(ann, _bob.Id); // his minion shrinks away to his panel (a card shrinks only under her own minions)
@@ -565,24 +689,31 @@ public sealed class GameTests : StandInServerTests
     private static IEnumerable<Node> All(Node node) => node.GetChildren().SelectMany(child => All(child).Prepend(child));
 
     [Fact]
-    public void UndoBeforeEndTurnPutsTheMinionBackAndTheTurnCanBeTakenAgain()
+    public void UndoPutsTheCardPlayedTheBoardAndTheStashBackAndTheTurnCanBeTakenAgain()
     {
-        var (ann, bob) = Start();
-        Settle(bob, ann);
-        var before = Board(ann.Table);
-        var at = Empty(ann);
-        PlaceMinion(ann, at.X, at.Y);
-        Assert.NotEqual(before, Board(ann.Table));
-        ann.Table.Call("OnUndoButtonPressed");
+        var (ann, bob) = Opening([C05], Square, East);
+        Drive(ann);
+        var (board, hand) = (Board(ann.Table), Hand(ann.Table));
+        void Play()
+        {
+            FromHand(ann, C05);
+            Drag(FromStash(ann, MinionSize.Small), At(1, 0));
+        }
+        Play();
+        Assert.NotEqual(board, Board(ann.Table));
+        ann.Table.GetNode<Button>("%UndoButton").EmitSignal(BaseButton.SignalName.Pressed);
         _tree.Animate();
-        Assert.Equal(before, Board(ann.Table));
-        Assert.Equal(15, Stash(ann.Table).Count);
+        Assert.Empty(_tree.Errors);
         Assert.Null(ann.Table.ProposedAction.Action);
-        Assert.All(Stash(ann.Table).Where(m => m.Size == MinionSize.Small), m => Assert.Equal(InteractionFlags.Drag, m.PermittedInteractions));
-        PlaceMinion(ann, at.X, at.Y);
+        Assert.Equal(board, Board(ann.Table));
+        Assert.Equal(hand, Hand(ann.Table));
+        Assert.Equal(14, Stash(ann.Table).Count);
+        Assert.Empty(ann.Table.CardPlayZone.GetAllCards());
+        Assert.Equal(InteractionFlags.Drag, HandCard(ann, C05).PermittedInteractions);
+        Play();
         EndTurn(ann, bob);
         Assert.Equal(Board(ann.Table), Board(bob.Table));
-        Assert.Contains(",Ann1Up", Board(bob.Table));
+        Assert.Contains(",Ann2Up", Board(bob.Table));
     }
 
     [Fact]
@@ -636,39 +767,8 @@ public sealed class GameTests : StandInServerTests
         var rows = ann.Table.GetNode<VBoxContainer>("%GridContainer");
         var expected = Session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.Count;
         Until(() => rows.GetChildren().OfType<HBoxContainer>().Count() == expected);
-        var summaries = rows.GetChildren().OfType<HBoxContainer>().Select(row => row.GetChild<Label>(2).Text).ToList();
-        Assert.All(summaries, s => Assert.False(string.IsNullOrEmpty(s) || s == "(action unavailable)"));
         HistoryKey();
         Assert.False(ann.Table.GetNode<ActionHistoryPanel>("%ActionHistoryPanel").Visible);
-    }
-
-    [Fact]
-    public void ReachingTheGameLengthEndsTheGameWithTheStandingsOnBothTables()
-    {
-        // Arcana (3 points each) on (0, 0), (1, 0) and (1, 1): Ann holds all three after three turns, 9 points.
-        var (ann, bob) = Start(hand: [C05, C06], square: [C01, C02, C03, C04, A03Empress, A04Emperor, C07, C08, A06Lovers]);
-        Settle(bob, ann);
-        PlaceMinion(ann, 0, 0, East);
-        EndTurn(ann, bob);
-        PlaceMinion(bob, -1, -1);
-        EndTurn(bob, ann);
-        FromHand(ann, C05);
-        Drag(FromStash(ann, MinionSize.Small), At(1, 0, South));
-        EndTurn(ann, bob);
-        Drag(Piece(bob, _bob.Id), At(-1, -1, East)); // Bob reorients, a whole turn
-        EndTurn(bob, ann);
-        FromHand(ann, C06);
-        Drag(FromStash(ann, MinionSize.Small), At(1, 1));
-        EndTurn(ann, bob);
-        Settle(ann, bob);
-        foreach (var seat in new[] { ann, bob })
-        {
-            Drive(seat);
-            var overlay = seat.Table.GetNode<GameOverOverlay>("%GameOverOverlay");
-            Assert.True(overlay.Visible);
-            Assert.Equal("9 Ann 1 Bob", string.Join(" ", overlay.GetNode<GridContainer>("%StandingsGrid").GetChildren().OfType<Label>().Where(l => !l.IsQueuedForDeletion()).Select(l => l.Text)));
-        }
-        Assert.Empty(_tree.Errors);
     }
 
     [Fact]

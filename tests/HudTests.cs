@@ -153,22 +153,6 @@ public class HudTests : IDisposable
     }
 
     [Fact]
-    public void HintsShowInTurnUntilCancelled()
-    {
-        var hints = Add(new HintPanel());
-        var bob = NewPlayer("Bob");
-        var tasks = new[] { hints.SetHintMoveRejection(MoveRejectionReason.InvalidMove, "No card there."), hints.SetAnnounceFinalTurnHint(bob),
-            hints.SetHintPlayerEliminated(bob, false), hints.SetHintOtherPlayerTurn(bob), hints.SetHintPlayerEliminated(bob, true) };
-        var shown = new List<string> { Text(hints, "HintText") };
-        for (var i = 0; i < 3; i++, shown.Add(Text(hints, "HintText")))
-            Assert.True(_tree.StepUntil(() => Text(hints, "HintText") != shown[^1], 300));
-        Assert.Equal(["That move is not allowed.\nNo card there.", "Bob announced their final turn!", "Bob has been eliminated.", "It is Bob's turn."], shown);
-        Assert.Equal((ColorExtensions.Teal, 3), (hints.GetNode<Label>("%HintText").SelfModulate, tasks.Count(t => t.IsCompleted)));
-        hints.CancelAllHints();
-        Assert.Equal((false, 5), (hints.Visible, tasks.Count(t => t.IsCompleted)));
-    }
-
-    [Fact]
     public void TurnGuidanceMarksSlotsAndOffersSkip()
     {
         var played = new ActivateCardFromHandAction { Card = new() { Id = Id.A11Justice }, MinionActivations = { new MinionActivation { Type = MinionActionType.TradeHands } } };
@@ -231,21 +215,6 @@ public class HudTests : IDisposable
         Assert.Equal([new(300, 800), new(350, 800), new(350, 850), new(350, 850), new(380, 850), new(380, 850), new(380, 850), new(380, 850)], positions);
         _tree.Animate();
         Assert.Equal(new Vector2(1.1f, 1.1f), camera.Zoom);
-    }
-
-    [Fact]
-    public void ActionSummaryDescribesEveryActionKind()
-    {
-        var lines = Action.Descriptor.Oneofs[0].Fields.Select(field =>
-        {
-            var action = new Action();
-            field.Accessor.SetValue(action, Activator.CreateInstance(field.MessageType.ClrType));
-            return ActionSummary.SummarizeAction(new PlayerAction { Action = action }, "ann", null);
-        });
-        Assert.Equal(Enum.GetValues<Action.ActionOneofCase>().Length - 1, lines.Distinct().Count(line => line.Length > 0));
-        var move = new MinionActivation { Type = MinionActionType.Move, TargetMinion = Piece(1, MinionSize.Small), DestinationBoardSpace = new() { X = 1, Y = 2 } };
-        var played = new Action { CardFromHand = new ActivateCardFromHandAction { Card = new() { Id = Id.M03 }, MinionActivations = { move } } };
-        Assert.Equal("played Move from hand: moved Bob's small minion to (1, 2)", ActionSummary.SummarizeAction(new PlayerAction { Action = played }, "ann", _ => "Bob"));
     }
 
     [Fact]

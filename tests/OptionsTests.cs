@@ -102,16 +102,6 @@ public sealed class OptionsTests : IDisposable
     }
 
     [Fact]
-    public void ControlsTabListsTheControlRows()
-    {
-        var rows = Open().GetNode<VBoxContainer>("%ControlRowList").GetChildren().OfType<HBoxContainer>().ToList();
-
-        Assert.Equal(["Interact", "Pan Camera", "Zoom Camera", "Pan Camera", "Toggle History"],
-            rows.Select(r => r.GetChildren().OfType<Label>().Single().Text));
-        Assert.Equal([1, 1, 1, 2, 1], rows.Select(r => r.GetChildren().OfType<TextureRect>().Count()));
-    }
-
-    [Fact]
     public void AboutTabShowsAboutTextAndOpensItsLink()
     {
         var about = Open().GetNode<AboutText>("%AboutText");

@@ -16,6 +16,9 @@ public sealed partial class GameSession(string id, string gameId, string name, s
 {
     private readonly object _lock = new();
     private GameTable _table = new() { State = { Players = { new Player { Id = owner.Id, Name = owner.DisplayName, IsConnected = false } } } };
+
+    /// <summary>The table with its real card ids, for the tests to read and stack.</summary>
+    internal GameTable Table => _table;
     private readonly List<(GamePhase Phase, ActionHistoryEntry Entry)> _history = [];
     private readonly List<(string, ChannelWriter<GameStateUpdate>)> _lobbyStreams = [];
     private readonly List<(string PlayerId, ChannelWriter<CursorPositionUpdate> Outbox)> _cursorStreams = [];
