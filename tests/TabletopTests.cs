@@ -43,11 +43,19 @@ public sealed class TabletopTests : CraftedTableTests
     /// <summary>The cards seen flying across the HUD layer during the last update, in order.</summary>
     private readonly List<Id> _flown = [];
 
+    /// <summary>Where each minion seen flying across the HUD layer during the last update was last seen, by owner and ordinal.</summary>
+    private readonly Dictionary<string, Vector2> _minionsFlown = [];
+
     private void Deliver(GameStateUpdate update)
     {
         _flown.Clear();
+        _minionsFlown.Clear();
         _table.Call("HandleGameStateUpdate", update.ToByteArray());
-        _tree.Animate(() => _flown.AddRange(_table.HudLayer.GetChildren().OfType<Card>().Select(c => c.CardId).Where(id => !_flown.Contains(id))));
+        _tree.Animate(() =>
+        {
+            _flown.AddRange(_table.HudLayer.GetChildren().OfType<Card>().Select(c => c.CardId).Where(id => !_flown.Contains(id)));
+            foreach (var minion in _table.HudLayer.GetChildren().OfType<Minion>()) _minionsFlown[minion.OwnerId + minion.Ordinal] = minion.Position;
+        });
     }
 
     private void Full(GameState state) => Deliver(new GameStateUpdate { GameLength = GameLength.Short, FullState = new FullGameState { State = state } });
@@ -127,6 +135,25 @@ public sealed class TabletopTests : CraftedTableTests
             new MinionActivation { Type = MinionActionType.TradeHands, Minion = bobSouth, MinionBoardSpace = At(0, -1), TargetMinion = Piece("me", 1), DestinationBoardSpace = At(0, 0) },
             new MinionActivation { Type = MinionActionType.Continuation },
         } } });
+    }
+
+    [Fact]
+    public void ANewTableLoadsAfterTheLastWasLeftInTheMiddleOfAnAnimation()
+    {
+        var board = new[] { Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07), Space(1, 1, null) };
+        Full(MainState([Id.C03], board));
+        var placed = MainState([Id.C03], [board[0], Space(1, 0, Id.C07, Piece("bob", 1)), board[2]], 1);
+        var place = new PlayerAction { Player = new Player { Id = "bob" }, Action = new Action { PlaceInitialMinion = new PlaceInitialMinionAction { BoardSpace = At(1, 0), Minion = Piece("bob", 1) } } };
+        _table.Call("HandleGameStateUpdate", new GameStateUpdate { PartialState = new PartialGameState { State = placed, Cause = place } }.ToByteArray());
+        _tree.StepUntil(() => _tree.GetProcessedTweens().Any(t => t.GetLoopsLeft() > 0)); // Bob's minion on its way
+        _table.QueueFree(); // the player leaves, as Main frees the table
+
+        var next = ResourceLoader.Load<PackedScene>("res://scenes/screens/tabletop/tabletop.tscn").Instantiate<Tabletop>();
+        next.GameReference = _table.GameReference;
+        _tree.Root.AddChild(next);
+        next.Call("HandleGameStateUpdate", new GameStateUpdate { FullState = new FullGameState { State = MainState([Id.C03], board) } }.ToByteArray());
+        Assert.True(_tree.StepUntil(() => next.GetNodeOrNull<CanvasLayer>("%GameLoadingOverlay") == null));
+        next.Free();
     }
 
     /// <summary>The main phase on Bob's turn: me with minion 1 on the Magician, Bob with the hand and the minions on the board given.</summary>
@@ -213,5 +240,60 @@ public sealed class TabletopTests : CraftedTableTests
         BobActs(second, new Action { CardFromHand = new ActivateCardFromHandAction { Card = C(Id.C01), MinionActivations = {
             new MinionActivation { Type = MinionActionType.Create, Minion = bobWest, MinionBoardSpace = At(1, 1), TargetMinion = bob2, DestinationBoardSpace = At(0, 1) } } } });
         Assert.Equal([Id.C01], _flown);
+    }
+
+    [Fact]
+    public void AnotherPlayersShrinkSendsAThirdPlayersMinionToItsOwnersPanel()
+    {
+        var bobSouth = Piece("bob", 1, Facing.South);
+        BoardSpace[] board = [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07, bobSouth), Space(1, 1, Id.C04, Piece("cat", 1))];
+        var state = MainState([Id.S05, Id.C03], board, 1);
+        state.Players.Add(NewPlayer("cat", PlayerColor.Teal, PlayerFaction.Pins, false, [Id.C05], 1));
+        Full(state);
+        var cat = _table.GetOtherPlayerPanel("cat");
+
+        // S05: Bob's minion shrinks Cat's small minion it points at away, back to her stash.
+        var after = MainState([Id.C03], [board[0], board[1], Space(1, 1, Id.C04)], 1);
+        after.Players.Add(NewPlayer("cat", PlayerColor.Teal, PlayerFaction.Pins, false, [Id.C05]));
+        after.Discard.Add(C(Id.S05));
+        var shrink = new MinionActivation { Type = MinionActionType.Shrink, Minion = bobSouth, MinionBoardSpace = At(1, 0), TargetMinion = Piece("cat", 1), DestinationBoardSpace = At(1, 1) };
+        BobActs(after, new Action { CardFromHand = new ActivateCardFromHandAction { Card = C(Id.S05), MinionActivations = { shrink } } });
+        Assert.Equal(cat.GetMinionIconGlobalPosition(MinionSize.Small), _minionsFlown["cat1"]);
+    }
+
+    [Fact]
+    public void AnotherPlayersCardCreatedFromTheTopOfTheDeckTakesMinionsLikeAnyBoardCard()
+    {
+        var bobSouth = Piece("bob", 1, Facing.South);
+        Full(MainState([Id.A10WheelOfFortune, Id.C01], [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07, bobSouth), Space(1, 1, null)], 1));
+
+        // The Wheel of Fortune: Bob's minion creates the top card of the deck (M09) on the wasteland it points at.
+        var created = MainState([Id.C01], [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07, bobSouth), Space(1, 1, Id.M09)], 1);
+        created.Deck.RemoveAt(0);
+        created.Discard.Add(C(Id.A10WheelOfFortune));
+        BobActs(created, new Action { CardFromHand = new ActivateCardFromHandAction { Card = C(Id.A10WheelOfFortune), MinionActivations = {
+            new MinionActivation { Type = MinionActionType.Create, Minion = bobSouth, MinionBoardSpace = At(1, 0), TargetCard = C(Id.M09), DestinationBoardSpace = At(1, 1), CardSource = CardSourceType.TopDeck } } } });
+
+        // C01: his minion 2 from the stash on that card.
+        var bob2 = Piece("bob", 2);
+        var second = MainState([], [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07, bobSouth), Space(1, 1, Id.M09, bob2)], 1, 2);
+        second.Deck.RemoveAt(0);
+        second.Discard.Add([C(Id.A10WheelOfFortune), C(Id.C01)]);
+        BobActs(second, new Action { CardFromHand = new ActivateCardFromHandAction { Card = C(Id.C01), MinionActivations = {
+            new MinionActivation { Type = MinionActionType.Create, Minion = bobSouth, MinionBoardSpace = At(1, 0), TargetMinion = bob2, DestinationBoardSpace = At(1, 1) } } } });
+    }
+
+    [Fact]
+    public void AForcedFullStateReplacesTheTable()
+    {
+        Full(MainState([Id.C03, Id.M04], [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07)]));
+
+        var forced = MainState([Id.M04], [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07, Piece("bob", 1, Facing.West)), Space(1, 1, Id.G11)], 1);
+        forced.Players[0].Hand.Add(C(Id.S08));
+        Deliver(new GameStateUpdate { GameLength = GameLength.Short, ForcedFullState = new ForcedFullGameState { State = forced } });
+
+        Assert.Equal("bs_0_0:A01Magician,me1Up bs_1_0:C07,bob1West bs_1_1:G11", Board());
+        Assert.Equal(("C01,G05,S08", "x 1"), (HandCards(), Text(Bob, "HandSize")));
+        Assert.Empty(_tree.Errors);
     }
 }

@@ -1,8 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading.Channels;
 using Gnostica.Client;
 using Gnostica.Client.Components;
 using Gnostica.Client.Components.Minion;
@@ -23,8 +20,9 @@ namespace Gnostica.Tests;
 using Game = Gnostica.Game.Game;
 
 /// <summary>
-/// The main-phase turn of "me" on a crafted table (no server): the player drags and clicks pieces
-/// through the stand-in's input, the turn state offers the legal targets and proposes the action.
+/// The rules and branches of the main-phase turn of "me" on a crafted table (no server), where a
+/// game against the server would rarely reach them: the player drags and clicks pieces through the
+/// stand-in's input, the turn state offers the legal targets and proposes the action.
 /// </summary>
 [Collection("Engine")]
 public sealed class TurnStateTests : CraftedTableTests
@@ -49,11 +47,15 @@ public sealed class TurnStateTests : CraftedTableTests
     };
 
     /// <summary>Feeds the full state of a main-phase game where it is my turn.</summary>
-    private void Start(BoardSpace[] board, CardIdentifier[] hand, params CardIdentifier[] discard)
+    private void Start(BoardSpace[] board, CardIdentifier[] hand, params CardIdentifier[] discard) => Resume(null, board, hand, discard);
+
+    /// <summary>Feeds the full state of a main-phase game where it is my turn, with my card <paramref name="inProgress"/> to resume when given.</summary>
+    private void Resume(Gnostica.Game.Action? inProgress, BoardSpace[] board, CardIdentifier[] hand, params CardIdentifier[] discard)
     {
         var state = new GameState
         {
             Phase = GamePhase.Main,
+            InProgressAction = inProgress == null ? null : new PlayerAction { Player = new Player { Id = Me }, Action = inProgress },
             Board = { board },
             Players = { Seat(Me, PlayerColor.Orange, board, hand), Seat(Op, PlayerColor.Blue, board, [C09]) },
             Deck = { Enumerable.Range(0, 10).Select(_ => Of(Waste)) },
@@ -93,14 +95,6 @@ public sealed class TurnStateTests : CraftedTableTests
     {
         Pick(piece);
         Drop(to);
-    }
-
-    private void Click(Vector2 at)
-    {
-        Mouse(at);
-        Mouse(at, true);
-        Mouse(at, false);
-        _tree.Animate();
     }
 
     /// <summary>Plays a hand card: drags it to the card play zone.</summary>
@@ -157,9 +151,57 @@ public sealed class TurnStateTests : CraftedTableTests
 
     private static readonly MinionActivation Pause = new() { Type = Type.Continuation };
 
-    // ---- whole-turn actions ----
+    private static readonly MinionActivation Skipped = new() { Type = Type.Skip };
 
-    // ---- card activations, one for each kind ----
+    /// <summary>Presses the cards in the open discard browser one after another, each left to fly to the hand.</summary>
+    private void PickFromDiscards(params CardIdentifier[] picks)
+    {
+        var browser = _table.HudLayer.GetChildren().OfType<CardBrowser>().Single();
+        var offered = browser.GetNode<GridContainer>("%CardGrid").GetChildren().OfType<Control>().ToDictionary(w => w.GetChild<Card>(0).CardId);
+        foreach (var pick in picks)
+        {
+            // A click on the card's wrapper, as the host's click delivers it.
+            offered[pick].EmitSignal(Control.SignalName.GuiInput, new Variant(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }));
+            _tree.Animate();
+        }
+    }
+
+    /// <summary>Presses the skip button the turn guidance offers for the current slot.</summary>
+    private void Skip()
+    {
+        var rows = _table.GetTurnGuidancePanel().GetNode<VBoxContainer>("%GuidanceTree").GetChildren().Where(r => !r.IsQueuedForDeletion());
+        rows.SelectMany(r => r.GetChildren()).OfType<Button>().Single().EmitSignal(BaseButton.SignalName.Pressed);
+        _tree.Animate();
+    }
+
+    // ---- the card activations' rules ----
+
+    [Fact]
+    public void EmpressCreatesASmallMinionOnASpaceThatAlreadyHoldsThree()
+    {
+        var actor = Piece(Me, 1, East);
+        Start([Space(0, 0, C02, actor), Space(1, 0, C03, Piece(Op, 1), Piece(Op, 2), Piece(Op, 3))], [A03Empress]);
+
+        Play(A03Empress);
+        Skip();
+        DragToTheOnlyOffer(Node(Me, 2), 1, 0, South);
+
+        Proposed(Skipped, Act(Type.Create, actor, Xy(1, 0), a => a.TargetMinion = Piece(Me, 2, South)));
+    }
+
+    [Fact]
+    public void DeathDoublesTheShrinkOnlyOnItsFirstSlot()
+    {
+        var actor = Piece(Me, 1, East);
+        Start([Space(0, 0, C02, actor), Space(1, 0, C12), Space(0, 1, C04, Piece(Me, 2, East)), Space(1, 1, A09Hermit)], [A13Death, C05]);
+
+        Play(A13Death);
+        Skip();
+        // On the second slot a one-point card may replace the two-point C12 (a shrink of 1), not the Hermit (2).
+        DragToTheOnlyOffer(HandCard(C05), 1, 0);
+
+        Proposed(Skipped, Act(Type.Shrink, actor, Xy(1, 0), a => (a.TargetCard, a.ReplacementCard, a.CardSource) = (Of(C12), Of(C05), CardSourceType.Hand)));
+    }
 
     [Fact]
     public void MagicianAsksForItsActionAndPlaysTheOnePressed()
@@ -175,27 +217,57 @@ public sealed class TurnStateTests : CraftedTableTests
         Proposed(Act(Type.Shrink, actor, Xy(1, 0), a => (a.TargetCard, a.ReplacementCard) = (Of(C03), Of(Waste))));
     }
 
-    [Fact]
-    public void JudgementDrawsFromTheDiscardPileAsManyCardsAsTheMinionIsLarge()
+    /// <summary>The Devil turns, the Hermit teleports the opponent's minion pointed at, though another of my minions faces off the board.</summary>
+    [Theory]
+    [InlineData(A15Devil, 1, West, Type.Reorient)]
+    [InlineData(A09Hermit, 2, North, Type.Teleport)]
+    public void AnOpponentsMinionIsTargetedWhileAnotherOfMyMinionsFacesOffTheBoard(CardIdentifier card, int x, MinionOrientation side, Type type)
     {
-        var actor = Piece(Me, 6, East);
-        Start([Space(0, 0, C02, actor)], [A20Judgement], C03, G04, M05);
+        var actor = Piece(Me, 1, East);
+        Start([Space(0, 1, C04, Piece(Me, 2, West)), Space(0, 0, C02, actor), Space(1, 0, C03, Piece(Op, 1, North)), Space(2, 0, C05)], [card]);
+
+        Play(card);
+        DragToTheOnlyOffer(Node(Op, 1), x, 0, side);
+
+        Proposed(Act(type, actor, Xy(x, 0), a => a.TargetMinion = Piece(Op, 1, side)));
+    }
+
+    [Fact]
+    public void JudgementDrawsUntilTheHandBesideTheJudgementHoldsSix()
+    {
+        var actor = Piece(Me, 11, East);
+        Start([Space(0, 0, C02, actor)], [A20Judgement, C05, C07, G12], C03, G04, M05);
 
         Play(A20Judgement);
-        var browser = _table.HudLayer.GetChildren().OfType<CardBrowser>().Single();
-        var offered = browser.GetNode<GridContainer>("%CardGrid").GetChildren().OfType<Control>().ToDictionary(w => w.GetChild<Card>(0).CardId);
-        Assert.Equal([C03, G04, M05, A20Judgement], offered.Keys);
-        foreach (var pick in new[] { G04, C03 })
-        {
-            // The stand-in hands no press to a control's gui_input, so the press is emitted there.
-            offered[pick].EmitSignal(Control.SignalName.GuiInput, new Variant(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }));
-            _tree.Animate();
-        }
+        PickFromDiscards(C03, G04, M05); // each lands in the hand before the next is picked
 
-        var draw = new MinionActivation { Type = Type.DrawFromDiscards, Minion = actor, MinionBoardSpace = Xy(0, 0), DrawFromDiscard = new() { Cards = { Of(G04), Of(C03) } } };
+        var draw = new MinionActivation { Type = Type.DrawFromDiscards, Minion = actor, MinionBoardSpace = Xy(0, 0), DrawFromDiscard = new() { Cards = { Of(C03), Of(G04), Of(M05) } } };
         Proposed(draw);
     }
 
-    // ---- the turn controls ----
+    // ---- undo ----
 
+    /// <summary>My Justice has traded hands with the opponent and waits to be resumed (its card is still in my hand in the state).</summary>
+    private void ResumeJustice()
+    {
+        var actor = Piece(Me, 1, East);
+        var traded = Act(Type.TradeHands, actor, Xy(1, 0), a => a.TargetMinion = Piece(Op, 1, North));
+        var justice = new ActivateCardFromHandAction { Card = Of(A11Justice), MinionActivations = { traded, Pause } };
+        Resume(new() { CardFromHand = justice }, [Space(0, 0, C02, actor), Space(1, 0, C03, Piece(Op, 1, North))], [A11Justice, C05]);
+    }
+
+    [Fact]
+    public void UndoOnAResumedTurnShowsThePlayedCardOnlyInThePlayZoneAndKeepsItProposed()
+    {
+        ResumeJustice();
+        Assert.Equal([Pause], Activations());
+
+        _table.GetNode<Button>("%UndoButton").EmitSignal(BaseButton.SignalName.Pressed);
+        _tree.Animate();
+
+        Assert.Empty(_tree.Errors);
+        Assert.Equal([A11Justice], _table.CardPlayZone.GetAllCards().Select(c => c.CardId));
+        Assert.Equal([C05], _table.Hand.GetChildren().OfType<Card>().Select(c => c.CardId));
+        Assert.Equal([Pause], Activations());
+    }
 }

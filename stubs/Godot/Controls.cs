@@ -1,5 +1,6 @@
 // Stand-in for the Godot engine (not the engine): canvas items and GUI controls, written from the calls in src/.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Godot;
 
@@ -50,7 +51,7 @@ public partial class Control : CanvasItem
 {
     public enum MouseFilterEnum { Stop, Pass, Ignore }
 
-    private readonly Dictionary<StringName, int> _themeOverrides = new();
+    private protected readonly Dictionary<StringName, int> _themeOverrides = new();
 
     public Vector2 CustomMinimumSize { get; set; }
     public Vector2 Position { get; set; }
@@ -76,7 +77,34 @@ public partial class Control : CanvasItem
 
 public partial class Container : Control { }
 public partial class GridContainer : Container { }
-public partial class BoxContainer : Container { }
+/// <summary>
+/// Lays its visible controls out one after another, each at its size (or minimum size), the theme's
+/// "separation" apart (4 unless overridden): along a row in an HBoxContainer, down a column in a
+/// VBoxContainer. As in the engine, the layout follows on the frame after a child comes or goes.
+/// </summary>
+public partial class BoxContainer : Container
+{
+    public BoxContainer()
+    {
+        var arrange = Callable.From<Node>(_ => Callable.From(Arrange).CallDeferred());
+        Connect(Node.SignalName.ChildEnteredTree, arrange);
+        Connect(Node.SignalName.ChildExitingTree, arrange);
+    }
+
+    private void Arrange()
+    {
+        if (!IsInstanceValid(this)) return;
+        var along = this is VBoxContainer ? new Vector2(0, 1) : new Vector2(1, 0);
+        var at = 0f;
+        foreach (var child in GetChildren().OfType<Control>().Where(c => c.Visible && !c.IsQueuedForDeletion()))
+        {
+            child.Position = along * at;
+            var size = new Vector2(System.Math.Max(child.Size.X, child.CustomMinimumSize.X), System.Math.Max(child.Size.Y, child.CustomMinimumSize.Y));
+            at += (this is VBoxContainer ? size.Y : size.X) + _themeOverrides.GetValueOrDefault("separation", 4);
+        }
+    }
+}
+
 public partial class HBoxContainer : BoxContainer { }
 public partial class VBoxContainer : BoxContainer { }
 public partial class MarginContainer : Container { }

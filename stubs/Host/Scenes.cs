@@ -94,6 +94,10 @@ internal static class Scenes
             case OtherPlayerDropZone other:
                 other.AddChild(Shape("Collision", new Vector2(356, 134), other.DropPosition));
                 break;
+            case Screens.Tabletop.OtherPlayer opponent:
+                // An opponent's panel on the table is as wide as the strip its drop zone covers.
+                opponent.Size = new Vector2(356, 134);
+                break;
             case Tabletop table:
                 BuildTabletop(table);
                 break;

@@ -811,10 +811,10 @@ public partial class Tabletop : Node2D
         ResetToCurrentState();
 
         _endTurnPanel.Visible = false;
-        _phaseHandler.RestartTurn();
-
+        // Cleared before the turn restarts, which on a continuation turn proposes the card in progress again.
         ProposedAction = new PlayerAction();
         _turnGuidancePanel.SetPlayerAction(ProposedAction);
+        _phaseHandler.RestartTurn();
     }
 
     private void OnEndTurnButtonPressed()
