@@ -94,13 +94,13 @@ public partial class BoxContainer : Container
     private void Arrange()
     {
         if (!IsInstanceValid(this)) return;
-        var along = this is VBoxContainer ? new Vector2(0, 1) : new Vector2(1, 0);
+        var vertical = this is VBoxContainer;
         var at = 0f;
         foreach (var child in GetChildren().OfType<Control>().Where(c => c.Visible && !c.IsQueuedForDeletion()))
         {
-            child.Position = along * at;
-            var size = new Vector2(System.Math.Max(child.Size.X, child.CustomMinimumSize.X), System.Math.Max(child.Size.Y, child.CustomMinimumSize.Y));
-            at += (this is VBoxContainer ? size.Y : size.X) + _themeOverrides.GetValueOrDefault("separation", 4);
+            child.Position = vertical ? new Vector2(0, at) : new Vector2(at, 0);
+            at += System.Math.Max(vertical ? child.Size.Y : child.Size.X, vertical ? child.CustomMinimumSize.Y : child.CustomMinimumSize.X)
+                + _themeOverrides.GetValueOrDefault("separation", 4);
         }
     }
 }
