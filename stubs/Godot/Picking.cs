@@ -12,7 +12,7 @@ public partial class Viewport
 
     /// <summary>
     /// Delivers an event as the engine does: _Input on every node (last in tree order first), the
-    /// controls, _UnhandledInput, then to the pickable areas under the pointer (mouse_entered,
+    /// controls (under the pointer), _UnhandledInput, then to the pickable areas under the pointer (mouse_entered,
     /// mouse_exited, input_event), each step only while no one has handled it.
     /// </summary>
     public void PushInput(InputEvent @event)
@@ -62,6 +62,7 @@ public partial class Viewport
         }
     }
 
+    /// <summary>Hands the event to the visible controls, the last drawn first; a pointer event only to those under the pointer, in their own space.</summary>
     private static bool DeliverGui(Node node, InputEvent @event)
     {
         for (var i = node.GetChildCount() - 1; i >= 0; i--)
@@ -70,7 +71,14 @@ public partial class Viewport
             if (child is CanvasItem { Visible: false }) continue;
             if (DeliverGui(child, @event)) return true;
         }
-        if (node is Control control) control._GuiInput(@event);
+        if (node is not Control control) return false;
+        if (@event is not InputEventMouse mouse) control._GuiInput(@event);
+        else if (control.GetGlobalRect().HasPoint(mouse.Position))
+        {
+            var local = (InputEventMouse)mouse.Duplicate();
+            local.Position = control.GetGlobalTransform().AffineInverse() * mouse.Position;
+            control._GuiInput(local);
+        }
         return @event.IsAccepted;
     }
 }

@@ -112,7 +112,7 @@ public static class Program
         var control = (Control)node;
         foreach (var pressed in new[] { true, false })
         {
-            var click = new InputEventMouseButton { Position = control.GlobalPosition, ButtonIndex = MouseButton.Left, Pressed = pressed };
+            var click = new InputEventMouseButton { Position = control.Size / 2, ButtonIndex = MouseButton.Left, Pressed = pressed }; // in the control's own space
             control._GuiInput(click);
             control.EmitSignal(Control.SignalName.GuiInput, new Variant(click));
         }

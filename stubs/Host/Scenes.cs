@@ -98,6 +98,10 @@ internal static class Scenes
                 // An opponent's panel on the table is as wide as the strip its drop zone covers.
                 opponent.Size = new Vector2(356, 134);
                 break;
+            case OtherPlayerMinionRect stack:
+                // Each of the panel's stash stacks (%SmallMinionRect, ...) is set to its size.
+                stack.MinionSize = Enum.Parse<Game.MinionSize>(stack.Name.ToString().Replace("MinionRect", ""));
+                break;
             case Tabletop table:
                 BuildTabletop(table);
                 break;
