@@ -21,7 +21,6 @@ using Card = Gnostica.Client.Components.Card.Card;
 using Minion = Gnostica.Client.Components.Minion.Minion;
 using MinionZone = Gnostica.Client.Components.Minion.DropZone;
 using CardDropZone = Gnostica.Client.Components.Card.DropZone;
-using ActionOneof = Gnostica.Game.Action.ActionOneofCase;
 using static Gnostica.Game.CardIdentifier;
 using static Gnostica.Game.MinionOrientation;
 
