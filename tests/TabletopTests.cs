@@ -138,6 +138,23 @@ public sealed class TabletopTests : CraftedTableTests
     }
 
     [Fact]
+    public void AnotherPlayersTradeHandsWithMeFromTheBoardGivesMeHisWholeHand()
+    {
+        var bobSouth = Piece("bob", 1, Facing.South);
+        BoardSpace[] board = [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(0, -1, Id.A11Justice, bobSouth)];
+        Full(MainState([Id.Unspecified, Id.Unspecified], board, 1));
+
+        // Justice on the board was never in Bob's hand, so both his hidden cards come to me.
+        var traded = MainState([Id.Unspecified, Id.Unspecified], board, 1);
+        traded.Players[0].Hand.Clear();
+        traded.Players[0].Hand.Add([C(Id.C04), C(Id.M04)]);
+        BobActs(traded, new Action { CardFromBoard = new ActivateCardFromBoardAction { Card = C(Id.A11Justice), MinionActivations =
+        {
+            new MinionActivation { Type = MinionActionType.TradeHands, Minion = bobSouth, MinionBoardSpace = At(0, -1), TargetMinion = Piece("me", 1), DestinationBoardSpace = At(0, 0) },
+        } } });
+    }
+
+    [Fact]
     public void ANewTableLoadsAfterTheLastWasLeftInTheMiddleOfAnAnimation()
     {
         var board = new[] { Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07), Space(1, 1, null) };

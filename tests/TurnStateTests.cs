@@ -257,7 +257,7 @@ public sealed class TurnStateTests : CraftedTableTests
     }
 
     [Fact]
-    public void UndoOnAResumedTurnShowsThePlayedCardOnlyInThePlayZoneAndKeepsItProposed()
+    public void UndoOnAResumedTurnShowsThePlayedCardOnlyInThePlayZoneUnderItsIdAndKeepsItProposed()
     {
         ResumeJustice();
         Assert.Equal([Pause], Activations());
@@ -267,6 +267,7 @@ public sealed class TurnStateTests : CraftedTableTests
 
         Assert.Empty(_tree.Errors);
         Assert.Equal([A11Justice], _table.CardPlayZone.GetAllCards().Select(c => c.CardId));
+        Assert.NotNull(_table.CardPlayZone.GetCardNode(A11Justice)); // by its id, as the discard finds it
         Assert.Equal([C05], _table.Hand.GetChildren().OfType<Card>().Select(c => c.CardId));
         Assert.Equal([Pause], Activations());
     }

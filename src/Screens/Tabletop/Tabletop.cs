@@ -1085,10 +1085,12 @@ public partial class Tabletop : Node2D
 
     private void SetActiveCard()
     {
-        // ToList copies the children so the loop does not walk a collection while queuing its
-        // items for deletion.
+        // ToList copies the children so the loop does not walk a collection while taking its
+        // items out. They are taken out at once, as the old board nodes are, so the fresh cards
+        // below keep their ids as names, by which the zone finds them.
         foreach (var cardNode in CardPlayZone.GetAllCards().ToList())
         {
+            CardPlayZone.RemoveChild(cardNode);
             cardNode.QueueFree();
         }
 

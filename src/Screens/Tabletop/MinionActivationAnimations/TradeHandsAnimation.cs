@@ -105,13 +105,15 @@ public class TradeHandsAnimation : IMinionActivationAnimation
 
     /// <summary>
     /// A player's hand as this table holds it, less the activated card, which the acting player's
-    /// hand still holds: by its id, or where that hand is hidden from this table, one hidden card.
+    /// hand still holds when it was played from there: by its id, or where that hand is hidden
+    /// from this table, one hidden card. A card activated on the board was never in the hand.
     /// </summary>
     private static List<Game.Card> TradedHand(Tabletop tabletop, string playerId, Player actor, Game.Card activatedCard)
     {
         List<Game.Card> hand = [.. tabletop.GameState.Players.First(p => p.Id.Equals(playerId)).Hand];
         int played = hand.FindIndex(c => c.Id.Equals(activatedCard.Id));
-        if (played < 0 && playerId.Equals(actor.Id)) played = hand.FindIndex(c => c.Id == CardIdentifier.Unspecified);
+        if (played < 0 && playerId.Equals(actor.Id) && tabletop.FindCardOnBoard(activatedCard.Id) == null)
+            played = hand.FindIndex(c => c.Id == CardIdentifier.Unspecified);
         if (played >= 0) hand.RemoveAt(played);
         return hand;
     }
