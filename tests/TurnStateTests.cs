@@ -204,6 +204,23 @@ public sealed class TurnStateTests : CraftedTableTests
     }
 
     [Fact]
+    public void DeathsSecondShrinkDiscardsACardWhileAnotherMinionPointsAtTheWastelandTheFirstLeft()
+    {
+        var actor = Piece(Me, 1, East);
+        var second = Piece(Me, 2, East);
+        Start([Space(0, 0, C02, actor), Space(1, 0, S04), Space(0, 1, C04, second), Space(1, 1, S03)], [A13Death]);
+
+        Play(A13Death);
+        Pick(BoardCard(1, 0));
+        Drop(_table.Discard.GlobalPosition);
+        Pick(BoardCard(1, 1));
+        Drop(_table.Discard.GlobalPosition);
+
+        Proposed(Act(Type.Shrink, actor, Xy(1, 0), a => (a.TargetCard, a.ReplacementCard) = (Of(S04), Of(Waste))),
+            Act(Type.Shrink, second, Xy(1, 1), a => (a.MinionBoardSpace, a.TargetCard, a.ReplacementCard) = (Xy(0, 1), Of(S03), Of(Waste))));
+    }
+
+    [Fact]
     public void MagicianAsksForItsActionAndPlaysTheOnePressed()
     {
         var actor = Piece(Me, 1, East);

@@ -604,8 +604,10 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
                     }
                 }
 
-                // Check if minion points at a card controlled by self
+                // Check if minion points at a card controlled by self. A card an earlier slot
+                // discarded has left a wasteland there.
                 if (eligibleMinion.BoardSpacePointedAt?.Card != null &&
+                    _tabletop.GetBoardSpaceNode(eligibleMinion.BoardSpacePointedAt) is Card boardCard &&
                     eligibleMinion.BoardSpacePointedAt.Minions.All(m => m.Id.OwnerId.Equals(_tabletop.Self.Id)))
                 {
                     int maxShrinkPoints = (int)eligibleMinion.Size;
@@ -622,8 +624,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
 
                     if (replacementCardPointValueMinimum == 0)
                     {
-                        ((Card)_tabletop.GetBoardSpaceNode(eligibleMinion.BoardSpacePointedAt)).PermittedInteractions
-                            |= InteractionFlags.Drag;
+                        boardCard.PermittedInteractions |= InteractionFlags.Drag;
                     }
 
                     // Hand cards from that minimum, but at least 1, up to one below the board
