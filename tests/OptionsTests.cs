@@ -40,9 +40,10 @@ public sealed class OptionsTests : IDisposable
         var panel = Open();
         panel.GetNode<Slider>("%MasterVolume").Value = 0.5;
         panel.GetNode<Slider>("%MusicVolume").Value = 0.25;
+        panel.GetNode<Slider>("%SfxVolume").Value = 0.75;
         Assert.Equal(Mathf.LinearToDb(0.5f), BusDb("Master"), 3);
         Assert.Equal(Mathf.LinearToDb(0.25f), BusDb("Music"), 3);
-        Assert.Equal(0f, BusDb("SFX"), 3);
+        Assert.Equal(Mathf.LinearToDb(0.75f), BusDb("SFX"), 3);
 
         panel.GetNode<Button>("%Close").EmitSignal(BaseButton.SignalName.Pressed);
         _tree.Step();
@@ -50,7 +51,7 @@ public sealed class OptionsTests : IDisposable
         AudioServer.SetBusVolumeDb(AudioServer.GetBusIndex("Music"), 0);
         var next = new AudioOptions();
 
-        Assert.Equal((0.5f, 0.25f, 1f), (next.MasterVolume, next.MusicVolume, next.SfxVolume));
+        Assert.Equal((0.5f, 0.25f, 0.75f), (next.MasterVolume, next.MusicVolume, next.SfxVolume));
         Assert.Equal(Mathf.LinearToDb(0.25f), BusDb("Music"), 3);
     }
 

@@ -86,7 +86,6 @@ public partial class PhysicsPointQueryParameters2D : GodotObject
 {
     public Vector2 Position { get; set; }
     public bool CollideWithAreas { get; set; }
-    public bool CollideWithBodies { get; set; } = true;
     public uint CollisionMask { get; set; } = uint.MaxValue;
 }
 

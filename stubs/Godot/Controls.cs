@@ -58,12 +58,8 @@ public partial class Control : CanvasItem
     public Vector2 Size { get; set; }
     public MouseFilterEnum MouseFilter { get; set; }
 
-    /// <summary>Whether the control has the keyboard focus (the stand-in keeps one flag per control).</summary>
-    public bool HasFocus() => _hasFocus;
-
-    public void GrabFocus() => _hasFocus = true;
-
-    private bool _hasFocus;
+    /// <summary>Takes the keyboard focus; the stand-in has no keyboard, so it keeps no focus.</summary>
+    public void GrabFocus() { }
 
     public void AddThemeConstantOverride(StringName name, int constant) => _themeOverrides[name] = constant;
 
@@ -113,11 +109,8 @@ public partial class ScrollContainer : Container { }
 
 public partial class TabContainer : Container
 {
-    private readonly Dictionary<int, Texture2D?> _icons = new();
-
-    public void SetTabIcon(int tabIdx, Texture2D? icon) => _icons[tabIdx] = icon;
-
-    public Texture2D? GetTabIcon(int tabIdx) => _icons.GetValueOrDefault(tabIdx);
+    /// <summary>Sets a tab's icon; the stand-in draws no tabs.</summary>
+    public void SetTabIcon(int tabIdx, Texture2D? icon) { }
 }
 
 /// <summary>A layer drawn apart from its parents; it does not inherit their visibility.</summary>

@@ -65,7 +65,8 @@ public partial class Node : GodotObject
         node._parent?.RemoveChild(node);
         node._parent = this;
         if (string.IsNullOrEmpty(node.Name)) node.Name = node.GetType().Name;
-        // A name a sibling already has gets the first free number after it, so each child is reached by its own name.
+        // A name a sibling already has gets the first free number after it: the stand-in's own way to
+        // tell them apart (the engine names a clashing child otherwise), so each is reached by its name.
         var name = node.Name.ToString();
         for (var number = 2; _children.Any(c => c.Name == node.Name); number++) node.Name = $"{name}{number}";
         _children.Add(node);

@@ -22,13 +22,6 @@ public partial class Node2D : CanvasItem
         set => Position = GetParent() is CanvasItem parent ? parent.GetGlobalTransform().AffineInverse() * value : value;
     }
 
-    /// <summary>Turns a point in this node's space into the world's.</summary>
-    public Vector2 ToGlobal(Vector2 localPoint)
-    {
-        var point = (localPoint * Scale).Rotated(Rotation) + Position;
-        return GetParent() is CanvasItem parent ? parent.GetGlobalTransform() * point : point;
-    }
-
     /// <summary>Turns a point in the world into this node's space.</summary>
     public Vector2 ToLocal(Vector2 globalPoint)
     {

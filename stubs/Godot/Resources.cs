@@ -1,6 +1,5 @@
 // Stand-in for the Godot engine (not the engine): resources and files. Missing art loads as a blank resource.
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace Godot;
@@ -33,14 +32,10 @@ public partial class CanvasTexture : Texture2D
 
 public partial class Material : Resource { }
 
-/// <summary>A shader's material: the stand-in only keeps the parameters.</summary>
+/// <summary>A shader's material; the stand-in draws nothing, so it keeps no parameters.</summary>
 public partial class ShaderMaterial : Material
 {
-    private readonly Dictionary<StringName, Variant> _parameters = new();
-
-    public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
-
-    public Variant GetShaderParameter(StringName param) => _parameters.GetValueOrDefault(param);
+    public void SetShaderParameter(StringName param, Variant value) { }
 }
 
 /// <summary>A curve resource; a blank one samples 0 everywhere.</summary>

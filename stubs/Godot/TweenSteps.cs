@@ -1,4 +1,4 @@
-// Stand-in for the Godot engine (not the engine): the tree's running tweens and stepping a tween by hand, for the tests and the host to watch tweens.
+// Stand-in for the Godot engine (not the engine): the tree's running tweens and stepping a tween by hand, for the tests to watch tweens.
 using System.Linq;
 
 namespace Godot;

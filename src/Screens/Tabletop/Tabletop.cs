@@ -811,7 +811,8 @@ public partial class Tabletop : Node2D
         ResetToCurrentState();
 
         _endTurnPanel.Visible = false;
-        // Cleared before the turn restarts, which on a continuation turn proposes the card in progress again.
+        // Cleared before the turn restarts, which on a continuation turn proposes the card in
+        // progress again.
         ProposedAction = new PlayerAction();
         _turnGuidancePanel.SetPlayerAction(ProposedAction);
         _phaseHandler.RestartTurn();
