@@ -78,10 +78,12 @@ public sealed class TurnStateTests : CraftedTableTests
     }
 
     /// <summary>Points at the piece (a hand card rises under the pointer) and presses on it.</summary>
-    private void Pick(Node2D piece)
+    private void Pick(Node2D piece) => Pick(piece.GlobalPosition);
+
+    private void Pick(Vector2 at)
     {
-        Mouse(piece.GlobalPosition);
-        Mouse(piece.GlobalPosition, true);
+        Mouse(at);
+        Mouse(at, true);
     }
 
     private void Drop(Vector2 at)
@@ -247,6 +249,20 @@ public sealed class TurnStateTests : CraftedTableTests
         DragToTheOnlyOffer(Node(Op, 1), x, 0, side);
 
         Proposed(Act(type, actor, Xy(x, 0), a => a.TargetMinion = Piece(Op, 1, side)));
+    }
+
+    [Fact]
+    public void AGrowCardReplacesTheOpponentsMinionPointedAtWithALargerOneLiftedFromHisPanel()
+    {
+        var actor = Piece(Me, 1, East);
+        Start([Space(0, 0, C02, actor), Space(1, 0, C03, Piece(Op, 1, North))], [G03]);
+
+        Play(G03);
+        var stack = _table.GetOtherPlayerPanel(Op).GetNode<OtherPlayerMinionRect>("%MediumMinionRect");
+        Pick(stack.GetGlobalTransform() * (stack.Size / 2)); // pressed where the panel shows his medium pieces
+        Drop(At(1, 0, North));
+
+        Proposed(Act(Type.Grow, actor, Xy(1, 0), a => (a.TargetMinion, a.ReplacementMinion) = (Piece(Op, 1, North), Piece(Op, 6, North))));
     }
 
     [Fact]

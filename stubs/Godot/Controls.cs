@@ -53,9 +53,26 @@ public partial class Control : CanvasItem
 
     private protected readonly Dictionary<StringName, int> _themeOverrides = new();
 
-    public Vector2 CustomMinimumSize { get; set; }
+    private Vector2 _customMinimumSize, _size;
+
+    public Vector2 CustomMinimumSize
+    {
+        get => _customMinimumSize;
+        set
+        {
+            if (_customMinimumSize == value) return;
+            _customMinimumSize = value;
+            UpdateMinimumSize();
+        }
+    }
+
     public Vector2 Position { get; set; }
-    public Vector2 Size { get; set; }
+
+    public Vector2 Size
+    {
+        get => _size;
+        set => SetAndEmit(ref _size, value, SignalName.Resized);
+    }
     public MouseFilterEnum MouseFilter { get; set; }
 
     /// <summary>Takes the keyboard focus; the stand-in has no keyboard, so it keeps no focus.</summary>
@@ -71,7 +88,16 @@ public partial class Control : CanvasItem
     public void AcceptEvent() => InputEvent.Current?.Accept();
 }
 
-public partial class Container : Control { }
+/// <summary>A control that holds others; its minimum size changes as its children come and go.</summary>
+public partial class Container : Control
+{
+    public Container()
+    {
+        var update = Callable.From<Node>(_ => UpdateMinimumSize());
+        Connect(Node.SignalName.ChildEnteredTree, update);
+        Connect(Node.SignalName.ChildExitingTree, update);
+    }
+}
 public partial class GridContainer : Container { }
 /// <summary>
 /// Lays its visible controls out one after another, each at its size (or minimum size), the theme's

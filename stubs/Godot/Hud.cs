@@ -72,17 +72,50 @@ public partial class Control
     public new class SignalName : CanvasItem.SignalName
     {
         public static readonly StringName GuiInput = "gui_input";
+        public static readonly StringName Resized = "resized";
+        public static readonly StringName MinimumSizeChanged = "minimum_size_changed";
     }
 
     public Vector2 Scale { get; set; } = Vector2.One;
     public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
     public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
 
-    /// <summary>Raised when the size changes; the stand-in lays nothing out, so only a host would raise it.</summary>
-    public event Action? Resized;
+    /// <summary>The resized signal: emitted when Size is set to another value.</summary>
+    public event Action Resized
+    {
+        add => Connect(SignalName.Resized, Callable.From(value));
+        remove => Disconnect(SignalName.Resized, Callable.From(value));
+    }
 
-    /// <summary>Raised when the minimum size changes; the stand-in lays nothing out, so only a host would raise it.</summary>
-    public event Action? MinimumSizeChanged;
+    /// <summary>
+    /// The minimum_size_changed signal: emitted when CustomMinimumSize is set to another value, and
+    /// on a container when its children come or go or change theirs. The stand-in works out no
+    /// minimum size from the children.
+    /// </summary>
+    public event Action MinimumSizeChanged
+    {
+        add => Connect(SignalName.MinimumSizeChanged, Callable.From(value));
+        remove => Disconnect(SignalName.MinimumSizeChanged, Callable.From(value));
+    }
+
+    private bool _minimumSizeUpdating;
+
+    /// <summary>
+    /// Emits minimum_size_changed here, then on the containers above, whose minimum sizes follow
+    /// their children's. As in the engine, it follows once at the end of the frame, inside the tree.
+    /// </summary>
+    public void UpdateMinimumSize()
+    {
+        if (_minimumSizeUpdating) return;
+        _minimumSizeUpdating = true;
+        Callable.From(() =>
+        {
+            _minimumSizeUpdating = false;
+            if (!IsInstanceValid(this) || !IsInsideTree()) return;
+            EmitSignal(SignalName.MinimumSizeChanged);
+            (GetParent() as Container)?.UpdateMinimumSize();
+        }).CallDeferred();
+    }
 
     /// <summary>The gui_input signal: emitted with an input event aimed at this control.</summary>
     public event Action<InputEvent> GuiInput

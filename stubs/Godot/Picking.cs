@@ -85,8 +85,13 @@ public partial class Viewport
 
 public partial class CanvasItem
 {
-    /// <summary>Visible, and so are all the canvas items above it.</summary>
-    public bool IsVisibleInTree() => Visible && (GetParent() is not CanvasItem parent || parent.IsVisibleInTree());
+    /// <summary>Visible, and so are all the canvas items above it, and the canvas layer it is drawn on.</summary>
+    public bool IsVisibleInTree() => Visible && GetParent() switch
+    {
+        CanvasItem parent => parent.IsVisibleInTree(),
+        CanvasLayer layer => layer.Visible,
+        _ => true,
+    };
 }
 
 public partial class Area2D

@@ -43,6 +43,12 @@ public partial class PopupMenu : Window
 
     public void AddItem(string label, int id = -1) => _items.Add((label, id < 0 ? _items.Count : id));
 
+    public int ItemCount => _items.Count;
+
+    public string GetItemText(int index) => _items[index].Label;
+
+    public int GetItemId(int index) => _items[index].Id;
+
     public void Clear(bool freeSubmenus = false) => _items.Clear();
 }
 
@@ -58,4 +64,6 @@ public partial class MenuButton : Button
 public partial class AcceptDialog : Window
 {
     public AcceptDialog() => Visible = false;
+
+    public string DialogText { get; set; } = "";
 }

@@ -8,12 +8,13 @@
 //                                      right button, or turn the wheel a notch
 //   click <node path> [n]              click the control there (or the one holding the node there)
 //                                      as a pointer would: its gui_input, and a button's toggled and
-//                                      pressed; an option button's n-th item, a rich text's n-th link
+//                                      pressed; an option button's or a menu button's n-th item, a
+//                                      rich text's n-th link; a control not shown is not clicked
 //   press <action>                     press and release an input action of project.godot (move_left,
 //                                      zoom_in, toggle_action_history ...)
-//   show                               print the visible labels, buttons, fields, choices and
-//                                      sliders, where the camera looks, and where the cards,
-//                                      minions and drop zones are
+//   show                               print the visible labels, buttons, menus, fields, choices,
+//                                      sliders and dialogs, where the camera looks, and where the
+//                                      cards, minions, drop zones and opponents' stash stacks are
 // Options: --user-dir <folder> (user://, default ./user), --frames <n> (stop after n frames).
 using System;
 using System.Collections.Concurrent;
@@ -110,6 +111,7 @@ public static class Program
     {
         while (node is not Control) node = node.GetParent() ?? throw new ArgumentException($"{node.Name} is in no control");
         var control = (Control)node;
+        if (!control.IsVisibleInTree()) throw new ArgumentException($"{control.Name} is not shown");
         foreach (var pressed in new[] { true, false })
         {
             var click = new InputEventMouseButton { Position = control.Size / 2, ButtonIndex = MouseButton.Left, Pressed = pressed }; // in the control's own space
@@ -118,6 +120,9 @@ public static class Program
         }
         switch (control)
         {
+            case MenuButton { Disabled: false } menu:
+                menu.GetPopup().EmitSignal(PopupMenu.SignalName.IdPressed, menu.GetPopup().GetItemId(n));
+                break;
             case OptionButton { Disabled: false } options:
                 options.Select(n);
                 options.EmitSignal(OptionButton.SignalName.ItemSelected, n);
@@ -137,20 +142,23 @@ public static class Program
     {
         foreach (var child in node.GetChildren())
         {
-            if (child is CanvasItem { Visible: false } or CanvasLayer { Visible: false }) continue;
+            if (child is CanvasItem { Visible: false } or CanvasLayer { Visible: false } or Window { Visible: false }) continue;
             var childPath = path.Length == 0 ? child.Name.ToString() : $"{path}/{child.Name}";
             var text = child switch
             {
                 Label label => $"label \"{label.Text}\"",
                 OptionButton options => $"options {string.Join(", ", Enumerable.Range(0, options.ItemCount).Select(i => (i == options.Selected ? "*" : "") + options.GetItemText(i)))}",
+                MenuButton menu => $"menu \"{menu.Text}\": {string.Join(", ", Enumerable.Range(0, menu.GetPopup().ItemCount).Select(menu.GetPopup().GetItemText))}",
                 Button button => $"button \"{button.Text}\"{(button.ButtonPressed ? " (pressed)" : "")}{(button.Disabled ? " (disabled)" : "")}",
                 LineEdit field => $"field \"{field.Text}\"",
                 Godot.Range range => $"slider {range.Value.ToString(CultureInfo.InvariantCulture)}",
                 RichTextLabel rich => $"text \"{rich.Text.ReplaceLineEndings(" ")}\"",
+                AcceptDialog dialog => $"dialog \"{dialog.DialogText}\"",
                 Camera2D camera => $"camera at {camera.Position} zoom {camera.Zoom.X.ToString(CultureInfo.InvariantCulture)}",
                 Components.Card.Card card => $"card {card.CardId} at {card.GlobalPosition}",
                 Components.Minion.Minion minion => $"minion {minion.OwnerId} {minion.Ordinal} {minion.Size} {minion.Orientation} at {minion.GlobalPosition}",
                 Node2D zone and (ICardDropTarget or IMinionDropTarget) => $"drop zone at {zone.GlobalPosition}",
+                Screens.Tabletop.OtherPlayerMinionRect stack => $"stash stack {stack.MinionSize} at {stack.GetGlobalTransform() * (stack.Size / 2)}",
                 _ => null,
             };
             if (text != null) Console.WriteLine($"{childPath}: {text}");

@@ -52,7 +52,8 @@ internal static class Scenes
         ["Video"] = [("ScreenEffect", OptionButton.SignalName.ItemSelected, "OnScreenEffectSelected")],
         ["CardBrowser"] = [("CloseButton", BaseButton.SignalName.Pressed, "OnPanelCloseButtonPressed")],
         ["Tabletop"] = [("UndoButton", BaseButton.SignalName.Pressed, "OnUndoButtonPressed"), ("EndTurnButton", BaseButton.SignalName.Pressed, "OnEndTurnButtonPressed"),
-            ("AnnounceVictoryButton", BaseButton.SignalName.Toggled, "OnAnnounceVictoryButtonToggled"), ("CloseGameButton", BaseButton.SignalName.Pressed, "OnCloseGamePressed")],
+            ("AnnounceVictoryButton", BaseButton.SignalName.Toggled, "OnAnnounceVictoryButtonToggled"), ("CloseGameButton", BaseButton.SignalName.Pressed, "OnCloseGamePressed"),
+            ("TurnGuidancePanel", Control.SignalName.MinimumSizeChanged, "OnGuidancePanelMinimumSizeChanged")],
     };
 
     [ModuleInitializer]
@@ -99,8 +100,11 @@ internal static class Scenes
                 opponent.Size = new Vector2(356, 134);
                 break;
             case OtherPlayerMinionRect stack:
-                // Each of the panel's stash stacks (%SmallMinionRect, ...) is set to its size.
+                // Each of the panel's stash stacks (%SmallMinionRect, ...) is set to its size, over its
+                // icon: 86 square, 90 apart after the card icon (OtherPlayer.GetMinionIconGlobalPosition).
                 stack.MinionSize = Enum.Parse<Game.MinionSize>(stack.Name.ToString().Replace("MinionRect", ""));
+                stack.Position = new Vector2((int)stack.MinionSize * 90, 0);
+                stack.Size = new Vector2(86, 86);
                 break;
             case Tabletop table:
                 BuildTabletop(table);
@@ -127,6 +131,7 @@ internal static class Scenes
                 var seats = create.GetNode<OptionButton>("%Seats");
                 for (var count = 2; count <= 6; count++) seats.AddItem($"{count} players", count);
                 create.GetNode<Button>("%Create");
+                create.GetNode<AcceptDialog>("%CreationFailedDialog").DialogText = "The game could not be created.";
                 break;
             case Screens.JoinGame.JoinGame join:
                 join.GetNode<Button>("%Close");
