@@ -96,12 +96,15 @@ internal static class Scenes
                 other.AddChild(Shape("Collision", new Vector2(356, 134), other.DropPosition));
                 break;
             case Screens.Tabletop.OtherPlayer opponent:
-                // An opponent's panel on the table is as wide as the strip its drop zone covers.
+                // An opponent's panel on the table is as wide as the strip its drop zone covers. Its top
+                // row holds the hand's icon and then the stash stacks, 90 apart (GetMinionIconGlobalPosition).
                 opponent.Size = new Vector2(356, 134);
+                var icons = Add(opponent, opponent, new Control { Name = "Icons", Size = new Vector2(356, 86) });
+                foreach (var stackName in new[] { "SmallMinionRect", "MediumMinionRect", "LargeMinionRect" })
+                    Add(opponent, icons, new OtherPlayerMinionRect { Name = stackName });
                 break;
             case OtherPlayerMinionRect stack:
-                // Each of the panel's stash stacks (%SmallMinionRect, ...) is set to its size, over its
-                // icon: 86 square, 90 apart after the card icon (OtherPlayer.GetMinionIconGlobalPosition).
+                // Each stash stack (%SmallMinionRect, ...) is set to its size, over its 86 square icon.
                 stack.MinionSize = Enum.Parse<Game.MinionSize>(stack.Name.ToString().Replace("MinionRect", ""));
                 stack.Position = new Vector2((int)stack.MinionSize * 90, 0);
                 stack.Size = new Vector2(86, 86);
