@@ -73,6 +73,7 @@ public partial class Control : CanvasItem
         get => _size;
         set => SetAndEmit(ref _size, value, SignalName.Resized);
     }
+
     public MouseFilterEnum MouseFilter { get; set; }
 
     /// <summary>Takes the keyboard focus; the stand-in has no keyboard, so it keeps no focus.</summary>
