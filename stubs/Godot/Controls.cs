@@ -94,10 +94,13 @@ public partial class Container : Control
 {
     public Container()
     {
-        var update = Callable.From<Node>(_ => UpdateMinimumSize());
-        Connect(Node.SignalName.ChildEnteredTree, update);
-        Connect(Node.SignalName.ChildExitingTree, update);
+        var changed = Callable.From<Node>(_ => OnChildrenChanged());
+        Connect(Node.SignalName.ChildEnteredTree, changed);
+        Connect(Node.SignalName.ChildExitingTree, changed);
     }
+
+    /// <summary>A child came or went.</summary>
+    private protected virtual void OnChildrenChanged() => UpdateMinimumSize();
 }
 public partial class GridContainer : Container { }
 /// <summary>
@@ -107,11 +110,10 @@ public partial class GridContainer : Container { }
 /// </summary>
 public partial class BoxContainer : Container
 {
-    public BoxContainer()
+    private protected override void OnChildrenChanged()
     {
-        var arrange = Callable.From<Node>(_ => Callable.From(Arrange).CallDeferred());
-        Connect(Node.SignalName.ChildEnteredTree, arrange);
-        Connect(Node.SignalName.ChildExitingTree, arrange);
+        base.OnChildrenChanged();
+        Callable.From(Arrange).CallDeferred();
     }
 
     private void Arrange()

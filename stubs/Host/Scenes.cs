@@ -3,7 +3,6 @@
 // node no script looks up), the settings and shapes it gives them, and the signal connections it
 // makes to the scripts' methods. Sizes follow the code: a card and a board space are 270 square
 // (CameraController.CARD_SIZE), a minion drop zone 90 from the space's centre, a stash row 90.
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Gnostica.Client.Components.Minion;
@@ -99,15 +98,11 @@ internal static class Scenes
                 // An opponent's panel on the table is as wide as the strip its drop zone covers. Its top
                 // row holds the hand's icon and then the stash stacks, 90 apart (GetMinionIconGlobalPosition).
                 opponent.Size = new Vector2(356, 134);
+                // Each stash stack (%SmallMinionRect, ...) covers its 86 square icon.
                 var icons = Add(opponent, opponent, new Control { Name = "Icons", Size = new Vector2(356, 86) });
-                foreach (var stackName in new[] { "SmallMinionRect", "MediumMinionRect", "LargeMinionRect" })
-                    Add(opponent, icons, new OtherPlayerMinionRect { Name = stackName });
-                break;
-            case OtherPlayerMinionRect stack:
-                // Each stash stack (%SmallMinionRect, ...) is set to its size, over its 86 square icon.
-                stack.MinionSize = Enum.Parse<Game.MinionSize>(stack.Name.ToString().Replace("MinionRect", ""));
-                stack.Position = new Vector2((int)stack.MinionSize * 90, 0);
-                stack.Size = new Vector2(86, 86);
+                foreach (var size in new[] { Game.MinionSize.Small, Game.MinionSize.Medium, Game.MinionSize.Large })
+                    Add(opponent, icons, new OtherPlayerMinionRect { Name = $"{size}MinionRect", MinionSize = size,
+                        Position = new Vector2((int)size * 90, 0), Size = new Vector2(86, 86) });
                 break;
             case Tabletop table:
                 BuildTabletop(table);
