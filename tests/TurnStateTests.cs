@@ -223,6 +223,25 @@ public sealed class TurnStateTests : CraftedTableTests
     }
 
     [Fact]
+    public void DeathOnTheBoardShrinksMyOwnSmallMinionIntoTheStashAndGoesOnToItsSecondShrink()
+    {
+        var actor = Piece(Me, 1, East);
+        Start([Space(0, 0, A13Death, actor), Space(1, 0, C03, Piece(Me, 2, East))], []);
+
+        var besideTheActor = BoardCard(0, 0).GlobalPosition + new Vector2(8, 0);
+        Pick(besideTheActor);
+        Drop(besideTheActor); // a click on the card
+        Pick(Node(Me, 2));
+        var stash = _table.Stash.GetParent()!.GetChildren().OfType<StashDropZone>().Single();
+        Drop(stash.GlobalPosition + stash.DropPosition);
+        Pick(BoardCard(1, 0));
+        Drop(_table.Discard.GlobalPosition);
+
+        Proposed(Act(Type.Shrink, actor, Xy(1, 0), a => a.TargetMinion = Piece(Me, 2, Up)),
+            Act(Type.Shrink, actor, Xy(1, 0), a => (a.TargetCard, a.ReplacementCard) = (Of(C03), Of(Waste))));
+    }
+
+    [Fact]
     public void MagicianAsksForItsActionAndPlaysTheOnePressed()
     {
         var actor = Piece(Me, 1, East);

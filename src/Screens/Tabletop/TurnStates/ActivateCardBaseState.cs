@@ -182,9 +182,10 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
             // a minion is traced to its newest form. Only this player's minions are considered.
             foreach (var m in previousActivations.Select(a => a.ReplacementMinion ?? a.TargetMinion).Where(m => m != null && m.Id.OwnerId.Equals(selfId)))
             {
-                // The match is by owner and ordinal against live nodes, so a minion recorded in an
-                // activation but not yet present as a node is left out of the deactivated list.
-                var foundMinion = minionNodes.FirstOrDefault(n => n.OwnerId.Equals(m!.Id.OwnerId) && n.Ordinal == m.Id.Ordinal);
+                // The match is by owner and ordinal against live nodes on the board, so a minion recorded in
+                // an activation but not present there (not yet made, or sent to the stash) is left out of
+                // the deactivated list.
+                var foundMinion = minionNodes.FirstOrDefault(n => n.IsInABoardSpace && n.OwnerId.Equals(m!.Id.OwnerId) && n.Ordinal == m.Id.Ordinal);
                 if (foundMinion != null)
                 {
                     deactivatedCandidates.Add(new CandidateMinion(
