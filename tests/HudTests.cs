@@ -98,7 +98,7 @@ public class HudTests : IDisposable
     }
 
     [Fact]
-    public void CardBrowserDragsInDiscardModeAndPicksInAuctionMode()
+    public void CardBrowserOpensCentredDragsInDiscardModeAndPicksInAuctionMode()
     {
         var playArea = Add(new Node2D());
         playArea.AddToGroup(NodeGroupNames.PlayArea);
@@ -113,6 +113,7 @@ public class HudTests : IDisposable
         Assert.Equal(("Discards", playArea, false), (Text(browser, "TitleText"), cards[0].GetParent(), browser.GetNode<PanelContainer>("%PanelContainer").Visible));
         Push(Mouse(false));
         Assert.True(_tree.StepUntil(() => cards[0].GetParent() == wrappers[0]));
+        Assert.Equal(new Vector2(288, 162), browser.Position); // 70% of the 1920x1080 window, centred
 
         var picked = new List<object?>();
         browser.CardSelected += (_, e) => picked.Add(e.Card);

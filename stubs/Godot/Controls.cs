@@ -102,6 +102,7 @@ public partial class Container : Control
     /// <summary>A child came or went.</summary>
     private protected virtual void OnChildrenChanged() => UpdateMinimumSize();
 }
+
 public partial class GridContainer : Container { }
 /// <summary>
 /// Lays its visible controls out one after another, each at its size (or minimum size), the theme's
@@ -124,8 +125,8 @@ public partial class BoxContainer : Container
         foreach (var child in GetChildren().OfType<Control>().Where(c => c.Visible && !c.IsQueuedForDeletion()))
         {
             child.Position = vertical ? new Vector2(0, at) : new Vector2(at, 0);
-            at += System.Math.Max(vertical ? child.Size.Y : child.Size.X, vertical ? child.CustomMinimumSize.Y : child.CustomMinimumSize.X)
-                + _themeOverrides.GetValueOrDefault("separation", 4);
+            var size = child.Size.Max(child.CustomMinimumSize);
+            at += (vertical ? size.Y : size.X) + _themeOverrides.GetValueOrDefault("separation", 4);
         }
     }
 }

@@ -101,8 +101,9 @@ public partial class Control
     private bool _minimumSizeUpdating;
 
     /// <summary>
-    /// Emits minimum_size_changed here, then on the containers above, whose minimum sizes follow
-    /// their children's. As in the engine, it follows once at the end of the frame, inside the tree.
+    /// Grows the size to the custom minimum size, as the engine lets no control be smaller, and emits
+    /// minimum_size_changed here, then on the containers above, whose minimum sizes follow their
+    /// children's. As in the engine, it follows once at the end of the frame, inside the tree.
     /// </summary>
     public void UpdateMinimumSize()
     {
@@ -112,6 +113,7 @@ public partial class Control
         {
             _minimumSizeUpdating = false;
             if (!IsInstanceValid(this) || !IsInsideTree()) return;
+            Size = Size.Max(CustomMinimumSize);
             EmitSignal(SignalName.MinimumSizeChanged);
             (GetParent() as Container)?.UpdateMinimumSize();
         }).CallDeferred();

@@ -48,6 +48,9 @@ public readonly partial record struct Vector2(float X, float Y)
 
     public float DistanceTo(Vector2 to) => (to - this).Length();
 
+    /// <summary>The larger of each component.</summary>
+    public Vector2 Max(Vector2 with) => new(MathF.Max(X, with.X), MathF.Max(Y, with.Y));
+
     public Vector2 Rotated(float angle) => new(X * MathF.Cos(angle) - Y * MathF.Sin(angle), X * MathF.Sin(angle) + Y * MathF.Cos(angle));
 }
 
