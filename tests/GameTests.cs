@@ -726,7 +726,7 @@ public sealed class GameTests : StandInServerTests
             Minion = new Gnostica.Game.Minion { Id = new MinionIdentifier { OwnerId = _bob.Id, Ordinal = 1 }, Orientation = MinionOrientation.Up } } } };
         Stash(bob.Table).First().Reparent(bob.Table.GetBoardSpaceNode(at)!); // as the drag left it
         EndTurn(bob, bob);
-        Assert.Contains("It is not your turn.\nIt is not your turn.", bob.Hints);
+        Assert.Contains("It is not your turn.\nIt is Ann's turn.", bob.Hints);
         Assert.Equal(before, Board(bob.Table));
         Assert.Equal(15, Stash(bob.Table).Count);
         Assert.False(bob.Table.Self.IsCurrentTurn);

@@ -48,7 +48,7 @@ public sealed partial class GameSession
             Player self = _players.First(p => p.Id == playerId);
             MoveRejection? rejection = _lifecycle != GameLifecycle.InProgress
                 ? Reject(MoveRejectionReason.WrongLifecycle, "The game is not in progress.")
-                : !self.IsCurrentTurn ? Reject(MoveRejectionReason.NotCurrentTurn, "It is not your turn.")
+                : !self.IsCurrentTurn ? Reject(MoveRejectionReason.NotCurrentTurn, $"It is {_players.First(p => p.IsCurrentTurn).Name}'s turn.")
                 : null;
             GameTable before = _table.Clone();
             try
