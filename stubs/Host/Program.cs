@@ -149,7 +149,7 @@ public static class Program
                 Label label => $"label \"{label.Text}\"",
                 OptionButton options => $"options {string.Join(", ", Enumerable.Range(0, options.ItemCount).Select(i => (i == options.Selected ? "*" : "") + options.GetItemText(i)))}",
                 MenuButton menu => $"menu \"{menu.Text}\": {string.Join(", ", Enumerable.Range(0, menu.GetPopup().ItemCount).Select(menu.GetPopup().GetItemText))}",
-                Button button => $"button \"{button.Text}\"{(button.ButtonPressed ? " (pressed)" : "")}{(button.Disabled ? " (disabled)" : "")}",
+                Button button => $"button \"{button.Text}\"{(button.ButtonPressed ? " (pressed)" : "")}",
                 LineEdit field => $"field \"{field.Text}\"",
                 Godot.Range range => $"slider {range.Value.ToString(CultureInfo.InvariantCulture)}",
                 RichTextLabel rich => $"text \"{rich.Text.ReplaceLineEndings(" ")}\"",
@@ -161,7 +161,7 @@ public static class Program
                 Screens.Tabletop.OtherPlayerMinionRect stack => $"stash stack {stack.MinionSize} at {stack.GetGlobalTransform() * (stack.Size / 2)}",
                 _ => null,
             };
-            if (text != null) Console.WriteLine($"{childPath}: {text}");
+            if (text != null) Console.WriteLine($"{childPath}: {text}{(child is BaseButton { Disabled: true } ? " (disabled)" : "")}");
             Show(child, childPath);
         }
     }

@@ -98,7 +98,8 @@ internal static class Scenes
                 // An opponent's panel on the table is as wide as the strip its drop zone covers. Its top
                 // row holds the hand's icon and then the stash stacks, 90 apart (GetMinionIconGlobalPosition).
                 opponent.Size = new Vector2(356, 134);
-                // Each stash stack (%SmallMinionRect, ...) covers its 86 square icon.
+                // The panel lays its children out in a column, so the row is a control of its own; nothing
+                // looks it up. Each stash stack (%SmallMinionRect, ...) covers its 86 square icon.
                 var icons = Add(opponent, opponent, new Control { Name = "Icons", Size = new Vector2(356, 86) });
                 foreach (var size in new[] { Game.MinionSize.Small, Game.MinionSize.Medium, Game.MinionSize.Large })
                     Add(opponent, icons, new OtherPlayerMinionRect { Name = $"{size}MinionRect", MinionSize = size,
