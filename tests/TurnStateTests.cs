@@ -299,19 +299,14 @@ public sealed class TurnStateTests : CraftedTableTests
 
     // ---- undo ----
 
-    /// <summary>My Justice has traded hands with the opponent and waits to be resumed (its card is still in my hand in the state).</summary>
-    private void ResumeJustice()
+    [Fact]
+    public void UndoOnAResumedTurnShowsThePlayedCardOnlyInThePlayZoneUnderItsIdAndKeepsItProposed()
     {
+        // My Justice has traded hands with the opponent and waits to be resumed (its card is still in my hand in the state).
         var actor = Piece(Me, 1, East);
         var traded = Act(Type.TradeHands, actor, Xy(1, 0), a => a.TargetMinion = Piece(Op, 1, North));
         var justice = new ActivateCardFromHandAction { Card = Of(A11Justice), MinionActivations = { traded, Pause } };
         Resume(new() { CardFromHand = justice }, [Space(0, 0, C02, actor), Space(1, 0, C03, Piece(Op, 1, North))], [A11Justice, C05]);
-    }
-
-    [Fact]
-    public void UndoOnAResumedTurnShowsThePlayedCardOnlyInThePlayZoneUnderItsIdAndKeepsItProposed()
-    {
-        ResumeJustice();
         Assert.Equal([Pause], Activations());
 
         _table.GetNode<Button>("%UndoButton").EmitSignal(BaseButton.SignalName.Pressed);

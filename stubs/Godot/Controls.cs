@@ -104,6 +104,7 @@ public partial class Container : Control
 }
 
 public partial class GridContainer : Container { }
+
 /// <summary>
 /// Lays its visible controls out one after another, each at its size (or minimum size), the theme's
 /// "separation" apart (4 unless overridden): along a row in an HBoxContainer, down a column in a

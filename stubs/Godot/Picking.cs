@@ -12,8 +12,8 @@ public partial class Viewport
 
     /// <summary>
     /// Delivers an event as the engine does: _Input on every node (last in tree order first), the
-    /// controls (under the pointer), _UnhandledInput, then to the pickable areas under the pointer (mouse_entered,
-    /// mouse_exited, input_event), each step only while no one has handled it.
+    /// controls (under the pointer), _UnhandledInput, then to the pickable areas under the pointer
+    /// (mouse_entered, mouse_exited, input_event), each step only while no one has handled it.
     /// </summary>
     public void PushInput(InputEvent @event)
     {
@@ -62,7 +62,10 @@ public partial class Viewport
         }
     }
 
-    /// <summary>Hands the event to the visible controls, the last drawn first; a pointer event only to those under the pointer, in their own space.</summary>
+    /// <summary>
+    /// Hands the event to the visible controls, the last drawn first; a pointer event only to those
+    /// under the pointer, in their own space.
+    /// </summary>
     private static bool DeliverGui(Node node, InputEvent @event)
     {
         for (var i = node.GetChildCount() - 1; i >= 0; i--)
