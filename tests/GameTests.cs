@@ -67,7 +67,7 @@ public sealed class GameTests : StandInServerTests
     /// Both players in the lobby, Ann starts (with the auction when asked), then each sits at a table.
     /// Given a hand, the deck is stacked instead of shuffled (see <see cref="Stack"/>).
     /// </summary>
-    private (Seat Ann, Seat Bob) Start(bool auction = false, CardIdentifier[]? hand = null, CardIdentifier[]? square = null)
+    private (Seat Ann, Seat Bob) Start(bool auction = false, CardIdentifier[]? hand = null, CardIdentifier[]? square = null, CardIdentifier[]? discard = null)
     {
         var client = new GameService.GameServiceClient(Game.Instance.GetGameGrpcChannel(_game.GameServer));
         AsyncDuplexStreamingCall<PlayerAction, GameStateUpdate> Lobby(User user)
@@ -83,20 +83,22 @@ public sealed class GameTests : StandInServerTests
         ann.RequestStream.WriteAsync(new PlayerAction { Action = new Action { StartGame = new StartGameAction() } }).Wait();
         while (ann.ResponseStream.MoveNext().Wait(5000) && ann.ResponseStream.Current.Lifecycle != GameLifecycle.InProgress) { }
         if (hand != null)
-            Stack(hand, square!);
+            Stack(hand, square!, discard ?? []);
         return (Sit(_ann), Sit(_bob));
     }
 
     /// <summary>
     /// Before the deal: the deck is not shuffled, Ann is dealt <paramref name="hand"/> (filled up from the
     /// rest), the 3x3 square gets <paramref name="square"/> row by row from (-1, -1) and its further cards
-    /// lie on top of the deck, and the rest stays in order (Bob's hand is dealt from its top).
+    /// lie on top of the deck, <paramref name="discard"/> lies on the discard pile, and the rest stays in
+    /// order (Bob's hand is dealt from its top).
     /// </summary>
-    private void Stack(CardIdentifier[] hand, CardIdentifier[] square)
+    private void Stack(CardIdentifier[] hand, CardIdentifier[] square, CardIdentifier[] discard)
     {
         var table = ServerTable;
         table.Random = new Unshuffled();
-        var rest = new Queue<CardIdentifier>(table.State.Deck.Select(c => c.Id).Except(hand).Except(square));
+        table.State.Discard.AddRange(discard.Select(id => new Gnostica.Game.Card { Id = id }));
+        var rest = new Queue<CardIdentifier>(table.State.Deck.Select(c => c.Id).Except(hand).Except(square).Except(discard));
         var dealt = Enumerable.Range(0, 6).SelectMany(i => new[] { i < hand.Length ? hand[i] : rest.Dequeue(), rest.Dequeue() });
         var order = dealt.Concat(square).Concat(rest).Select(id => new Gnostica.Game.Card { Id = id }).ToList();
         table.State.Deck.Clear();
@@ -333,9 +335,9 @@ public sealed class GameTests : StandInServerTests
     /// The first minions: Ann has placed hers on <paramref name="annAt"/> (else (0, 0)) facing <paramref name="facing"/>,
     /// then Bob his on (1, 0) facing south, each where there was none (only a small minion may be placed); Ann's turn again.
     /// </summary>
-    private (Seat Ann, Seat Bob) Opening(CardIdentifier[]? hand = null, CardIdentifier[]? square = null, MinionOrientation facing = Up, (int X, int Y) annAt = default)
+    private (Seat Ann, Seat Bob) Opening(CardIdentifier[]? hand = null, CardIdentifier[]? square = null, MinionOrientation facing = Up, (int X, int Y) annAt = default, CardIdentifier[]? discard = null)
     {
-        var (ann, bob) = Start(hand: hand, square: square);
+        var (ann, bob) = Start(hand: hand, square: square, discard: discard);
         Settle(bob, ann);
         PlaceMinion(ann, annAt.X, annAt.Y, facing);
         EndTurn(ann, bob);
@@ -390,9 +392,9 @@ public sealed class GameTests : StandInServerTests
     /// <paramref name="play"/> brings it into play and picks its targets; she ends her turn and Bob's
     /// table plays it out. Both tables end as the server, which has the board of the result.
     /// </summary>
-    private string PlayCard(CardIdentifier[] hand, MinionOrientation facing, System.Action<Seat> play, CardIdentifier[]? square = null, (int X, int Y) annAt = default)
+    private string PlayCard(CardIdentifier[] hand, MinionOrientation facing, System.Action<Seat> play, CardIdentifier[]? square = null, (int X, int Y) annAt = default, CardIdentifier[]? discard = null)
     {
-        var (ann, bob) = Opening(hand, square ?? Square, facing, annAt);
+        var (ann, bob) = Opening(hand, square ?? Square, facing, annAt, discard);
         Drive(ann);
         play(ann);
         EndTurn(ann, bob);
@@ -526,6 +528,28 @@ public sealed class GameTests : StandInServerTests
             Proposed(ann, new MinionActivation { Type = MinionActionType.DrawFromDiscards, Minion = Model(_ann, 1, East), MinionBoardSpace = new(), DrawFromDiscard = new() { Cards = { new Gnostica.Game.Card { Id = A20Judgement } } } });
         });
         Assert.Contains(A20Judgement, ServerState.Players.Single(p => p.Id == _ann.Id).Hand.Select(c => c.Id));
+    }
+
+    [Fact]
+    public void TheTowerFromHandShrinksTheCardPointedAtIntoACardPressedInTheDiscardBrowser()
+    {
+        var board = PlayCard([A16Tower], East, ann =>
+        {
+            FromHand(ann, A16Tower);
+            DragToTheOnlyOffer(ann, Piece(ann, _ann.Id), 0, 0, North); // her minion turns to C12
+            Click(ann.Table.Discard);
+            var browser = All(ann.Table.HudLayer).OfType<CardBrowser>().Single();
+            var cards = browser.GetNode<GridContainer>("%CardGrid").GetChildren().Select(w => w.GetChild<Card>(0)).ToList();
+            Assert.Equal([M05, G07], cards.Select(c => c.CardId));
+            Pick(cards[0]); // at its own place in the grid, not under G07
+            Assert.False(browser.GetNode<PanelContainer>("%PanelContainer").Visible); // the browser makes way for the drop
+            Drop(BoardCard(ann, 0, -1).GlobalPosition);
+            Proposed(ann, Act(MinionActionType.Reorient, East, 0, 0, a => a.TargetMinion = Model(_ann, 1, North)),
+                Act(MinionActionType.Shrink, North, 0, -1, a => (a.TargetCard, a.ReplacementCard, a.CardSource) = (new() { Id = C12 }, new() { Id = M05 }, CardSourceType.Discard)));
+            Assert.Equal([G07, C12], ann.Table.Discard.Cards.Select(c => c.Id));
+        }, [C04, C12, C07, C03, C02, C11, C08, C09, A10WheelOfFortune], discard: [M05, G07]);
+        Assert.Equal("bs_0_-1:M05", Entry(board, 0, -1));
+        foreach (var seat in _seats) Assert.Equal(ServerState.Discard.Select(c => c.Id), seat.Table.Discard.Cards.Select(c => c.Id));
     }
 
     [Fact]

@@ -99,35 +99,52 @@ public partial class Container : Control
         Connect(Node.SignalName.ChildExitingTree, changed);
     }
 
-    /// <summary>A child came or went.</summary>
-    private protected virtual void OnChildrenChanged() => UpdateMinimumSize();
+    /// <summary>A child came or went: the minimum size follows at once; as in the engine, the layout on the next frame.</summary>
+    private void OnChildrenChanged()
+    {
+        UpdateMinimumSize();
+        Callable.From(() =>
+        {
+            if (IsInstanceValid(this)) Arrange(GetChildren().OfType<Control>().Where(c => c.Visible && !c.IsQueuedForDeletion()).ToList());
+        }).CallDeferred();
+    }
+
+    /// <summary>Places the visible children; a plain container leaves them where they are.</summary>
+    private protected virtual void Arrange(List<Control> children) { }
+
+    /// <summary>The theme's constant, or the engine's default of 4.</summary>
+    private protected int Separation(StringName name) => _themeOverrides.GetValueOrDefault(name, 4);
 }
 
-public partial class GridContainer : Container { }
+/// <summary>
+/// Lays its visible controls out in <see cref="Columns"/> columns, row by row, each cell as large as
+/// the largest of them, the theme's "h_separation" and "v_separation" apart.
+/// </summary>
+public partial class GridContainer : Container
+{
+    private protected override void Arrange(List<Control> children)
+    {
+        var cell = children.Aggregate(Vector2.Zero, (largest, child) => largest.Max(child.Size.Max(child.CustomMinimumSize)));
+        var step = cell + new Vector2(Separation("h_separation"), Separation("v_separation"));
+        for (var i = 0; i < children.Count; i++) children[i].Position = new Vector2(i % Columns, i / Columns) * step;
+    }
+}
 
 /// <summary>
 /// Lays its visible controls out one after another, each at its size (or minimum size), the theme's
-/// "separation" apart (4 unless overridden): along a row in an HBoxContainer, down a column in a
-/// VBoxContainer. As in the engine, the layout follows on the frame after a child comes or goes.
+/// "separation" apart: along a row in an HBoxContainer, down a column in a VBoxContainer.
 /// </summary>
 public partial class BoxContainer : Container
 {
-    private protected override void OnChildrenChanged()
+    private protected override void Arrange(List<Control> children)
     {
-        base.OnChildrenChanged();
-        Callable.From(Arrange).CallDeferred();
-    }
-
-    private void Arrange()
-    {
-        if (!IsInstanceValid(this)) return;
         var vertical = this is VBoxContainer;
         var at = 0f;
-        foreach (var child in GetChildren().OfType<Control>().Where(c => c.Visible && !c.IsQueuedForDeletion()))
+        foreach (var child in children)
         {
             child.Position = vertical ? new Vector2(0, at) : new Vector2(at, 0);
             var size = child.Size.Max(child.CustomMinimumSize);
-            at += (vertical ? size.Y : size.X) + _themeOverrides.GetValueOrDefault("separation", 4);
+            at += (vertical ? size.Y : size.X) + Separation("separation");
         }
     }
 }

@@ -75,13 +75,17 @@ public partial class Viewport
             if (DeliverGui(child, @event)) return true;
         }
         if (node is not Control control) return false;
-        if (@event is not InputEventMouse mouse) control._GuiInput(@event);
-        else if (control.GetGlobalRect().HasPoint(mouse.Position))
+        var given = @event;
+        if (@event is InputEventMouse mouse)
         {
+            if (!control.GetGlobalRect().HasPoint(mouse.Position)) return false;
             var local = (InputEventMouse)mouse.Duplicate();
             local.Position = control.GetGlobalTransform().AffineInverse() * mouse.Position;
-            control._GuiInput(local);
+            given = local;
         }
+        // As in the engine, the gui_input signal first; the control's own _GuiInput unless the signal took the event.
+        control.EmitSignal(Control.SignalName.GuiInput, new Variant(given));
+        if (!@event.IsAccepted) control._GuiInput(given);
         return @event.IsAccepted;
     }
 }

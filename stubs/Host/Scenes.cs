@@ -113,6 +113,14 @@ internal static class Scenes
                 Add(auction, auction, new CardPlayZone { Name = "AuctionCardPlayZone", Mode = CardPlayZone.PlayMode.Auction, Position = new Vector2(160, 150) });
                 Add(auction, auction, new AuctionPile { Name = "AuctionPile", Position = new Vector2(1560, 150) });
                 break;
+            case CardBrowser browser:
+                // The panel holds the title, the close button and the cards' scroll container, the cards four to a row
+                // until the browser fits the row to its width.
+                var browserPanel = Add(browser, browser, new PanelContainer { Name = "PanelContainer" });
+                foreach (var part in new Node[] { new TextureRect { Name = "TitleIcon" }, new Label { Name = "TitleText" }, new Button { Name = "CloseButton" } })
+                    Add(browser, browserPanel, part);
+                Add(browser, Add(browser, browserPanel, new ScrollContainer { Name = "ScrollContainer" }), new GridContainer { Name = "CardGrid", Columns = 4 });
+                break;
             case ActionHistoryPanel or GameOverOverlay:
                 // The history panel starts hidden, as its toggle button starts up; the game-over overlay until the game ends.
                 ((CanvasItem)node).Visible = false;

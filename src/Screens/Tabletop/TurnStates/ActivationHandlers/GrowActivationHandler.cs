@@ -91,6 +91,10 @@ internal class GrowActivationHandler : DiscardBrowserActivationHandlerBase, IMin
         // server answers, so the Star taken from the browser as its own replacement is a discard.
         bool isReplacementCardFromHand = e.Card.CardId != _state._activatedCard.Id &&
                                          _tabletop.Self.Hand.Any(c => c.Id == e.Card.CardId);
+        if (!isReplacementCardFromHand)
+        {
+            _tabletop.Discard.Cards = _tabletop.Discard.Cards.Where(c => c.Id != e.Card.CardId).ToList();
+        }
 
         // Reparent minions on the target board space to the replacement card
         ReparentMinionsToTargetCard(_tabletop.GetBoardSpaceNode(targetBoardSpace), e.Card);

@@ -143,6 +143,10 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
                 // The replacement came from the hand only if a card with the same id is still in
                 // the hand. Any other source is recorded as the discard pile.
                 bool isReplacementCardFromHand = _tabletop.Self.Hand.Any(c => c.Id == e.Card.CardId);
+                if (!isReplacementCardFromHand)
+                {
+                    _tabletop.Discard.Cards = _tabletop.Discard.Cards.Where(c => c.Id != e.Card.CardId).ToList();
+                }
 
                 // Reparent minions on the target board space to the replacement card
                 MinionActivationHandlerBase.ReparentMinionsToTargetCard(
