@@ -13,6 +13,7 @@ using Xunit;
 using Action = Gnostica.Game.Action;
 using Card = Gnostica.Client.Components.Card.Card;
 using Id = Gnostica.Game.CardIdentifier;
+using DropZone = Gnostica.Client.Components.Minion.DropZone;
 using Minion = Gnostica.Client.Components.Minion.Minion;
 using Facing = Gnostica.Game.MinionOrientation;
 
@@ -46,15 +47,20 @@ public sealed class TabletopTests : CraftedTableTests
     /// <summary>Where each minion seen flying across the HUD layer during the last update was last seen, by owner and ordinal.</summary>
     private readonly Dictionary<string, Vector2> _minionsFlown = [];
 
+    /// <summary>Where each minion on a board space during the last update was first seen there, by owner and ordinal.</summary>
+    private readonly Dictionary<string, Vector2> _minionsLanded = [];
+
     private void Deliver(GameStateUpdate update)
     {
         _flown.Clear();
         _minionsFlown.Clear();
+        _minionsLanded.Clear();
         _table.Call("HandleGameStateUpdate", update.ToByteArray());
         _tree.Animate(() =>
         {
             _flown.AddRange(_table.HudLayer.GetChildren().OfType<Card>().Select(c => c.CardId).Where(id => !_flown.Contains(id)));
             foreach (var minion in _table.HudLayer.GetChildren().OfType<Minion>()) _minionsFlown[minion.OwnerId + minion.Ordinal] = minion.Position;
+            foreach (var minion in BoardNodes().SelectMany(n => n.GetChildren().OfType<Minion>())) _minionsLanded.TryAdd(minion.OwnerId + minion.Ordinal, minion.Position);
         });
     }
 
@@ -70,9 +76,11 @@ public sealed class TabletopTests : CraftedTableTests
     });
 
     /// <summary>Each board node by name: its card (or "-" for a wasteland) and its minions as owner+ordinal+orientation.</summary>
-    private string Board() => string.Join(" ", _table.PlayArea.GetChildren().Where(n => n.Name.ToString().StartsWith("bs_"))
+    private string Board() => string.Join(" ", BoardNodes()
         .OrderBy(n => n.Name.ToString()).Select(n => $"{n.Name}:{(n as Card)?.CardId.ToString() ?? "-"}"
             + string.Concat(n.GetChildren().OfType<Minion>().OrderBy(m => m.Ordinal).Select(m => $",{m.OwnerId}{m.Ordinal}{m.Orientation}"))));
+
+    private IEnumerable<Node> BoardNodes() => _table.PlayArea.GetChildren().Where(n => n.Name.ToString().StartsWith("bs_"));
 
     private string HandCards() => string.Join(",", _table.Hand.GetChildren().OfType<Card>().Select(c => c.CardId));
 
@@ -276,6 +284,26 @@ public sealed class TabletopTests : CraftedTableTests
         var shrink = new MinionActivation { Type = MinionActionType.Shrink, Minion = bobSouth, MinionBoardSpace = At(1, 0), TargetMinion = Piece("cat", 1), DestinationBoardSpace = At(1, 1) };
         BobActs(after, new Action { CardFromHand = new ActivateCardFromHandAction { Card = C(Id.S05), MinionActivations = { shrink } } });
         Assert.Equal(cat.GetMinionIconGlobalPosition(MinionSize.Small), _minionsFlown["cat1"]);
+    }
+
+    [Fact]
+    public void AnotherPlayersGrowOfMyMinionAndOfAThirdPlayersLandsEachReplacementInTheSlotOfItsOwnFacing()
+    {
+        var bobSouth = Piece("bob", 1, Facing.South);
+        BoardSpace[] board = [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07, bobSouth), Space(1, 1, Id.C04, Piece("cat", 1))];
+        var state = MainState([Id.G07, Id.C03], board, 1);
+        state.Players.Add(NewPlayer("cat", PlayerColor.Teal, PlayerFaction.Pins, false, [Id.C05], 1));
+        Full(state);
+
+        // G07: Bob grows my small minion into a medium one facing east, and Cat's into one facing west.
+        var after = MainState([Id.C03], [Space(0, 0, Id.A01Magician, Piece("me", 6, Facing.East)), board[1], Space(1, 1, Id.C04, Piece("cat", 6, Facing.West))], 1);
+        after.Players[0] = NewPlayer("me", PlayerColor.Orange, PlayerFaction.Hearts, false, [Id.C01, Id.G05], 6);
+        after.Players.Add(NewPlayer("cat", PlayerColor.Teal, PlayerFaction.Pins, false, [Id.C05], 6));
+        after.Discard.Add(C(Id.G07));
+        MinionActivation Grow(string owner, Facing facing, int x) => new() { Type = MinionActionType.Grow, Minion = bobSouth, MinionBoardSpace = At(1, 0),
+            TargetMinion = Piece(owner, 1), ReplacementMinion = Piece(owner, 6, facing), DestinationBoardSpace = At(x, x) };
+        BobActs(after, new Action { CardFromHand = new ActivateCardFromHandAction { Card = C(Id.G07), MinionActivations = { Grow("me", Facing.East, 0), Grow("cat", Facing.West, 1) } } });
+        Assert.Equal((DropZone.PositionForOrientation[Facing.East], DropZone.PositionForOrientation[Facing.West]), (_minionsLanded["me6"], _minionsLanded["cat6"]));
     }
 
     [Fact]

@@ -32,8 +32,8 @@ public class CreateCardFromTopOfDeckAnimation : IMinionActivationAnimation
         {
             var newCard = _cardScene.Instantiate<Card>();
             newCard.CardId = activation.TargetCard.Id;
-            newCard.GlobalPosition = cardToAnimate.GlobalPosition;
             tabletop.PlayArea.AddChild(newCard);
+            newCard.GlobalPosition = cardToAnimate.GlobalPosition;
             cardToAnimate = newCard;
         }
         else

@@ -33,7 +33,7 @@ public class CreateOtherPlayerMinionAnimation : IMinionActivationAnimation
         // Reparenting keeps the global transform, and the local position is then reset to the slot
         // inside the board space.
         minion.Reparent(destinationBoardSpaceObject, keepGlobalTransform: true);
-        minion.Position = DropZone.PositionForOrientation[activation.TargetMinion.Orientation];
+        minion.Position = DropZone.PositionForOrientation[minionModel.Orientation];
 
         var child = destinationBoardSpaceObject as IBoardSpaceNode;
         minion.PlayTableSfx();

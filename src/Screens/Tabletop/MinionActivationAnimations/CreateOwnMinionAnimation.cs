@@ -30,7 +30,7 @@ public class CreateOwnMinionAnimation : IMinionActivationAnimation
         t.TweenProperty(minionToPlace, PropertyNodePaths.GlobalPosition, targetPosition, 0.5f);
         await tabletop.ToSignal(t, Tween.SignalName.Finished);
         minionToPlace.Reparent(destinationBoardSpaceObject, keepGlobalTransform: true);
-        minionToPlace.Position = DropZone.PositionForOrientation[activation.TargetMinion.Orientation];
+        minionToPlace.Position = DropZone.PositionForOrientation[minion.Orientation];
 
         var child = destinationBoardSpaceObject as IBoardSpaceNode;
         minionToPlace.PlayTableSfx();

@@ -69,6 +69,7 @@ internal class ActivateCardOnBoardState : ActivateCardBaseState
     public override void Exit()
     {
         _card?.PermittedInteractions = InteractionFlags.None;
+        _card?.TreeExiting -= OnCardExitingTree;
         base.Exit();
     }
 

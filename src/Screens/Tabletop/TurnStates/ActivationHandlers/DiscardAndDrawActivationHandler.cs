@@ -73,6 +73,8 @@ internal class DiscardAndDrawActivationHandler(
         _subPhase = SubPhase.Draw;
 
         _activationInProgress.DiscardAndDraw.DrawCount++;
+        // Refreshed at once, so no discard or draw past the limit is taken while the card flies.
+        SetInteractionStates();
 
         var drawnCard = e.Card;
 
@@ -111,7 +113,7 @@ internal class DiscardAndDrawActivationHandler(
         _tabletop.Hand.AddCard(drawnCard.CardId, drawnCard.Face);
         drawnCard.WasAddedToHand();
 
-        // Recomputed after the card lands so the virtual hand count includes this draw.
+        // Recomputed after the card lands, so the new hand card takes the hand's permissions too.
         SetInteractionStates();
     }
 

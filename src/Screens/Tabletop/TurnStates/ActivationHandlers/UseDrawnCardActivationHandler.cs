@@ -27,7 +27,9 @@ internal class UseDrawnCardActivationHandler(Tabletop tabletop, CardIdentifier c
 
     /// <summary>
     /// Keyed weakly by tabletop so the cache lives only as long as the tabletop and is shared by
-    /// handler instances, letting slot 1 inherit candidates from slot 0.
+    /// handler instances: slot 1 remembers its candidates when it draws, and the handler that runs
+    /// the drawn card after the next state update inherits them, since by then slot 0's draw is
+    /// only a Continuation marker (see PrepareCurrentDrawSlot).
     /// </summary>
     private static readonly ConditionalWeakTable<Tabletop, CandidateCache> _candidateCache = new();
 
