@@ -245,7 +245,7 @@ public sealed class TurnStateTests : CraftedTableTests
     public void MagicianAsksForItsActionAndPlaysTheOnePressed()
     {
         var actor = Piece(Me, 1, East);
-        Start([Space(0, 0, C02, actor), Space(1, 0, C03)], [A01Magician]);
+        Start([Space(0, 1, C04, Piece(Me, 2, West)), Space(0, 0, C02, actor), Space(1, 0, C03)], [A01Magician]); // the second faces off the board
 
         Play(A01Magician);
         _table.CardPlayZone.GetNode<MagicianDisambiguationPanel>("MagicianDisambiguationPanel").GetNode<Button>("%Shrink").EmitSignal(BaseButton.SignalName.Pressed);
@@ -255,10 +255,11 @@ public sealed class TurnStateTests : CraftedTableTests
         Proposed(Act(Type.Shrink, actor, Xy(1, 0), a => (a.TargetCard, a.ReplacementCard) = (Of(C03), Of(Waste))));
     }
 
-    /// <summary>The Devil turns, the Hermit teleports the opponent's minion pointed at, though another of my minions faces off the board.</summary>
+    /// <summary>The Devil turns, the Hermit teleports, a move card moves the opponent's minion pointed at, though another of my minions faces off the board.</summary>
     [Theory]
     [InlineData(A15Devil, 1, West, Type.Reorient)]
     [InlineData(A09Hermit, 2, North, Type.Teleport)]
+    [InlineData(M01, 2, North, Type.Move)]
     public void AnOpponentsMinionIsTargetedWhileAnotherOfMyMinionsFacesOffTheBoard(CardIdentifier card, int x, MinionOrientation side, Type type)
     {
         var actor = Piece(Me, 1, East);
