@@ -287,23 +287,19 @@ public sealed class TabletopTests : CraftedTableTests
     }
 
     [Fact]
-    public void AnotherPlayersGrowOfMyMinionAndOfAThirdPlayersLandsEachReplacementInTheSlotOfItsOwnFacing()
+    public void AnotherPlayersConversionOfMyMinionLandsHisInTheSlotOfItsOwnFacing()
     {
-        var bobSouth = Piece("bob", 1, Facing.South);
-        BoardSpace[] board = [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07, bobSouth), Space(1, 1, Id.C04, Piece("cat", 1))];
-        var state = MainState([Id.G07, Id.C03], board, 1);
-        state.Players.Add(NewPlayer("cat", PlayerColor.Teal, PlayerFaction.Pins, false, [Id.C05], 1));
-        Full(state);
+        var bobWest = Piece("bob", 1, Facing.West);
+        BoardSpace[] board = [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07, bobWest)];
+        Full(MainState([Id.A05Hierophant, Id.C03], board, 1));
 
-        // G07: Bob grows my small minion into a medium one facing east, and Cat's into one facing west.
-        var after = MainState([Id.C03], [Space(0, 0, Id.A01Magician, Piece("me", 6, Facing.East)), board[1], Space(1, 1, Id.C04, Piece("cat", 6, Facing.West))], 1);
-        after.Players[0] = NewPlayer("me", PlayerColor.Orange, PlayerFaction.Hearts, false, [Id.C01, Id.G05], 6);
-        after.Players.Add(NewPlayer("cat", PlayerColor.Teal, PlayerFaction.Pins, false, [Id.C05], 6));
-        after.Discard.Add(C(Id.G07));
-        MinionActivation Grow(string owner, Facing facing, int x) => new() { Type = MinionActionType.Grow, Minion = bobSouth, MinionBoardSpace = At(1, 0),
-            TargetMinion = Piece(owner, 1), ReplacementMinion = Piece(owner, 6, facing), DestinationBoardSpace = At(x, x) };
-        BobActs(after, new Action { CardFromHand = new ActivateCardFromHandAction { Card = C(Id.G07), MinionActivations = { Grow("me", Facing.East, 0), Grow("cat", Facing.West, 1) } } });
-        Assert.Equal((DropZone.PositionForOrientation[Facing.East], DropZone.PositionForOrientation[Facing.West]), (_minionsLanded["me6"], _minionsLanded["cat6"]));
+        // The Hierophant: Bob's minion converts my small minion into his small minion 2, dropped facing west.
+        var after = MainState([Id.C03], [Space(0, 0, Id.A01Magician, Piece("bob", 2, Facing.West)), board[1]], 1, 2);
+        after.Players[0] = NewPlayer("me", PlayerColor.Orange, PlayerFaction.Hearts, false, [Id.C01, Id.G05]);
+        after.Discard.Add(C(Id.A05Hierophant));
+        BobActs(after, new Action { CardFromHand = new ActivateCardFromHandAction { Card = C(Id.A05Hierophant), MinionActivations = {
+            new MinionActivation { Type = MinionActionType.Convert, Minion = bobWest, MinionBoardSpace = At(1, 0), TargetMinion = Piece("me", 1), ReplacementMinion = Piece("bob", 2, Facing.West), DestinationBoardSpace = At(0, 0) } } } });
+        Assert.Equal(DropZone.PositionForOrientation[Facing.West], _minionsLanded["bob2"]);
     }
 
     [Fact]
