@@ -307,10 +307,14 @@ public sealed class TabletopTests : CraftedTableTests
 
         var forced = MainState([Id.M04], [Space(0, 0, Id.A01Magician, Piece("me", 1)), Space(1, 0, Id.C07, Piece("bob", 1, Facing.West)), Space(1, 1, Id.G11)], 1);
         forced.Players[0].Hand.Add(C(Id.S08));
+        // Bob's Fool has drawn, and the drawn card is not known yet.
+        forced.InProgressAction = new PlayerAction { Player = new Player { Id = "bob" }, Action = new Action { CardFromHand = new ActivateCardFromHandAction {
+            Card = C(Id.A00Fool), MinionActivations = { new MinionActivation { Type = MinionActionType.UseDrawnCard } } } } };
         Deliver(new GameStateUpdate { GameLength = GameLength.Short, ForcedFullState = new ForcedFullGameState { State = forced } });
 
         Assert.Equal("bs_0_0:A01Magician,me1Up bs_1_0:C07,bob1West bs_1_1:G11", Board());
         Assert.Equal(("C01,G05,S08", "x 1"), (HandCards(), Text(Bob, "HandSize")));
+        Assert.Equal([Id.A00Fool], _table.CardPlayZone.GetAllCards().Select(c => c.CardId));
         Assert.Empty(_tree.Errors);
     }
 }

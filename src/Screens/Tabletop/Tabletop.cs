@@ -1120,14 +1120,13 @@ public partial class Tabletop : Node2D
                 if (activation.Type == MinionActionType.UseDrawnCard)
                 {
                     var innerCard = activation.InnerAction?.InnerCard?.Card;
-                    // A missing inner card counts as placed, so innerCard can be null at the
-                    // dereference below when there are no inner activations.
-                    var isPlacedOnTableOrNull = innerCard != null ? innerCard.Id != CardIdentifier.Unspecified : true;
+                    // A missing inner card is not drawn yet, so there is nothing to show.
+                    var isPlacedOnTable = innerCard != null && innerCard.Id != CardIdentifier.Unspecified;
 
                     var innerCardActivations = activation.InnerAction?.InnerCard?.MinionActivations;
                     var innerActivationCount = innerCardActivations?.Count ?? 0;
 
-                    if (isPlacedOnTableOrNull)
+                    if (isPlacedOnTable)
                     {
                         // The inner card is shown in the play zone only while it still awaits
                         // activations: none recorded yet, or the last one is a Continuation.
