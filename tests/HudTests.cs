@@ -125,6 +125,17 @@ public class HudTests : IDisposable
         browser.CanClose = true;
         browser.Call("OnPanelCloseButtonPressed");
         Assert.Equal(new object?[] { "Auction", cards[1], "closed" }, picked.Prepend(Text(browser, "TitleText")));
+
+        // The cards change while one is dragged out: the panel shows again, the stale card goes and the next drag starts.
+        browser.SetPermittedInteractions(InteractionFlags.Drag);
+        Press(wrappers[0]);
+        browser.Cards = Cards(Id.G12);
+        Push(Mouse(false));
+        _tree.Animate();
+        Assert.True(browser.GetNode<PanelContainer>("%PanelContainer").Visible);
+        browser.SetPermittedInteractions(InteractionFlags.Drag);
+        Press(browser.GetNode<GridContainer>("%CardGrid").GetChildren().Cast<Control>().Single());
+        Assert.Equal([Id.G12], playArea.GetChildren().OfType<Card>().Select(c => c.CardId));
     }
 
     [Fact]

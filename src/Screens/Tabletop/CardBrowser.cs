@@ -230,10 +230,14 @@ public partial class CardBrowser : Node2D
 	private void OnCardDragEnded(object sender, CardEventArgs e)
 	{
 		// A drag can end after the grid was rebuilt or the wrapper freed; returning here avoids
-		// reparenting into a dead node.
+		// reparenting into a dead node. The card has no slot left, so it goes, and the browser
+		// shows again for the next drag.
 		if (!_cardWrappers.TryGetValue(e.Card, out var wrapper) || !GodotObject.IsInstanceValid(wrapper) 
 			|| wrapper.IsQueuedForDeletion())
 		{
+			e.Card.QueueFree();
+			_draggedCard = null;
+			_panel.Show();
 			return;
 		}
 		e.Card.Reparent(wrapper);
@@ -249,6 +253,8 @@ public partial class CardBrowser : Node2D
 		// the card now lives elsewhere.
 		if (!_cardWrappers.Remove(e.Card, out var wrapper))
 		{
+			// A card of a grid rebuilt during its drag still ends that drag.
+			_draggedCard = null;
 			return;
 		}
 		e.Card.DragEnded -= OnCardDragEnded;
