@@ -35,8 +35,9 @@ public partial class Hand : MarginContainer
     {
         foreach (var c in GetChildren())
         {
-            // The cards are detached but not freed, and their event handlers stay attached.
+            // Taken out at once, so new cards can take the same names, then freed.
             RemoveChild(c);
+            c.QueueFree();
         }
         _cards.Clear();
     }

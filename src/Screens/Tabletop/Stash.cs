@@ -14,6 +14,7 @@ public partial class Stash : MarginContainer {
     public void Clear() {
         foreach (var child in GetChildren(false)) {
             RemoveChild(child);
+            child.QueueFree();
         }
        _minions.Clear();
     }

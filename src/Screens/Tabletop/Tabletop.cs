@@ -1157,9 +1157,10 @@ public partial class Tabletop : Node2D
 
         foreach (var node in GetTree().GetNodesInGroup(NodeGroupNames.BoardSpaces))
         {
-            // Old board nodes are removed immediately rather than queued, so new nodes given the
-            // same space names do not collide with them.
+            // Old board nodes are taken out at once, so new nodes given the same space names do
+            // not collide with them, and then freed with their minions.
             PlayArea.RemoveChild(node);
+            node.QueueFree();
         }
 
         foreach (var boardSpace in boardSpaces)
