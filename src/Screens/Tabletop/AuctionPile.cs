@@ -57,7 +57,9 @@ public partial class AuctionPile : Area2D
 
     public Card? FindCardById(CardIdentifier cardId)
     {
-        return _cardsInPile.GetChildren().OfType<Card>().FirstOrDefault(card => card.CardId == cardId);
+        // The cards of an earlier SetCards are freed only at the end of the frame; only the shown
+        // ones count.
+        return _cardsInPile.GetChildren().OfType<Card>().FirstOrDefault(card => card.CardId == cardId && !card.IsQueuedForDeletion());
     }
     
     public void RemoveCard(CardIdentifier cardId)
