@@ -38,8 +38,8 @@ public partial class MinionDisambiguationPanel : Node2D
     }
 
     /// <summary>
-    /// Each assignment after ready adds a fresh set of minion nodes to the background without
-    /// removing the existing ones.
+    /// Each assignment after ready replaces the minion nodes on the background with those of the
+    /// new destination, clickable as the selectable list says.
     /// </summary>
     public Game.MinionActivation? MinionActivation
     {
@@ -51,6 +51,7 @@ public partial class MinionDisambiguationPanel : Node2D
             {
                 SetTitleText();
                 UpdateLayout();
+                SetInteractionStates();
             }
         }
     }
@@ -93,6 +94,13 @@ public partial class MinionDisambiguationPanel : Node2D
     {
         if (_minionActivation is null)
             return;
+
+        // The minions of an earlier layout make way for this one's.
+        foreach (var oldMinion in _background!.GetChildren(false).OfType<Gnostica.Client.Components.Minion.Minion>())
+        {
+            _background.RemoveChild(oldMinion);
+            oldMinion.QueueFree();
+        }
 
         var destinationBoardSpace = Tabletop!.GameState!.Board.First(bs => bs.X == _minionActivation.DestinationBoardSpace.X && bs.Y == _minionActivation.DestinationBoardSpace.Y);
 
@@ -169,8 +177,8 @@ public partial class MinionDisambiguationPanel : Node2D
                                        m.Id.Ordinal == minionComponent.Ordinal)
             )
             {
-                // Calling this twice on the same node subscribes the handler twice, so one click
-                // raises MinionSelected twice.
+                // Unsubscribed first, so calling this again keeps one subscription a node.
+                minionComponent.Clicked -= OnMinionClicked;
                 minionComponent.Clicked += OnMinionClicked;
                 minionComponent.PermittedInteractions |= Client.Components.InteractionFlags.Click;
             }
