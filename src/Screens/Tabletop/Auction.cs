@@ -38,6 +38,11 @@ public partial class Auction : Panel
             _otherPlayerFactions[i].SelfModulate = otherPlayers[i].Color.GetGodotColor();
             _otherPlayerFactions[i].Visible = true;
         }
+        // Seats beyond the opponents given, left from an earlier call, are hidden.
+        for (var i = otherPlayers.Count; i < _otherPlayerFactions.Length; i++)
+        {
+            _otherPlayerFactions[i].Visible = false;
+        }
     }
 
     public void SetSelf(Player self)
