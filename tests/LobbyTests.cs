@@ -123,8 +123,15 @@ public sealed class LobbyTests : StandInServerTests
         var started = new List<Lobby>();
         foreach (var lobby in _lobbies) lobby.GameStarted += (sender, e) => started.Add(Assert.IsType<Lobby>(sender));
         Game.Instance.LoginUser(_ann);
+        using var early = new GameClient(); // a game stream opened before the start is refused, then opened again
+        var lost = false;
+        GameStateUpdate? update = null;
+        early.GameStreamStatusChanged += (_, status) => lost |= status == GameClient.GameStreamStatus.ConnectionLost;
+        early.GameStateUpdated += (_, u) => update = u;
+        early.ConnectToGame(_game);
+        Until(() => lost);
         ann.Call("OnStartGamePressed");
-        Until(() => started.Count == 2);
+        Until(() => started.Count == 2 && update != null);
         _tree.StepUntil(() => false, 30);
         Assert.Equal(new[] { ann, bob }.ToHashSet(), started.ToHashSet());
         Assert.Equal(2, started.Count);
