@@ -150,6 +150,19 @@ public class ComponentsTests : IDisposable
     }
 
     [Fact]
+    public void MinionPressedAgainWhileSlidingBackEndsWhereItWasAtItsDepth()
+    {
+        var minion = Add(_tree.Root, NewMinion(MinionOrientation.Up, InteractionFlags.Drag), new Vector2(100, 100));
+        Drag(new Vector2(100, 100), new Vector2(400, 400));
+        Mouse(new Vector2(400, 400), false);
+        var midway = minion.GlobalPosition;
+        Mouse(midway, true);
+        Mouse(midway, false);
+        _tree.Animate();
+        Assert.Equal((new Vector2(100, 100), 0), (minion.Position, minion.ZIndex));
+    }
+
+    [Fact]
     public void ClicksReachOnlyPiecesThatPermitThem()
     {
         var clickable = AddCard(_tree.Root, Vector2.Zero, InteractionFlags.Click);

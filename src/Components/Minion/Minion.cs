@@ -258,6 +258,7 @@ public partial class Minion : Area2D
     /* Dragging */
 
     private bool _isDragging;
+    private bool _isReturning;
     private Vector2 _dragOffset;
     private void OnMouseEntered()
     {
@@ -419,6 +420,9 @@ public partial class Minion : Area2D
     
     private void StartDragging(Vector2 globalMousePosition)
     {
+        // A press while the piece slides back is ignored, so the place and depth saved before the
+        // first drag stay the ones it returns to.
+        if (_isReturning) return;
         _isDragging = true;
         _dropTarget = null;
         // _isDragging must be set before this call so the drag material is used and the pulse
@@ -449,6 +453,7 @@ public partial class Minion : Area2D
         if (!_isDragging) return;
 
         _isDragging = false;
+        _isReturning = true;
         _dropTarget = null;
         SetInteractableState();
         Orientation = _predragOrientation;
@@ -465,6 +470,7 @@ public partial class Minion : Area2D
         // ZIndex is restored only after the piece is back in place, so it does not slip under
         // others mid-flight.
         ZIndex = _predragZIndex;
+        _isReturning = false;
 
         var args = new MinionEventArgs { Minion = this };
         DragEnded?.Invoke(this, args);
