@@ -33,6 +33,7 @@ public partial class Card : Area2D, IBoardSpaceNode
   private PlayerColor _activatedByPlayerColor;
   private Tween _interactableTween;
   private bool _isDragging;
+  private bool _isReturning;
   private Vector2 _dragOffset;
   private bool _isMouseOver;
   private bool _isTopmostMouseOver;
@@ -558,6 +559,9 @@ public partial class Card : Area2D, IBoardSpaceNode
 
   private void StartDragging(Vector2 globalMousePosition)
   {
+    // A press while the card slides back is ignored, so the slide isn't fought and DragEnded fires
+    // once.
+    if (_isReturning) return;
     _dropTarget = null;
     _isDragging = true;
     SetInteractableState();
@@ -579,6 +583,7 @@ public partial class Card : Area2D, IBoardSpaceNode
     if (_isDragging)
     {
       _isDragging = false;
+      _isReturning = true;
       _dropTarget = null;
       SetInteractableState();
       Tween tween = CreateTween().SetParallel();
@@ -590,6 +595,7 @@ public partial class Card : Area2D, IBoardSpaceNode
       tween.TweenProperty(this, PropertyNodePaths.Position,
         _predragPosition, 0.3);
       await ToSignal(tween, Tween.SignalName.Finished);
+      _isReturning = false;
       var eventArgs = new CardEventArgs { Card = this };
       DragEnded?.Invoke(this, eventArgs);
       EventBus.BroadcastCardDragEnded(eventArgs);
