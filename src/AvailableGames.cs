@@ -86,7 +86,10 @@ public partial class AvailableGames : VBoxContainer
                 child.QueueFree();
             }
         }
+        // A selection that goes with its row is a change like any other, so listeners hear of it.
+        if (_selectedGame == null) return;
         _selectedGame = null;
+        SelectedGameChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void ShowError(string errorMessage)
