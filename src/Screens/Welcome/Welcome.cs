@@ -231,11 +231,13 @@ namespace Gnostica.Client.Screens.Welcome
 
         private void OnOptionsClosed(object sender, EventArgs _)
         {
-            // Unsubscribed before freeing so the queued-for-deletion panel keeps no reference back
+            // The panel that closed is the sender, not always the last one opened. It is
+            // unsubscribed before freeing so the queued-for-deletion panel keeps no reference back
             // to this screen.
-            _optionsPanel.OnClosed -= OnOptionsClosed;
+            var panel = (OptionsPanel)sender;
+            panel.OnClosed -= OnOptionsClosed;
             _uiBackSfx.Play();
-            _optionsPanel.QueueFree();
+            panel.QueueFree();
         }
 
         private void OnHubGetGameCompleted(object sender, GameReferenceEventArgs e)
