@@ -19,9 +19,9 @@ public class DiscardOtherPlayerMinionAnimation : IMinionActivationAnimation
     {
         // Minions are matched by ordinal and owner, since ordinals alone can repeat between
         // players.
-        var m = tabletop.GetTree().GetNodesInGroup(NodeGroupNames.Minions).Cast<Minion>().First(
+        var minion = tabletop.GetTree().GetNodesInGroup(NodeGroupNames.Minions).Cast<Minion>().First(
             m => m.Ordinal == activation.TargetMinion.Id.Ordinal && m.OwnerId.Equals(activation.TargetMinion.Id.OwnerId));
-        return DiscardOtherPlayerMinionAnimation.Animate(tabletop, player, m);
+        return DiscardOtherPlayerMinionAnimation.Animate(tabletop, player, minion);
     }
 
     public static async Task Animate(Tabletop tabletop, Gnostica.Game.Player player, Minion minion)
