@@ -52,18 +52,18 @@ public class ReturnMinionsOnDestroyedWastelandsAnimation : IMinionActivationAnim
             // Wastelands without a board space are neither checked nor removed.
             if (bs == null) continue;
             
-            Tuple<int, int> tuple = new Tuple<int, int>(bs.X, bs.Y);
+            Tuple<int, int> wastelandPosition = new Tuple<int, int>(bs.X, bs.Y);
             // Only the four sides count; diagonal cards do not keep a wasteland. For (2, 3) the
             // checks are (1, 3), (3, 3), (2, 2) and (2, 4).
-            Tuple<int, int>[] simpleNeighbors =
+            Tuple<int, int>[] cardinalNeighbors =
             [
-                Tuple.Create(tuple.Item1 - 1, tuple.Item2),
-                Tuple.Create(tuple.Item1 + 1, tuple.Item2),
-                Tuple.Create(tuple.Item1, tuple.Item2 - 1),
-                Tuple.Create(tuple.Item1, tuple.Item2 + 1)
+                Tuple.Create(wastelandPosition.Item1 - 1, wastelandPosition.Item2),
+                Tuple.Create(wastelandPosition.Item1 + 1, wastelandPosition.Item2),
+                Tuple.Create(wastelandPosition.Item1, wastelandPosition.Item2 - 1),
+                Tuple.Create(wastelandPosition.Item1, wastelandPosition.Item2 + 1)
             ];
 
-            if (!simpleNeighbors.Any(cardPositions.Contains))
+            if (!cardinalNeighbors.Any(cardPositions.Contains))
             {
                 wastelandsToDestroy.Add(wasteland);
                 
