@@ -211,14 +211,14 @@ public class TradeHandsAnimation : IMinionActivationAnimation
         cardToAnimate.Scale = OtherPlayer.CardScale;
         cardToAnimate.OwningPlayerId = null;
 
-        Vector2 turnGlobalPosition = toPlayer.GetCardIconGlobalPosition();
+        Vector2 targetPosition = toPlayer.GetCardIconGlobalPosition();
         
         // Ensure the HUD layer contains all animated cards.
         tabletop.HudLayer.AddChild(cardToAnimate);
         
         Tween? tween = cardToAnimate.CreateTween();
         tween.SetTrans(Tween.TransitionType.Cubic);
-        tween.TweenProperty(cardToAnimate, "position", turnGlobalPosition, 0.5);
+        tween.TweenProperty(cardToAnimate, "position", targetPosition, 0.5);
 
         await tween.ToSignal(tween, Tween.SignalName.Finished);
 
