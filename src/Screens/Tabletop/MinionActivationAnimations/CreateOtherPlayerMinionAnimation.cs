@@ -35,9 +35,9 @@ public class CreateOtherPlayerMinionAnimation : IMinionActivationAnimation
         minion.Reparent(destinationBoardSpaceObject, keepGlobalTransform: true);
         minion.Position = DropZone.PositionForOrientation[minionModel.Orientation];
 
-        var child = destinationBoardSpaceObject as IBoardSpaceNode;
+        var boardSpaceNode = destinationBoardSpaceObject as IBoardSpaceNode;
         minion.PlayTableSfx();
         
-        await child.UpdateMinionLayout();
+        await boardSpaceNode.UpdateMinionLayout();
     }
 }

@@ -32,9 +32,9 @@ public class CreateOwnMinionAnimation : IMinionActivationAnimation
         minionToPlace.Reparent(destinationBoardSpaceObject, keepGlobalTransform: true);
         minionToPlace.Position = DropZone.PositionForOrientation[minion.Orientation];
 
-        var child = destinationBoardSpaceObject as IBoardSpaceNode;
+        var boardSpaceNode = destinationBoardSpaceObject as IBoardSpaceNode;
         minionToPlace.PlayTableSfx();
 
-        await child.UpdateMinionLayout();
+        await boardSpaceNode.UpdateMinionLayout();
     }
 }
