@@ -26,7 +26,7 @@ class UseBoardArcanaCardAnimation(MainPhaseHandler handler) : IMinionActivationA
         // Reflect to the player the fact that the board-arcana card has been activated.
         Game.Card? arcanaOnBoard = activation.InnerAction?.InnerCard?.Card;
         // An Id of 0 counts as having no card, and nothing is marked or played.
-        if (arcanaOnBoard != null && arcanaOnBoard.Id != 0)
+        if (arcanaOnBoard != null && arcanaOnBoard.Id != CardIdentifier.Unspecified)
         {
             Card arcanaCard = tabletop.FindCardOnBoard(arcanaOnBoard.Id);
             arcanaCard.SetPermittedInteractions(Components.InteractionFlags.Activated, playerColor);

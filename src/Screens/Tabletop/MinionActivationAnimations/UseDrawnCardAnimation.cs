@@ -21,7 +21,7 @@ class UseDrawnCardAnimation(MainPhaseHandler handler) : IMinionActivationAnimati
         // Process the cascading minion activations that result from using the drawn card.
         Card? drawnCard = activation.InnerAction?.InnerCard?.Card;
         // An Id of 0 counts as having no card; then only the drawn-card animation plays.
-        if (drawnCard != null && drawnCard.Id != 0)
+        if (drawnCard != null && drawnCard.Id != CardIdentifier.Unspecified)
         {
             IEnumerable<MinionActivation> cardMinionActivations =
                 activation.InnerAction!.InnerCard!.MinionActivations;
