@@ -698,7 +698,7 @@ public sealed class GameTests : StandInServerTests
         Assert.True(winner.Table.Self.IsFirstPlayer, string.Join("\n", Session.GetActionHistory(new GetActionHistoryRequest(), _ann.Id).Entries.TakeLast(3).Select(e => e.Action.ToString())) + annWins + string.Join(",", bids) + string.Join("\n", _tree.Errors));
         while (winner.Table.GameState.Phase == GamePhase.Auction)
         {
-            Move(loser, winner, () => Click(All(winner.Table._auctionPanel).OfType<Card>().First(c => c.PermittedInteractions.HasFlag(InteractionFlags.Click))));
+            Move(loser, winner, () => Click(All(winner.Table.AuctionPanel).OfType<Card>().First(c => c.PermittedInteractions.HasFlag(InteractionFlags.Click))));
         }
         Assert.All(_seats, seat => Assert.Equal(GamePhase.Main, seat.Table.GameState.Phase));
         Assert.Subset(Hand(winner.Table).ToHashSet(), bids.ToHashSet());

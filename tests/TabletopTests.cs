@@ -116,12 +116,12 @@ public sealed class TabletopTests : CraftedTableTests
         Assert.Equal(["bob"], _table.GetAllOtherPlayerPanels().Select(p => p.Name.ToString()));
         Assert.Equal(("BOB", "x 2", "x 5"), (Text(Bob, "Name"), Text(Bob, "HandSize"), Text(Bob, "LargeMinionCount")));
         // Setup: no card play panel, and the stash is not offered yet.
-        Assert.False(_table._cardPlayPanel.Visible);
+        Assert.False(_table.CardPlayPanel.Visible);
         Assert.All(_table.Stash.GetChildren().OfType<Minion>(), m => Assert.Equal(InteractionFlags.None, m.PermittedInteractions));
 
         Partial(new GameState { Phase = GamePhase.Main }, new Action { AdvanceGamePhase = new AdvanceGamePhaseAction { Phase = GamePhase.Main } });
         // Main, and my first turn: the card play panel shows and only my small minions may be dragged out to place one.
-        Assert.True(_table._cardPlayPanel.Visible);
+        Assert.True(_table.CardPlayPanel.Visible);
         Assert.Equal("Small Drag, Medium None, Large None", string.Join(", ", _table.Stash.GetChildren().OfType<Minion>()
             .GroupBy(m => m.Size).Select(g => $"{g.Key} {string.Join("/", g.Select(m => m.PermittedInteractions).Distinct())}")));
         Assert.Empty(_tree.Errors);

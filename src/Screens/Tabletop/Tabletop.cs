@@ -38,7 +38,7 @@ public partial class Tabletop : Node2D
 
     internal HBoxContainer OtherPlayers { get; private set; } = null!;
 
-    internal Panel _cardPlayPanel { get; private set; } = null!;
+    internal Panel CardPlayPanel { get; private set; } = null!;
 
     internal CardPlayZone CardPlayZone { get; private set; } = null!;
 
@@ -48,7 +48,7 @@ public partial class Tabletop : Node2D
 
     internal HintPanel HintPanel { get; private set; } = null!;
 
-    internal Auction _auctionPanel { get; private set; } = null!;
+    internal Auction AuctionPanel { get; private set; } = null!;
 
     //% Resources
 
@@ -179,12 +179,12 @@ public partial class Tabletop : Node2D
         _camera = GetNode<Camera2D>("Camera");
         _camera.Enabled = Visible;
         _deckAndDiscardPanel = GetNode<Panel>("%DeckAndDiscard");
-        _cardPlayPanel = GetNode<Panel>("%CardPlayPanel");
+        CardPlayPanel = GetNode<Panel>("%CardPlayPanel");
         OtherPlayersPanel = GetNode<OtherPlayersPanel>("%OtherPlayersPanel");
         _playerHandAndMinionsPanel = GetNode<Panel>("%PlayerHandAndMinions");
         _activePlayerIndicator = GetNode<PlayerStateIndicator>("%ActivePlayerIndicator");
         _scoreIndicator = GetNode<ScoreIndicator>("%ScoreIndicator");
-        _auctionPanel = GetNode<Auction>("%Auction");
+        AuctionPanel = GetNode<Auction>("%Auction");
         CardPlayZone = GetNode<CardPlayZone>("%CardPlayZone");
         AuctionCardPlayZone = GetNode<CardPlayZone>("%AuctionCardPlayZone");
         HintPanel = GetNode<HintPanel>("%HintPanel");
@@ -498,12 +498,12 @@ public partial class Tabletop : Node2D
         // and the other panels are placed relative to it, so they follow the board as it grows.
         var cardPlayPanelTargetPos = new Vector2(minX * 280 + ZERO_COORDINATE - 570, maxY * 280 + ZERO_COORDINATE + 250);
         // The tween, sound and optional pan run only when the target changes.
-        if (!cardPlayPanelTargetPos.Equals(_cardPlayPanel.Position))
+        if (!cardPlayPanelTargetPos.Equals(CardPlayPanel.Position))
         {
             _panelSlideOnTableSfx.Play();
 
             _panelPositionTween = CreateTween().SetParallel();
-            _panelPositionTween.TweenProperty(_cardPlayPanel, PropertyNodePaths.Position, cardPlayPanelTargetPos, 0.75);
+            _panelPositionTween.TweenProperty(CardPlayPanel, PropertyNodePaths.Position, cardPlayPanelTargetPos, 0.75);
             _panelPositionTween.TweenProperty(_deckAndDiscardPanel, PropertyNodePaths.Position, new Vector2(cardPlayPanelTargetPos.X, cardPlayPanelTargetPos.Y - 670), 0.75);
             _panelPositionTween.TweenProperty(_playerHandAndMinionsPanel, PropertyNodePaths.Position, new Vector2(cardPlayPanelTargetPos.X + 340, cardPlayPanelTargetPos.Y + 20), 0.75);
             if (panCamera)
@@ -538,7 +538,7 @@ public partial class Tabletop : Node2D
 
         // Converts the panel's bottom-left corner, less padding, from play-area space into screen
         // space.
-        var cardPlayRectPosition = PlayArea.GetGlobalTransform() * new Vector2(_cardPlayPanel.Position.X - CARD_PADDING, _cardPlayPanel.Position.Y + _cardPlayPanel.Size.Y + CARD_PADDING);
+        var cardPlayRectPosition = PlayArea.GetGlobalTransform() * new Vector2(CardPlayPanel.Position.X - CARD_PADDING, CardPlayPanel.Position.Y + CardPlayPanel.Size.Y + CARD_PADDING);
         var screenSize = GetTree().Root.Size;
         // Offsets by half the screen so that corner ends up at the bottom-left of the view.
         var panToPosition = cardPlayRectPosition + new Vector2(screenSize.X / 2.0f, -screenSize.Y / 2.0f);
@@ -1230,9 +1230,9 @@ public partial class Tabletop : Node2D
 
     internal void OverwriteAuctionState(bool consolidateAllCards = false)
     {
-        _auctionPanel.SetSelf(Self);
-        _auctionPanel.SetOtherPlayers(_otherPlayersInTurnOrder);
-        _auctionPanel.ClearCards();
+        AuctionPanel.SetSelf(Self);
+        AuctionPanel.SetOtherPlayers(_otherPlayersInTurnOrder);
+        AuctionPanel.ClearCards();
 
         var auctionPool = GameState.AuctionPool;
         if (auctionPool is null)
@@ -1244,14 +1244,14 @@ public partial class Tabletop : Node2D
         var selfIsFirstPlayer = GameState.Players.Any(player => player.IsFirstPlayer);
         if (selfIsFirstPlayer && (consolidateAllCards || auctionPool.HasMultipleRounds()))
         {
-            _auctionPanel.SetPileCards(auctionPool.GetAllCards());
+            AuctionPanel.SetPileCards(auctionPool.GetAllCards());
             return;
         }
 
         // With zero, GetCurrentRoundCards starts from the first round; otherwise rounds already
         // settled by ties are skipped because they go to the pile instead.
         var completedTieRoundCount = selfIsFirstPlayer ? 0 : auctionPool.GetCompletedTieRoundCount();
-        _auctionPanel.SetPileCards(selfIsFirstPlayer ? [] : auctionPool.GetCompletedTieCards());
+        AuctionPanel.SetPileCards(selfIsFirstPlayer ? [] : auctionPool.GetCompletedTieCards());
 
         var nonSelfDisplayFacing = selfIsFirstPlayer
             ? Card.CardFacing.FaceUp
@@ -1273,7 +1273,7 @@ public partial class Tabletop : Node2D
                 else
                 {
                     cardNode.Face = nonSelfDisplayFacing;
-                    _auctionPanel.AddCardForPlayer(player.BiddingPlayerId, cardNode);
+                    AuctionPanel.AddCardForPlayer(player.BiddingPlayerId, cardNode);
                 }
             }
         }

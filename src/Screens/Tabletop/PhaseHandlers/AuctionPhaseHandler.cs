@@ -47,15 +47,15 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     /// the handlers fire twice.
     /// </summary>
     public void Enter() {
-        pt._cardPlayPanel.Visible = false;
-        pt._auctionPanel.Visible = true;
+        pt.CardPlayPanel.Visible = false;
+        pt.AuctionPanel.Visible = true;
         pt.AdjustPanelPositionsAndPanCamera(true);
 
         EventBus.CardDragStarted += OnCardDragStarted;
         EventBus.CardDragEnded += OnCardDragEnded;
         EventBus.CardDropped += OnCardDropped;
         EventBus.CardClicked += OnCardClicked;
-        pt._auctionPanel.Pile.Clicked += OnAuctionPileClicked;
+        pt.AuctionPanel.Pile.Clicked += OnAuctionPileClicked;
 
         // Round state reads the mode, so the mode must be determined first.
         DetermineMode();
@@ -71,7 +71,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     }
 
     public void Exit() {
-        pt._auctionPanel.Visible = false;
+        pt.AuctionPanel.Visible = false;
         Dispose();
     }
 
@@ -86,7 +86,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         EventBus.CardDragEnded -= OnCardDragEnded;
         EventBus.CardDropped -= OnCardDropped;
         EventBus.CardClicked -= OnCardClicked;
-        pt._auctionPanel.Pile.Clicked -= OnAuctionPileClicked;
+        pt.AuctionPanel.Pile.Clicked -= OnAuctionPileClicked;
 
         CloseAuctionBrowser();
         _isDisposed = true;
@@ -120,14 +120,14 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     }
 
     private void SetInteractionState() {
-        if (!pt._auctionPanel.Visible) {
+        if (!pt.AuctionPanel.Visible) {
             return;
         }
 
         // The normal play zone never accepts drops during the auction.
         pt.CardPlayZone.CanDrop = false;
 
-        pt._auctionPanel.SetPermittedInteractions(Components.InteractionFlags.None);
+        pt.AuctionPanel.SetPermittedInteractions(Components.InteractionFlags.None);
         // The browser still syncs off-turn, so an open browser loses its selection when the turn
         // passes.
         if (!pt.Self.IsCurrentTurn) {
@@ -155,7 +155,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
                     OpenAuctionBrowser(true);
                 }
                 else {
-                    pt._auctionPanel.SetPermittedInteractions(Components.InteractionFlags.Click);
+                    pt.AuctionPanel.SetPermittedInteractions(Components.InteractionFlags.Click);
                 }
                 break;
         }
@@ -167,7 +167,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     /// async void: callers do not wait for the hint, and an exception here is not seen by them.
     /// </summary>
     private async void SetHint() {
-        if (!pt._auctionPanel.Visible) {
+        if (!pt.AuctionPanel.Visible) {
             return;
         }
         if (_mode == Mode.Drawing && GetAuctionCards().Count == 0) {
@@ -221,10 +221,10 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
                 // single round's bids are just turned face up.
                 if (AuctionPresentation.HasMultipleRounds(pt.GameState.AuctionPool)) {
                     _hasTiedRound = true;
-                    await pt._auctionPanel.SweepCardsToPile(GetAuctionCards());
+                    await pt.AuctionPanel.SweepCardsToPile(GetAuctionCards());
                 }
                 else {
-                    await pt._auctionPanel.SetCardsFaceUp();
+                    await pt.AuctionPanel.SetCardsFaceUp();
                 }
                 SetInteractionState();
                 SetHint();
@@ -251,7 +251,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
             bidCard.Position = pt.OtherPlayers.GetNode<OtherPlayer>(partial.Cause.Player.Id).GetCardIconGlobalPosition();
             bidCard.Scale = OtherPlayer.CardScale;
 
-            var target = pt._auctionPanel.GetGlobalPositionForPlayerZone(partial.Cause.Player.Id);
+            var target = pt.AuctionPanel.GetGlobalPositionForPlayerZone(partial.Cause.Player.Id);
 
             pt.HudLayer.AddChild(bidCard);
             var tween = pt.CreateTween().SetParallel();
@@ -262,8 +262,8 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
 
             // Reparent is done after the tween finishes, so the card moves over the HUD layer and
             // not inside the panel.
-            bidCard.Reparent(pt._auctionPanel);
-            pt._auctionPanel.MarkExistingChildCardAsForPlayer(bidCard.OwningPlayerId, bidCard);
+            bidCard.Reparent(pt.AuctionPanel);
+            pt.AuctionPanel.MarkExistingChildCardAsForPlayer(bidCard.OwningPlayerId, bidCard);
         }
 
         var currentTieRoundCount = AuctionPresentation.GetCompletedTieRoundCount(pt.GameState.AuctionPool);
@@ -272,15 +272,15 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         if (_mode == Mode.Bidding && currentTieRoundCount > _completedTieRoundCount) {
             _completedTieRoundCount = currentTieRoundCount;
             _hasTiedRound = true;
-            await pt._auctionPanel.SweepCardsToPile(AuctionPresentation.GetCompletedTieCards(pt.GameState.AuctionPool));
+            await pt.AuctionPanel.SweepCardsToPile(AuctionPresentation.GetCompletedTieCards(pt.GameState.AuctionPool));
         }
         else if (_mode == Mode.Drawing) {
             _hasTiedRound |= AuctionPresentation.HasMultipleRounds(pt.GameState.AuctionPool);
             if (_hasTiedRound) {
-                await pt._auctionPanel.SweepCardsToPile(GetAuctionCards());
+                await pt.AuctionPanel.SweepCardsToPile(GetAuctionCards());
             }
             else {
-                await pt._auctionPanel.SetCardsFaceUp();
+                await pt.AuctionPanel.SetCardsFaceUp();
             }
         }
         SetInteractionState();
@@ -289,7 +289,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
 
     private async Task HandleDrawCardFromAuction(PartialGameState partial) {
         if (!partial.Cause.Player.Id.Equals(pt.Self.Id)) {
-            Card card = pt._auctionPanel.FindCardById(partial.Cause.Action.DrawCardFromAuction.DrawnCard.Id);
+            Card card = pt.AuctionPanel.FindCardById(partial.Cause.Action.DrawCardFromAuction.DrawnCard.Id);
             if (card != null) {
                 card.OwningPlayerId = partial.Cause.Player.Id;
                 // Raised so the card flying to the player stays above other cards.
@@ -300,7 +300,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
                 var origin = card.GetGlobalTransformWithCanvas().Origin;
                 card.Reparent(pt.HudLayer);
                 card.Position = origin;
-                pt._auctionPanel.Pile.RemoveCard(card.CardId);
+                pt.AuctionPanel.Pile.RemoveCard(card.CardId);
 
                 var target = pt.OtherPlayers.GetNode<OtherPlayer>(card.OwningPlayerId).GetCardIconGlobalPosition();
                 var tween = pt.CreateTween().SetParallel();
@@ -316,7 +316,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         }
         // After a tie the pile is rebuilt from game state so it matches the cards still left.
         if (_hasTiedRound) {
-            pt._auctionPanel.SetPileCards(GetAuctionCards());
+            pt.AuctionPanel.SetPileCards(GetAuctionCards());
         }
         SyncAuctionBrowser();
         SetInteractionState();
@@ -402,7 +402,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         _auctionBrowser.SetPermittedInteractions(Components.InteractionFlags.None);
 
         Card card = _auctionBrowser.ExtractCard(e.Card.CardId);
-        pt._auctionPanel.Pile.RemoveCard(e.Card.CardId);
+        pt.AuctionPanel.Pile.RemoveCard(e.Card.CardId);
         CloseAuctionBrowser();
 
         if (card != null) {
@@ -472,7 +472,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     }
 
     private List<global::Gnostica.Game.Card> GetBrowserCards() {
-        return pt._auctionPanel.Pile.Cards.ToList();
+        return pt.AuctionPanel.Pile.Cards.ToList();
     }
 
     public void EndTurn() {

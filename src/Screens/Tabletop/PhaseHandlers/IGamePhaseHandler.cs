@@ -46,8 +46,8 @@ internal class SetupPhaseHandler : IGamePhaseHandler
     /// </summary>
     public void Enter()
     {
-        tabletop._cardPlayPanel.Visible = false;
-        tabletop._auctionPanel.Visible = false;
+        tabletop.CardPlayPanel.Visible = false;
+        tabletop.AuctionPanel.Visible = false;
         tabletop.OtherPlayersPanel.EnableHoverGrowShrink = false;
         tabletop.OtherPlayersPanel.GrowPanel();
     }
@@ -132,8 +132,8 @@ internal class UnspecifiedPhaseHandler : IGamePhaseHandler
 
     public void Enter()
     {
-        tabletop._cardPlayPanel.Visible = false;
-        tabletop._auctionPanel.Visible = false;
+        tabletop.CardPlayPanel.Visible = false;
+        tabletop.AuctionPanel.Visible = false;
     }
 
     public void Exit()

@@ -20,8 +20,8 @@ internal class MainPhaseHandler(Tabletop tabletop) : IGamePhaseHandler, IDisposa
 {
   public void Enter()
   {
-    tabletop._cardPlayPanel.Visible = true;
-    tabletop._auctionPanel.Visible = false;
+    tabletop.CardPlayPanel.Visible = true;
+    tabletop.AuctionPanel.Visible = false;
     tabletop.AdjustPanelPositionsAndPanCamera(true);
 
     EventBus.CardDragStarted += OnCardDragStarted;
