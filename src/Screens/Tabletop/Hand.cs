@@ -66,18 +66,18 @@ public partial class Hand : MarginContainer
         // cards can share one ID until they are flipped.
         if (!_cards.Contains(cardId) || facing == Client.Components.Card.Card.CardFacing.FaceDown)
         {
-            var card_node = _cardScene.Instantiate<Client.Components.Card.Card>();
-            card_node.Scale = CardScale;
-            card_node.CardId = cardId;
-            card_node.OwningPlayerId = OwningPlayer.Id;
-            card_node.Name = cardId.ToString();
-            card_node.Face = facing;
-            card_node.Dropped += OnCardDropped;
-            card_node.DragEnded += OnCardDragEnded;
-            card_node.HoverStarted += OnCardHoverStarted;
-            card_node.HoverEnded += OnCardHoverEnded;
+            var cardNode = _cardScene.Instantiate<Client.Components.Card.Card>();
+            cardNode.Scale = CardScale;
+            cardNode.CardId = cardId;
+            cardNode.OwningPlayerId = OwningPlayer.Id;
+            cardNode.Name = cardId.ToString();
+            cardNode.Face = facing;
+            cardNode.Dropped += OnCardDropped;
+            cardNode.DragEnded += OnCardDragEnded;
+            cardNode.HoverStarted += OnCardHoverStarted;
+            cardNode.HoverEnded += OnCardHoverEnded;
             _cards.Add(cardId);
-            AddChild(card_node);
+            AddChild(cardNode);
             SetCardPositions();
         }
     }
@@ -180,14 +180,14 @@ public partial class Hand : MarginContainer
     }
 
     /// <summary>
-    /// Set the permitted interaction masks for cards with the specific CardPointValue.
+    /// Set the permitted interaction masks for cards with the specific cardPointValue.
     /// </summary>
-    public void SetPermittedInteractions(int CardPointValue, Client.Components.InteractionFlags permittedInteractions)
+    public void SetPermittedInteractions(int cardPointValue, Client.Components.InteractionFlags permittedInteractions)
     {
         var children = GetChildren();
         foreach (var c in children.Cast<Client.Components.Card.Card>())
         {
-            if (c.GetPointValue() == CardPointValue)
+            if (c.GetPointValue() == cardPointValue)
             {
                 c.PermittedInteractions = permittedInteractions;
             }
