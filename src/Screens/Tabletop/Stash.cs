@@ -20,21 +20,21 @@ public partial class Stash : MarginContainer {
     }
     
     public void AddMinion(Minion m) {
-        var go = _minionScene.Instantiate<global::Gnostica.Client.Components.Minion.Minion>();
+        var minionNode = _minionScene.Instantiate<global::Gnostica.Client.Components.Minion.Minion>();
         
-        go.Size = m.Size;
-        go.Faction = OwningPlayer.Faction;
-        go.Color = OwningPlayer.Color;
-        go.Ordinal = m.Id.Ordinal;
-        go.OwnerId = m.Id.OwnerId;
-        go.Orientation = m.Orientation;
+        minionNode.Size = m.Size;
+        minionNode.Faction = OwningPlayer.Faction;
+        minionNode.Color = OwningPlayer.Color;
+        minionNode.Ordinal = m.Id.Ordinal;
+        minionNode.OwnerId = m.Id.OwnerId;
+        minionNode.Orientation = m.Orientation;
         // Each size gets its own row 90 pixels apart, and each piece sits 90 pixels right of the
         // previous one of that size. For example, a second piece of size 2 goes to (135, 140).
-        go.Position = new Vector2(_minions.Count(mn => mn.Size == m.Size) * 90 + 45, ((int)m.Size - 1) * 90 + 50);
+        minionNode.Position = new Vector2(_minions.Count(mn => mn.Size == m.Size) * 90 + 45, ((int)m.Size - 1) * 90 + 50);
         
         // Count above runs before this add, so the first piece of a size gets column 0.
         _minions.Add(m);
-        AddChild(go);
+        AddChild(minionNode);
     }
 
     public void RemoveMinion(Minion m) {
