@@ -44,12 +44,12 @@ public partial class AuctionPile : Area2D
             child.QueueFree();
         foreach (var card in _cards)
         {
-            var cardScene = CardScene.Instantiate<Card>();
-            cardScene.Name = card.Id.ToString();
-            cardScene.CardId = card.Id;
-            cardScene.Face = Card.CardFacing.FaceUp;
-            cardScene.Position = Vector2.Zero;
-            _cardsInPile.AddChild(cardScene);
+            var cardNode = CardScene.Instantiate<Card>();
+            cardNode.Name = card.Id.ToString();
+            cardNode.CardId = card.Id;
+            cardNode.Face = Card.CardFacing.FaceUp;
+            cardNode.Position = Vector2.Zero;
+            _cardsInPile.AddChild(cardNode);
         }
         // An empty pile is hidden, and clicks on it are ignored below.
         Visible = _cards.Count > 0;
