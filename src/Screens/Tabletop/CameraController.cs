@@ -158,13 +158,13 @@ public partial class CameraController : Control
 
     // The bounds are local to this control and must be in world space to compare with the camera
     // position.
-    var wv = GetGlobalTransform() * viewBounds;
-    var wvm = GetGlobalTransform() * viewBoundsMax;
+    var worldBounds = GetGlobalTransform() * viewBounds;
+    var worldBoundsMax = GetGlobalTransform() * viewBoundsMax;
 
-    _leftBoundary = wv.X;
-    _topBoundary = wv.Y;
-    _rightBoundary = wvm.X;
-    _bottomBoundary = wvm.Y;
+    _leftBoundary = worldBounds.X;
+    _topBoundary = worldBounds.Y;
+    _rightBoundary = worldBoundsMax.X;
+    _bottomBoundary = worldBoundsMax.Y;
   }
 
   public void PanCameraToPosition(Vector2 position)
