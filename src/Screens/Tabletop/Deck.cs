@@ -6,7 +6,6 @@ using Gnostica.Client.Components.Card;
 using Godot;
 using Gnostica.Game;
 using Card = Gnostica.Client.Components.Card.Card;
-using Card_ = Gnostica.Game.Card;
 
 namespace Gnostica.Client.Screens.Tabletop;
 
@@ -18,7 +17,7 @@ public partial class Deck : Node2D
 
 	private PackedScene _cardScene;
 
-	private List<Card_> _cards; 
+	private List<Game.Card> _cards; 
 	
 	public override void _Ready()
 	{
@@ -47,7 +46,7 @@ public partial class Deck : Node2D
 		];
 	}
 	
-	public List<Card_> Cards  {
+	public List<Game.Card> Cards  {
 		get => _cards;
 		set
 		{
