@@ -117,7 +117,7 @@ public partial class MinionDisambiguationPanel : Node2D
             minionInstance.Ordinal = minion.Id.Ordinal;
             minionInstance.Size = minion.Size;
             minionInstance.Orientation = minion.Orientation;
-            ((CanvasItem)minionInstance).ZIndex = Z_INDEX_FOR_DISAMBIGUATE;
+            minionInstance.ZIndex = Z_INDEX_FOR_DISAMBIGUATE;
 
             var controllingPlayer = Tabletop!.GameState!.Players.First(p => p.Id.Equals(minion.Id.OwnerId));
             minionInstance.Faction = controllingPlayer.Faction;
