@@ -157,7 +157,7 @@ public partial class CardBrowser : Node2D
 		{
 			child.QueueFree();
 		}
-		foreach (var cardId in _cards)
+		foreach (var card in _cards)
 		{
 			var wrapper = new Control
 			{
@@ -165,7 +165,7 @@ public partial class CardBrowser : Node2D
 				MouseFilter = Control.MouseFilterEnum.Stop
 			};
 			var cardInstance = _cardScene.Instantiate<Card>();
-			cardInstance.CardId = cardId.Id;
+			cardInstance.CardId = card.Id;
 			cardInstance.Face = Card.CardFacing.FaceUp;
 			// The card is positioned at the wrapper's centre, so its origin is treated as its
 			// centre.
