@@ -12,13 +12,13 @@ public partial class MagicianDisambiguationPanel : Node2D
     private static readonly MinionActionType[] Choices =
         [MinionActionType.Create, MinionActionType.Grow, MinionActionType.Move, MinionActionType.Shrink];
 
-    public event EventHandler<MagicianActionDisambiguationEventArgs>? OnMagicianActionDisambiguated;
+    public event EventHandler<MagicianActionDisambiguationEventArgs>? MagicianActionDisambiguated;
 
     public override void _Ready()
     {
         foreach (var choice in Choices)
         {
-            GetNode<Button>($"%{choice}").Pressed += () => OnMagicianActionDisambiguated?.Invoke(
+            GetNode<Button>($"%{choice}").Pressed += () => MagicianActionDisambiguated?.Invoke(
                 this, new MagicianActionDisambiguationEventArgs { ActionType = choice });
         }
     }

@@ -196,7 +196,7 @@ internal class ActivateInnerCardState : ActivateCardBaseState
         var scene = ResourceLoader.Load<PackedScene>(
             "res://scenes/screens/tabletop/magician_disambiguation_panel.tscn");
         _magicianDisambiguationPanel = scene.Instantiate<MagicianDisambiguationPanel>();
-        _magicianDisambiguationPanel.OnMagicianActionDisambiguated += OnMagicianDisambiguated;
+        _magicianDisambiguationPanel.MagicianActionDisambiguated += OnMagicianDisambiguated;
 
         // From the hand the panel sits at the play zone origin; otherwise over the outer card's
         // board space.
@@ -234,7 +234,7 @@ internal class ActivateInnerCardState : ActivateCardBaseState
     {
         // Both Exit and the choice close the panel, so a second call returns early.
         if (_magicianDisambiguationPanel == null) return;
-        _magicianDisambiguationPanel.OnMagicianActionDisambiguated -= OnMagicianDisambiguated;
+        _magicianDisambiguationPanel.MagicianActionDisambiguated -= OnMagicianDisambiguated;
         _magicianDisambiguationPanel.QueueFree();
         _magicianDisambiguationPanel = null;
     }
