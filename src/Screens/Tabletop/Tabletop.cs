@@ -691,7 +691,7 @@ public partial class Tabletop : Node2D
         return newDropZone;
     }
 
-    internal StashDropZone IntantiateStashDropZone()
+    internal StashDropZone InstantiateStashDropZone()
     {
         var dropZone = _stashDropZoneScene.Instantiate<StashDropZone>();
         dropZone.Position = Stash.Position;

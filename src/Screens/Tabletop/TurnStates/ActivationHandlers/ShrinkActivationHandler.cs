@@ -236,7 +236,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
                     // to its owner's panel.
                     if (e.Minion.OwnerId.Equals(_tabletop.Self.Id))
                     {
-                        _tabletop.IntantiateStashDropZone();
+                        _tabletop.InstantiateStashDropZone();
                     }
                     else
                     {
