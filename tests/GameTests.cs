@@ -147,7 +147,7 @@ public sealed class GameTests : StandInServerTests
         }
 
         public static bool IsDone(Tabletop table)
-            => ((SemaphoreSlim)typeof(Tabletop).GetField("gameStateUpdateSerializationSemapore", Private)!.GetValue(table)!).CurrentCount == 1;
+            => ((SemaphoreSlim)typeof(Tabletop).GetField("_gameStateUpdateSemaphore", Private)!.GetValue(table)!).CurrentCount == 1;
     }
 
     /// <summary>Delivers the seat's queued updates one at a time while it runs, each until the table is done with it.</summary>

@@ -318,7 +318,7 @@ public partial class Tabletop : Node2D
         }
     }
 
-    private readonly SemaphoreSlim gameStateUpdateSerializationSemapore = new SemaphoreSlim(1);
+    private readonly SemaphoreSlim _gameStateUpdateSemaphore = new SemaphoreSlim(1);
     /// <summary>
     /// async void because it is invoked through a deferred Callable; exceptions here cannot be
     /// awaited by the caller.
@@ -329,7 +329,7 @@ public partial class Tabletop : Node2D
         // Updates are processed one at a time; a handler awaits animations, and without this gate
         // a later update could start patching state while an earlier one is still mid-animation.
         // Per instance; serialises this table's updates.
-        await gameStateUpdateSerializationSemapore.WaitAsync();
+        await _gameStateUpdateSemaphore.WaitAsync();
 
         try
         {
@@ -348,7 +348,7 @@ public partial class Tabletop : Node2D
         }
         finally
         {
-            gameStateUpdateSerializationSemapore.Release();
+            _gameStateUpdateSemaphore.Release();
         }
     }
 
