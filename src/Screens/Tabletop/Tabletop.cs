@@ -1056,16 +1056,16 @@ public partial class Tabletop : Node2D
         _otherPlayersInTurnOrder.Clear();
         // Holds -1 until self is seen, then becomes the next insertion index for players that
         // follow self.
-        var self = -1;
+        var insertIndex = -1;
         foreach (var p in players)
         {
             if (IsSelf(p))
             {
-                self = 0;
+                insertIndex = 0;
                 continue;
             }
 
-            if (self == -1)
+            if (insertIndex == -1)
             {
                 _otherPlayersInTurnOrder.Add(p);
                 continue;
@@ -1074,7 +1074,7 @@ public partial class Tabletop : Node2D
             // Players after self are inserted at the front in order, players before self stay
             // appended after them, so the list runs from the player after self around to the
             // player before self. Example: order A, Self, B, C gives B, C, A.
-            _otherPlayersInTurnOrder.Insert(self++, p);
+            _otherPlayersInTurnOrder.Insert(insertIndex++, p);
         }
     }
 
