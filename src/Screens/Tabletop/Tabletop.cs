@@ -1241,8 +1241,8 @@ public partial class Tabletop : Node2D
         }
 
         // This is true when any player holds IsFirstPlayer, not only self.
-        var selfIsFirstPlayer = GameState.Players.Any(player => player.IsFirstPlayer);
-        if (selfIsFirstPlayer && (consolidateAllCards || auctionPool.HasMultipleRounds()))
+        var firstPlayerIsChosen = GameState.Players.Any(player => player.IsFirstPlayer);
+        if (firstPlayerIsChosen && (consolidateAllCards || auctionPool.HasMultipleRounds()))
         {
             AuctionPanel.SetPileCards(auctionPool.GetAllCards());
             return;
@@ -1250,10 +1250,10 @@ public partial class Tabletop : Node2D
 
         // With zero, GetCurrentRoundCards starts from the first round; otherwise rounds already
         // settled by ties are skipped because they go to the pile instead.
-        var completedTieRoundCount = selfIsFirstPlayer ? 0 : auctionPool.GetCompletedTieRoundCount();
-        AuctionPanel.SetPileCards(selfIsFirstPlayer ? [] : auctionPool.GetCompletedTieCards());
+        var completedTieRoundCount = firstPlayerIsChosen ? 0 : auctionPool.GetCompletedTieRoundCount();
+        AuctionPanel.SetPileCards(firstPlayerIsChosen ? [] : auctionPool.GetCompletedTieCards());
 
-        var nonSelfDisplayFacing = selfIsFirstPlayer
+        var nonSelfDisplayFacing = firstPlayerIsChosen
             ? Card.CardFacing.FaceUp
             : Card.CardFacing.FaceDown;
 
