@@ -1195,9 +1195,9 @@ public partial class Tabletop : Node2D
         _scoreIndicator.TargetScore = _gameLength;
 
         Hand.Clear();
-        foreach (var cardId in Self.Hand)
+        foreach (var card in Self.Hand)
         {
-            Hand.AddCard(cardId.Id);
+            Hand.AddCard(card.Id);
         }
 
         Stash.Clear();
