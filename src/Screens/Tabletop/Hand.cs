@@ -146,8 +146,7 @@ public partial class Hand : MarginContainer
         // through N/(N+1).
         var childCount = children.Count + 1f;
 
-        var extents = Size;
-        Vector2 size = extents;
+        Vector2 size = Size;
         float width = size.X - 60.0f;
         float baseline = size.Y / 2.0f;
         foreach (var c in children.Cast<Node2D>())
@@ -222,8 +221,7 @@ public partial class Hand : MarginContainer
         e.Card.Scale = Vector2.One;
         e.Card.Rotation = 0f;
         var pos = e.Card.Position;
-        var p2 = new Vector2(pos.X, pos.Y - 30);
-        e.Card.Position = p2;
+        e.Card.Position = new Vector2(pos.X, pos.Y - 30);
     }
 
     /// <summary>
