@@ -69,8 +69,7 @@ public partial class AuctionPile : Area2D
         var card = _cards.FirstOrDefault(card => card.Id == cardId);
         if (card != null)
             _cards.Remove(card);
-        var existing = FindCardById(cardId);
-        existing?.QueueFree();
+        FindCardById(cardId)?.QueueFree();
         
         Visible = _cards.Count > 0;
     }
