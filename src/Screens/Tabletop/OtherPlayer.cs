@@ -118,12 +118,9 @@ public partial class OtherPlayer : VBoxContainer
 
     private void SetPlayerFaction()
     {
-        Texture2D icon1 = _player.Faction.GetMinionUpTexture(MinionSize.Small);
-        Texture2D icon2 = _player.Faction.GetMinionUpTexture(MinionSize.Medium);
-        Texture2D icon3 = _player.Faction.GetMinionUpTexture(MinionSize.Large);
-        _factionImageSmall.Texture = icon1;
-        _factionImageMedium.Texture = icon2;
-        _factionImageLarge.Texture = icon3;
+        _factionImageSmall.Texture = _player.Faction.GetMinionUpTexture(MinionSize.Small);
+        _factionImageMedium.Texture = _player.Faction.GetMinionUpTexture(MinionSize.Medium);
+        _factionImageLarge.Texture = _player.Faction.GetMinionUpTexture(MinionSize.Large);
         Color color = _player.Color.GetGodotColor();
         // All three size icons get the same player colour tint over the faction textures.
         _factionImageSmall.SelfModulate = _factionImageMedium.SelfModulate = _factionImageLarge.SelfModulate = color;
