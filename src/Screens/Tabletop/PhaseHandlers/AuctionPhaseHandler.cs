@@ -17,7 +17,7 @@ using Game = Gnostica.Game.Game;
 /// Drives the auction phase on the tabletop: bidding cards face down, then drawing won cards,
 /// either by clicking a card directly or, after a tie, through a browser over the swept pile.
 /// </summary>
-internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDisposable {
+internal class AuctionPhaseHandler(Tabletop tabletop) : IGamePhaseHandler, IDisposable {
     private static readonly PackedScene CardBrowserScene = ResourceLoader.Load<PackedScene>(
         "res://scenes/screens/tabletop/card_browser.tscn",
         cacheMode: ResourceLoader.CacheMode.Reuse);
@@ -27,7 +27,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         Drawing
     }
 
-    private readonly Tabletop pt = _tabletop;
+    private readonly Tabletop _tabletop = tabletop;
     private bool _isDisposed;
     /// <summary>
     /// Derived from game state on every update, never set by user input.
@@ -47,15 +47,15 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     /// the handlers fire twice.
     /// </summary>
     public void Enter() {
-        pt.CardPlayPanel.Visible = false;
-        pt.AuctionPanel.Visible = true;
-        pt.AdjustPanelPositionsAndPanCamera(true);
+        _tabletop.CardPlayPanel.Visible = false;
+        _tabletop.AuctionPanel.Visible = true;
+        _tabletop.AdjustPanelPositionsAndPanCamera(true);
 
         EventBus.CardDragStarted += OnCardDragStarted;
         EventBus.CardDragEnded += OnCardDragEnded;
         EventBus.CardDropped += OnCardDropped;
         EventBus.CardClicked += OnCardClicked;
-        pt.AuctionPanel.Pile.Clicked += OnAuctionPileClicked;
+        _tabletop.AuctionPanel.Pile.Clicked += OnAuctionPileClicked;
 
         // Round state reads the mode, so the mode must be determined first.
         DetermineMode();
@@ -63,7 +63,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         // When joining mid-draw after a tie, the panel is redrawn in pile form instead of as
         // separate bid zones.
         if (_mode == Mode.Drawing && _hasTiedRound) {
-            pt.OverwriteAuctionState(true);
+            _tabletop.OverwriteAuctionState(true);
         }
 
         SetInteractionState();
@@ -71,7 +71,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     }
 
     public void Exit() {
-        pt.AuctionPanel.Visible = false;
+        _tabletop.AuctionPanel.Visible = false;
         Dispose();
     }
 
@@ -86,7 +86,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         EventBus.CardDragEnded -= OnCardDragEnded;
         EventBus.CardDropped -= OnCardDropped;
         EventBus.CardClicked -= OnCardClicked;
-        pt.AuctionPanel.Pile.Clicked -= OnAuctionPileClicked;
+        _tabletop.AuctionPanel.Pile.Clicked -= OnAuctionPileClicked;
 
         CloseAuctionBrowser();
         _isDisposed = true;
@@ -96,13 +96,13 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     /// A first player existing means the auction has been won and drawing has begun.
     /// </summary>
     private void DetermineMode() {
-        _mode = pt.GameState.Players.Any(player => player.IsFirstPlayer)
+        _mode = _tabletop.GameState.Players.Any(player => player.IsFirstPlayer)
             ? Mode.Drawing
             : Mode.Bidding;
     }
 
     private void InitializeRoundState() {
-        var auctionPool = pt.GameState.AuctionPool;
+        var auctionPool = _tabletop.GameState.AuctionPool;
         // Without a pool, the tie flags keep their earlier values.
         if (auctionPool == null) {
             return;
@@ -120,42 +120,42 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     }
 
     private void SetInteractionState() {
-        if (!pt.AuctionPanel.Visible) {
+        if (!_tabletop.AuctionPanel.Visible) {
             return;
         }
 
         // The normal play zone never accepts drops during the auction.
-        pt.CardPlayZone.CanDrop = false;
+        _tabletop.CardPlayZone.CanDrop = false;
 
-        pt.AuctionPanel.SetPermittedInteractions(Components.InteractionFlags.None);
+        _tabletop.AuctionPanel.SetPermittedInteractions(Components.InteractionFlags.None);
         // The browser still syncs off-turn, so an open browser loses its selection when the turn
         // passes.
-        if (!pt.Self.IsCurrentTurn) {
-            pt.Hand.SetPermittedInteractions(Components.InteractionFlags.None);
-            pt.AuctionCardPlayZone.CanDrop = false;
+        if (!_tabletop.Self.IsCurrentTurn) {
+            _tabletop.Hand.SetPermittedInteractions(Components.InteractionFlags.None);
+            _tabletop.AuctionCardPlayZone.CanDrop = false;
             SyncAuctionBrowser();
             return;
         }
 
         switch (_mode) {
             case Mode.Bidding:
-                pt.AuctionCardPlayZone.CanDrop = true;
+                _tabletop.AuctionCardPlayZone.CanDrop = true;
                 // The hand is locked while one card is dragged, so only one bid can be dropped per
                 // drag.
-                pt.Hand.SetPermittedInteractions(_cardBeingDragged == null
+                _tabletop.Hand.SetPermittedInteractions(_cardBeingDragged == null
                     ? Components.InteractionFlags.Drag
                     : Components.InteractionFlags.None);
                 break;
             case Mode.Drawing:
-                pt.AuctionCardPlayZone.CanDrop = false;
-                pt.Hand.SetPermittedInteractions(Components.InteractionFlags.None);
+                _tabletop.AuctionCardPlayZone.CanDrop = false;
+                _tabletop.Hand.SetPermittedInteractions(Components.InteractionFlags.None);
                 // After a tie the browser opens and cannot be closed until a card is picked from
                 // the pile.
                 if (_hasTiedRound) {
                     OpenAuctionBrowser(true);
                 }
                 else {
-                    pt.AuctionPanel.SetPermittedInteractions(Components.InteractionFlags.Click);
+                    _tabletop.AuctionPanel.SetPermittedInteractions(Components.InteractionFlags.Click);
                 }
                 break;
         }
@@ -167,19 +167,19 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     /// async void: callers do not wait for the hint, and an exception here is not seen by them.
     /// </summary>
     private async void SetHint() {
-        if (!pt.AuctionPanel.Visible) {
+        if (!_tabletop.AuctionPanel.Visible) {
             return;
         }
         if (_mode == Mode.Drawing && GetAuctionCards().Count == 0) {
             return; // Last card drawn by other player; no further interaction will happen.
         }
-        if (pt.Self.IsCurrentTurn) {
+        if (_tabletop.Self.IsCurrentTurn) {
             switch (_mode) {
                 case Mode.Bidding:
-                    await pt.HintPanel.SetHintAuctionBid();
+                    await _tabletop.HintPanel.SetHintAuctionBid();
                     break;
                 case Mode.Drawing:
-                    await pt.HintPanel.SetHintAuctionDraw();
+                    await _tabletop.HintPanel.SetHintAuctionDraw();
                     break;
             }
         }
@@ -189,12 +189,12 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     public async Task HandleGameStateUpdate(GameStateUpdate update) {
         switch (update.DataCase) {
             case GameStateUpdate.DataOneofCase.FullState:
-                pt.ProcessFullStateUpdate(update);
+                _tabletop.ProcessFullStateUpdate(update);
                 DetermineMode();
                 InitializeRoundState();
                 // A full state can arrive in either mode, so the panel is rebuilt to match the
                 // mode just derived.
-                pt.OverwriteAuctionState(_mode == Mode.Drawing && _hasTiedRound);
+                _tabletop.OverwriteAuctionState(_mode == Mode.Drawing && _hasTiedRound);
                 SetInteractionState();
                 SetHint();
                 break;
@@ -205,7 +205,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     }
 
     private async Task HandlePartialStateUpdate(PartialGameState partial) {
-        pt.PatchState(partial.State);
+        _tabletop.PatchState(partial.State);
         // The mode is derived again after patching because a bid that ends the auction changes it
         // within this update.
         DetermineMode();
@@ -219,18 +219,18 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
             case Action.ActionOneofCase.WinAuction:
                 // A win following ties sweeps every auction card into the pile; otherwise the
                 // single round's bids are just turned face up.
-                if (AuctionPresentation.HasMultipleRounds(pt.GameState.AuctionPool)) {
+                if (AuctionPresentation.HasMultipleRounds(_tabletop.GameState.AuctionPool)) {
                     _hasTiedRound = true;
-                    await pt.AuctionPanel.SweepCardsToPile(GetAuctionCards());
+                    await _tabletop.AuctionPanel.SweepCardsToPile(GetAuctionCards());
                 }
                 else {
-                    await pt.AuctionPanel.SetCardsFaceUp();
+                    await _tabletop.AuctionPanel.SetCardsFaceUp();
                 }
                 SetInteractionState();
                 SetHint();
                 break;
             case Action.ActionOneofCase.AdvanceGamePhase:
-                pt.SwitchPhase();
+                _tabletop.SwitchPhase();
                 break;
             default:
                 Game.LogError($"Unexpected partial state during auction: {partial.Cause.Action?.ActionCase}");
@@ -241,20 +241,20 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     private async Task HandleBidInAuction(PartialGameState partial) {
         // Our own bid card was already placed by the drag and drop, so only other players' bids
         // get animated.
-        if (!partial.Cause.Player.Id.Equals(pt.Self.Id)) {
-            var bidCard = pt.InstantiateCard(partial.Cause.Action.BidInAuction.BidCard.Id);
+        if (!partial.Cause.Player.Id.Equals(_tabletop.Self.Id)) {
+            var bidCard = _tabletop.InstantiateCard(partial.Cause.Action.BidInAuction.BidCard.Id);
             bidCard.Name = partial.Cause.Action.BidInAuction.BidCard.Id.ToString();
             bidCard.Face = Card.CardFacing.FaceDown;
             bidCard.OwningPlayerId = partial.Cause.Player.Id;
             // The card starts at the bidder's icon at icon scale and grows to full size at the bid
             // zone.
-            bidCard.Position = pt.OtherPlayers.GetNode<OtherPlayer>(partial.Cause.Player.Id).GetCardIconGlobalPosition();
+            bidCard.Position = _tabletop.OtherPlayers.GetNode<OtherPlayer>(partial.Cause.Player.Id).GetCardIconGlobalPosition();
             bidCard.Scale = OtherPlayer.CardScale;
 
-            var target = pt.AuctionPanel.GetGlobalPositionForPlayerZone(partial.Cause.Player.Id);
+            var target = _tabletop.AuctionPanel.GetGlobalPositionForPlayerZone(partial.Cause.Player.Id);
 
-            pt.HudLayer.AddChild(bidCard);
-            var tween = pt.CreateTween().SetParallel();
+            _tabletop.HudLayer.AddChild(bidCard);
+            var tween = _tabletop.CreateTween().SetParallel();
             tween.TweenProperty(bidCard, PropertyNodePaths.Scale, Vector2.One, 0.5);
             tween.SetTrans(Tween.TransitionType.Cubic);
             tween.TweenProperty(bidCard, PropertyNodePaths.Position, target, 0.5);
@@ -262,25 +262,25 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
 
             // Reparent is done after the tween finishes, so the card moves over the HUD layer and
             // not inside the panel.
-            bidCard.Reparent(pt.AuctionPanel);
-            pt.AuctionPanel.MarkExistingChildCardAsForPlayer(bidCard.OwningPlayerId, bidCard);
+            bidCard.Reparent(_tabletop.AuctionPanel);
+            _tabletop.AuctionPanel.MarkExistingChildCardAsForPlayer(bidCard.OwningPlayerId, bidCard);
         }
 
-        var currentTieRoundCount = AuctionPresentation.GetCompletedTieRoundCount(pt.GameState.AuctionPool);
+        var currentTieRoundCount = AuctionPresentation.GetCompletedTieRoundCount(_tabletop.GameState.AuctionPool);
         // Only tie rounds newer than those already counted get swept, so earlier ones are not
         // swept twice.
         if (_mode == Mode.Bidding && currentTieRoundCount > _completedTieRoundCount) {
             _completedTieRoundCount = currentTieRoundCount;
             _hasTiedRound = true;
-            await pt.AuctionPanel.SweepCardsToPile(AuctionPresentation.GetCompletedTieCards(pt.GameState.AuctionPool));
+            await _tabletop.AuctionPanel.SweepCardsToPile(AuctionPresentation.GetCompletedTieCards(_tabletop.GameState.AuctionPool));
         }
         else if (_mode == Mode.Drawing) {
-            _hasTiedRound |= AuctionPresentation.HasMultipleRounds(pt.GameState.AuctionPool);
+            _hasTiedRound |= AuctionPresentation.HasMultipleRounds(_tabletop.GameState.AuctionPool);
             if (_hasTiedRound) {
-                await pt.AuctionPanel.SweepCardsToPile(GetAuctionCards());
+                await _tabletop.AuctionPanel.SweepCardsToPile(GetAuctionCards());
             }
             else {
-                await pt.AuctionPanel.SetCardsFaceUp();
+                await _tabletop.AuctionPanel.SetCardsFaceUp();
             }
         }
         SetInteractionState();
@@ -288,8 +288,8 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     }
 
     private async Task HandleDrawCardFromAuction(PartialGameState partial) {
-        if (!partial.Cause.Player.Id.Equals(pt.Self.Id)) {
-            Card card = pt.AuctionPanel.FindCardById(partial.Cause.Action.DrawCardFromAuction.DrawnCard.Id);
+        if (!partial.Cause.Player.Id.Equals(_tabletop.Self.Id)) {
+            Card card = _tabletop.AuctionPanel.FindCardById(partial.Cause.Action.DrawCardFromAuction.DrawnCard.Id);
             if (card != null) {
                 card.OwningPlayerId = partial.Cause.Player.Id;
                 // Raised so the card flying to the player stays above other cards.
@@ -298,25 +298,25 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
                 // The canvas position is taken before reparenting so the card keeps its place on
                 // screen.
                 var origin = card.GetGlobalTransformWithCanvas().Origin;
-                card.Reparent(pt.HudLayer);
+                card.Reparent(_tabletop.HudLayer);
                 card.Position = origin;
-                pt.AuctionPanel.Pile.RemoveCard(card.CardId);
+                _tabletop.AuctionPanel.Pile.RemoveCard(card.CardId);
 
-                var target = pt.OtherPlayers.GetNode<OtherPlayer>(card.OwningPlayerId).GetCardIconGlobalPosition();
-                var tween = pt.CreateTween().SetParallel();
+                var target = _tabletop.OtherPlayers.GetNode<OtherPlayer>(card.OwningPlayerId).GetCardIconGlobalPosition();
+                var tween = _tabletop.CreateTween().SetParallel();
                 tween.TweenProperty(card, PropertyNodePaths.Scale, OtherPlayer.CardScale, 0.5);
                 tween.SetTrans(Tween.TransitionType.Cubic);
                 tween.TweenProperty(card, PropertyNodePaths.Position, target, 0.5);
                 await tween.ToSignal(tween, Tween.SignalName.Finished);
 
-                pt.OtherPlayers.GetNode<OtherPlayer>(card.OwningPlayerId).Player =
-                    pt.GameState.Players.First(player => player.Id.Equals(card.OwningPlayerId));
+                _tabletop.OtherPlayers.GetNode<OtherPlayer>(card.OwningPlayerId).Player =
+                    _tabletop.GameState.Players.First(player => player.Id.Equals(card.OwningPlayerId));
                 card.WasAddedToHand();
             }
         }
         // After a tie the pile is rebuilt from game state so it matches the cards still left.
         if (_hasTiedRound) {
-            pt.AuctionPanel.SetPileCards(GetAuctionCards());
+            _tabletop.AuctionPanel.SetPileCards(GetAuctionCards());
         }
         SyncAuctionBrowser();
         SetInteractionState();
@@ -337,7 +337,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         _cardBeingDragged = null;
         SetInteractionState();
         // The bid is sent only on drop; the card's placement is left to the drop zone.
-        pt.TakeTurn(new PlayerAction {
+        _tabletop.TakeTurn(new PlayerAction {
             Action = new Action {
                 BidInAuction = new BidInAuctionAction {
                     BidCard = new global::Gnostica.Game.Card { Id = e.Card.CardId }
@@ -348,7 +348,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
 
     private async void OnCardClicked(object _, CardEventArgs e) {
         // Direct clicks only draw when no tie happened; after a tie, draws go through the browser.
-        if (_mode != Mode.Drawing || _hasTiedRound || !pt.Self.IsCurrentTurn) {
+        if (_mode != Mode.Drawing || _hasTiedRound || !_tabletop.Self.IsCurrentTurn) {
             return;
         }
 
@@ -357,7 +357,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
 
     private void OnAuctionPileClicked(object sender, EventArgs e) {
         // Off-turn, or while bidding, the pile can be looked at and closed freely.
-        OpenAuctionBrowser(_mode == Mode.Drawing && pt.Self.IsCurrentTurn);
+        OpenAuctionBrowser(_mode == Mode.Drawing && _tabletop.Self.IsCurrentTurn);
     }
 
     private void OpenAuctionBrowser(bool forceSelection) {
@@ -371,7 +371,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
             _auctionBrowser.Mode = CardBrowserMode.Auction;
             _auctionBrowser.CardSelected += OnAuctionBrowserCardSelected;
             _auctionBrowser.PanelClosed += OnAuctionBrowserClosed;
-            pt.HudLayer.AddChild(_auctionBrowser);
+            _tabletop.HudLayer.AddChild(_auctionBrowser);
         }
 
         _auctionBrowser.CanClose = !forceSelection;
@@ -385,7 +385,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
 
         _auctionBrowser.Cards = GetBrowserCards();
 
-        var selectionEnabled = _mode == Mode.Drawing && _hasTiedRound && pt.Self.IsCurrentTurn;
+        var selectionEnabled = _mode == Mode.Drawing && _hasTiedRound && _tabletop.Self.IsCurrentTurn;
         // This overrides the forceSelection value set by OpenAuctionBrowser.
         _auctionBrowser.CanClose = !selectionEnabled;
         _auctionBrowser.SetPermittedInteractions(selectionEnabled
@@ -394,7 +394,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     }
 
     private async void OnAuctionBrowserCardSelected(object sender, CardEventArgs e) {
-        if (_mode != Mode.Drawing || !_hasTiedRound || !pt.Self.IsCurrentTurn) {
+        if (_mode != Mode.Drawing || !_hasTiedRound || !_tabletop.Self.IsCurrentTurn) {
             return;
         }
 
@@ -402,7 +402,7 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         _auctionBrowser.SetPermittedInteractions(Components.InteractionFlags.None);
 
         Card card = _auctionBrowser.ExtractCard(e.Card.CardId);
-        pt.AuctionPanel.Pile.RemoveCard(e.Card.CardId);
+        _tabletop.AuctionPanel.Pile.RemoveCard(e.Card.CardId);
         CloseAuctionBrowser();
 
         if (card != null) {
@@ -429,9 +429,9 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
 
     private async Task DrawAuctionCard(Card card) {
         // The turn is cleared here so input locks before the server confirms the draw.
-        pt.Self.IsCurrentTurn = false;
+        _tabletop.Self.IsCurrentTurn = false;
         SetInteractionState();
-        pt.TakeTurn(new PlayerAction {
+        _tabletop.TakeTurn(new PlayerAction {
             Action = new Action {
                 DrawCardFromAuction = new DrawCardFromAuctionAction {
                     DrawnCard = new global::Gnostica.Game.Card { Id = card.CardId }
@@ -442,20 +442,20 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
         var origin = card.GetGlobalTransformWithCanvas().Origin;
         // Cards from the browser may already be on the HUD layer; the others are lifted out of the
         // panel.
-        if (card.GetParent() != pt.HudLayer) {
-            card.Reparent(pt.HudLayer);
+        if (card.GetParent() != _tabletop.HudLayer) {
+            card.Reparent(_tabletop.HudLayer);
         }
         card.Position = origin;
         card.ZIndex = 100;
 
-        var tween = pt.CreateTween().SetParallel();
+        var tween = _tabletop.CreateTween().SetParallel();
         tween.TweenProperty(card, PropertyNodePaths.Scale, Hand.CardScale, 0.5);
         tween.SetTrans(Tween.TransitionType.Cubic);
-        tween.TweenProperty(card, PropertyNodePaths.Position, pt.GetPlayerHandAnimationTargetPositionOnHudLayer(), 0.5);
+        tween.TweenProperty(card, PropertyNodePaths.Position, _tabletop.GetPlayerHandAnimationTargetPositionOnHudLayer(), 0.5);
         await tween.ToSignal(tween, Tween.SignalName.Finished);
 
         // The animated card is only a visual; the hand adds its own card for the same id.
-        pt.Hand.AddCard(card.CardId, Card.CardFacing.FaceUp);
+        _tabletop.Hand.AddCard(card.CardId, Card.CardFacing.FaceUp);
         card.WasAddedToHand();
     }
 
@@ -464,15 +464,15 @@ internal class AuctionPhaseHandler(Tabletop _tabletop) : IGamePhaseHandler, IDis
     /// checks.
     /// </summary>
     private List<global::Gnostica.Game.Card> GetAuctionCards() {
-        if (pt.GameState.AuctionPool == null) {
+        if (_tabletop.GameState.AuctionPool == null) {
             return new List<global::Gnostica.Game.Card>();
         }
 
-        return AuctionPresentation.GetAllCards(pt.GameState.AuctionPool).ToList();
+        return AuctionPresentation.GetAllCards(_tabletop.GameState.AuctionPool).ToList();
     }
 
     private List<global::Gnostica.Game.Card> GetBrowserCards() {
-        return pt.AuctionPanel.Pile.Cards.ToList();
+        return _tabletop.AuctionPanel.Pile.Cards.ToList();
     }
 
     public void EndTurn() {

@@ -28,11 +28,11 @@ internal interface IGamePhaseHandler
 /// </summary>
 internal class SetupPhaseHandler : IGamePhaseHandler
 {
-    private Tabletop tabletop;
+    private Tabletop _tabletop;
 
-    public SetupPhaseHandler(Tabletop _tabletop)
+    public SetupPhaseHandler(Tabletop tabletop)
     {
-        tabletop = _tabletop;
+        _tabletop = tabletop;
     }
 
     public void EndTurn()
@@ -46,10 +46,10 @@ internal class SetupPhaseHandler : IGamePhaseHandler
     /// </summary>
     public void Enter()
     {
-        tabletop.CardPlayPanel.Visible = false;
-        tabletop.AuctionPanel.Visible = false;
-        tabletop.OtherPlayersPanel.EnableHoverGrowShrink = false;
-        tabletop.OtherPlayersPanel.GrowPanel();
+        _tabletop.CardPlayPanel.Visible = false;
+        _tabletop.AuctionPanel.Visible = false;
+        _tabletop.OtherPlayersPanel.EnableHoverGrowShrink = false;
+        _tabletop.OtherPlayersPanel.GrowPanel();
     }
 
     /// <summary>
@@ -57,8 +57,8 @@ internal class SetupPhaseHandler : IGamePhaseHandler
     /// </summary>
     public void Exit()
     {
-        tabletop.OtherPlayersPanel.EnableHoverGrowShrink = true;
-        tabletop.OtherPlayersPanel.ShrinkPanel();
+        _tabletop.OtherPlayersPanel.EnableHoverGrowShrink = true;
+        _tabletop.OtherPlayersPanel.ShrinkPanel();
     }
 
     public async Task HandleGameStateUpdate(GameStateUpdate update)
@@ -66,7 +66,7 @@ internal class SetupPhaseHandler : IGamePhaseHandler
         switch (update.DataCase)
         {
             case GameStateUpdate.DataOneofCase.FullState:
-                tabletop.ProcessFullStateUpdate(update);
+                _tabletop.ProcessFullStateUpdate(update);
                 break;
 
             case GameStateUpdate.DataOneofCase.PartialState:
@@ -79,25 +79,25 @@ internal class SetupPhaseHandler : IGamePhaseHandler
     {
         // State is patched before the cause is handled, so the handlers below read the already
         // updated state.
-        tabletop.PatchState(partial.State);
+        _tabletop.PatchState(partial.State);
         switch (partial.Cause.Action.ActionCase)
         {
             case Gnostica.Game.Action.ActionOneofCase.ShuffleDrawPile:
-                await tabletop.HandleShuffleDrawPile();
+                await _tabletop.HandleShuffleDrawPile();
                 break;
 
             case Gnostica.Game.Action.ActionOneofCase.DealCard:
-                await tabletop.HandleDealCard(partial);
+                await _tabletop.HandleDealCard(partial);
                 break;
 
             case Gnostica.Game.Action.ActionOneofCase.DealCardToBoard:
-                await tabletop.HandleDealCardToBoard(partial);
+                await _tabletop.HandleDealCardToBoard(partial);
                 break;
 
             // Advancing the phase swaps the handler, so this handler's Exit runs before the next
             // one's Enter.
             case Gnostica.Game.Action.ActionOneofCase.AdvanceGamePhase:
-                tabletop.SwitchPhase();
+                _tabletop.SwitchPhase();
                 break;
 
             default:
@@ -118,11 +118,11 @@ internal class SetupPhaseHandler : IGamePhaseHandler
 /// </summary>
 internal class UnspecifiedPhaseHandler : IGamePhaseHandler
 {
-    private Tabletop tabletop;
+    private Tabletop _tabletop;
 
-    public UnspecifiedPhaseHandler(Tabletop _tabletop)
+    public UnspecifiedPhaseHandler(Tabletop tabletop)
     {
-        tabletop = _tabletop;
+        _tabletop = tabletop;
     }
 
     public void EndTurn()
@@ -132,8 +132,8 @@ internal class UnspecifiedPhaseHandler : IGamePhaseHandler
 
     public void Enter()
     {
-        tabletop.CardPlayPanel.Visible = false;
-        tabletop.AuctionPanel.Visible = false;
+        _tabletop.CardPlayPanel.Visible = false;
+        _tabletop.AuctionPanel.Visible = false;
     }
 
     public void Exit()
@@ -150,9 +150,9 @@ internal class UnspecifiedPhaseHandler : IGamePhaseHandler
         {
             // Order matters: the state is written first so SwitchPhase can choose a handler from
             // it, and the overlay is removed only once the board has been built.
-            tabletop.OverwriteFullState(update);
-            tabletop.SwitchPhase();
-            tabletop.RemoveGameLoadingOverlay();
+            _tabletop.OverwriteFullState(update);
+            _tabletop.SwitchPhase();
+            _tabletop.RemoveGameLoadingOverlay();
         }
 
         return Task.CompletedTask;
