@@ -293,7 +293,7 @@ internal class AuctionPhaseHandler(Tabletop tabletop) : IGamePhaseHandler, IDisp
             if (card != null) {
                 card.OwningPlayerId = partial.Cause.Player.Id;
                 // Raised so the card flying to the player stays above other cards.
-                card.ZIndex = 100;
+                card.ZIndex = Tabletop.CARD_ZINDEX_DURING_ANIMATION;
 
                 // The canvas position is taken before reparenting so the card keeps its place on
                 // screen.
@@ -446,7 +446,7 @@ internal class AuctionPhaseHandler(Tabletop tabletop) : IGamePhaseHandler, IDisp
             card.Reparent(_tabletop.HudLayer);
         }
         card.Position = origin;
-        card.ZIndex = 100;
+        card.ZIndex = Tabletop.CARD_ZINDEX_DURING_ANIMATION;
 
         var tween = _tabletop.CreateTween().SetParallel();
         tween.TweenProperty(card, PropertyNodePaths.Scale, Hand.CardScale, 0.5);
