@@ -623,15 +623,15 @@ internal class MainPhaseHandler(Tabletop tabletop) : IGamePhaseHandler, IDisposa
   /// <summary>
   /// Input events are forwarded to the current state only. With no state, they are dropped.
   /// </summary>
-  private void OnCardDragStarted(object a, CardEventArgs e) => _currentState?.OnCardDragStarted(a, e);
-  private void OnCardDragEnded(object a, CardEventArgs e) => _currentState?.OnCardDragEnded(a, e);
-  private void OnCardDropped(object a, CardDroppedEventArgs e) => _currentState?.OnCardDropped(a, e);
-  private void OnCardClicked(object a, CardEventArgs e) => _currentState?.OnCardClicked(a, e);
+  private void OnCardDragStarted(object sender, CardEventArgs e) => _currentState?.OnCardDragStarted(sender, e);
+  private void OnCardDragEnded(object sender, CardEventArgs e) => _currentState?.OnCardDragEnded(sender, e);
+  private void OnCardDropped(object sender, CardDroppedEventArgs e) => _currentState?.OnCardDropped(sender, e);
+  private void OnCardClicked(object sender, CardEventArgs e) => _currentState?.OnCardClicked(sender, e);
 
-  private void OnMinionDragStarted(object a, MinionEventArgs e) => _currentState?.OnMinionDragStarted(a, e);
-  private void OnMinionDragEnded(object a, MinionEventArgs e) => _currentState?.OnMinionDragEnded(a, e);
-  private void OnMinionDropped(object a, MinionDroppedEventArgs e) => _currentState?.OnMinionDropped(a, e);
-  private void OnMinionClicked(object a, MinionEventArgs e) => _currentState?.OnMinionClicked(a, e);
+  private void OnMinionDragStarted(object sender, MinionEventArgs e) => _currentState?.OnMinionDragStarted(sender, e);
+  private void OnMinionDragEnded(object sender, MinionEventArgs e) => _currentState?.OnMinionDragEnded(sender, e);
+  private void OnMinionDropped(object sender, MinionDroppedEventArgs e) => _currentState?.OnMinionDropped(sender, e);
+  private void OnMinionClicked(object sender, MinionEventArgs e) => _currentState?.OnMinionClicked(sender, e);
 
   public void EndTurn()
   {
