@@ -54,7 +54,7 @@ public partial class Card : Area2D, IBoardSpaceNode
     var collision = GetNode<CollisionShape2D>("CardCollision");
     _spaceSize = (collision.Shape as RectangleShape2D).Size;
 
-    SetCardId();
+    UpdateCardImage();
     SetInteractableState();
   }
 
@@ -68,7 +68,7 @@ public partial class Card : Area2D, IBoardSpaceNode
     return CardId.GetCardImageResourcePath();
   }
 
-  private void SetCardId()
+  private void UpdateCardImage()
   {
     var path = GetCardResourcePath();
     var tex = ResourceLoader.Load<Texture2D>(path, cacheMode: ResourceLoader.CacheMode.Reuse);
@@ -85,7 +85,7 @@ public partial class Card : Area2D, IBoardSpaceNode
       // Before _Ready the image node isn't fetched yet, so setting the texture waits until _Ready.
       if (IsNodeReady())
       {
-        SetCardId();
+        UpdateCardImage();
       }
     }
   }
@@ -270,7 +270,7 @@ public partial class Card : Area2D, IBoardSpaceNode
     // swap is hidden. It writes _face directly, because going through Face would start the
     // animation again.
     _face = _face == CardFacing.FaceDown ? CardFacing.FaceUp : CardFacing.FaceDown;
-    SetCardId();
+    UpdateCardImage();
 
     Tween tween2 = CreateTween().SetParallel();
     tween2.TweenProperty(this, PropertyNodePaths.Rotation, Mathf.DegToRad(0), 0.1);
