@@ -16,18 +16,18 @@ public partial class BackgroundScrollLayer : CanvasLayer
 		// The layer expects to sit two levels below a Node2D and copies its visibility, since a
 		// CanvasLayer does not inherit visibility from its parent.
 		_parent = GetNode<Node2D>("../..");
-		_parent.VisibilityChanged += OnParentVisbilityChanged;
+		_parent.VisibilityChanged += OnParentVisibilityChanged;
 		Visible = _parent.Visible;
 	}
 
-	private void OnParentVisbilityChanged()
+	private void OnParentVisibilityChanged()
 	{
 		Visible = _parent.Visible;
 	}
 
 	public override void _ExitTree()
 	{
-		_parent.VisibilityChanged -= OnParentVisbilityChanged;
+		_parent.VisibilityChanged -= OnParentVisibilityChanged;
 	}
 
 	public void SetSize(Vector2I size)
