@@ -17,7 +17,7 @@ public sealed class GameHubClient
     private const string HubAddressSetting = "gnostica/hub/address";
 
     /// <summary>Raised after a login; <c>Game.Instance.User</c> and <see cref="ServerVersion"/> are set by then.</summary>
-    public event EventHandler? HubLoginSucceded;
+    public event EventHandler? HubLoginSucceeded;
     /// <summary>Raised when a login fails, or a silent login finds no saved session.</summary>
     public event EventHandler? HubLoginFailed;
     public event EventHandler<GameReferenceEventArgs>? GameReferenceReceived;
@@ -67,7 +67,7 @@ public sealed class GameHubClient
                 AccessToken = response.AccessToken,
                 RefreshToken = response.RefreshToken
             });
-            HubLoginSucceded?.Invoke(this, EventArgs.Empty);
+            HubLoginSucceeded?.Invoke(this, EventArgs.Empty);
         }, () => HubLoginFailed?.Invoke(this, EventArgs.Empty), "log in");
     }
 

@@ -81,7 +81,7 @@ namespace Gnostica.Client.Screens.Welcome
             _uiPrimarySfx = GetNode<AudioStreamPlayer>("%UIPrimarySfx");
 
             _gameHubClient.HubLoginFailed += OnHubLoginFailed;
-            _gameHubClient.HubLoginSucceded += OnHubLoginSucceeded;
+            _gameHubClient.HubLoginSucceeded += OnHubLoginSucceeded;
             _gameHubClient.GameReferenceReceived += OnHubGetGameCompleted;
             _gameHubClient.GameReferenceRetrievalFailed += OnHubGetGameFailed;
 
@@ -179,7 +179,7 @@ namespace Gnostica.Client.Screens.Welcome
             _avatarButton.GetPopup().IdPressed -= OnAvatarMenuItemPressed;
 
             _gameHubClient.HubLoginFailed -= OnHubLoginFailed;
-            _gameHubClient.HubLoginSucceded -= OnHubLoginSucceeded;
+            _gameHubClient.HubLoginSucceeded -= OnHubLoginSucceeded;
             _gameHubClient.GameReferenceReceived -= OnHubGetGameCompleted;
             _gameHubClient.GameReferenceRetrievalFailed -= OnHubGetGameFailed;
         }
