@@ -40,10 +40,10 @@ public static class CurrentGame
 
     public static void Delete()
     {
-        using var fileUtil = DirAccess.Open(Game.Instance.GetUserFilePath(string.Empty));
-        if (fileUtil?.FileExists(CurrentGamePath) ?? false)
+        using var folder = DirAccess.Open(Game.Instance.GetUserFilePath(string.Empty));
+        if (folder?.FileExists(CurrentGamePath) ?? false)
         {
-            _ = fileUtil.Remove(CurrentGamePath);
+            _ = folder.Remove(CurrentGamePath);
         }
     }
 }
