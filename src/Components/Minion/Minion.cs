@@ -395,8 +395,7 @@ public partial class Minion : Area2D
             // Drag takes precedence over Click when both flags are set.
             if (PermittedInteractions.HasFlag(InteractionFlags.Drag))
             {
-                var globalMousePosition = GetGlobalMousePosition();
-                StartDragging(globalMousePosition);
+                StartDragging(GetGlobalMousePosition());
             }
             else if (PermittedInteractions.HasFlag(InteractionFlags.Click))
             {
@@ -414,8 +413,7 @@ public partial class Minion : Area2D
 
     public void ForceStartDrag()
     {
-        var globalMousePosition = GetGlobalMousePosition();
-        StartDragging(globalMousePosition);
+        StartDragging(GetGlobalMousePosition());
     }
     
     private void StartDragging(Vector2 globalMousePosition)
