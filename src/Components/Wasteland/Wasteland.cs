@@ -183,12 +183,11 @@ public partial class Wasteland : Area2D, ICardDropTarget, IBoardSpaceNode
             }
             if (int.TryParse(nameSplit[1], out int xInt) && int.TryParse(nameSplit[2], out int yInt))
             {
-                Gnostica.Game.BoardSpace rtn = new()
+                return new Gnostica.Game.BoardSpace
                 {
                     X = xInt,
                     Y = yInt,
                 };
-                return rtn;
             }
             return null;
         }
