@@ -33,9 +33,7 @@ public static class CurrentGame
             return null;
         }
 
-        var jsonString = file.GetAsText();
-
-        return JsonParser.Default.Parse<GameReference>(jsonString);
+        return JsonParser.Default.Parse<GameReference>(file.GetAsText());
     }
 
     public static void Delete()
