@@ -33,17 +33,15 @@ public static class CurrentGame
             return null;
         }
 
-        var jsonString = file.GetAsText();
-
-        return JsonParser.Default.Parse<GameReference>(jsonString);
+        return JsonParser.Default.Parse<GameReference>(file.GetAsText());
     }
 
     public static void Delete()
     {
-        using var fileUtil = DirAccess.Open(Game.Instance.GetUserFilePath(string.Empty));
-        if (fileUtil?.FileExists(CurrentGamePath) ?? false)
+        using var folder = DirAccess.Open(Game.Instance.GetUserFilePath(string.Empty));
+        if (folder?.FileExists(CurrentGamePath) ?? false)
         {
-            _ = fileUtil.Remove(CurrentGamePath);
+            _ = folder.Remove(CurrentGamePath);
         }
     }
 }
