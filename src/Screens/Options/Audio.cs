@@ -37,9 +37,9 @@ public partial class Audio : MarginContainer {
         Text = track.Title,
         ButtonPressed = _musicOptions.IsTrackEnabled(track.Id)
       };
-      // The lambda's parameter, named _, is the new toggled state. It is written back for this
+      // The lambda's parameter is the new toggled state. It is written back for this
       // track's id.
-      item.Toggled += (_) => _musicOptions.SetTrackEnabled(track.Id, _);
+      item.Toggled += (enabled) => _musicOptions.SetTrackEnabled(track.Id, enabled);
 
       container.AddChild(item);
     }
