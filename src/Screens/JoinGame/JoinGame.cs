@@ -145,7 +145,7 @@ namespace Gnostica.Client.Screens.JoinGame
 			}).CallDeferred();
 		}
 
-		private void OnSelectedGameChanged(object? sender, EventArgs __)
+		private void OnSelectedGameChanged(object? sender, EventArgs e)
 		{
 			var selectedGame = _gamesList.GetSelectedGame();
 			_joinButton.Disabled = selectedGame == null;
