@@ -159,8 +159,7 @@ namespace Gnostica.Client.Screens.JoinGame
 
 		private void OnWindowResized()
 		{
-			Vector2I size = GetTree().Root.Size;
-			_contentContainer.Size = size;
+			_contentContainer.Size = GetTree().Root.Size;
 		}
 	}
 }
