@@ -33,8 +33,7 @@ public partial class Controls : MarginContainer {
   }
 
   private static void PopulateRows(VBoxContainer container) {
-    var rows = Rows;
-    foreach (var row in rows) {
+    foreach (var row in Rows) {
       container.AddChild(BuildRow(row));
     }
   }
