@@ -30,7 +30,7 @@ public partial class Lobby : Node2D
     private TextureRect _lobbyState = null!;
     private CheckBox _auction = null!;
     private Button _startGame = null!;
-    private bool _isNotFirstUpdate = false;
+    private bool _hasAppliedFullState = false;
 
     private AudioStreamPlayer _uiAcceptSfx = null!;
     private AudioStreamPlayer _uiBackSfx = null!;
@@ -193,7 +193,7 @@ public partial class Lobby : Node2D
 
     private void OnAuctionChanged(bool isChecked)
     {
-        if (_isNotFirstUpdate && IAmTheOwner)
+        if (_hasAppliedFullState && IAmTheOwner)
         {
             _uiAcceptSfx.Play();
             _network.SendPlayerAction(
@@ -216,7 +216,7 @@ public partial class Lobby : Node2D
     {
         // Item ids hold the GameLength value, so the id and not the list index is cast.
         GameLength length = (GameLength)_gameLength.GetItemId(index);
-        if(_isNotFirstUpdate && IAmTheOwner)
+        if(_hasAppliedFullState && IAmTheOwner)
         {
             _uiAcceptSfx.Play();
             _network.SendPlayerAction(
@@ -320,7 +320,7 @@ public partial class Lobby : Node2D
 
             // Owner toggles and length changes are ignored until the first full state has been
             // applied, so none is sent before the controls show the server's settings.
-            _isNotFirstUpdate = true;
+            _hasAppliedFullState = true;
         }
     }
 
@@ -366,7 +366,7 @@ public partial class Lobby : Node2D
 
     private void OnLobbyStateChanged(bool isOpen)
     {
-        if (_isNotFirstUpdate && IAmTheOwner)
+        if (_hasAppliedFullState && IAmTheOwner)
         {
             _uiAcceptSfx.Play();
             _network.SendPlayerAction(
