@@ -79,12 +79,10 @@ public partial class Lobby : Node2D
         // One slot per seat other than this player's own; e.g. a four-seat game gets three slots.
         for (uint seat = 0; seat < GameReference.Seats - 1; seat++)
         {
-            OtherPlayer otherPlayer = _otherPlayerScene.Instantiate<OtherPlayer>();
-            _otherPlayers.AddChild(otherPlayer);
+            _otherPlayers.AddChild(_otherPlayerScene.Instantiate<OtherPlayer>());
         }
 
-        Viewport rootViewport = GetTree().Root;
-        rootViewport.SizeChanged += OnWindowSizeChanged;
+        GetTree().Root.SizeChanged += OnWindowSizeChanged;
         OnWindowSizeChanged();
 
         // Subscribe before connecting so the first update from the lobby is not missed.
@@ -97,8 +95,7 @@ public partial class Lobby : Node2D
     /// </summary>
     public override void _ExitTree()
     {
-        Viewport rootViewport = GetTree().Root;
-        rootViewport.SizeChanged -= OnWindowSizeChanged;
+        GetTree().Root.SizeChanged -= OnWindowSizeChanged;
     }
 
     /// <summary>
@@ -310,8 +307,7 @@ public partial class Lobby : Node2D
             // The preview minion is shown only once both colour and faction are chosen.
             if(self.Color != Gnostica.Game.PlayerColor.Unspecified && self.Faction != Gnostica.Game.PlayerFaction.Unspecified)
             {
-                Texture2D texture = self.Faction.GetMinionUpTexture(Gnostica.Game.MinionSize.Large);
-                _minionTexture.Texture = texture;
+                _minionTexture.Texture = self.Faction.GetMinionUpTexture(Gnostica.Game.MinionSize.Large);
                 _minionTexture.SelfModulate = self.Color.GetGodotColor();
             }
 
@@ -422,7 +418,6 @@ public partial class Lobby : Node2D
 
     private void OnWindowSizeChanged()
     {
-        Vector2 windowSize = GetTree().Root.Size;
-        _contentContainer.Size = windowSize;
+        _contentContainer.Size = GetTree().Root.Size;
     }
 }
