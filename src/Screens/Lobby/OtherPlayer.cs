@@ -46,8 +46,7 @@ namespace Gnostica.Client.Screens.Lobby
 				_playerName.Text = Player.Name;
 				// The faction supplies the piece image and the player's colour tints it, so one
 				// texture serves every colour.
-				Texture2D minionTexture = Player.Faction.GetMinionUpTexture(MinionSize.Large);
-				_minionTexture.Texture = minionTexture;
+				_minionTexture.Texture = Player.Faction.GetMinionUpTexture(MinionSize.Large);
 				_minionTexture.SelfModulate = Player.Color.GetGodotColor();
 				SetConnectionStateIcon(Player.IsConnected);
 			}
