@@ -145,7 +145,7 @@ namespace Gnostica.Client.Screens.JoinGame
 			}).CallDeferred();
 		}
 
-		private void OnSelectedGameChanged(object? sender, EventArgs __)
+		private void OnSelectedGameChanged(object? sender, EventArgs e)
 		{
 			var selectedGame = _gamesList.GetSelectedGame();
 			_joinButton.Disabled = selectedGame == null;
@@ -159,8 +159,7 @@ namespace Gnostica.Client.Screens.JoinGame
 
 		private void OnWindowResized()
 		{
-			Vector2I size = GetTree().Root.Size;
-			_contentContainer.Size = size;
+			_contentContainer.Size = GetTree().Root.Size;
 		}
 	}
 }

@@ -30,7 +30,7 @@ public partial class Lobby : Node2D
     private TextureRect _lobbyState = null!;
     private CheckBox _auction = null!;
     private Button _startGame = null!;
-    private bool _isNotFirstUpdate = false;
+    private bool _hasAppliedFullState = false;
 
     private AudioStreamPlayer _uiAcceptSfx = null!;
     private AudioStreamPlayer _uiBackSfx = null!;
@@ -79,12 +79,10 @@ public partial class Lobby : Node2D
         // One slot per seat other than this player's own; e.g. a four-seat game gets three slots.
         for (uint seat = 0; seat < GameReference.Seats - 1; seat++)
         {
-            OtherPlayer otherPlayer = _otherPlayerScene.Instantiate<OtherPlayer>();
-            _otherPlayers.AddChild(otherPlayer);
+            _otherPlayers.AddChild(_otherPlayerScene.Instantiate<OtherPlayer>());
         }
 
-        Viewport rootViewport = GetTree().Root;
-        rootViewport.SizeChanged += OnWindowSizeChanged;
+        GetTree().Root.SizeChanged += OnWindowSizeChanged;
         OnWindowSizeChanged();
 
         // Subscribe before connecting so the first update from the lobby is not missed.
@@ -97,8 +95,7 @@ public partial class Lobby : Node2D
     /// </summary>
     public override void _ExitTree()
     {
-        Viewport rootViewport = GetTree().Root;
-        rootViewport.SizeChanged -= OnWindowSizeChanged;
+        GetTree().Root.SizeChanged -= OnWindowSizeChanged;
     }
 
     /// <summary>
@@ -193,7 +190,7 @@ public partial class Lobby : Node2D
 
     private void OnAuctionChanged(bool isChecked)
     {
-        if (_isNotFirstUpdate && IAmTheOwner)
+        if (_hasAppliedFullState && IAmTheOwner)
         {
             _uiAcceptSfx.Play();
             _network.SendPlayerAction(
@@ -216,7 +213,7 @@ public partial class Lobby : Node2D
     {
         // Item ids hold the GameLength value, so the id and not the list index is cast.
         GameLength length = (GameLength)_gameLength.GetItemId(index);
-        if(_isNotFirstUpdate && IAmTheOwner)
+        if(_hasAppliedFullState && IAmTheOwner)
         {
             _uiAcceptSfx.Play();
             _network.SendPlayerAction(
@@ -310,8 +307,7 @@ public partial class Lobby : Node2D
             // The preview minion is shown only once both colour and faction are chosen.
             if(self.Color != Gnostica.Game.PlayerColor.Unspecified && self.Faction != Gnostica.Game.PlayerFaction.Unspecified)
             {
-                Texture2D texture = self.Faction.GetMinionUpTexture(Gnostica.Game.MinionSize.Large);
-                _minionTexture.Texture = texture;
+                _minionTexture.Texture = self.Faction.GetMinionUpTexture(Gnostica.Game.MinionSize.Large);
                 _minionTexture.SelfModulate = self.Color.GetGodotColor();
             }
 
@@ -320,7 +316,7 @@ public partial class Lobby : Node2D
 
             // Owner toggles and length changes are ignored until the first full state has been
             // applied, so none is sent before the controls show the server's settings.
-            _isNotFirstUpdate = true;
+            _hasAppliedFullState = true;
         }
     }
 
@@ -366,7 +362,7 @@ public partial class Lobby : Node2D
 
     private void OnLobbyStateChanged(bool isOpen)
     {
-        if (_isNotFirstUpdate && IAmTheOwner)
+        if (_hasAppliedFullState && IAmTheOwner)
         {
             _uiAcceptSfx.Play();
             _network.SendPlayerAction(
@@ -422,7 +418,6 @@ public partial class Lobby : Node2D
 
     private void OnWindowSizeChanged()
     {
-        Vector2 windowSize = GetTree().Root.Size;
-        _contentContainer.Size = windowSize;
+        _contentContainer.Size = GetTree().Root.Size;
     }
 }
