@@ -170,12 +170,14 @@ public sealed class GameTests : StandInServerTests
         return any;
     }
 
-    /// <summary>Lets updates arrive and delivers them, <paramref name="first"/>'s before <paramref name="last"/>'s, until none comes for 30 frames; <paramref name="last"/> stays signed in.</summary>
+    /// <summary>Lets updates arrive and delivers them, <paramref name="first"/>'s before <paramref name="last"/>'s, until none comes for 30 frames and 150 ms; <paramref name="last"/> stays signed in.</summary>
     private void Settle(Seat first, Seat last)
     {
-        for (var quiet = 0; quiet < 30; quiet++)
+        // 30 quiet frames and 150 ms, so an update that a busy machine delays is still waited for.
+        var since = System.Diagnostics.Stopwatch.StartNew();
+        for (var quiet = 0; quiet < 30 || since.ElapsedMilliseconds < 150; quiet++)
         {
-            if (Pump(first) | Pump(last)) quiet = 0;
+            if (Pump(first) | Pump(last)) { quiet = 0; since.Restart(); }
             _tree.Step();
             Thread.Sleep(1);
         }
