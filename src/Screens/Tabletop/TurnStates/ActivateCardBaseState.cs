@@ -202,7 +202,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         return (candidates, deactivatedCandidates);
     }
 
-    protected IReadOnlyList<CandidateMinion> GetPreContinuationActivatedMinonCandidates(RepeatedField<MinionActivation> preContinuationActivations)
+    protected IReadOnlyList<CandidateMinion> GetPreContinuationActivatedMinionCandidates(RepeatedField<MinionActivation> preContinuationActivations)
     {
         IList<CandidateMinion> preContinuationCandidates = new List<CandidateMinion>();
         string selfId = _tabletop.Self.Id;
@@ -229,7 +229,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
             if (activation.InnerAction != null)
             {
                 preContinuationCandidates = preContinuationCandidates.Concat(
-                    GetPreContinuationActivatedMinonCandidates(activation.InnerAction.InnerCard.MinionActivations)
+                    GetPreContinuationActivatedMinionCandidates(activation.InnerAction.InnerCard.MinionActivations)
                 ).ToList();
             }
         }

@@ -60,7 +60,7 @@ internal class ActivateCardOnBoardState : ActivateCardBaseState
         var activations = proposedAction.Action.CardFromBoard.MinionActivations;
 
         // Captured before SetupMinionActivationsAfterContinuation runs on the same list.
-        _preContinuationActivatedMinions = GetPreContinuationActivatedMinonCandidates(activations);
+        _preContinuationActivatedMinions = GetPreContinuationActivatedMinionCandidates(activations);
         SetupMinionActivationsAfterContinuation(activations);
 
         return proposedAction;

@@ -68,7 +68,7 @@ internal class ActivateInnerCardState : ActivateCardBaseState
 
         if (_isContinuationTurn)
         {
-            _preContinuationActivatedMinions = GetPreContinuationActivatedMinonCandidates(activations);
+            _preContinuationActivatedMinions = GetPreContinuationActivatedMinionCandidates(activations);
             SetupMinionActivationsAfterContinuation(activations);
         }
 
