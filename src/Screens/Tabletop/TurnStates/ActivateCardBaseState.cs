@@ -34,7 +34,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     private MagicianDisambiguationPanel _magicianDisambiguationPanel;
 
     protected readonly List<IMinionActivationHandler> _activationHandlers = [];
-    private IMinionActivationHandler _currentActivationHandler => _activationHandlers[_minionActivationIndex];
+    private IMinionActivationHandler CurrentActivationHandler => _activationHandlers[_minionActivationIndex];
 
     private readonly PackedScene _minionDisambiguationPanelScene =
         ResourceLoader.Load<PackedScene>("res://scenes/screens/tabletop/minion_disambiguation_panel.tscn");
@@ -280,7 +280,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         _minionDisambiguationPanel.QueueFree();
         _minionDisambiguationPanel = null;
 
-        _currentActivationHandler.OnMinionDisambiguated(sender, e);
+        CurrentActivationHandler.OnMinionDisambiguated(sender, e);
     }
 
     public void ShowMinionDisambiguationPanel(MinionActivation activation, IEnumerable<Gnostica.Game.Minion> selectableMinions)
@@ -298,7 +298,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
 
     public async void OnCardClicked(object sender, CardEventArgs e)
     {
-        await _currentActivationHandler?.OnCardClicked(sender, e);
+        await CurrentActivationHandler?.OnCardClicked(sender, e);
     }
 
     public void OnCardDragEnded(object sender, CardEventArgs e)
@@ -310,17 +310,17 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     public void OnCardDragStarted(object sender, CardEventArgs e)
     {
         _tabletop.OtherPlayersPanel.CloseWhileDragging();
-        _currentActivationHandler?.OnCardDragStarted(sender, e);
+        CurrentActivationHandler?.OnCardDragStarted(sender, e);
     }
 
     public async void OnCardDropped(object sender, CardDroppedEventArgs e)
     {
-        await _currentActivationHandler.OnCardDropped(sender, e);
+        await CurrentActivationHandler.OnCardDropped(sender, e);
     }
 
     public async void OnMinionClicked(object sender, MinionEventArgs e)
     {
-        await _currentActivationHandler.OnMinionClicked(sender, e);
+        await CurrentActivationHandler.OnMinionClicked(sender, e);
     }
 
 
@@ -333,12 +333,12 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     public void OnMinionDragStarted(object sender, MinionEventArgs e)
     {
         _tabletop.OtherPlayersPanel.CloseWhileDragging();
-        _currentActivationHandler.OnMinionDragStarted(sender, e);
+        CurrentActivationHandler.OnMinionDragStarted(sender, e);
     }
 
     public async void OnMinionDropped(object sender, MinionDroppedEventArgs e)
     {
-        await _currentActivationHandler.OnMinionDropped(sender, e);
+        await CurrentActivationHandler.OnMinionDropped(sender, e);
     }
 
 // -------------------- Action determination --------------------
@@ -352,12 +352,12 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         var declaredMinions = UpdateActivatableMinions(previousActivations);
         // Duplicates are removed because a minion can appear both on the board and in earlier
         // activations.
-        _currentActivationHandler?.SetEligibleMinions([.. declaredMinions.Distinct()]);
+        CurrentActivationHandler?.SetEligibleMinions([.. declaredMinions.Distinct()]);
 
         // Interaction states are set before auto-execute, so a handler that finishes on its own
         // proposes from a consistent UI state.
-        _currentActivationHandler!.SetInteractionStates();
-        _currentActivationHandler.AutoExecuteIfAble();
+        CurrentActivationHandler!.SetInteractionStates();
+        CurrentActivationHandler.AutoExecuteIfAble();
     }
 
     protected abstract IReadOnlyList<CandidateMinion> UpdateActivatableMinions(IEnumerable<MinionActivation> previousActivations);
