@@ -87,7 +87,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         _minionDisambiguationPanel?.QueueFree();
         _minionDisambiguationPanel = null;
 
-        _magicianDisambiguationPanel?.OnMagicianActionDisambiguated -= OnMagicianDisambiguate;
+        _magicianDisambiguationPanel?.OnMagicianActionDisambiguated -= OnMagicianDisambiguated;
         _magicianDisambiguationPanel?.QueueFree();
         _magicianDisambiguationPanel = null;
 
@@ -601,7 +601,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     {
         _magicianDisambiguationPanel = _magicianDisambiguationPanelScene.Instantiate<MagicianDisambiguationPanel>();
 
-        _magicianDisambiguationPanel.OnMagicianActionDisambiguated += OnMagicianDisambiguate;
+        _magicianDisambiguationPanel.OnMagicianActionDisambiguated += OnMagicianDisambiguated;
 
         // A card played from hand anchors the panel in the card play zone. Otherwise it sits over
         // the card's board square.
@@ -620,10 +620,10 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     protected MinionActionType _magicianActionType;
     private RepeatedField<MinionActivation> _activationList;
 
-    private void OnMagicianDisambiguate(object _, MagicianActionDisambiguationEventArgs e)
+    private void OnMagicianDisambiguated(object _, MagicianActionDisambiguationEventArgs e)
     {
         _magicianActionType = e.ActionType;
-        _magicianDisambiguationPanel.OnMagicianActionDisambiguated -= OnMagicianDisambiguate;
+        _magicianDisambiguationPanel.OnMagicianActionDisambiguated -= OnMagicianDisambiguated;
         _magicianDisambiguationPanel.QueueFree();
         _magicianDisambiguationPanel = null;
 
@@ -722,7 +722,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         // so dismiss it instead of just abandoning it.
         if (_magicianDisambiguationPanel != null)
         {
-            _magicianDisambiguationPanel.OnMagicianActionDisambiguated -= OnMagicianDisambiguate;
+            _magicianDisambiguationPanel.OnMagicianActionDisambiguated -= OnMagicianDisambiguated;
             _magicianDisambiguationPanel.QueueFree();
             _magicianDisambiguationPanel = null;
         }
