@@ -19,10 +19,10 @@ internal class AwaitingActionState : IPlayerTurnState
     private MainPhaseHandler _handler;
     private Tabletop _tabletop;
 
-    public AwaitingActionState(MainPhaseHandler _handler, Tabletop _tabletop)
+    public AwaitingActionState(MainPhaseHandler handler, Tabletop tabletop)
     {
-        this._handler = _handler;
-        this._tabletop = _tabletop;
+        this._handler = handler;
+        this._tabletop = tabletop;
     }
 
     public void Enter()

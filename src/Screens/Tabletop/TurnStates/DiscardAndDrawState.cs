@@ -18,12 +18,12 @@ internal class DiscardAndDrawState : IPlayerTurnState
    readonly Card _card;
    DiscardAndDrawSubstate _substate;
 
-   public DiscardAndDrawState(MainPhaseHandler _handler, Tabletop _tabletop, Card _card, DiscardAndDrawSubstate _substate)
+   public DiscardAndDrawState(MainPhaseHandler handler, Tabletop tabletop, Card card, DiscardAndDrawSubstate substate)
    {
-      this._handler = _handler;
-      this._tabletop = _tabletop;
-      this._card = _card;
-      this._substate = _substate;
+      this._handler = handler;
+      this._tabletop = tabletop;
+      this._card = card;
+      this._substate = substate;
    }
 
    public void Enter()

@@ -16,11 +16,11 @@ internal class PlacingMinionState : IPlayerTurnState
    readonly Tabletop _tabletop;
    readonly Gnostica.Client.Components.Minion.Minion _minionBeingPlaced;
 
-   public PlacingMinionState (MainPhaseHandler _handler, Tabletop _tabletop, Gnostica.Client.Components.Minion.Minion _minionBeingPlaced)
+   public PlacingMinionState (MainPhaseHandler handler, Tabletop tabletop, Gnostica.Client.Components.Minion.Minion minionBeingPlaced)
    {
-      this._handler = _handler;
-      this._tabletop = _tabletop;
-      this._minionBeingPlaced = _minionBeingPlaced;
+      this._handler = handler;
+      this._tabletop = tabletop;
+      this._minionBeingPlaced = minionBeingPlaced;
    }
 
    public void Enter ()

@@ -18,11 +18,11 @@ internal class ReorientingMinionState : IPlayerTurnState
    readonly Tabletop _tabletop;
    readonly Gnostica.Client.Components.Minion.Minion _minionBeingReoriented;
 
-   public ReorientingMinionState (MainPhaseHandler _handler, Tabletop _tabletop, Gnostica.Client.Components.Minion.Minion _minionBeingReoriented)
+   public ReorientingMinionState (MainPhaseHandler handler, Tabletop tabletop, Gnostica.Client.Components.Minion.Minion minionBeingReoriented)
    {
-      this._handler = _handler;
-      this._tabletop = _tabletop;
-      this._minionBeingReoriented = _minionBeingReoriented;
+      this._handler = handler;
+      this._tabletop = tabletop;
+      this._minionBeingReoriented = minionBeingReoriented;
    }
 
    public void Enter ()
