@@ -90,8 +90,8 @@ internal class DiscardAndDrawActivationHandler(
         drawnCard.Face = Components.Card.Card.CardFacing.FaceDown;
 
         // animate the drawn card to the center of the hand, then move it into the Hand node.
-        var clipboardAnimation = _tabletop.CreateTween();
-        clipboardAnimation.TweenProperty(
+        var drawAnimation = _tabletop.CreateTween();
+        drawAnimation.TweenProperty(
             drawnCard,
             PropertyNodePaths.Scale,
             Hand.CardScale,
@@ -99,16 +99,16 @@ internal class DiscardAndDrawActivationHandler(
         );
         // Parallel makes the position tween run at the same time as the scale tween instead of
         // after it.
-        clipboardAnimation.SetTrans(Tween.TransitionType.Cubic).Parallel();
+        drawAnimation.SetTrans(Tween.TransitionType.Cubic).Parallel();
 
-        clipboardAnimation.TweenProperty(
+        drawAnimation.TweenProperty(
             drawnCard,
             PropertyNodePaths.Position,
             handTarget,
             0.5f
         );
 
-        await _tabletop.ToSignal(clipboardAnimation, Tween.SignalName.Finished);
+        await _tabletop.ToSignal(drawAnimation, Tween.SignalName.Finished);
 
         _tabletop.Hand.AddCard(drawnCard.CardId, drawnCard.Face);
         drawnCard.WasAddedToHand();
