@@ -147,8 +147,8 @@ internal class CreateActivationHandler(
             {
                 // For another player's minion, only orientations they already have here are passed
                 // on, so the drop zone can enforce the overlap rule.
-                var minionsOnThisSpace = boardSpace.Minions.Where(m => m.Id.OwnerId.Equals(e.Minion.OwnerId)).Select(m => m.Orientation).Distinct();
-                dropZoneInstance.AllowDrop(maxMinions, minionsOnThisSpace);
+                var orientationsOnThisSpace = boardSpace.Minions.Where(m => m.Id.OwnerId.Equals(e.Minion.OwnerId)).Select(m => m.Orientation).Distinct();
+                dropZoneInstance.AllowDrop(maxMinions, orientationsOnThisSpace);
             }
         }
     }
