@@ -359,7 +359,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
                     ? minion.BoardSpace
                     : minion.BoardSpacePointedAt;
 
-                int replacementSize = (int)minion.Size;
+                int shrinkingMinionSize = (int)minion.Size;
 
                 Game.MinionActivation activation = new()
                 {
@@ -393,7 +393,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
 
                 // Removing a minion shrinks it by its whole size. When that is more than the
                 // shrinking minion's size, a skip is proposed.
-                if ((int)e.Minion.Size > replacementSize)
+                if ((int)e.Minion.Size > shrinkingMinionSize)
                 {
                     _state.ProposeSkipActivation();
                 }
