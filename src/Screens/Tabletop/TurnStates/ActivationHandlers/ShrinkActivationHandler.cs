@@ -137,7 +137,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
                 CandidateBoardSpace lookupKey = new(e.DropTarget.BoardSpace.X, e.DropTarget.BoardSpace.Y);
                 var activeCandidate = _provenanceForDrag[lookupKey];
 
-                var minionShrinkingCardComponent = CreateActiveMinionFromCandidate(activeCandidate);
+                var activeMinion = CreateActiveMinionFromCandidate(activeCandidate);
                 var targetCard = activeCandidate.BoardSpacePointedAt!.Card!;
 
                 // The replacement came from the hand only if a card with the same id is still in
@@ -159,7 +159,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
 
                 Game.MinionActivation activation = new()
                 {
-                    Minion = minionShrinkingCardComponent,
+                    Minion = activeMinion,
                     MinionBoardSpace = activeCandidate.BoardSpace,
                     Type = Game.MinionActionType.Shrink,
                     TargetCard = targetCard,
@@ -451,12 +451,12 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
 
             var candidate = _provenanceForDrag[new CandidateBoardSpace(dropBoardSpace.X, dropBoardSpace.Y)];
 
-            var minionShrinkingCardComponent = CreateActiveMinionFromCandidate(candidate);
+            var activeMinion = CreateActiveMinionFromCandidate(candidate);
 
-            _activationInProgress.Minion = minionShrinkingCardComponent;
+            _activationInProgress.Minion = activeMinion;
             _activationInProgress.MinionBoardSpace = candidate.BoardSpace;
 
-            int maxShrinkAmount = (int)minionShrinkingCardComponent.Size;
+            int maxShrinkAmount = (int)activeMinion.Size;
 
             // Doubled only on Death's first action, as at drag time.
             if (_cardId == Game.CardIdentifier.A13Death && _state.IsFirstAction)
@@ -494,10 +494,10 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
                             _activationInProgress.DestinationBoardSpace.Y))
                     [minionToShrink];
 
-                var minionShrinkingCardComponent =
+                var activeMinion =
                     CreateActiveMinionFromCandidate(candidateMinionForShrinkOwnMinion);
 
-                _activationInProgress.Minion = minionShrinkingCardComponent;
+                _activationInProgress.Minion = activeMinion;
                 _activationInProgress.MinionBoardSpace = candidateMinionForShrinkOwnMinion.BoardSpace;
             }
 
