@@ -37,21 +37,21 @@ internal class TeleportActivationHandler(Tabletop tabletop, CardIdentifier cardI
 
     public async Task OnCardDropped(object? sender, CardDroppedEventArgs e)
     {
-        var discardedCardBoardSpace = e.Card.BoardSpace;
-        var oldTarget = e.DropTarget.BoardSpace;
-        var targetCardNode = _tabletop.GetBoardSpaceNode(oldTarget);
+        var originalBoardSpace = e.Card.BoardSpace;
+        var targetBoardSpace = e.DropTarget.BoardSpace;
+        var targetBoardSpaceNode = _tabletop.GetBoardSpaceNode(targetBoardSpace);
         // The old node is renamed before the dragged card takes the space's node name, so the two
         // never share a name under the same parent while the old one awaits QueueFree.
-        targetCardNode.Name = "__discarding";
+        targetBoardSpaceNode.Name = "__discarding";
         e.Card.Name = e.DropTarget.BoardSpace.GetNodeName();
         // The space the card leaves becomes a wasteland, and its minions move onto that wasteland
         // rather than travelling with the card.
-        var targetWasteland = _tabletop.PlaceWastelandOnBoard(discardedCardBoardSpace);
+        var targetWasteland = _tabletop.PlaceWastelandOnBoard(originalBoardSpace);
         ReparentMinionsToWasteland(e.Card, targetWasteland);
         // Minions already on the target space are handed to the arriving card before the old node
         // is freed, so QueueFree does not take them with it.
-        ReparentMinionsToTargetCard(targetCardNode, e.Card);
-        targetCardNode.QueueFree();
+        ReparentMinionsToTargetCard(targetBoardSpaceNode, e.Card);
+        targetBoardSpaceNode.QueueFree();
         var minionActivation = new MinionActivation()
         {
             Minion = CreateActiveMinionFromCandidate(_actingCandidate),
@@ -63,11 +63,11 @@ internal class TeleportActivationHandler(Tabletop tabletop, CardIdentifier cardI
             },
             DestinationBoardSpace = new BoardSpace
             {
-                X = oldTarget.X,
-                Y = oldTarget.Y
+                X = targetBoardSpace.X,
+                Y = targetBoardSpace.Y
             }
         };
-        var targetNewBoardSpace = oldTarget;
+        var targetNewBoardSpace = targetBoardSpace;
         e.Card.Reparent(_tabletop.PlayArea);
         e.Card.Position = Tabletop.ComputeBoardSpacePosition(targetNewBoardSpace);
         _state.AppendActivationToList(minionActivation);
