@@ -67,15 +67,13 @@ internal class TeleportActivationHandler(Tabletop tabletop, CardIdentifier cardI
                 Y = targetBoardSpace.Y
             }
         };
-        var targetNewBoardSpace = targetBoardSpace;
         e.Card.Reparent(_tabletop.PlayArea);
-        e.Card.Position = Tabletop.ComputeBoardSpacePosition(targetNewBoardSpace);
+        e.Card.Position = Tabletop.ComputeBoardSpacePosition(targetBoardSpace);
         _state.AppendActivationToList(minionActivation);
         _state.ProposeMinionActivation();
         // The activation is proposed before the animation runs, so the proposal does not wait on
         // the animation.
-        var animation = new ReturnMinionsOnDestroyedWastelandsAnimation();
-        await animation.Animate(_tabletop, _tabletop.Self, minionActivation, _state._activatedCard!);
+        await new ReturnMinionsOnDestroyedWastelandsAnimation().Animate(_tabletop, _tabletop.Self, minionActivation, _state._activatedCard!);
     }
 
     public void OnMinionDragStarted(object? sender, MinionEventArgs e)
