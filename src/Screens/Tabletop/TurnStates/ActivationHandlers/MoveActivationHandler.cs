@@ -108,8 +108,7 @@ internal class MoveActivationHandler : MinionActivationHandlerBase, IMinionActiv
 			_state.ProposeSkipActivation();
 		}
 
-		var returnMinionsOnDestroyedWastelandsAnimation = new ReturnMinionsOnDestroyedWastelandsAnimation();
-		await returnMinionsOnDestroyedWastelandsAnimation.Animate(_tabletop, _tabletop.Self, minionActivation, _state._activatedCard);
+		await new ReturnMinionsOnDestroyedWastelandsAnimation().Animate(_tabletop, _tabletop.Self, minionActivation, _state._activatedCard);
 	}
 
 	public void OnMinionDragStarted(object sender, MinionEventArgs e)
