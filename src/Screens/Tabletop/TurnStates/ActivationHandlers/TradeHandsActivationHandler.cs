@@ -23,10 +23,9 @@ internal class TradeHandsActivationHandler(Tabletop tabletop, CardIdentifier car
         // Throws if the minion was not registered by SetInteractionStates, which is the only place
         // that makes minions clickable here.
         var candidate = _provenance![e.Minion];
-        var mapped = CreateActiveMinionFromCandidate(candidate);
         var minionActivation = new MinionActivation()
         {
-            Minion = mapped,
+            Minion = CreateActiveMinionFromCandidate(candidate),
             MinionBoardSpace = candidate.BoardSpace,
             Type = MinionActionType.TradeHands,
             TargetMinion = new Gnostica.Game.Minion
@@ -45,9 +44,8 @@ internal class TradeHandsActivationHandler(Tabletop tabletop, CardIdentifier car
                 Y = candidate.BoardSpacePointedAt.Y
             }
         };
-        var animation = new TradeHandsAnimation();
         // Here the animation finishes before the activation is appended and proposed.
-        await animation.Animate(_tabletop, _tabletop.Self, minionActivation, _state._activatedCard!);
+        await new TradeHandsAnimation().Animate(_tabletop, _tabletop.Self, minionActivation, _state._activatedCard!);
         _state.AppendActivationToList(minionActivation);
         _state.ProposeMinionActivation();
     }
