@@ -494,10 +494,7 @@ namespace Gnostica.Client.Screens.Tabletop.TurnStates.ActivationHandlers
                             _activationInProgress.DestinationBoardSpace.Y))
                     [minionToShrink];
 
-                var activeMinion =
-                    CreateActiveMinionFromCandidate(candidateMinionForShrinkOwnMinion);
-
-                _activationInProgress.Minion = activeMinion;
+                _activationInProgress.Minion = CreateActiveMinionFromCandidate(candidateMinionForShrinkOwnMinion);
                 _activationInProgress.MinionBoardSpace = candidateMinionForShrinkOwnMinion.BoardSpace;
             }
 
