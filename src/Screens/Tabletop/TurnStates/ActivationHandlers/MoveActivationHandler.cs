@@ -32,10 +32,10 @@ internal class MoveActivationHandler : MinionActivationHandlerBase, IMinionActiv
 		var candidatesToProcess = new List<CandidateMinion>();
 		_provenanceForDrag = new Dictionary<BoardSpace, CandidateMinion>();
 
-		var distinctCardBoardSpaces = _eligibleMinions
+		var candidatesPointingAtCard = _eligibleMinions
 			.Where(candidate => e.Card.CardId == candidate.BoardSpacePointedAt?.Card?.Id);
 
-		foreach (var group in distinctCardBoardSpaces.GroupBy(candidate => candidate.BoardSpace))
+		foreach (var group in candidatesPointingAtCard.GroupBy(candidate => candidate.BoardSpace))
 		{
 			var biggestMinionInGroup = group.MaxBy(candidate => candidate.Size);
 			candidatesToProcess.Add(biggestMinionInGroup);
@@ -120,10 +120,10 @@ internal class MoveActivationHandler : MinionActivationHandlerBase, IMinionActiv
 
 		// Candidates whose pointed-at space is the dragged minion's space can move it; as with
 		// cards, only the largest per origin space is kept.
-		var distinctMinionBoardSpaces = _eligibleMinions
+		var candidatesPointingAtMinion = _eligibleMinions
 			.Where(candidate => candidate.BoardSpacePointedAt != null && e.Minion.BoardSpace.X == candidate.BoardSpacePointedAt.X && e.Minion.BoardSpace.Y == candidate.BoardSpacePointedAt.Y);
 
-		foreach (var group in distinctMinionBoardSpaces.GroupBy(candidate => candidate.BoardSpace))
+		foreach (var group in candidatesPointingAtMinion.GroupBy(candidate => candidate.BoardSpace))
 		{
 			var biggestMinionInGroup = group.MaxBy(candidate => candidate.Size);
 			candidatesToProcess.Add(biggestMinionInGroup);
@@ -309,22 +309,22 @@ internal class MoveActivationHandler : MinionActivationHandlerBase, IMinionActiv
 			// Chariot paths: a straight run of up to the doubled distance is not taken here;
 			// instead one leg facing the minion's way, then one leg in any direction. The first
 			// leg may pass off the board because only the final space must exist.
-			var vd = GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, originBoardSpace, minionToMove.Orientation, minionLimit, true);
+			var validDestinations = GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, originBoardSpace, minionToMove.Orientation, minionLimit, true);
 
 			foreach (var firstStepDestination in GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, originBoardSpace, candidateOrientation, minionLimit, false))
 			{
-				vd.AddRange(GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, firstStepDestination, MinionOrientation.North, minionLimit, true));
-				vd.AddRange(GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, firstStepDestination, MinionOrientation.East, minionLimit, true));
-				vd.AddRange(GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, firstStepDestination, MinionOrientation.South, minionLimit, true));
-				vd.AddRange(GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, firstStepDestination, MinionOrientation.West, minionLimit, true));
+				validDestinations.AddRange(GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, firstStepDestination, MinionOrientation.North, minionLimit, true));
+				validDestinations.AddRange(GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, firstStepDestination, MinionOrientation.East, minionLimit, true));
+				validDestinations.AddRange(GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, firstStepDestination, MinionOrientation.South, minionLimit, true));
+				validDestinations.AddRange(GetValidDestinationBoardSpacesForMinionMoveSingleDistance(moveDistance, firstStepDestination, MinionOrientation.West, minionLimit, true));
 			}
 
 			// A turn back along the first leg can land on the start space, which is removed as a
 			// destination. Duplicates stay in the list; callers skip them through
 			// processedBoardSpaces.
-			vd = [.. vd.Where(bs => bs.X != originBoardSpace.X || bs.Y != originBoardSpace.Y)];
+			validDestinations = [.. validDestinations.Where(bs => bs.X != originBoardSpace.X || bs.Y != originBoardSpace.Y)];
 
-			return vd;
+			return validDestinations;
 		}
 		else
 		{
