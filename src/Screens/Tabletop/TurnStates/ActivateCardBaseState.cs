@@ -34,7 +34,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     private MagicianDisambiguationPanel _magicianDisambiguationPanel;
 
     protected readonly List<IMinionActivationHandler> _activationHandlers = [];
-    private IMinionActivationHandler _currentActivationHandler => _activationHandlers[_minionActivationIndex];
+    private IMinionActivationHandler CurrentActivationHandler => _activationHandlers[_minionActivationIndex];
 
     private readonly PackedScene _minionDisambiguationPanelScene =
         ResourceLoader.Load<PackedScene>("res://scenes/screens/tabletop/minion_disambiguation_panel.tscn");
@@ -87,7 +87,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         _minionDisambiguationPanel?.QueueFree();
         _minionDisambiguationPanel = null;
 
-        _magicianDisambiguationPanel?.MagicianActionDisambiguated -= OnMagicianDisambiguate;
+        _magicianDisambiguationPanel?.MagicianActionDisambiguated -= OnMagicianDisambiguated;
         _magicianDisambiguationPanel?.QueueFree();
         _magicianDisambiguationPanel = null;
 
@@ -202,7 +202,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         return (candidates, deactivatedCandidates);
     }
 
-    protected IReadOnlyList<CandidateMinion> GetPreContinuationActivatedMinonCandidates(RepeatedField<MinionActivation> preContinuationActivations)
+    protected IReadOnlyList<CandidateMinion> GetPreContinuationActivatedMinionCandidates(RepeatedField<MinionActivation> preContinuationActivations)
     {
         IList<CandidateMinion> preContinuationCandidates = new List<CandidateMinion>();
         string selfId = _tabletop.Self.Id;
@@ -229,7 +229,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
             if (activation.InnerAction != null)
             {
                 preContinuationCandidates = preContinuationCandidates.Concat(
-                    GetPreContinuationActivatedMinonCandidates(activation.InnerAction.InnerCard.MinionActivations)
+                    GetPreContinuationActivatedMinionCandidates(activation.InnerAction.InnerCard.MinionActivations)
                 ).ToList();
             }
         }
@@ -280,7 +280,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         _minionDisambiguationPanel.QueueFree();
         _minionDisambiguationPanel = null;
 
-        _currentActivationHandler.OnMinionDisambiguated(sender, e);
+        CurrentActivationHandler.OnMinionDisambiguated(sender, e);
     }
 
     public void ShowMinionDisambiguationPanel(MinionActivation activation, IEnumerable<Gnostica.Game.Minion> selectableMinions)
@@ -298,7 +298,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
 
     public async void OnCardClicked(object sender, CardEventArgs e)
     {
-        await _currentActivationHandler?.OnCardClicked(sender, e);
+        await CurrentActivationHandler?.OnCardClicked(sender, e);
     }
 
     public void OnCardDragEnded(object sender, CardEventArgs e)
@@ -310,17 +310,17 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     public void OnCardDragStarted(object sender, CardEventArgs e)
     {
         _tabletop.OtherPlayersPanel.CloseWhileDragging();
-        _currentActivationHandler?.OnCardDragStarted(sender, e);
+        CurrentActivationHandler?.OnCardDragStarted(sender, e);
     }
 
     public async void OnCardDropped(object sender, CardDroppedEventArgs e)
     {
-        await _currentActivationHandler.OnCardDropped(sender, e);
+        await CurrentActivationHandler.OnCardDropped(sender, e);
     }
 
     public async void OnMinionClicked(object sender, MinionEventArgs e)
     {
-        await _currentActivationHandler.OnMinionClicked(sender, e);
+        await CurrentActivationHandler.OnMinionClicked(sender, e);
     }
 
 
@@ -333,12 +333,12 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     public void OnMinionDragStarted(object sender, MinionEventArgs e)
     {
         _tabletop.OtherPlayersPanel.CloseWhileDragging();
-        _currentActivationHandler.OnMinionDragStarted(sender, e);
+        CurrentActivationHandler.OnMinionDragStarted(sender, e);
     }
 
     public async void OnMinionDropped(object sender, MinionDroppedEventArgs e)
     {
-        await _currentActivationHandler.OnMinionDropped(sender, e);
+        await CurrentActivationHandler.OnMinionDropped(sender, e);
     }
 
 // -------------------- Action determination --------------------
@@ -352,12 +352,12 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         var declaredMinions = UpdateActivatableMinions(previousActivations);
         // Duplicates are removed because a minion can appear both on the board and in earlier
         // activations.
-        _currentActivationHandler?.SetEligibleMinions([.. declaredMinions.Distinct()]);
+        CurrentActivationHandler?.SetEligibleMinions([.. declaredMinions.Distinct()]);
 
         // Interaction states are set before auto-execute, so a handler that finishes on its own
         // proposes from a consistent UI state.
-        _currentActivationHandler!.SetInteractionStates();
-        _currentActivationHandler.AutoExecuteIfAble();
+        CurrentActivationHandler!.SetInteractionStates();
+        CurrentActivationHandler.AutoExecuteIfAble();
     }
 
     protected abstract IReadOnlyList<CandidateMinion> UpdateActivatableMinions(IEnumerable<MinionActivation> previousActivations);
@@ -601,7 +601,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     {
         _magicianDisambiguationPanel = _magicianDisambiguationPanelScene.Instantiate<MagicianDisambiguationPanel>();
 
-        _magicianDisambiguationPanel.MagicianActionDisambiguated += OnMagicianDisambiguate;
+        _magicianDisambiguationPanel.MagicianActionDisambiguated += OnMagicianDisambiguated;
 
         // A card played from hand anchors the panel in the card play zone. Otherwise it sits over
         // the card's board square.
@@ -620,10 +620,10 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     protected MinionActionType _magicianActionType;
     private RepeatedField<MinionActivation> _activationList;
 
-    private void OnMagicianDisambiguate(object _, MagicianActionDisambiguationEventArgs e)
+    private void OnMagicianDisambiguated(object _, MagicianActionDisambiguationEventArgs e)
     {
         _magicianActionType = e.ActionType;
-        _magicianDisambiguationPanel.MagicianActionDisambiguated -= OnMagicianDisambiguate;
+        _magicianDisambiguationPanel.MagicianActionDisambiguated -= OnMagicianDisambiguated;
         _magicianDisambiguationPanel.QueueFree();
         _magicianDisambiguationPanel = null;
 
@@ -722,7 +722,7 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
         // so dismiss it instead of just abandoning it.
         if (_magicianDisambiguationPanel != null)
         {
-            _magicianDisambiguationPanel.MagicianActionDisambiguated -= OnMagicianDisambiguate;
+            _magicianDisambiguationPanel.MagicianActionDisambiguated -= OnMagicianDisambiguated;
             _magicianDisambiguationPanel.QueueFree();
             _magicianDisambiguationPanel = null;
         }
