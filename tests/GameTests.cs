@@ -661,6 +661,25 @@ public sealed class GameTests : StandInServerTests
     }
 
     [Fact]
+    public void TheWorldFromHandUsesTheHangedManOnTheBoardToMoveThenTradeHands()
+    {
+        var bobsHand = new List<CardIdentifier>();
+        PlayCard([A21World], East, ann =>
+        {
+            FromHand(ann, A21World);
+            bobsHand.AddRange(ServerState.Players.Single(p => p.Id == _bob.Id).Hand.Select(c => c.Id));
+            Click(BoardCard(ann, 1, 1));
+            Drag(Piece(ann, _ann.Id), At(0, 0, East)); // her move step, to point at his minion
+            Click(Piece(ann, _bob.Id));
+            Until(() => Activations(ann).Single().InnerAction.InnerCard.MinionActivations.Count == 2); // once the hands have flown
+        }, [.. Square[..^1], A12HangedMan], annAt: (-1, 0));
+        var (ann, bob) = (_seats[0], _seats[1]);
+        Assert.Equal(bobsHand.Order(), Hand(ann.Table).Order());
+        Assert.Equal(ServerState.Players.Single(p => p.Id == _bob.Id).Hand.Select(c => c.Id).Order(), Hand(bob.Table).Order());
+        Assert.Equal($"x {Hand(bob.Table).Count}", ann.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%HandSize").Text);
+    }
+
+    [Fact]
     public void DiscardingAndDrawingReplacesTheCardOnBothTables()
     {
         var (ann, bob) = Opening();

@@ -34,11 +34,12 @@ class UseBoardArcanaCardAnimation(MainPhaseHandler handler) : IMinionActivationA
             // Process the cascading minion activations.
             IEnumerable<MinionActivation> minionActivations = activation.InnerAction!.InnerCard.MinionActivations;
             // Each nested animation is awaited before the next starts, so effects show in the
-            // order received.
+            // order received. They get the card the player played, which a trade leaves out of
+            // the hand.
             foreach (MinionActivation minionActivation in minionActivations)
             {
                 IMinionActivationAnimation animation = handler.GetMinionActivationAnimation(minionActivation);
-                await animation.Animate(tabletop, player, minionActivation, arcanaOnBoard);
+                await animation.Animate(tabletop, player, minionActivation, activatedCard);
             }
         }
     }

@@ -44,8 +44,10 @@ internal class TradeHandsActivationHandler(Tabletop tabletop, CardIdentifier car
                 Y = candidate.BoardSpacePointedAt.Y
             }
         };
-        // Here the animation finishes before the activation is appended and proposed.
-        await new TradeHandsAnimation().Animate(_tabletop, _tabletop.Self, minionActivation, _state._activatedCard!);
+        // Here the animation finishes before the activation is appended and proposed. The card
+        // played from the hand (the World's, where it uses a card on the board) leaves the hand.
+        await new TradeHandsAnimation().Animate(_tabletop, _tabletop.Self, minionActivation,
+            _tabletop.ProposedAction.Action?.CardFromHand?.Card ?? _state._activatedCard!);
         _state.AppendActivationToList(minionActivation);
         _state.ProposeMinionActivation();
     }
