@@ -29,14 +29,19 @@ public static class ModelExtensions
     }
 
     /// <summary>
-    /// True once a card's activations fill its slots, the last does not wait for a continuation (on a
-    /// resumed turn the slots played before stand as continuation markers) and no drawn card waits to
-    /// be played.
+    /// True once a card's activations fill its slots, neither the last nor that of a card nested in
+    /// them waits for a continuation (on a resumed turn the slots played before stand as continuation
+    /// markers) and no drawn card waits to be played.
     /// </summary>
     public static bool AllFullyResolved(this RepeatedField<MinionActivation> activations, int expectedActivationCount)
         => activations.Count >= expectedActivationCount
-           && activations.LastOrDefault()?.Type != MinionActionType.Continuation
+           && !activations.WaitsForContinuation()
            && !activations.Any(a => a.Type == MinionActionType.UseDrawnCard && a.InnerAction?.InnerCard?.MinionActivations.Count is null or 0);
+
+    /// <summary>True when the last activation, or the last of a nested card's at any depth, is a continuation.</summary>
+    private static bool WaitsForContinuation(this RepeatedField<MinionActivation> activations)
+        => activations.LastOrDefault()?.Type == MinionActionType.Continuation
+           || activations.Any(a => a.InnerAction?.InnerCard?.MinionActivations.WaitsForContinuation() == true);
 
     /// <summary>
     /// The activations of the card nested in this activation (Fool, World), made empty where the
