@@ -29,6 +29,8 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
     
     internal Gnostica.Game.Card _activatedCard;
     internal int _minionActivationIndex;
+    /// <summary>Set by the handler that runs an inner card's state (World, Fool) while that state runs.</summary>
+    internal bool _innerCardRuns;
 
     private MinionDisambiguationPanel _minionDisambiguationPanel;
     private MagicianDisambiguationPanel _magicianDisambiguationPanel;
@@ -718,6 +720,8 @@ internal abstract class ActivateCardBaseState : IPlayerTurnState
 
     private void OnSkipActionClicked(object? sender, EventArgs e)
     {
+        // While an inner card's state runs, the Skip is for its step alone, and that state takes it.
+        if (_innerCardRuns) return;
         // Skipping with the Magician disambiguation panel still showing leaves it hanging around,
         // so dismiss it instead of just abandoning it.
         if (_magicianDisambiguationPanel != null)

@@ -148,6 +148,7 @@ internal class UseBoardArcanaCardActivationHandler(Tabletop tabletop, CardIdenti
             isFromHand,
             boardSpace,
             _eligibleMinions);
+        _state._innerCardRuns = true;
         _innerCardState.Enter();
         _innerCardState.DetermineActionTypesForCard();
     }
@@ -158,6 +159,7 @@ internal class UseBoardArcanaCardActivationHandler(Tabletop tabletop, CardIdenti
         // forwarded to it.
         _innerCardState!.Exit();
         _innerCardState = null;
+        _state._innerCardRuns = false;
         _state.ProposeMinionActivation();
     }
 

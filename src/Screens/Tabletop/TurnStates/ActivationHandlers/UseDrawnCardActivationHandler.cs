@@ -168,6 +168,7 @@ internal class UseDrawnCardActivationHandler(Tabletop tabletop, CardIdentifier c
             isFromHand,
             originBoardSpace,
             inheritedEligibleMinions);
+        _state._innerCardRuns = true;
         _innerCardState.Enter();
         _innerCardState.DetermineActionTypesForCard();
     }
@@ -176,6 +177,7 @@ internal class UseDrawnCardActivationHandler(Tabletop tabletop, CardIdentifier c
     {
         _innerCardState!.Exit();
         _innerCardState = null;
+        _state._innerCardRuns = false;
         // The shared cache is cleared only after the slot-1 draw completes.
         if (_state._minionActivationIndex == 1)
         {
