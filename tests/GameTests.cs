@@ -400,13 +400,24 @@ public sealed class GameTests : StandInServerTests
         Drive(ann);
         play(ann);
         EndTurn(ann, bob);
+        var server = AsTheServer(ann, bob);
+        Assert.True(bob.Table.Self.IsCurrentTurn);
+        return server;
+    }
+
+    /// <summary>
+    /// Once Bob's table has played out what came: both tables show the server's board and discard pile, and
+    /// Ann's hand as the server holds it (its count on Bob's table); returns the server's board.
+    /// </summary>
+    private string AsTheServer(Seat ann, Seat bob)
+    {
         Settle(bob, ann);
         var server = Board(ServerState);
         Assert.Equal(server, Board(ann.Table));
         Assert.Equal(server, Board(bob.Table)); // the card Ann played, shown on Bob's table as it plays out
+        foreach (var seat in _seats) Assert.Equal(ServerState.Discard.Select(c => c.Id), seat.Table.Discard.Cards.Select(c => c.Id));
         Assert.Equal(ServerState.Players.Single(p => p.Id == _ann.Id).Hand.Select(c => c.Id).Order(), Hand(ann.Table).Order());
         Assert.Equal($"x {Hand(ann.Table).Count}", bob.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%HandSize").Text);
-        Assert.True(bob.Table.Self.IsCurrentTurn);
         Assert.Empty(_tree.Errors);
         return server;
     }
@@ -551,7 +562,6 @@ public sealed class GameTests : StandInServerTests
             Assert.Equal([G07, C12], ann.Table.Discard.Cards.Select(c => c.Id));
         }, [C04, C12, C07, C03, C02, C11, C08, C09, A10WheelOfFortune], discard: [M05, G07]);
         Assert.Equal("bs_0_-1:M05", Entry(board, 0, -1));
-        foreach (var seat in _seats) Assert.Equal(ServerState.Discard.Select(c => c.Id), seat.Table.Discard.Cards.Select(c => c.Id));
     }
 
     [Fact]
@@ -648,35 +658,84 @@ public sealed class GameTests : StandInServerTests
             Proposed(ann, Act(MinionActionType.TradeHands, East, 1, 0, a => a.TargetMinion = Model(_bob, 1, South)), Pause);
             Resume(ann);
             Assert.Equal(bobsHand.Order(), Hand(ann.Table).Order()); // shown to her as the server sends them
-            var shrunk = Piece(ann, _bob.Id); // his minion shrinks away to his panel (a card shrinks only under her own minions)
-            Mouse(shrunk.GlobalPosition);
-            Mouse(shrunk.GlobalPosition, true);
-            var panel = ann.Table.PlayArea.GetChildren().OfType<Gnostica.Client.Components.Minion.OtherPlayerDropZone>().Single();
-            Mouse(panel.GlobalPosition);
-            Mouse(panel.GlobalPosition, false);
-            _tree.Animate();
+            ShrinkHisMinionAway(ann);
         });
         Assert.Equal(bobsHand.Order(), Hand(_seats[0].Table).Order());
         Assert.Equal("bs_1_0:C11", Entry(board, 1, 0));
+    }
+
+    /// <summary>Justice's second step: his minion shrinks away to his panel (a card shrinks only under her own minions).</summary>
+    private void ShrinkHisMinionAway(Seat ann)
+    {
+        var shrunk = Piece(ann, _bob.Id);
+        Mouse(shrunk.GlobalPosition);
+        Mouse(shrunk.GlobalPosition, true);
+        var panel = ann.Table.PlayArea.GetChildren().OfType<Gnostica.Client.Components.Minion.OtherPlayerDropZone>().Single();
+        Mouse(panel.GlobalPosition);
+        Mouse(panel.GlobalPosition, false);
+        _tree.Animate();
+    }
+
+    [Fact]
+    public void TheWorldFromHandUsesJusticeOnTheBoardToTradeHandsThenResumesToShrink()
+    {
+        var bobsHand = new List<CardIdentifier>();
+        var board = PlayCard([A21World], East, ann =>
+        {
+            TheWorldTradesHands(ann, bobsHand); // then Justice's pause
+            Resume(ann);
+            AsTheServer(ann, _seats[1]);
+            Assert.Equal([A21World], ann.Table.CardPlayZone.GetAllCards().Select(c => c.CardId)); // the World waits on Justice
+            ShrinkHisMinionAway(ann);
+        }, [.. Square[..^1], A11Justice]);
+        TradedHands(bobsHand);
+        Assert.Equal("bs_1_0:C11", Entry(board, 1, 0));
+        Assert.Contains(A21World, ServerState.Discard.Select(c => c.Id));
     }
 
     [Fact]
     public void TheWorldFromHandUsesTheHangedManOnTheBoardToMoveThenTradeHands()
     {
         var bobsHand = new List<CardIdentifier>();
-        PlayCard([A21World], East, ann =>
-        {
-            FromHand(ann, A21World);
-            bobsHand.AddRange(ServerState.Players.Single(p => p.Id == _bob.Id).Hand.Select(c => c.Id));
-            Click(BoardCard(ann, 1, 1));
-            Drag(Piece(ann, _ann.Id), At(0, 0, East)); // her move step, to point at his minion
-            Click(Piece(ann, _bob.Id));
-            Until(() => Activations(ann).Single().InnerAction.InnerCard.MinionActivations.Count == 2); // once the hands have flown
-        }, [.. Square[..^1], A12HangedMan], annAt: (-1, 0));
+        PlayCard([A21World], East, ann => TheWorldTradesHands(ann, bobsHand,
+            () => Drag(Piece(ann, _ann.Id), At(0, 0, East))), // her move step, to point at his minion
+            [.. Square[..^1], A12HangedMan], annAt: (-1, 0));
+        TradedHands(bobsHand);
+    }
+
+    /// <summary>
+    /// Ann plays the World from the hand on the arcana on (1, 1), takes its first step (if given), then clicks Bob's
+    /// minion to trade hands, noting his hand before it; returns once the hands have flown.
+    /// </summary>
+    private void TheWorldTradesHands(Seat ann, List<CardIdentifier> bobsHand, System.Action? firstStep = null)
+    {
+        FromHand(ann, A21World);
+        bobsHand.AddRange(ServerState.Players.Single(p => p.Id == _bob.Id).Hand.Select(c => c.Id));
+        Click(BoardCard(ann, 1, 1));
+        firstStep?.Invoke();
+        Click(Piece(ann, _bob.Id));
+        Until(() => Activations(ann).Single().InnerAction.InnerCard.MinionActivations.Count == 2);
+    }
+
+    /// <summary>Ann holds Bob's hand, and Bob the hand the server gives him, counted on her table.</summary>
+    private void TradedHands(List<CardIdentifier> bobsHand)
+    {
         var (ann, bob) = (_seats[0], _seats[1]);
         Assert.Equal(bobsHand.Order(), Hand(ann.Table).Order());
         Assert.Equal(ServerState.Players.Single(p => p.Id == _bob.Id).Hand.Select(c => c.Id).Order(), Hand(bob.Table).Order());
         Assert.Equal($"x {Hand(bob.Table).Count}", ann.Table.GetAllOtherPlayerPanels().Single().GetNode<Label>("%HandSize").Text);
+    }
+
+    [Fact]
+    public void TheWorldFromHandSkipsTheMoveOfTheHangedManOnTheBoardThenTradesHands()
+    {
+        var bobsHand = new List<CardIdentifier>();
+        PlayCard([A21World], East, ann =>
+        {
+            TheWorldTradesHands(ann, bobsHand, () => _tree.Skip(ann.Table)); // her move step alone
+            Assert.Equal(MinionActionType.Skip, Activations(ann).Single().InnerAction.InnerCard.MinionActivations[0].Type);
+        }, [.. Square[..^1], A12HangedMan]);
+        TradedHands(bobsHand);
     }
 
     [Fact]

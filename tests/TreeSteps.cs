@@ -1,4 +1,5 @@
 using System.Linq;
+using Gnostica.Client.Screens.Tabletop;
 using Godot;
 
 namespace Gnostica.Tests;
@@ -19,5 +20,13 @@ internal static class TreeSteps
             each?.Invoke();
             still = tree.GetProcessedTweens().All(t => t.GetLoopsLeft() < 0) ? still + 1 : 0;
         }
+    }
+
+    /// <summary>Presses the skip button the table's turn guidance offers for the current step, and lets it play out.</summary>
+    public static void Skip(this SceneTree tree, Tabletop table)
+    {
+        var rows = table.GetTurnGuidancePanel().GetNode<VBoxContainer>("%GuidanceTree").GetChildren().Where(r => !r.IsQueuedForDeletion());
+        rows.SelectMany(r => r.GetChildren()).OfType<Button>().Single().EmitSignal(BaseButton.SignalName.Pressed);
+        tree.Animate();
     }
 }

@@ -168,13 +168,7 @@ public sealed class TurnStateTests : CraftedTableTests
         }
     }
 
-    /// <summary>Presses the skip button the turn guidance offers for the current slot.</summary>
-    private void Skip()
-    {
-        var rows = _table.GetTurnGuidancePanel().GetNode<VBoxContainer>("%GuidanceTree").GetChildren().Where(r => !r.IsQueuedForDeletion());
-        rows.SelectMany(r => r.GetChildren()).OfType<Button>().Single().EmitSignal(BaseButton.SignalName.Pressed);
-        _tree.Animate();
-    }
+    private void Skip() => _tree.Skip(_table);
 
     // ---- the card activations' rules ----
 
