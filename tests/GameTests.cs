@@ -694,6 +694,21 @@ public sealed class GameTests : StandInServerTests
     }
 
     [Fact]
+    public void TheWorldFromHandUsesJusticeOnTheBoardToTradeHandsThenResumesToSkipTheShrink()
+    {
+        var bobsHand = new List<CardIdentifier>();
+        PlayCard([A21World], East, ann =>
+        {
+            TheWorldTradesHands(ann, bobsHand);
+            Resume(ann);
+            _tree.Skip(ann.Table); // the shrink, offered as the step waiting
+            Assert.False(ann.Table.GetNode<Button>("%EndTurnButton").Disabled);
+        }, [.. Square[..^1], A11Justice]);
+        TradedHands(bobsHand);
+        Assert.Contains(A21World, ServerState.Discard.Select(c => c.Id));
+    }
+
+    [Fact]
     public void TheWorldFromHandUsesTheHangedManOnTheBoardToMoveThenTradeHands()
     {
         var bobsHand = new List<CardIdentifier>();

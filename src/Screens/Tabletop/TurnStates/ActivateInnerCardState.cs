@@ -70,6 +70,8 @@ internal class ActivateInnerCardState : ActivateCardBaseState
         {
             _preContinuationActivatedMinions = GetPreContinuationActivatedMinionCandidates(activations);
             SetupMinionActivationsAfterContinuation(activations);
+            // The outer state proposed the action before this rewrite, so the guidance is drawn again.
+            _tabletop.ProposePlayerAction(false, canUndo: true);
         }
 
         Enter(activations);
